@@ -1,0 +1,5 @@
+namespace LANNERIO.DataTypes {
+    internal interface IDataParsable<T> {
+        T Parse(string s);
+    }
+}

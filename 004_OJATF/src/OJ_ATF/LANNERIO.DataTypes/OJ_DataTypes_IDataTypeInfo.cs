@@ -1,0 +1,7 @@
+namespace LANNERIO.DataTypes {
+    internal interface IDataTypeInfo<T> {
+        T Default { get; }
+        T MinimumValue { get; }
+        T MaximumValue { get; }
+    }
+}
