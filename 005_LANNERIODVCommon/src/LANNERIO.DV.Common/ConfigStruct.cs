@@ -75,7 +75,7 @@ namespace LANNERIO.DV.Common
 
 			fileName = CommonFunction.GetNormalizedFileName(fileName);
 			csc.ConfigType = GetConfigTypeFromFileName(fileName);
-			if(csc.ConfigType == ConfigType_t.NotSet)
+			if(csc.ConfigType == ConfigType_t.Unknown)
 			{
 				throw new Exception("Unknown config type:");
 			}
@@ -219,7 +219,7 @@ namespace LANNERIO.DV.Common
 				}
 				else
 				{
-					if (this.ProductNumber != ProductNumbers.NotSet)
+					if (this.ProductNumber != ProductNumbers.NON)
 					{
 						conStr += string.Format("{0:0000}_{1}_{2}", (int)ProductNumber, new MotorFanConfigVariant(VariantRAW).ToStringFilename(), this.Version.ToStringFilename());
 					}

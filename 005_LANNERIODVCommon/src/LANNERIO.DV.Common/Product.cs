@@ -32,7 +32,7 @@ namespace LANNERIO.DV.Common
 		{
 			foreach (Product_ID productId in Enum.GetValues(typeof(Product_ID)))
 			{
-				if (productId != Product_ID.NotSet)
+				if (productId != Product_ID.None)
 					if ((ProductMatrix.Where(p => p.ProductId == productId).Count()) > 1)
 					{
 						throw new Exception("More than one product is defined with same product id:+" + productId.ToString());

@@ -202,7 +202,7 @@ namespace LANNERIO.ModBus
         /// <param name="ByteOffset">The position in the byte array at which to start reading</param>
         /// <param name="BigEndian">Set it to flase if need little endian converting</param>
         /// <returns>Converted value</returns>
-        public static UInt16 GetUShortFromByte(byte[] data, int ByteOffset = 0, bool BigEndian = true)
+        public static UInt16 GetUShortFromByte(this byte[] data, int ByteOffset = 0, bool BigEndian = true)
         {
             if(BigEndian)
             {
@@ -263,7 +263,7 @@ namespace LANNERIO.ModBus
         /// <param name="ByteOffset">The position in the byte array at which to start reading</param>
         /// <param name="BigEndian">Set it to flase if need little endian converting</param>
         /// <returns>Converted value</returns>
-        public static int GetIntFromByte(byte[] data, int ByteOffset = 0, bool BigEndian = true)
+        public static int GetIntFromByte(this byte[] data, int ByteOffset = 0, bool BigEndian = true)
         {
             if (BigEndian)
             {
@@ -285,7 +285,7 @@ namespace LANNERIO.ModBus
         /// <returns>
         /// The unsigned pick short array.
         /// </returns>
-        public static UInt16[] GetUShortArrayFromByte(byte[] data, int ByteOffset = 0, int Count = -1, bool BigEndian = true)
+        public static UInt16[] GetUShortArrayFromByte(this byte[] data, int ByteOffset = 0, int Count = -1, bool BigEndian = true)
         {
             if (Count < 0)
                 Count = (data.Length - ByteOffset) / 2;
@@ -307,7 +307,7 @@ namespace LANNERIO.ModBus
         /// <returns>
         /// The unsigned picked int array.
         /// </returns>
-        public static UInt32[] GetUIntArrayFromByte(byte[] data, int ByteOffset, int Count, bool BigEndian = true)
+        public static UInt32[] GetUIntArrayFromByte(this byte[] data, int ByteOffset, int Count, bool BigEndian = true)
         {
             UInt32[] ret = new UInt32[Count];
 

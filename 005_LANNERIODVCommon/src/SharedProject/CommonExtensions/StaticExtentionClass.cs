@@ -25,7 +25,7 @@ namespace LANNERIO
             }
         }
 
-        public static T ParseEnum<T>(string value, T defaultValue) where T : struct, IConvertible
+        public static T ParseEnum<T>(this string value, T defaultValue) where T : struct, IConvertible
         {
             if (!typeof(T).IsEnum)
             {

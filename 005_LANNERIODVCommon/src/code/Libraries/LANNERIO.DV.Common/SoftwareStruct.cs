@@ -47,7 +47,11 @@ namespace LANNERIO.DV.Common
         DRHX      = 1034,
         DVI       = 1040,
         ULH       = 1042,
-        MLU       = 1048
+        MLU       = 1048,
+        EVO       = DV,
+        EVO_HMI   = DV_HMI,
+        GRID_GHREEN = MLU,
+        GRID_FUJI = ULH
     }
 
     public enum MCU:int
@@ -501,6 +505,7 @@ namespace LANNERIO.DV.Common
         RotorConfig = 5,
         GridConfig = 6,
         CompressorConfig = 7,
+        KeyPadSWUpdateConfig = 8,
     }
 
     public class SoftwareStruct : System.IComparable

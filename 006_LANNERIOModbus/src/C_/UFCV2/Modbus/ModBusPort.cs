@@ -32,6 +32,13 @@ namespace LANNERIO.ModBus
         #endregion Privates
 
 
+        public enum InvalidDataCode : byte
+        {
+            None = 0,
+            InvalidData = 1,
+            FileToLong = 2,
+        }
+
         #region static Fuctions
         private static byte ConvertSRecordToNewFormat_old(string[] sRecord, out byte[][] dataOut, out int dataLineCounter)
         {
@@ -182,7 +189,7 @@ namespace LANNERIO.ModBus
         }
 
 
-        public static byte ConvertSRecordToNewFormat(string[] sRecord, out byte[][] dataOut)
+        public static InvalidDataCode ConvertSRecordToNewFormat(string[] sRecord, out byte[][] dataOut)
         {
             int cnt = 0;
             byte ret = ConvertSRecordToNewFormat_old(sRecord, out dataOut, out cnt);
@@ -197,7 +204,7 @@ namespace LANNERIO.ModBus
 
                 dataOut = data.ToArray();
             }
-            return ret;
+            return (InvalidDataCode)ret;
         }
 
         public static bool ConvertBinaryFileToNewFormat(byte[] data, out byte[][] dataOut, int maxDataInPakage = 256, uint addressOffset = 0)
@@ -813,7 +820,7 @@ namespace LANNERIO.ModBus
 
             if (ModBusSlaveAddress == 0 && ThreadModbusID0AsNormalID == false)
             {
-                throw new PackageException(PackageExceptionType.NoResponseToBroadcastCommand);
+                throw new PackageException(PackageExceptionType.CAN_NOT_RECEIVE_DATA_FROM_BROADCAST);
             }
 
             return ByteArrayHelpers.GetBoolArrayFromBitMap(dataIn, 3, count);
@@ -840,7 +847,7 @@ namespace LANNERIO.ModBus
 
             if (ModBusSlaveAddress == 0 && ThreadModbusID0AsNormalID == false)
             {
-                throw new PackageException(PackageExceptionType.NoResponseToBroadcastCommand);
+                throw new PackageException(PackageExceptionType.CAN_NOT_RECEIVE_DATA_FROM_BROADCAST);
             }
 
             return ByteArrayHelpers.GetBoolArrayFromBitMap(dataIn, 3, count);
@@ -868,7 +875,7 @@ namespace LANNERIO.ModBus
 
             if (ModBusSlaveAddress == 0 && ThreadModbusID0AsNormalID == false)
             {
-                throw new PackageException(PackageExceptionType.NoResponseToBroadcastCommand);
+                throw new PackageException(PackageExceptionType.CAN_NOT_RECEIVE_DATA_FROM_BROADCAST);
             }
 
             return ByteArrayHelpers.GetUShortArrayFromByte(dataIn, 3, count);
@@ -895,7 +902,7 @@ namespace LANNERIO.ModBus
 
             if (ModBusSlaveAddress == 0 && ThreadModbusID0AsNormalID == false)
             {
-                throw new PackageException(PackageExceptionType.NoResponseToBroadcastCommand);
+                throw new PackageException(PackageExceptionType.CAN_NOT_RECEIVE_DATA_FROM_BROADCAST);
             }
 
             return ByteArrayHelpers.GetUShortArrayFromByte(dataIn, 3, count);
@@ -964,7 +971,7 @@ namespace LANNERIO.ModBus
                             break;
                         default:
                             log.DebugFormat("Got unknown LANNERIO subcommand : {0}", dataRx[2]);
-                            throw new PackageException("unknown LANNERIO sub command  : " + dataRx[2], PackageExceptionType.UnknownSubCommand);
+                            throw new PackageException("unknown LANNERIO sub command  : " + dataRx[2], PackageExceptionType.UNKOWEN_OJ_SUBCOMMAND);
                     }
                 }
                 else if (functionCode == MB_cmd.PROGRAM_APP)
@@ -1030,7 +1037,7 @@ namespace LANNERIO.ModBus
                                 case OJ_SUB_cmd.CONFIG_USER_WRITE: byteCount = 6; break;
                                 default:
                                     log.DebugFormat("Got unknown LANNERIO sub command : {0}", dataRx[2]);
-                                    throw new PackageException("unknown LANNERIO sub command  : " + dataRx[2], PackageExceptionType.UnknownSubCommand);
+                                    throw new PackageException("unknown LANNERIO sub command  : " + dataRx[2], PackageExceptionType.UNKOWEN_OJ_SUBCOMMAND);
                             }
                             break;
                         }
@@ -1052,7 +1059,7 @@ namespace LANNERIO.ModBus
                         }
                     default:
                         log.DebugFormat("Got unknown modbus command : {0}", dataRx[1]);
-                        throw new PackageException("unknown modbus command : " + dataRx[1], PackageExceptionType.SlaveReturnedOtherCommand);
+                        throw new PackageException("unknown modbus command : " + dataRx[1], PackageExceptionType.UNKOWEN_COMMAND);
                 }
             }
             return byteCount;
@@ -1127,7 +1134,7 @@ namespace LANNERIO.ModBus
                 }
                 else if (dataRx[2] == 01)
                 {
-                    exception = new ModbusException(dataRx, ModbusExceptionType.IllegalFunction);
+                    exception = new ModbusException(dataRx, ModbusExceptionType.ILLEGAL_FUNCTION);
                 }
                 else
                 {
@@ -1148,13 +1155,13 @@ namespace LANNERIO.ModBus
             if (dataRx[0] != dataTx[0])
             {
                 log.DebugFormat("Got modbus package with wrong modbus id");
-                throw new PackageException(PackageExceptionType.WrongSlaveID);
+                throw new PackageException(PackageExceptionType.WRONG_MODBUSID);
             }
             else if (crc != 0)
             {
                 log.InfoFormat("CRC Error : {0:X2} {1:X2} != {2:X2} {3:X2}",
                     (crc & 0xff), (crc >> 8), dataRx[dataRx.Length - 2], dataRx[dataRx.Length - 1]);
-                throw new PackageException(PackageExceptionType.WrongCRC);
+                throw new PackageException(PackageExceptionType.CRCError);
 
             }
             else if (dataRx[1] >= 0x80) // Check if its an exception package
@@ -1166,7 +1173,7 @@ namespace LANNERIO.ModBus
                 if (dataRx[1] != dataTx[1])
                 {
                     log.DebugFormat("Got package with wrong command");
-                    throw new PackageException(PackageExceptionType.WrongCommand);
+                    throw new PackageException(PackageExceptionType.WRONG_COMMAND);
                 }
                 else if (dataRx[1] == (byte)MB_cmd.READ_COIL_BITS || dataRx[1] == (byte)MB_cmd.READ_INPUT_BITS)
                 {
@@ -1175,13 +1182,13 @@ namespace LANNERIO.ModBus
                     int calculatedByteCount = (requestedBitCount / 8) + ((requestedBitCount % 8) > 0 ? 1 : 0);
                     if (receivedByteCount != calculatedByteCount)
                     {
-                        throw new PackageException(PackageExceptionType.WrongDataLength);
+                        throw new PackageException(PackageExceptionType.WRONG_LENGTH);
                     }
                 }
                 else if ((dataRx[1] == (byte)MB_cmd.READ_HOLDING_REGS || dataRx[1] == (byte)MB_cmd.READ_INPUT_REGS)
                     && ((dataRx[2] / 2) != ((dataTx[4] << 8) + dataTx[5])))
                 {
-                    throw new PackageException(PackageExceptionType.WrongDataLength);
+                    throw new PackageException(PackageExceptionType.WRONG_LENGTH);
                 }
                 else if (dataRx[1] == (byte)MB_cmd.PROGRAM_APP)
                 {
@@ -1195,7 +1202,7 @@ namespace LANNERIO.ModBus
                         if (txAddress != rxAddress)
                         {
                             log.InfoFormat("Address in received package does not match");
-                            throw new PackageException(PackageExceptionType.WrongProgrammedData);
+                            throw new PackageException(PackageExceptionType.WRONG_ADDRESS_IN_RECEIVE_DATA);
                         }
 
                         if (dataTx.Length == 9
@@ -1205,7 +1212,7 @@ namespace LANNERIO.ModBus
                             log.InfoFormat("Wrong length of programmed bytes");
                             log.InfoFormat("TxAddress:{0}, RxAddress:{1}, txPackLength:{2}, rxPackLength:{3}",
                                 txAddress, rxAddress, txPackLength, rxPackLength);
-                            throw new PackageException(PackageExceptionType.WrongDataLength);
+                            throw new PackageException(PackageExceptionType.WRONG_LENGTH);
                         }
                         if (dataTx.Length > 9
                             && ((txPackLength - 4) != rxPackLength))
@@ -1213,7 +1220,7 @@ namespace LANNERIO.ModBus
                             log.InfoFormat("Wrong length of programmed bytes");
                             log.InfoFormat("TxAddress:{0}, RxAddress:{1}, txPackLength:{2}, rxPackLength:{3}",
                                 txAddress, rxAddress, txPackLength, rxPackLength);
-                            throw new PackageException(PackageExceptionType.WrongDataLength);
+                            throw new PackageException(PackageExceptionType.WRONG_LENGTH);
                         }
 
                     }
@@ -1225,7 +1232,7 @@ namespace LANNERIO.ModBus
                         if (txCommandLength != rxCommandLength)
                         {
                             log.InfoFormat("Wrong length of programmed bytes");
-                            throw new PackageException(PackageExceptionType.WrongDataLength);
+                            throw new PackageException(PackageExceptionType.WRONG_LENGTH);
                         }
                     }
 
@@ -1368,7 +1375,7 @@ namespace LANNERIO.ModBus
 
             if (ModBusSlaveAddress == 0 && ThreadModbusID0AsNormalID == false)
             {
-                throw new PackageException(PackageExceptionType.NoResponseToBroadcastCommand);
+                throw new PackageException(PackageExceptionType.CAN_NOT_RECEIVE_DATA_FROM_BROADCAST);
             }
 
             byte[] dataIn = new byte[dataOut[3]];
@@ -1390,7 +1397,7 @@ namespace LANNERIO.ModBus
 
             if (ModBusSlaveAddress == 0 && ThreadModbusID0AsNormalID == false)
             {
-                throw new PackageException(PackageExceptionType.NoResponseToBroadcastCommand);
+                throw new PackageException(PackageExceptionType.CAN_NOT_RECEIVE_DATA_FROM_BROADCAST);
             }
 
             byte[] dataRx = new byte[dataOut[3]];
@@ -1412,7 +1419,7 @@ namespace LANNERIO.ModBus
 
             if (ModBusSlaveAddress == 0 && ThreadModbusID0AsNormalID == false)
             {
-                throw new PackageException(PackageExceptionType.NoResponseToBroadcastCommand);
+                throw new PackageException(PackageExceptionType.CAN_NOT_RECEIVE_DATA_FROM_BROADCAST);
             }
 
             return ByteArrayHelpers.GetUShortArrayFromByte(dataOut, 3, 1)[0];
@@ -1433,7 +1440,7 @@ namespace LANNERIO.ModBus
 
             if (ModBusSlaveAddress == 0 && ThreadModbusID0AsNormalID == false)
             {
-                throw new PackageException(PackageExceptionType.NoResponseToBroadcastCommand);
+                throw new PackageException(PackageExceptionType.CAN_NOT_RECEIVE_DATA_FROM_BROADCAST);
             }
             return dataOut[3];
         }
