@@ -90,7 +90,7 @@ namespace LANNERIO.MCV
         {
             get
             {
-                if (this[CoilBits.START_STOP_SELECT])
+                if (this[CoilBits.ANALOG_START_SIGNAL])
                 {
                     return StartStopSource_t.Analog;
                 }
@@ -99,7 +99,7 @@ namespace LANNERIO.MCV
 
             set
             {
-                this[CoilBits.START_STOP_SELECT] = (value == StartStopSource_t.Analog);
+                this[CoilBits.ANALOG_START_SIGNAL] = (value == StartStopSource_t.Analog);
             }
         }
 
@@ -126,7 +126,7 @@ namespace LANNERIO.MCV
         {
             get
             {
-                if (this[CoilBits.CW_CCW])
+                if (this[CoilBits.ROTATION_DIRECTION])
                 {
                     return RotationDirection_t.CW;
                 }
@@ -135,7 +135,7 @@ namespace LANNERIO.MCV
 
             set
             {
-                this[CoilBits.CW_CCW] = (value == RotationDirection_t.CW);
+                this[CoilBits.ROTATION_DIRECTION] = (value == RotationDirection_t.CW);
             }
         }
 
@@ -238,7 +238,7 @@ namespace LANNERIO.MCV
             {
                 if ((DV.Common.Version_t)Version >= DV.Common.Version_t.x200_2_3)
                 {
-                    if (this[CoilBits.ANALOG_START_OFFSET])
+                    if (this[CoilBits.START_VOLTAGE_1V])
                     {
                         return AnalogStartVoltage_t._1V;
                     }
@@ -257,7 +257,7 @@ namespace LANNERIO.MCV
             {
                 if ((DV.Common.Version_t)Version >= DV.Common.Version_t.x200_2_3)
                 {
-                    this[CoilBits.ANALOG_START_OFFSET] = (value == AnalogStartVoltage_t._1V);
+                    this[CoilBits.START_VOLTAGE_1V] = (value == AnalogStartVoltage_t._1V);
                 }
             }
         }
@@ -290,7 +290,7 @@ namespace LANNERIO.MCV
             {
                 if (!MCV.HasBACnet(Version))
                 {
-                    if (this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] == false)
+                    if (this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] == false)
                     {
                         return Protocol_t.ModbusOJ;
                     }
@@ -302,19 +302,19 @@ namespace LANNERIO.MCV
                 else
                 {
 
-                    if ((this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] == false) && (this[CoilBits.SELECT_BACNET_PROTOCOL] == false))
+                    if ((this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] == false) && (this[CoilBits.BACNET_ENABLE] == false))
                     {
                         return Protocol_t.ModbusOJ;
                     }
-                    else if ((this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] == true) && (this[CoilBits.SELECT_BACNET_PROTOCOL] == false))
+                    else if ((this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] == true) && (this[CoilBits.BACNET_ENABLE] == false))
                     {
                         return Protocol_t.ModbusAlternative;
                     }
-                    else if ((this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] == false) && (this[CoilBits.SELECT_BACNET_PROTOCOL] == true))
+                    else if ((this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] == false) && (this[CoilBits.BACNET_ENABLE] == true))
                     {
                         return Protocol_t.ModbusOJ;
                     }
-                    else if ((this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] == true) && (this[CoilBits.SELECT_BACNET_PROTOCOL] == true))
+                    else if ((this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] == true) && (this[CoilBits.BACNET_ENABLE] == true))
                     {
                         return Protocol_t.BACnet;
                     }
@@ -331,11 +331,11 @@ namespace LANNERIO.MCV
                 {
                     if (value == Protocol_t.ModbusOJ)
                     {
-                        this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] = false;
+                        this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] = false;
                     }
                     else
                     {
-                        this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] = true;
+                        this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] = true;
                     }
                 }
                 else
@@ -343,16 +343,16 @@ namespace LANNERIO.MCV
                     switch (value)
                     {
                         case Protocol_t.ModbusOJ:
-                            this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] = false;
-                            this[CoilBits.SELECT_BACNET_PROTOCOL] = false;
+                            this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] = false;
+                            this[CoilBits.BACNET_ENABLE] = false;
                             break;
                         case Protocol_t.ModbusAlternative:
-                            this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] = true;
-                            this[CoilBits.SELECT_BACNET_PROTOCOL] = false;
+                            this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] = true;
+                            this[CoilBits.BACNET_ENABLE] = false;
                             break;
                         case Protocol_t.BACnet:
-                            this[CoilBits.SELECT_ALTERNATIVE_PROTOCOL] = true;
-                            this[CoilBits.SELECT_BACNET_PROTOCOL] = true;
+                            this[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS] = true;
+                            this[CoilBits.BACNET_ENABLE] = true;
                             break;
                         default:
                             throw new NotImplementedException("Protocol: " + value.ToString() + " is not implemented");
@@ -470,7 +470,7 @@ namespace LANNERIO.MCV
             {
                 if (!MCV.HasBACnet(Version))
                 {
-                    if (this[CoilBits.AUTODETECT_PROTOCOL_MODE] == false)
+                    if (this[CoilBits.AUTO_DETECT_COMMUNICATION] == false)
                     {
                         return ProtocolAutodetect_t.None;
                     }
@@ -481,19 +481,19 @@ namespace LANNERIO.MCV
                 }
                 else
                 {
-                    if ((this[CoilBits.AUTODETECT_PROTOCOL_MODE] == false) && (this[CoilBits.AUTODETECT_BACNET_PROTOCOL_MODE] == false))
+                    if ((this[CoilBits.AUTO_DETECT_COMMUNICATION] == false) && (this[CoilBits.BACNET_AUTODETECT_ENABLE] == false))
                     {
                         return ProtocolAutodetect_t.None;
                     }
-                    else if ((this[CoilBits.AUTODETECT_PROTOCOL_MODE] == true) && (this[CoilBits.AUTODETECT_BACNET_PROTOCOL_MODE] == false))
+                    else if ((this[CoilBits.AUTO_DETECT_COMMUNICATION] == true) && (this[CoilBits.BACNET_AUTODETECT_ENABLE] == false))
                     {
                         return ProtocolAutodetect_t.ModbusOJ | ProtocolAutodetect_t.ModbusAlternative;
                     }
-                    else if ((this[CoilBits.AUTODETECT_PROTOCOL_MODE] == false) && (this[CoilBits.AUTODETECT_BACNET_PROTOCOL_MODE] == true))
+                    else if ((this[CoilBits.AUTO_DETECT_COMMUNICATION] == false) && (this[CoilBits.BACNET_AUTODETECT_ENABLE] == true))
                     {
                         return ProtocolAutodetect_t.ModbusOJ | ProtocolAutodetect_t.BACnet;
                     }
-                    else if ((this[CoilBits.AUTODETECT_PROTOCOL_MODE] == true) && (this[CoilBits.AUTODETECT_BACNET_PROTOCOL_MODE] == true))
+                    else if ((this[CoilBits.AUTO_DETECT_COMMUNICATION] == true) && (this[CoilBits.BACNET_AUTODETECT_ENABLE] == true))
                     {
                         return ProtocolAutodetect_t.ModbusOJ | ProtocolAutodetect_t.ModbusAlternative | ProtocolAutodetect_t.BACnet;
                     }
@@ -510,34 +510,34 @@ namespace LANNERIO.MCV
                 {
                     if (value.HasFlag(ProtocolAutodetect_t.ModbusAlternative))
                     {
-                        this[CoilBits.AUTODETECT_PROTOCOL_MODE] = true;
+                        this[CoilBits.AUTO_DETECT_COMMUNICATION] = true;
                     }
                     else
                     {
-                        this[CoilBits.AUTODETECT_PROTOCOL_MODE] = false;
+                        this[CoilBits.AUTO_DETECT_COMMUNICATION] = false;
                     }
                 }
                 else
                 {
                     if ((!value.HasFlag(ProtocolAutodetect_t.ModbusAlternative)) && (!value.HasFlag(ProtocolAutodetect_t.BACnet)))
                     {
-                        this[CoilBits.AUTODETECT_PROTOCOL_MODE] = false;
-                        this[CoilBits.AUTODETECT_BACNET_PROTOCOL_MODE] = false;
+                        this[CoilBits.AUTO_DETECT_COMMUNICATION] = false;
+                        this[CoilBits.BACNET_AUTODETECT_ENABLE] = false;
                     }
                     else if ((value.HasFlag(ProtocolAutodetect_t.ModbusAlternative)) && (!value.HasFlag(ProtocolAutodetect_t.BACnet)))
                     {
-                        this[CoilBits.AUTODETECT_PROTOCOL_MODE] = true;
-                        this[CoilBits.AUTODETECT_BACNET_PROTOCOL_MODE] = false;
+                        this[CoilBits.AUTO_DETECT_COMMUNICATION] = true;
+                        this[CoilBits.BACNET_AUTODETECT_ENABLE] = false;
                     }
                     else if ((!value.HasFlag(ProtocolAutodetect_t.ModbusAlternative)) && (value.HasFlag(ProtocolAutodetect_t.BACnet)))
                     {
-                        this[CoilBits.AUTODETECT_PROTOCOL_MODE] = false;
-                        this[CoilBits.AUTODETECT_BACNET_PROTOCOL_MODE] = true;
+                        this[CoilBits.AUTO_DETECT_COMMUNICATION] = false;
+                        this[CoilBits.BACNET_AUTODETECT_ENABLE] = true;
                     }
                     else if ((value.HasFlag(ProtocolAutodetect_t.ModbusAlternative)) && (value.HasFlag(ProtocolAutodetect_t.BACnet)))
                     {
-                        this[CoilBits.AUTODETECT_PROTOCOL_MODE] = true;
-                        this[CoilBits.AUTODETECT_BACNET_PROTOCOL_MODE] = true;
+                        this[CoilBits.AUTO_DETECT_COMMUNICATION] = true;
+                        this[CoilBits.BACNET_AUTODETECT_ENABLE] = true;
                     }
                 }
             }

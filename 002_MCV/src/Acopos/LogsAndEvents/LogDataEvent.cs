@@ -1,3 +1,4 @@
+using LANNERIO.DataTypes;
 using LANNERIO.ModBus;
 using System;
 

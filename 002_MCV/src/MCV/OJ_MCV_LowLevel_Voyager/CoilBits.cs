@@ -7,6 +7,7 @@ namespace LANNERIO.MCV
     {
         MOTOR_ON_OFF = 0,
         RESET_ALARM = 1,
+        MOTOR_SINGLE_PHASE = 2,
         FIRE_MODE_ACTIVE = 3,
         JUMP_TO_BOOTLOADER = 4,
         ROTATION_DIRECTION = 5,
@@ -34,6 +35,10 @@ namespace LANNERIO.MCV
         SHOW_ALARM_TYPE_WITH_LED_BLINK = 21, 
         AUTODETECT_CONTROL_MODE = 22,
         SET_OUTPUT_PIN = 23,
+        CONTROL_ON_OFF_AI_2 = 24,
+        INVERT_AO_1 = 25,
+        INVERT_AO_2 = 26,
+        FIRE_MODE_POLARITY = 27,
         ANALOG_FIREMODE = 30,
         HMI_MANUAL_OVERRRIDE = 31,
         SET_RELAY_1 = 32,

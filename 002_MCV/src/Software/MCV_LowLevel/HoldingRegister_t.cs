@@ -234,7 +234,7 @@ namespace LANNERIO.MCV
 		{
 			get
 			{
-				return GetDriveType(this[HoldingRegister.k_DriveType]);
+				return GetDriveType(this[HoldingRegister.Drive_Type]);
 			}
 		}
 		public bool RotationsInHz()
@@ -305,7 +305,7 @@ namespace LANNERIO.MCV
 				int val = BaudRateToIndex(value);
 				if (val != -1)
 				{
-					this[HoldingRegister.k_Baudrate] = (ushort)val;
+					this[HoldingRegister.BaudRate] = (ushort)val;
 				}
 				else
 				{
@@ -315,9 +315,9 @@ namespace LANNERIO.MCV
 			get
 			{
 				int retVal = -1;
-				if (this[HoldingRegister.k_Baudrate] < BaudRateList().Length)
+				if (this[HoldingRegister.BaudRate] < BaudRateList().Length)
 				{
-					retVal = BaudRateList()[this[HoldingRegister.k_Baudrate]];
+					retVal = BaudRateList()[this[HoldingRegister.BaudRate]];
 				}
 				return retVal;
 			}
@@ -347,11 +347,11 @@ namespace LANNERIO.MCV
 		{
 			get
 			{
-				if (this[HoldingRegister.k_StopBit] == 1)
+				if (this[HoldingRegister.StopBits] == 1)
 				{
 					return StopBits.One;
 				}
-				else if (this[HoldingRegister.k_StopBit] == 2)
+				else if (this[HoldingRegister.StopBits] == 2)
 				{
 					return StopBits.Two;
 				}
@@ -361,11 +361,11 @@ namespace LANNERIO.MCV
 			{
 				if (value == StopBits.One)
 				{
-					this[HoldingRegister.k_StopBit] = 1;
+					this[HoldingRegister.StopBits] = 1;
 				}
 				else if (value == StopBits.Two)
 				{
-					this[HoldingRegister.k_StopBit] = 2;
+					this[HoldingRegister.StopBits] = 2;
 				}
 				else
 				{
@@ -380,15 +380,15 @@ namespace LANNERIO.MCV
 			{
 				if (value == Parity.None)
 				{
-					this[HoldingRegister.k_Parity] = 0;
+					this[HoldingRegister.Parity] = 0;
 				}
 				else if (value == Parity.Odd)
 				{
-					this[HoldingRegister.k_Parity] = 1;
+					this[HoldingRegister.Parity] = 1;
 				}
 				else if (value == Parity.Even)
 				{
-					this[HoldingRegister.k_Parity] = 2;
+					this[HoldingRegister.Parity] = 2;
 				}
 				else
 				{
@@ -397,7 +397,7 @@ namespace LANNERIO.MCV
 			}
 			get
 			{
-				switch (this[HoldingRegister.k_Parity])
+				switch (this[HoldingRegister.Parity])
 				{
 					case 0: return Parity.None;
 					case 1: return Parity.Odd;
@@ -409,13 +409,13 @@ namespace LANNERIO.MCV
 
 		public DigitalInputConfig DigitalInputConfig1
 		{
-			get { return this[HoldingRegister.k_I1].ParseEnum<DigitalInputConfig>(DigitalInputConfig.Disabled); }
-			set { this[HoldingRegister.k_I1] = (ushort)value; }
+			get { return this[HoldingRegister.DigIn1Cfg].ParseEnum<DigitalInputConfig>(DigitalInputConfig.Disabled); }
+			set { this[HoldingRegister.DigIn1Cfg] = (ushort)value; }
 		}
 		public DigitalInputConfig DigitalInputConfig2
 		{
-			get { return this[HoldingRegister.k_I2].ParseEnum<DigitalInputConfig>(DigitalInputConfig.Disabled); }
-			set { this[HoldingRegister.k_I2] = (ushort)value; }
+			get { return this[HoldingRegister.DigIn2Cfg].ParseEnum<DigitalInputConfig>(DigitalInputConfig.Disabled); }
+			set { this[HoldingRegister.DigIn2Cfg] = (ushort)value; }
 		}
 
 		public static string DigitalInputConfigToString(DigitalInputConfig value, Version_t ver)
@@ -499,13 +499,13 @@ namespace LANNERIO.MCV
 
 		public IOM_DigitalInputConfig DigitalInputConfig3IOM
 		{
-			get { return this[HoldingRegister.k_IOM_I3].ParseEnum<IOM_DigitalInputConfig>(IOM_DigitalInputConfig.Disabled); }
-			set { this[HoldingRegister.k_IOM_I3] = (ushort)value; }
+			get { return this[HoldingRegister.IOM_DigIn3Cfg].ParseEnum<IOM_DigitalInputConfig>(IOM_DigitalInputConfig.Disabled); }
+			set { this[HoldingRegister.IOM_DigIn3Cfg] = (ushort)value; }
 		}
 		public IOM_DigitalInputConfig DigitalInputConfig4IOM
 		{
-			get { return this[HoldingRegister.k_IOM_I4].ParseEnum<IOM_DigitalInputConfig>(IOM_DigitalInputConfig.Disabled); }
-			set { this[HoldingRegister.k_IOM_I4] = (ushort)value; }
+			get { return this[HoldingRegister.IOM_DigIn4Cfg].ParseEnum<IOM_DigitalInputConfig>(IOM_DigitalInputConfig.Disabled); }
+			set { this[HoldingRegister.IOM_DigIn4Cfg] = (ushort)value; }
 		}
 
 		public static string IOM_DigitalInputConfigToString(IOM_DigitalInputConfig value, Version_t ver)
@@ -573,8 +573,8 @@ namespace LANNERIO.MCV
 
 		public DigitalOutputConfig DigitalOutputConfig1
 		{
-			get { return this[HoldingRegister.k_O1].ParseEnum<DigitalOutputConfig>(DigitalOutputConfig.Disabled); }
-			set { this[HoldingRegister.k_O1] = (ushort)value; }
+			get { return this[HoldingRegister.DigOutCfg].ParseEnum<DigitalOutputConfig>(DigitalOutputConfig.Disabled); }
+			set { this[HoldingRegister.DigOutCfg] = (ushort)value; }
 		}
 		public static string DigitalOutputConfigToString(DigitalOutputConfig value)
 		{
@@ -683,8 +683,8 @@ namespace LANNERIO.MCV
 
 		public AnalogOutputHWConfig AnalogOutput
 		{
-			get { return this[HoldingRegister.k_AnalogOutput].ParseEnum<AnalogOutputHWConfig>(AnalogOutputHWConfig.supply_10V); }
-			set { this[HoldingRegister.k_AnalogOutput] = (ushort)value; }
+			get { return this[HoldingRegister.AnalogOutConfigNew].ParseEnum<AnalogOutputHWConfig>(AnalogOutputHWConfig.supply_10V); }
+			set { this[HoldingRegister.AnalogOutConfigNew] = (ushort)value; }
 		}
 		public static string AnalogOutputToString(AnalogOutputHWConfig value)
 		{
@@ -706,13 +706,13 @@ namespace LANNERIO.MCV
 
 		public IOM_PinFunctionOption IOM_PinFunctionOption1
 		{
-			get { return this[HoldingRegister.k_IOM_Pin_function_option1].ParseEnum<IOM_PinFunctionOption>(IOM_PinFunctionOption.Disabled); }
-			set { this[HoldingRegister.k_IOM_Pin_function_option1] = (ushort)value; }
+			get { return this[HoldingRegister.IOM_IO_OPTION_1_Cfg].ParseEnum<IOM_PinFunctionOption>(IOM_PinFunctionOption.Disabled); }
+			set { this[HoldingRegister.IOM_IO_OPTION_1_Cfg] = (ushort)value; }
 		}
 		public IOM_PinFunctionOption_2 IOM_PinFunctionOption2
 		{
-			get { return this[HoldingRegister.k_IOM_Pin_function_option2].ParseEnum<IOM_PinFunctionOption_2>(IOM_PinFunctionOption_2.Disabled); }
-			set { this[HoldingRegister.k_IOM_Pin_function_option2] = (ushort)value; }
+			get { return this[HoldingRegister.IOM_IO_OPTION_2_Cfg].ParseEnum<IOM_PinFunctionOption_2>(IOM_PinFunctionOption_2.Disabled); }
+			set { this[HoldingRegister.IOM_IO_OPTION_2_Cfg] = (ushort)value; }
 		}
 
 		public static string IOM_PinFunctionOptionToString(IOM_PinFunctionOption value, Version_t ver)
@@ -897,8 +897,8 @@ namespace LANNERIO.MCV
 
 		public IOM_AnalogOutConfig IOM_AnalogOutConfig1
 		{
-			get { return this[HoldingRegister.k_IOM_Analog_output].ParseEnum<IOM_AnalogOutConfig>(IOM_AnalogOutConfig.Disabled); }
-			set { this[HoldingRegister.k_IOM_Analog_output] = (ushort)value; }
+			get { return this[HoldingRegister.IOM_AnalogOut1Cfg].ParseEnum<IOM_AnalogOutConfig>(IOM_AnalogOutConfig.Disabled); }
+			set { this[HoldingRegister.IOM_AnalogOut1Cfg] = (ushort)value; }
 		}
 		public static string IOM_AnalogOutConfigToString(IOM_AnalogOutConfig value)
 		{
@@ -920,8 +920,8 @@ namespace LANNERIO.MCV
 
 		public IOM_AnalogInConfig_2 IOM_AnalogInConfig2
 		{
-			get { return this[HoldingRegister.k_IOM_Analog_input2].ParseEnum<IOM_AnalogInConfig_2>(IOM_AnalogInConfig_2.SpeedControl_4_20mA); }
-			set { this[HoldingRegister.k_IOM_Analog_input2] = (ushort)value; }
+			get { return this[HoldingRegister.IOM_AnalogIn2Cfg].ParseEnum<IOM_AnalogInConfig_2>(IOM_AnalogInConfig_2.SpeedControl_4_20mA); }
+			set { this[HoldingRegister.IOM_AnalogIn2Cfg] = (ushort)value; }
 		}
 		public static string IOM_AnalogIntConfigToString(IOM_AnalogInConfig_2 value)
 		{
@@ -943,8 +943,8 @@ namespace LANNERIO.MCV
 
 		public DV_AnalogInputHW_Mode AnalogInputHW_Mode
 		{
-			get { return this[HoldingRegister.k_DV_AnalogInput_HW_Mode].ParseEnum<DV_AnalogInputHW_Mode>(DV_AnalogInputHW_Mode.SpeedControl_0_10V); }
-			set { this[HoldingRegister.k_DV_AnalogInput_HW_Mode] = (ushort)value; }
+			get { return this[HoldingRegister.AnalogInHWConfig].ParseEnum<DV_AnalogInputHW_Mode>(DV_AnalogInputHW_Mode.SpeedControl_0_10V); }
+			set { this[HoldingRegister.AnalogInHWConfig] = (ushort)value; }
 		}
 		public static string AnalogInputHW_ModeToString(DV_AnalogInputHW_Mode value)
 		{
@@ -980,8 +980,8 @@ namespace LANNERIO.MCV
 		}
 		public DV_AnalogInputFunct AnalogInputFunct
 		{
-			get { return this[HoldingRegister.k_DV_AnalogInput_Function].ParseEnum<DV_AnalogInputFunct>(DV_AnalogInputFunct.SpeedControl); }
-			set { this[HoldingRegister.k_DV_AnalogInput_Function] = (ushort)value; }
+			get { return this[HoldingRegister.AnalogInFunct].ParseEnum<DV_AnalogInputFunct>(DV_AnalogInputFunct.SpeedControl); }
+			set { this[HoldingRegister.AnalogInFunct] = (ushort)value; }
 		}
 		public static string AnalogInputFunctToString(DV_AnalogInputFunct value)
 		{
@@ -1010,8 +1010,8 @@ namespace LANNERIO.MCV
 
 		public SwitcheModeConfig SwitcheMode
 		{
-			get { return this[HoldingRegister.k_SwitchMode].ParseEnum<SwitcheModeConfig>(SwitcheModeConfig.AutoSpeed); }
-			set { this[HoldingRegister.k_SwitchMode] = (ushort)value; }
+			get { return this[HoldingRegister.SwitchMode].ParseEnum<SwitcheModeConfig>(SwitcheModeConfig.AutoSpeed); }
+			set { this[HoldingRegister.SwitchMode] = (ushort)value; }
 		}
 		public static string SwitcheModeConfigToString(SwitcheModeConfig value)
 		{
@@ -1036,11 +1036,11 @@ namespace LANNERIO.MCV
 
 		public int BACnetDeviceObjectInstance
 		{
-			get { return (this[HoldingRegister.k_BACnetDeviceObjectInstance1] << 16) + this[HoldingRegister.k_BACnetDeviceObjectInstance2]; }
+			get { return (this[HoldingRegister.BACnetDeviceObjectInstanceHIGH] << 16) + this[HoldingRegister.BACnetDeviceObjectInstanceLOW]; }
 			set
 			{
-				this[HoldingRegister.k_BACnetDeviceObjectInstance2] = (ushort)(value & 0xffff);
-				this[HoldingRegister.k_BACnetDeviceObjectInstance1] = (ushort)((value >> 16) & 0xffff);
+				this[HoldingRegister.BACnetDeviceObjectInstanceLOW] = (ushort)(value & 0xffff);
+				this[HoldingRegister.BACnetDeviceObjectInstanceHIGH] = (ushort)((value >> 16) & 0xffff);
 			}
 		}
 		public const ushort LastPublic = 4095;

@@ -8,7 +8,7 @@ namespace LANNERIO
     {
 
 
-        public static T ParseEnum<T>(UInt16 value, T defaultValue) where T : struct, IConvertible
+        public static T ParseEnum<T>(this UInt16 value, T defaultValue) where T : struct, IConvertible
         {
             if (!typeof(T).IsEnum)
             {

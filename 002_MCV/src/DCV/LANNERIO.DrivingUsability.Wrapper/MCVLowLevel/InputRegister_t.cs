@@ -55,7 +55,7 @@ namespace LANNERIO.MCV
         }
         public bool RotationsInHz()
         {
-            return HoldingRegister_t.RotationsInHz(this[InputRegister.HR_RPM_CALC_CONFIG]);
+            return HoldingRegister_t.RotationsInHz(this[InputRegister.DRIVE_TYPE]);
         }
         public static float GetTotalPowerConsumtion(ushort Wh, ushort kWh, ushort MWh)
         {
@@ -67,9 +67,9 @@ namespace LANNERIO.MCV
             {
                 if (Version >= Version_t.V_2074)
                 {
-                    return GetTotalPowerConsumtion(this[InputRegister.NVM_WH_CONSUMED],
-                                                    this[InputRegister.NVM_KWH_CONSUMED],
-                                                    this[InputRegister.NVM_MWH_CONSUMED]);
+                    return GetTotalPowerConsumtion(this[InputRegister.TOTAL_POWER_CONSUMPTION_Wh],
+                                                    this[InputRegister.TOTAL_POWER_CONSUMPTION_kWh],
+                                                    this[InputRegister.TOTAL_POWER_CONSUMPTION_MWh]);
                 }
                 else
                 {
@@ -80,64 +80,64 @@ namespace LANNERIO.MCV
 
 
         private static readonly InputRegisterInfo[] InputRegisterInfoList = new InputRegisterInfo[]{
-            new InputRegisterInfo(InputRegister.HR_RPM_CALC_CONFIG, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.IV_AOC_SW, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.IV_MOC_SW, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_CTRL_MODE, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.IR_RPM_OUT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.DRIVE_TYPE, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.AOC_SW_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.MOC_SW_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.PRC_OUT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.RPM_OUT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
             new InputRegisterInfo(InputRegister.INT_TEMPERATURE, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.IH_TEMP_DRIVE, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_TARGET_RPM, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_CTL_MODE_2, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.SAFE_BY_HEALTH, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.RTC_ON_TIME_MINUTES, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL, "Operation minutes"),
-            new InputRegisterInfo(InputRegister.RTC_ON_TIME_DAYS, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL, "Operation days"),
-            new InputRegisterInfo(InputRegister.DCBUS_RIPPLE_VOLTAGE, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_CONTROLLER_CONFIG, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_CONTROLLER_CONFIG_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_DC_BUS_VOLTAGE_CONFIG, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.IH_TEMP_VSENSOR, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.CLKCFG_ISR_DURATION, Version_t.V_2080, Version_t.MaxValue, HWType.HW_ALL, "ISR execution time"),
-            new InputRegisterInfo(InputRegister.AOC_PRODUCT_ID, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.AOC_BOOTLOADER_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.MOC_BOOTLOADER_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_MOTOR_CONFIG, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HW_MOTOR_TYPE_ID, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_FAN_CONFIG, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HW_CAB_FAN_TYPE_ID, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_USER_CONFIG_0, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.HR_USER_CONFIG_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.IOM_SOFTWARE_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.DCBUS_VOLTAGE_OUT, Version_t.V_2030, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.NVM_HOURS_CONSUMED, Version_t.V_2030, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.CONFIG_OPERATING_HOURS, Version_t.V_2060, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.NVM_WH_CONSUMED, Version_t.V_2074, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.NVM_KWH_CONSUMED, Version_t.V_2074, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.NVM_MWH_CONSUMED, Version_t.V_2074, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.VOLTAGE_IN, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.I_OUT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.POWER_IN, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.I_DC_BUS, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.DRIFT_MIN, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL, "Operation minutes"),
+            new InputRegisterInfo(InputRegister.DRIFT_DAYS, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL, "Operation days"),
+            new InputRegisterInfo(InputRegister.U_RIPPLE_BUS, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.CONTROLLER_CONFIG_VARIANT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.CONTROLLER_CONFIG_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.EXTERN_SET, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.POWER_SUPPLY_V, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.OVER_VOLTAGE_COUNT, Version_t.V_2080, Version_t.MaxValue, HWType.HW_ALL, "ISR execution time"),
+            new InputRegisterInfo(InputRegister.AOC_SW_VARIANT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.AOC_BOOT_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.MOC_BOOT_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.MOTOR_CONFIG_VARIANT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.MOTOR_CONFIG_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.FAN_CONFIG_VARIANT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.FAN_CONFIG_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.USER_DATA_VARIANT, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.USER_DATA_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.IOM_SW_VERSION, Version_t.V_2022, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.V_DC_Bus, Version_t.V_2030, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.V_MotorRMS, Version_t.V_2030, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.POWER_IN_UNFILTERT, Version_t.V_2060, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.TOTAL_POWER_CONSUMPTION_Wh, Version_t.V_2074, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.TOTAL_POWER_CONSUMPTION_kWh, Version_t.V_2074, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.TOTAL_POWER_CONSUMPTION_MWh, Version_t.V_2074, Version_t.MaxValue, HWType.HW_ALL),
             new InputRegisterInfo(InputRegister.CUE_VERSION, Version_t.V_2160, Version_t.MaxValue, HWType.HW_ALL),
-            new InputRegisterInfo(InputRegister.SW_VERSION_MINOR, Version_t.V_2160, Version_t.MaxValue, HWType.HW_ALL),
+            new InputRegisterInfo(InputRegister.HMI_SOFTWARE_VERSION, Version_t.V_2160, Version_t.MaxValue, HWType.HW_ALL),
             new InputRegisterInfo(InputRegister.BAC_DEVICEID_HI, Version_t.V_2500, Version_t.MaxValue, HWType.HW_BOB3),
-            new InputRegisterInfo(InputRegister.BAC_IV_SW, Version_t.V_2500, Version_t.MaxValue, HWType.HW_BOB3),
+            new InputRegisterInfo(InputRegister.BACNET_VERSION, Version_t.V_2500, Version_t.MaxValue, HWType.HW_BOB3),
             new InputRegisterInfo(InputRegister.GOC_SW_VERSION, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
-            new InputRegisterInfo(InputRegister.GOC_BOOTLOADER_VERSION, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
-            new InputRegisterInfo(InputRegister.GOC_SW_VERSION_MINOR, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
-            new InputRegisterInfo(InputRegister.BUSBOARD_SFF_CNT, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
-            new InputRegisterInfo(InputRegister.GRID_CONFIG, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
-            new InputRegisterInfo(InputRegister.GOC_SSM_SETTINGS, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
-            new InputRegisterInfo(InputRegister.IR_RPM_TS_NVM_TOTALHOURS, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.IR_RPM_TS_NVM_MOTOROPERATIONSTATE, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.IR_RPM_TS_NVM_MOTORRUNNINGHOURS, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.IR_RPM_TS_NVM_MOTORTEMPERATUR, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.IR_RPM_TS_NVM_MOTORPOWER, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.IR_RPM_TS_NVM_MOTORSPEED, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.INT_CONSUMED_POWER, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.BAC_DEVICEID_LO, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.INT_AOC_TEMP, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4, "AOC Thermist. Temp"),
+            new InputRegisterInfo(InputRegister.GOC_BOOT_VERSION, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
+            new InputRegisterInfo(InputRegister.GOC_INTERN_TEMP, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
+            new InputRegisterInfo(InputRegister.GOC_U_RMS, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
+            new InputRegisterInfo(InputRegister.GRID_CONFIG_VARIANT, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
+            new InputRegisterInfo(InputRegister.GRID_CONFIG_VERSION, Version_t.V_2510, Version_t.V_2990, HWType.HW_BOB2),
+            new InputRegisterInfo(InputRegister.VIN_L1_GND, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.VIN_L2_GND, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.VIN_L3_GND, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.VIBRATIONX, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.VIBRATIONY, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.VIBRATIONZ, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.VIBRATION_SUM, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.VIBRATION_SW, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.THERMISTOR_TEMP, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4, "AOC Thermist. Temp"),
             new InputRegisterInfo(InputRegister.STO_STATUS, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4, "STO Status"),
-            new InputRegisterInfo(InputRegister.SW_TS_HI, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.SW_TS_LOW, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.BAC_CBCONFIG, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
-            new InputRegisterInfo(InputRegister.BAC_HW_CONFIG, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.CURRENT_TIME_LOW, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.CURRENT_TIME_HIGH, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.COOLING_FAN_SPEED, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
+            new InputRegisterInfo(InputRegister.PCB_TEMP, Version_t.V_4000, Version_t.MaxValue, HWType.HW_BOB4),
         };
 
         private struct InputRegisterInfo
@@ -179,18 +179,18 @@ namespace LANNERIO.MCV
 
         public UserConfigVariant UserConfigVariant
         {
-            get { return new UserConfigVariant(this[InputRegister.HR_USER_CONFIG_0]); }
-            set { this[InputRegister.HR_USER_CONFIG_0] = value.RAW; }
+            get { return new UserConfigVariant(this[InputRegister.USER_DATA_VARIANT]); }
+            set { this[InputRegister.USER_DATA_VARIANT] = value.RAW; }
         }
         public Version_t AOC_SW_Version
         {
-            get { return (Version_t)this[InputRegister.IV_AOC_SW]; }
-            set { this[InputRegister.IV_AOC_SW] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.AOC_SW_VERSION]; }
+            set { this[InputRegister.AOC_SW_VERSION] = (ushort)value; }
         }
         public Version_t MOC_SW_Version
         {
-            get { return (Version_t)this[InputRegister.IV_MOC_SW]; }
-            set { this[InputRegister.IV_MOC_SW] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.MOC_SW_VERSION]; }
+            set { this[InputRegister.MOC_SW_VERSION] = (ushort)value; }
         }
         public Version_t GOC_SW_Version
         {
@@ -199,85 +199,85 @@ namespace LANNERIO.MCV
         }
         public Version_t IOM_SW_Version
         {
-            get { return (Version_t)this[InputRegister.IOM_SOFTWARE_VERSION]; }
-            set { this[InputRegister.IOM_SOFTWARE_VERSION] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.IOM_SW_VERSION]; }
+            set { this[InputRegister.IOM_SW_VERSION] = (ushort)value; }
         }
         public Version_t ControllerConfigVersion
         {
-            get { return (Version_t)this[InputRegister.HR_CONTROLLER_CONFIG_VERSION]; }
-            set { this[InputRegister.HR_CONTROLLER_CONFIG_VERSION] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.CONTROLLER_CONFIG_VERSION]; }
+            set { this[InputRegister.CONTROLLER_CONFIG_VERSION] = (ushort)value; }
         }
         public Version_t AOC_BootVersion
         {
-            get { return (Version_t)this[InputRegister.AOC_BOOTLOADER_VERSION]; }
-            set { this[InputRegister.AOC_BOOTLOADER_VERSION] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.AOC_BOOT_VERSION]; }
+            set { this[InputRegister.AOC_BOOT_VERSION] = (ushort)value; }
         }
         public Version_t MOC_BootVersion
         {
-            get { return (Version_t)this[InputRegister.MOC_BOOTLOADER_VERSION]; }
-            set { this[InputRegister.MOC_BOOTLOADER_VERSION] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.MOC_BOOT_VERSION]; }
+            set { this[InputRegister.MOC_BOOT_VERSION] = (ushort)value; }
         }
         public Version_t GOC_BootVersion
         {
-            get { return (Version_t)this[InputRegister.GOC_BOOTLOADER_VERSION]; }
-            set { this[InputRegister.GOC_BOOTLOADER_VERSION] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.GOC_BOOT_VERSION]; }
+            set { this[InputRegister.GOC_BOOT_VERSION] = (ushort)value; }
         }
 
         public Version_t MotorConfigVersion
         {
-            get { return (Version_t)this[InputRegister.HW_MOTOR_TYPE_ID]; }
-            set { this[InputRegister.HW_MOTOR_TYPE_ID] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.MOTOR_CONFIG_VERSION]; }
+            set { this[InputRegister.MOTOR_CONFIG_VERSION] = (ushort)value; }
         }
         public Version_t FanConfigVersion
         {
-            get { return (Version_t)this[InputRegister.HW_CAB_FAN_TYPE_ID]; }
-            set { this[InputRegister.HW_CAB_FAN_TYPE_ID] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.FAN_CONFIG_VERSION]; }
+            set { this[InputRegister.FAN_CONFIG_VERSION] = (ushort)value; }
         }
         public Version_t UserConfigVersion
         {
-            get { return (Version_t)this[InputRegister.HR_USER_CONFIG_VERSION]; }
-            set { this[InputRegister.HR_USER_CONFIG_VERSION] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.USER_DATA_VERSION]; }
+            set { this[InputRegister.USER_DATA_VERSION] = (ushort)value; }
         }
         public Version_t HMISoftwareVersion
         {
-            get { return (Version_t)this[InputRegister.SW_VERSION_MINOR]; }
-            set { this[InputRegister.SW_VERSION_MINOR] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.HMI_SOFTWARE_VERSION]; }
+            set { this[InputRegister.HMI_SOFTWARE_VERSION] = (ushort)value; }
         }
         public Version3_t BACnetSoftwareVersion
         {
-            get { return (Version3_t)this[InputRegister.BAC_IV_SW]; }
-            set { this[InputRegister.BAC_IV_SW] = (ushort)value; }
+            get { return (Version3_t)this[InputRegister.BACNET_VERSION]; }
+            set { this[InputRegister.BACNET_VERSION] = (ushort)value; }
         }
 
         public ControllerConfigVariant ControllerConfigVariant
         {
-            get { return new ControllerConfigVariant(this[InputRegister.HR_CONTROLLER_CONFIG]); }
-            set { this[InputRegister.HR_CONTROLLER_CONFIG] = value.RAW; }
+            get { return new ControllerConfigVariant(this[InputRegister.CONTROLLER_CONFIG_VARIANT]); }
+            set { this[InputRegister.CONTROLLER_CONFIG_VARIANT] = value.RAW; }
         }
         public Product_ID AOCSoftwareVariant
         {
-            get { return (Product_ID)this[InputRegister.AOC_PRODUCT_ID]; }
-            set { this[InputRegister.AOC_PRODUCT_ID] = (ushort)value; }
+            get { return (Product_ID)this[InputRegister.AOC_SW_VARIANT]; }
+            set { this[InputRegister.AOC_SW_VARIANT] = (ushort)value; }
         }
         public MotorFanConfigVariant MotorConfigVariant
         {
-            get { return new MotorFanConfigVariant(this[InputRegister.HR_MOTOR_CONFIG]); }
-            set { this[InputRegister.HR_MOTOR_CONFIG] = value.RAW; }
+            get { return new MotorFanConfigVariant(this[InputRegister.MOTOR_CONFIG_VARIANT]); }
+            set { this[InputRegister.MOTOR_CONFIG_VARIANT] = value.RAW; }
         }
         public MotorFanConfigVariant FanConfigVariant
         {
-            get { return new MotorFanConfigVariant(this[InputRegister.HR_FAN_CONFIG]); }
-            set { this[InputRegister.HR_FAN_CONFIG] = value.RAW; }
+            get { return new MotorFanConfigVariant(this[InputRegister.FAN_CONFIG_VARIANT]); }
+            set { this[InputRegister.FAN_CONFIG_VARIANT] = value.RAW; }
         }
         public GridConfigVariant GridConfigVariant
         {
-            get { return new GridConfigVariant(this[InputRegister.GRID_CONFIG]); }
-            set { this[InputRegister.GRID_CONFIG] = value.RAW; }
+            get { return new GridConfigVariant(this[InputRegister.GRID_CONFIG_VARIANT]); }
+            set { this[InputRegister.GRID_CONFIG_VARIANT] = value.RAW; }
         }
         public Version_t GridConfigVersion
         {
-            get { return (Version_t)this[InputRegister.GOC_SSM_SETTINGS]; }
-            set { this[InputRegister.GOC_SSM_SETTINGS] = (ushort)value; }
+            get { return (Version_t)this[InputRegister.GRID_CONFIG_VERSION]; }
+            set { this[InputRegister.GRID_CONFIG_VERSION] = (ushort)value; }
         }
 
         public short Temperature
@@ -287,23 +287,23 @@ namespace LANNERIO.MCV
         }
         public short RPMout
         {
-            get { return (short)this[InputRegister.IR_RPM_OUT]; }
-            set { this[InputRegister.IR_RPM_OUT] = (ushort)value; }
+            get { return (short)this[InputRegister.RPM_OUT]; }
+            set { this[InputRegister.RPM_OUT] = (ushort)value; }
         }
         public TimeSpan OperatingTime
         {
-            get { return new TimeSpan(this[InputRegister.RTC_ON_TIME_DAYS], 0, this[InputRegister.RTC_ON_TIME_MINUTES], 0); }
+            get { return new TimeSpan(this[InputRegister.DRIFT_DAYS], 0, this[InputRegister.DRIFT_MIN], 0); }
         }
         public OJTimeStamp DriveTime
         {
-            get { return new OJTimeStamp(new ushort[] { this[InputRegister.SW_TS_HI], this[InputRegister.SW_TS_LOW] }); }
+            get { return new OJTimeStamp(new ushort[] { this[InputRegister.CURRENT_TIME_LOW], this[InputRegister.CURRENT_TIME_HIGH] }); }
         }
         public float RelativeDCBusRipple
         {
             get
             {
-                float value = this[InputRegister.DCBUS_RIPPLE_VOLTAGE];
-                float dC = this[InputRegister.DCBUS_VOLTAGE_OUT];
+                float value = this[InputRegister.U_RIPPLE_BUS];
+                float dC = this[InputRegister.V_DC_Bus];
                 if (dC == 0) return 100f;
                 float perunit = value / dC * 100;
                 return perunit;

@@ -110,15 +110,15 @@ namespace LANNERIO.MCV
             ushort DGTotalEnRev = 0;
 
             SetPassword(PASSWORDS.LOG_DATA);
-            logData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_LOG);
+            logData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.LOG_READ);
             if (CompatibleVersion >= (Version_t)207)
             {
-                power = this.ReadInputRegister(InputRegister.CONSUMPTION_POWER_L, 3);
+                power = this.ReadInputRegister(InputRegister.TOTAL_POWER_CONSUMPTION_Wh, 3);
                 totalPowerConsumption = InputRegister_t.GetTotalPowerConsumtion(power[0], power[1], power[2]);
             }
             if (CompatibleVersion >= (Version_t)208)
             {
-                DGTotalEnRev = ReadInputRegister(InputRegister.DG_ENERGY_REV);
+                DGTotalEnRev = ReadInputRegister(InputRegister.OVER_VOLTAGE_COUNT);
             }
             return new LogData(logData, totalPowerConsumption, DGTotalEnRev, CompatibleVersion);
         }
@@ -130,7 +130,7 @@ namespace LANNERIO.MCV
             byte[] logData = new byte[0];
 
             SetPassword(PASSWORDS.CONFIG_LOG);
-            logData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_EVENT_LOG);
+            logData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.LOG_READ_EVENT);
             return new LogDataEvent(logData);
         }
 
@@ -141,7 +141,7 @@ namespace LANNERIO.MCV
             byte[] logData = new byte[0];
 
             SetPassword(PASSWORDS.CONFIG_LOG);
-            logData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_VIBR_LOG);
+            logData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.LOG_READ_VIBRATION);
             return new LogDataVibration(logData);
         }
 
@@ -152,18 +152,18 @@ namespace LANNERIO.MCV
             byte command = 0;
 
             SetPassword(PASSWORDS.LOG_DATA, true);
-            var response = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_EXT_ALARM, command);
+            var response = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.LOG_READ_EXT_ALARM, command);
             var data = response.Skip(1).ToArray();
             for (int j = 1; j < 18; j++)
             {
                 SetPassword(PASSWORDS.LOG_DATA, true);
                 command = (byte)j;
-                response = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_EXT_ALARM, command);
+                response = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.LOG_READ_EXT_ALARM, command);
                 data = Combine(data, response.Skip(1).ToArray());
 
                 SetPassword(PASSWORDS.LOG_DATA, true);
                 command = (byte)(j + 0x40);
-                response = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_EXT_ALARM, command);
+                response = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.LOG_READ_EXT_ALARM, command);
                 data = Combine(data, response.Skip(1).ToArray());
 
                 OnStatusUpdate("Reading extended alarm log...", j * 100 / 18);
@@ -222,7 +222,7 @@ namespace LANNERIO.MCV
 
             OnStatusUpdate("Clear log", 25);
 
-            modbusPort.OJWriteCommand(OJ_SUB_cmd.DRIVE_CLEAR_LOG);
+            modbusPort.OJWriteCommand(OJ_SUB_cmd.LOG_CLEAR);
         }
 
         public void ClearEventAndVibrLog()
@@ -230,8 +230,8 @@ namespace LANNERIO.MCV
             OnStatusUpdate("Clear log", 25);
 
             SetPassword(PASSWORDS.CONFIG_LOG);
-            modbusPort.OJWriteCommand(OJ_SUB_cmd.DRIVE_CLEAR_EVENT_LOG);
-            modbusPort.OJWriteCommand(OJ_SUB_cmd.DRIVE_CLEAR_VIBR_LOG);
+            modbusPort.OJWriteCommand(OJ_SUB_cmd.LOG_EVENT_CLEAR);
+            modbusPort.OJWriteCommand(OJ_SUB_cmd.LOG_VIBRATION_CLEAR);
         }
 
         public void ClearExtAlarmLog()
@@ -239,7 +239,7 @@ namespace LANNERIO.MCV
             OnStatusUpdate("Clear log", 25);
 
             SetPassword(PASSWORDS.LOG_DATA);
-            modbusPort.OJWriteCommand(OJ_SUB_cmd.DRIVE_CLEAR_EXT_ALARM);
+            modbusPort.OJWriteCommand(OJ_SUB_cmd.LOG_EXT_ALARM_CLEAR);
         }
 
         public bool ClearLog_OpenClose()
@@ -259,7 +259,7 @@ namespace LANNERIO.MCV
 
         public void ClearTotalPowerConsumption()
         {
-            modbusPort.WriteSingleCoil((ushort)CoilBits.CLEAR_POWER_CONSUMPTION, true);
+            modbusPort.WriteSingleCoil((ushort)CoilBits.CLEAR_POWER_LOG, true);
         }
 
         public bool ClearTotalPowerConsumption_OpenClose()
@@ -402,7 +402,7 @@ namespace LANNERIO.MCV
                     SerialPortRun(modbusPort.ReadInputRegister, (ushort)1, out product);
                     Version_t ver = new Version_t(id);
                     SoftwareStruct fileID = default(SoftwareStruct);
-                    if ((SoftwareStruct.TryParse(filename, ref fileID))&&(SoftwareStruct.IsValidBootloader(fileID.ProductNumber,ver)))
+                    if ((SoftwareStruct.TryParse(filename, out fileID))&&(SoftwareStruct.IsValidBootloader(fileID.ProductNumber,ver)))
                     {
                         connected = true;
                     }
@@ -476,7 +476,7 @@ namespace LANNERIO.MCV
                                           SetPassword(PASSWORDS.CONTROLLER_CONFIG);
                                           SetHardwareLocation(0);
                                           modbusPort.Retries = 1;
-                                          ModBusSendConfig(data, OJ_SUB_cmd.DRIVE_WRITE_CTRL_CFG);
+                                          ModBusSendConfig(data, OJ_SUB_cmd.CONFIG_CONTROLLER_WRITE);
                                       });
                         } while (++i < 3 && !ret && !CancellationPending);
                     }
@@ -502,7 +502,7 @@ namespace LANNERIO.MCV
             {
                 SetPassword(PASSWORDS.CONTROLLER_CONFIG);
                 OnStatusUpdate("Read controller config");
-                byte[] configData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_CTRL_CFG);
+                byte[] configData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.CONFIG_CONTROLLER_READ);
                 OnStatusUpdate("Ready");
                 return configData;
             }, out data, ConnectMode.OpenPortPreable);
@@ -511,7 +511,7 @@ namespace LANNERIO.MCV
         public bool GetControllerConfigVariant_OpenClose(out ControllerConfigVariant variant)
         {
             ushort rawVariant;
-            bool success = SerialPortOpenRunClose(ReadInputRegister, InputRegister.VARIANT, out rawVariant, ConnectMode.OpenPortPreable);
+            bool success = SerialPortOpenRunClose(ReadInputRegister, InputRegister.CONTROLLER_CONFIG_VARIANT, out rawVariant, ConnectMode.OpenPortPreable);
             variant.RAW = rawVariant;
             return success;
         }
@@ -570,7 +570,7 @@ namespace LANNERIO.MCV
                                           SetPassword(PASSWORDS.MOTOR_CONFIG);
                                           SetHardwareLocation(0);
                                           modbusPort.Retries = 1;
-                                          ModBusSendConfig(data, OJ_SUB_cmd.DRIVE_WRITE_MOTOR_CFG);
+                                          ModBusSendConfig(data, OJ_SUB_cmd.CONFIG_MOTOR_WRITE);
                                       });
                         } while (++i < 3 && !ret);
                     }
@@ -590,7 +590,7 @@ namespace LANNERIO.MCV
         public ushort DeleteMotorConfig(ushort variant)
         {
             SetPassword(PASSWORDS.MOTOR_CONFIG);
-            return modbusPort.OJWriteUShort<ushort>(OJ_SUB_cmd.DRIVE_DEL_MOTOR_CFG, variant);
+            return modbusPort.OJWriteUShort<ushort>(OJ_SUB_cmd.CONFIG_MOTOR_DELETE_ONE, variant);
         }
 
         public bool DeleteMotorConfig_OpenClose(ushort variant)
@@ -611,7 +611,7 @@ namespace LANNERIO.MCV
         public void DeleteMotorConfigAll()
         {
             SetPassword(PASSWORDS.MOTOR_CONFIG);
-            modbusPort.OJWriteCommand(OJ_SUB_cmd.DRIVE_DEL_ALL_MOTOR_CFG);
+            modbusPort.OJWriteCommand(OJ_SUB_cmd.CONFIG_MOTOR_DELETE_ALL);
         }
 
         public bool DeleteMotorConfigAll_OpenClose()
@@ -622,14 +622,14 @@ namespace LANNERIO.MCV
 
         public bool GetMotorConfigList_OpenClose(out VariantConfigInfo_t[] varianList)
         {
-            return GetConfigList_OpenClose(OJ_SUB_cmd.DRIVE_READ_MOTOR_LIST, PASSWORDS.MOTOR_CONFIG, out varianList);
+            return GetConfigList_OpenClose(OJ_SUB_cmd.CONFIG_MOTOR_LIST_GET, PASSWORDS.MOTOR_CONFIG, out varianList);
         }
 
         public byte[] GetMotorConfig()
         {
             OnStatusUpdate("Read motor config");
             SetPassword(PASSWORDS.MOTOR_CONFIG);
-            return modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_MOTOR_CFG);
+            return modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.CONFIG_MOTOR_READ);
         }
 
         public bool GetMotorConfig_OpenClose(out byte[] data)
@@ -639,7 +639,7 @@ namespace LANNERIO.MCV
         public void SetMotorVariant(ushort variant)
         {
             OnStatusUpdate("Set motor variant:" + (new MotorFanConfigVariant(variant)).ToString());
-            this.WriteSingleRegister(HoldingRegister.MOTOR_SETTING, variant);
+            this.WriteSingleRegister(HoldingRegister.MotorCfg, variant);
         }
 
         public bool SetMotorVariant_OpenClose(ushort variant)
@@ -653,7 +653,7 @@ namespace LANNERIO.MCV
 
             OnStatusUpdate("Validating motor variant");
             ushort deviceVar;
-            success = SerialPortOpenRunClose(() => ReadInputRegister(InputRegister.MOTOR_SETTING), out deviceVar, ConnectMode.OpenPortPreable);
+            success = SerialPortOpenRunClose(() => ReadInputRegister(InputRegister.MOTOR_CONFIG_VARIANT), out deviceVar, ConnectMode.OpenPortPreable);
             success = success && deviceVar == validatingVar;
             OnStatusUpdate("Validating successful : " + success, 0, !success);
             log.Debug("Motor variant. Device: '" + new MotorFanConfigVariant(deviceVar).ToString()
@@ -700,7 +700,7 @@ namespace LANNERIO.MCV
                                          SetPassword(PASSWORDS.FAN_CONFIG);
                                          SetHardwareLocation(0);
                                          modbusPort.Retries = 1;
-                                         ModBusSendConfig(data, OJ_SUB_cmd.DRIVE_WRITE_FAN_CFG);
+                                         ModBusSendConfig(data, OJ_SUB_cmd.CONFIG_LOAD_WRITE);
                                      });
                         } while (++i < 3 && !ret);
                     }
@@ -722,7 +722,7 @@ namespace LANNERIO.MCV
         public ushort DeleteFanConfig(ushort variant)
         {
             SetPassword(PASSWORDS.FAN_CONFIG);
-            return modbusPort.OJWriteUShort<ushort>(OJ_SUB_cmd.DRIVE_DEL_FAN_CFG, variant);
+            return modbusPort.OJWriteUShort<ushort>(OJ_SUB_cmd.CONFIG_LOAD_DELETE_ONE, variant);
         }
 
         public bool DeleteFanConfig_OpenClose(ushort variant)
@@ -743,7 +743,7 @@ namespace LANNERIO.MCV
         public void DeleteFanConfigAll()
         {
             SetPassword(PASSWORDS.FAN_CONFIG);
-            modbusPort.OJWriteCommand(OJ_SUB_cmd.DRIVE_DEL_ALL_FAN_CFG);
+            modbusPort.OJWriteCommand(OJ_SUB_cmd.CONFIG_LOAD_DELETE_ALL);
         }
 
         public bool DeleteFanConfigAll_OpenClose()
@@ -754,13 +754,13 @@ namespace LANNERIO.MCV
 
         public bool GetFanConfigList_OpenClose(out VariantConfigInfo_t[] varianList)
         {
-            return GetConfigList_OpenClose(OJ_SUB_cmd.DRIVE_READ_FAN_LIST, PASSWORDS.FAN_CONFIG, out varianList);
+            return GetConfigList_OpenClose(OJ_SUB_cmd.CONFIG_LOAD_LIST_GET, PASSWORDS.FAN_CONFIG, out varianList);
         }
 
         public byte[] GetFanConfig()
         {
             SetPassword(PASSWORDS.FAN_CONFIG);
-            return modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_FAN_CFG);
+            return modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.CONFIG_LOAD_READ);
         }
 
         public bool GetFanConfig_OpenClose(out byte[] data)
@@ -771,7 +771,7 @@ namespace LANNERIO.MCV
 
         public void SetFanVariant(ushort variant)
         {
-            this.WriteSingleRegister(HoldingRegister.FAN_SETTING, variant);
+            this.WriteSingleRegister(HoldingRegister.FanConfig, variant);
 
         }
         public bool SetFanVariant_OpenClose(ushort variant)
@@ -787,7 +787,7 @@ namespace LANNERIO.MCV
             OnStatusUpdate("Validating fan variant");
             ushort deviceVar;
 
-            success = SerialPortOpenRunClose(() => ReadInputRegister(InputRegister.FAN_SETTING), out deviceVar, ConnectMode.OpenPortPreable);
+            success = SerialPortOpenRunClose(() => ReadInputRegister(InputRegister.FAN_CONFIG_VARIANT), out deviceVar, ConnectMode.OpenPortPreable);
             success = success && deviceVar == validatingVar;
             OnStatusUpdate("Validating successful : " + success, 0, !success);
             log.Debug("Fan variant. Device: '" + new MotorFanConfigVariant(deviceVar).ToString()
@@ -830,7 +830,7 @@ namespace LANNERIO.MCV
                                           SetHardwareLocation(0);
                                           modbusPort.Retries = 1;
 
-                                          ModBusSendConfig(data, OJ_SUB_cmd.DRIVE_WRITE_GRID_CFG);
+                                          ModBusSendConfig(data, OJ_SUB_cmd.CONFIG_GRID_WRITE);
 
                                       });
                         } while (++i < 3 && !ret);
@@ -868,7 +868,7 @@ namespace LANNERIO.MCV
         public byte[] GetGridConfig()
         {
             SetPassword(PASSWORDS.GRID_CONFIG);
-            return modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_GRID_CFG);
+            return modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.CONFIG_GRID_READ);
         }
 
         public bool GetGridConfig_OpenClose(out byte[] data)
@@ -928,13 +928,13 @@ namespace LANNERIO.MCV
                                 try
                                 {
 
-                                    ModBusSendConfig(data, OJ_SUB_cmd.DRIVE_WRITE_USER_CFG);
+                                    ModBusSendConfig(data, OJ_SUB_cmd.CONFIG_USER_WRITE);
                                     success = true;
 
                                 }
                                 catch (ModbusException mex)
                                 {
-                                    if (ignoreVerificationError && mex.MBCommand == MB_cmd.WriteMB_Command && (int)mex.MB_OJ_Sub_Command == 240 && mex.Response[3] == 0)
+                                    if (ignoreVerificationError && mex.MBCommand == MB_cmd.OJ_SUB_CMD && (int)mex.MB_OJ_Sub_Command == 240 && mex.Response[3] == 0)
                                     {
                                         success = true;
                                     }
@@ -967,7 +967,7 @@ namespace LANNERIO.MCV
         public byte[] GetUserConfig()
         {
             SetPassword(PASSWORDS.USER_CONFIG);
-            return modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.DRIVE_READ_USER_CFG);
+            return modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.CONFIG_USER_READ);
         }
 
         public bool GetUserConfig_OpenClose(out byte[] data)
@@ -1012,7 +1012,7 @@ namespace LANNERIO.MCV
                         GetInputRegister_OpenClose(out readingInputRegisterData);
                     }
 
-                    if (SoftwareStruct.TryParse(prodConfig.MOC_ProgrammFile, ref mocStruct))
+                    if (SoftwareStruct.TryParse(prodConfig.MOC_ProgrammFile, out mocStruct))
                     {
                         if ((mocStruct.MCU == MCU.MOC)
                             && (((int)mocStruct.ProductNumber == 1014) || ((int)mocStruct.ProductNumber == 1048) || ((int)mocStruct.ProductNumber == 1042))
@@ -1050,7 +1050,7 @@ namespace LANNERIO.MCV
             {
                 try
                 {
-                    if (SoftwareStruct.TryParse(prodConfig.GOC_ProgrammFile, ref gocStruct))
+                    if (SoftwareStruct.TryParse(prodConfig.GOC_ProgrammFile, out gocStruct))
                     {
                         if (((int)gocStruct.ProductNumber == 1042) && (gocStruct.MCU == MCU.GOC))
                         {
@@ -1173,16 +1173,16 @@ namespace LANNERIO.MCV
                                   OnStatusUpdate("Set data");
 
                                   if (opData.On_OffDataToSet)
-                                      WriteSingleCoil(CoilBits.ON_OFF, opData.On_Off);
+                                      WriteSingleCoil(CoilBits.MOTOR_ON_OFF, opData.On_Off);
 
                                   if (opData.PrcSetDataToSet)
-                                      WriteSingleRegister(HoldingRegister.PERCENTAGE_SET, opData.PrcSet);
+                                      WriteSingleRegister(HoldingRegister.PrcSet, opData.PrcSet);
 
                                   if (opData.ResetAlarmDataToSet)
-                                      WriteSingleCoil(CoilBits.RESET, opData.ResetAlarm);
+                                      WriteSingleCoil(CoilBits.RESET_ALARM, opData.ResetAlarm);
 
                                   if (opData.ConstantDCurrentDataToSet)
-                                      WriteSingleRegister(HoldingRegister.CONSTANT_D_CURRENT, opData.ConstantDCurrent_RAW);
+                                      WriteSingleRegister(HoldingRegister.Prc_Holding_Torque, opData.ConstantDCurrent_RAW);
 
                                   OnStatusUpdate("Read input-registers");
                                   opData.InputRegister = ReadInputRegister();
@@ -1191,23 +1191,23 @@ namespace LANNERIO.MCV
                                   opData.Status = ReadStateBits();
 
                                   OnStatusUpdate("Read holding-registers");
-                                  holdingRegisterData = ReadHoldingRegister(HoldingRegister.PERCENTAGE_SET, 3);
+                                  holdingRegisterData = ReadHoldingRegister(HoldingRegister.PrcSet, 3);
                                   opData.PrcSet = holdingRegisterData[0];
                                   opData.MinRPM = holdingRegisterData[1];
                                   opData.MaxRPM = holdingRegisterData[2];
 
                                   OnStatusUpdate("Read coils-bits");
 
-                                  opData.On_Off = ReadCoilBits(CoilBits.ON_OFF);
-                                  opData.Control_10V_Input = ReadCoilBits(CoilBits.CONTROL_10V_INPUT);
-                                  opData.FiremodeActive = ReadCoilBits(CoilBits.FIRE_MODE);
+                                  opData.On_Off = ReadCoilBits(CoilBits.MOTOR_ON_OFF);
+                                  opData.Control_10V_Input = ReadCoilBits(CoilBits.CONTROL_ANALOG_INPUT);
+                                  opData.FiremodeActive = ReadCoilBits(CoilBits.FIRE_MODE_ACTIVE);
                                   if (CompatibleVersion >= (Version_t)210)
                                   {
-                                      opData.AutoDetectControlMode = ReadCoilBits(CoilBits.AUTODETECT_CTRLMODE);
+                                      opData.AutoDetectControlMode = ReadCoilBits(CoilBits.AUTODETECT_CONTROL_MODE);
                                   }
                                   if (CompatibleVersion >= (Version_t)213)
                                   {
-                                      opData.HMIManualOverrride = ReadCoilBits(CoilBits.HMI_MANUAL_OVERRIDE_ACTIVE);
+                                      opData.HMIManualOverrride = ReadCoilBits(CoilBits.HMI_MANUAL_OVERRRIDE);
                                   }
                                   opData.ResetDataSetFlag();
                                   opData.ResetUserHasChangedDataFlag();
@@ -1225,9 +1225,9 @@ namespace LANNERIO.MCV
             OnStatusUpdate("Set registers");
 
             WriteSingleCoil(coil, CoilBits.MOTOR_SINGLE_PHASE);
-            WriteSingleCoil(coil, CoilBits.CONTROL_10V_INPUT);
-            WriteSingleCoil(coil, CoilBits.CLOCKWISE);
-            WriteSingleCoil(coil, CoilBits.CONTROL_ON_OFF_AI_1);
+            WriteSingleCoil(coil, CoilBits.CONTROL_ANALOG_INPUT);
+            WriteSingleCoil(coil, CoilBits.ROTATION_DIRECTION);
+            WriteSingleCoil(coil, CoilBits.ANALOG_START_SIGNAL);
             WriteSingleCoil(coil, CoilBits.CONTROL_ON_OFF_AI_2);
             if (CompatibleVersion >= (Version_t)203)
             {
@@ -1240,29 +1240,29 @@ namespace LANNERIO.MCV
             }
             if (CompatibleVersion >= (Version_t)210)
             {
-                WriteSingleCoil(coil, CoilBits.AUTODETECT_CTRLMODE);
+                WriteSingleCoil(coil, CoilBits.AUTODETECT_CONTROL_MODE);
             }
 
-            WriteSingleRegister(holdReg, HoldingRegister.MOTOR_TYPE);
+            WriteSingleRegister(holdReg, HoldingRegister.Drive_Type);
             WriteSingleRegister(holdReg, HoldingRegister.MOTOR_PHASES);
-            WriteSingleRegister(holdReg, HoldingRegister.MIN_RPM);
-            WriteSingleRegister(holdReg, HoldingRegister.MAX_RPM);
-            WriteSingleRegister(holdReg, HoldingRegister.ON_OFF_TYPE);
+            WriteSingleRegister(holdReg, HoldingRegister.MinRpm);
+            WriteSingleRegister(holdReg, HoldingRegister.MaxRpm);
+            WriteSingleRegister(holdReg, HoldingRegister.DigIn1Cfg);
             WriteSingleRegister(holdReg, HoldingRegister.CONSTANT_DC_MODE);
-            WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_1_SOURCE_1);
+            WriteSingleRegister(holdReg, HoldingRegister.AnalogOutConfigNew);
             WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_1_SOURCE_2);
-            WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_2_SOURCE_1);
+            WriteSingleRegister(holdReg, HoldingRegister.IOM_AnalogOut1Cfg);
             WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_2_SOURCE_2);
-            WriteSingleRegister(holdReg, HoldingRegister.ANALOG_IN_V_VALUE);
+            WriteSingleRegister(holdReg, HoldingRegister.AnalogInHWConfig);
             WriteSingleRegister(holdReg, HoldingRegister.CALIBRATION_VALUE);
-            WriteSingleRegister(holdReg, HoldingRegister.RAMP_UP_TIME);
-            WriteSingleRegister(holdReg, HoldingRegister.RAMP_DOWN_TIME);
+            WriteSingleRegister(holdReg, HoldingRegister.RampUpTime);
+            WriteSingleRegister(holdReg, HoldingRegister.RampDownTime);
             WriteSingleRegister(holdReg, HoldingRegister.START_DELAY);
 
             if (driveType == HoldingRegister_t.DriveTypeEnum.AC_ClosedLoop || driveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop)
             {
                 WriteSingleRegister(holdReg, HoldingRegister.TACHO_SENSOR_TYPE);
-                WriteSingleRegister(holdReg, HoldingRegister.TACHO_SENSOR);
+                WriteSingleRegister(holdReg, HoldingRegister.Encoder_Config);
             }
 
             if (driveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop)
@@ -1274,18 +1274,18 @@ namespace LANNERIO.MCV
 
             if (driveType == 0)
             {
-                WriteSingleRegister(holdReg, HoldingRegister.MOTOR_SETTING);
-                WriteSingleRegister(holdReg, HoldingRegister.FAN_SETTING);
+                WriteSingleRegister(holdReg, HoldingRegister.MotorCfg);
+                WriteSingleRegister(holdReg, HoldingRegister.FanConfig);
 
             }
             if (CompatibleVersion >= (Version_t)213)
             {
-                WriteSingleRegister(holdReg, HoldingRegister.MAX_SPEED_CLOCKWISE);
+                WriteSingleRegister(holdReg, HoldingRegister.MaxRpm);
                 WriteSingleRegister(holdReg, HoldingRegister.MAX_SPEED_COUNTER_CLOCKWISE);
-                WriteSingleRegister(holdReg, HoldingRegister.MIN_SPEED_CLOCKWISE);
+                WriteSingleRegister(holdReg, HoldingRegister.MinRpm);
                 WriteSingleRegister(holdReg, HoldingRegister.MIN_SPEED_COUNTER_CLOCKWISE);
-                WriteSingleRegister(holdReg, HoldingRegister.AI_SOURCE_SELECTION);
-                WriteSingleRegister(holdReg, HoldingRegister.CURRENT_LIMIT);
+                WriteSingleRegister(holdReg, HoldingRegister.AnalogInFunct);
+                WriteSingleRegister(holdReg, HoldingRegister.Max_I_Out);
             }
             if (CompatibleVersion >= (Version_t)400)
             {
@@ -1393,7 +1393,7 @@ namespace LANNERIO.MCV
         private void SetDriveType(ushort driveType)
         {
             OnStatusUpdate("Set drive type : " + driveType.ToString());
-            WriteSingleRegister(HoldingRegister.CONTROLLER_TYPE, driveType);
+            WriteSingleRegister(HoldingRegister.Drive_Type, driveType);
 
         }
         public bool SetDriveType_OpenClose(ushort driveType)
@@ -1404,58 +1404,58 @@ namespace LANNERIO.MCV
         {
             Coils_t oCoils = ReadCoilBits();
             HoldingRegister_t oholdReg = ReadHoldingRegister();
-            WriteSingleRegister(holdReg, HoldingRegister.MODBUS_ID);
+            WriteSingleRegister(holdReg, HoldingRegister.ModbusID);
             if (oCoils.ProtocolAutodetect == 0)
             {
-                if ((byte)holdReg[HoldingRegister.MODBUS_ID] != 0)
+                if ((byte)holdReg[HoldingRegister.ModbusID] != 0)
                 {
-                    modbusPort.ModBusSlaveAddress = (byte)holdReg[HoldingRegister.MODBUS_ID];
+                    modbusPort.ModBusSlaveAddress = (byte)holdReg[HoldingRegister.ModbusID];
                 }
                 else
                 {
                     modbusPort.ModBusSlaveAddress = 0x36;
                 }
             }
-            WriteSingleRegister(holdReg, HoldingRegister.BAUDRATE);
-            WriteSingleRegister(holdReg, HoldingRegister.PARITY);
-            WriteSingleRegister(holdReg, HoldingRegister.STOP_BIT);
+            WriteSingleRegister(holdReg, HoldingRegister.BaudRate);
+            WriteSingleRegister(holdReg, HoldingRegister.Parity);
+            WriteSingleRegister(holdReg, HoldingRegister.StopBits);
 
             //Write no reply to write single coil
             //Two consecutive write single coils have timing problems
-            WriteSingleCoil(coils, CoilBits.RESET_DEFAULT_COMM);
+            WriteSingleCoil(coils, CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS);
 
             if (HasBACnet(coils.Version))
             {
-                WriteSingleCoil(coils, CoilBits.BACNET_MSTP_TOKEN_CHECK_MODE);
-                WriteSingleCoil(coils, CoilBits.BACNET_START_AUTOBAUD);
+                WriteSingleCoil(coils, CoilBits.BACNET_ENABLE);
+                WriteSingleCoil(coils, CoilBits.BACNET_AUTODETECT_ENABLE);
             }
 
             if (HasBACnet(holdReg.Version))
             {
                 WriteSingleRegister(holdReg, HoldingRegister.BACNET_MODBUS_BAUDRATE);
-                WriteSingleRegister(holdReg, HoldingRegister.BACNET_INSTANCE_LOW);
-                WriteSingleRegister(holdReg, HoldingRegister.BACNET_MSTP_SRC);
-                WriteSingleRegister(holdReg, HoldingRegister.BACNET_MSTP_MAX_MASTER);
+                WriteSingleRegister(holdReg, HoldingRegister.BACnetDeviceObjectInstanceLOW);
+                WriteSingleRegister(holdReg, HoldingRegister.BACnetMAC);
+                WriteSingleRegister(holdReg, HoldingRegister.BACnetMaxMaster);
             }
 
             try
             {
-                WriteSingleCoil(coils, CoilBits.PROTOCOL_AUTODETECT);
+                WriteSingleCoil(coils, CoilBits.AUTO_DETECT_COMMUNICATION);
             }
             catch (TimeoutException)
             {
                 //Expected behavior
-                if (oCoils[CoilBits.PROTOCOL_AUTODETECT] == coils[CoilBits.PROTOCOL_AUTODETECT])
+                if (oCoils[CoilBits.AUTO_DETECT_COMMUNICATION] == coils[CoilBits.AUTO_DETECT_COMMUNICATION])
                     throw;
             }
             if (coils.ProtocolAutodetect == 0)
             {
                 ModBusPortConfig lconfig = ModBusPortConfig.OJDefault;
-                if (coils[CoilBits.PROTOCOL_AUTODETECT])
+                if (coils[CoilBits.AUTO_DETECT_COMMUNICATION])
                 {
-                    if (holdReg[HoldingRegister.MODBUS_ID] != 0)
+                    if (holdReg[HoldingRegister.ModbusID] != 0)
                     {
-                        lconfig.ModBusSlaveAddress = (byte)holdReg[HoldingRegister.MODBUS_ID];
+                        lconfig.ModBusSlaveAddress = (byte)holdReg[HoldingRegister.ModbusID];
                     }
                     lconfig.BaudRate = holdReg.Baudrate;
                     lconfig.StopBits = holdReg.StopBit;
@@ -1463,9 +1463,9 @@ namespace LANNERIO.MCV
                 }
                 else
                 {
-                    if (holdReg[HoldingRegister.MODBUS_ID] != 0)
+                    if (holdReg[HoldingRegister.ModbusID] != 0)
                     {
-                        lconfig.ModBusSlaveAddress = (byte)holdReg[HoldingRegister.MODBUS_ID];
+                        lconfig.ModBusSlaveAddress = (byte)holdReg[HoldingRegister.ModbusID];
                     }
                 }
                 modbusPort.ModBusPortConfig = lconfig;
@@ -1522,14 +1522,14 @@ namespace LANNERIO.MCV
                             ret = SerialPortRun(() =>
                             {
                                 modbusPort.Retries = 1;
-                                WriteSingleRegister(HoldingRegister.TIME_LOW, time[0]);
-                                WriteSingleRegister(HoldingRegister.TIME_HIGH, time[1]);
+                                WriteSingleRegister(HoldingRegister.SetTimeOffsetLow, time[0]);
+                                WriteSingleRegister(HoldingRegister.SetTimeOffsetHigh, time[1]);
 
                                 modbusPort.Retries = 3;
                                 SetPassword(PASSWORDS.TIME_SET);
 
                                 modbusPort.Retries = 1;
-                                WriteSingleCoil(CoilBits.SET_TIME, true);
+                                WriteSingleCoil(CoilBits.SET_MOC_TIME, true);
 
                             });
                         } while (++i < 3 && !ret && !CancellationPending);
@@ -1628,11 +1628,11 @@ namespace LANNERIO.MCV
             int readTimeOutSave = modbusPort.ReadTimeout;
             try
             {
-                if (cmd == OJ_SUB_cmd.DRIVE_READ_MOTOR_LIST)
+                if (cmd == OJ_SUB_cmd.CONFIG_MOTOR_LIST_GET)
                 {
                     OnStatusUpdate("Read motor variant list", 0);
                 }
-                else if (cmd == OJ_SUB_cmd.DRIVE_READ_FAN_LIST)
+                else if (cmd == OJ_SUB_cmd.CONFIG_LOAD_LIST_GET)
                 {
                     OnStatusUpdate("Read fan variant list", 0);
                 }
@@ -1666,28 +1666,28 @@ namespace LANNERIO.MCV
             int readTimeOutSave = modbusPort.ReadTimeout;
             try
             {
-                if (cmd == OJ_SUB_cmd.DRIVE_WRITE_CTRL_CFG)
+                if (cmd == OJ_SUB_cmd.CONFIG_CONTROLLER_WRITE)
                 {
                     OnStatusUpdate("Send controller config");
                 }
-                else if (cmd == OJ_SUB_cmd.DRIVE_WRITE_FAN_CFG)
+                else if (cmd == OJ_SUB_cmd.CONFIG_LOAD_WRITE)
                 {
                     OnStatusUpdate("Send fan config");
                 }
-                else if (cmd == OJ_SUB_cmd.DRIVE_WRITE_MOTOR_CFG)
+                else if (cmd == OJ_SUB_cmd.CONFIG_MOTOR_WRITE)
                 {
                     OnStatusUpdate("Send motor config");
                 }
-                else if (cmd == OJ_SUB_cmd.DRIVE_WRITE_USER_CFG)
+                else if (cmd == OJ_SUB_cmd.CONFIG_USER_WRITE)
                 {
                     OnStatusUpdate("Send user config");
                 }
-                else if (cmd == OJ_SUB_cmd.DRIVE_WRITE_GRID_CFG)
+                else if (cmd == OJ_SUB_cmd.CONFIG_GRID_WRITE)
                 {
                     OnStatusUpdate("Send grid config");
                 }
                 modbusPort.ReadTimeout = (modbusPort.ReadTimeout < WriteConfigTimeOut) ? WriteConfigTimeOut : modbusPort.ReadTimeout;
-                modbusPort.OJWriteData(cmd, data);
+                modbusPort.OJWriteData<byte>(cmd, data);
             }
             finally
             {
@@ -1710,7 +1710,7 @@ namespace LANNERIO.MCV
                 if (targete == MCU.MOC)
                 {
 
-                    var MOC_Version = ReadInputRegister(InputRegister.MOC_VERSION);
+                    var MOC_Version = ReadInputRegister(InputRegister.MOC_SW_VERSION);
                     if (MOC_Version >= 200 && MOC_Version < 300)
                         passwordUsed = PASSWORDS.BOOTLOADER_VARIANT_F;
                     else if (MOC_Version >= 300 && MOC_Version < 400 || MOC_Version >= 500 && MOC_Version < 600)
@@ -1740,7 +1740,7 @@ namespace LANNERIO.MCV
                         modbusPort.ReadTimeout = 1;
                         modbusPort.Retries = 1;
                     }
-                    WriteSingleCoil(CoilBits.ENTER_BOOTLODAER, true);
+                    WriteSingleCoil(CoilBits.JUMP_TO_BOOTLOADER, true);
                     ret = true;
                     if (targete == MCU.AOC)
                     {
@@ -1950,14 +1950,14 @@ namespace LANNERIO.MCV
                                 switch (pex.Status)
                                 {
                                     case BOOTLOADER_STATUS.ERROR_FLASH_WRITE_PASSWORD:
-                                    case BOOTLOADER_STATUS.ERROR_DATA_2_SHORT:
+                                    case BOOTLOADER_STATUS.BS_DATA_SIZE_ERROR:
                                     {
                                         break;
                                     }
-                                    case BOOTLOADER_STATUS.ERROR_SET_ADDRESS:
+                                    case BOOTLOADER_STATUS.BS_PACKET_ADDRESS_OUT_OF_ORDER:
                                     case BOOTLOADER_STATUS.ERROR_NO_PASSWORD:
                                     case BOOTLOADER_STATUS.ERROR_APPFLASH_NOT_ERASED:
-                                    case BOOTLOADER_STATUS.ERROR_FLASH_WRITE:
+                                    case BOOTLOADER_STATUS.BS_FLASH_WRITE_ERROR:
                                     case BOOTLOADER_STATUS.ERROR_PREPARATION_FOR_FLASH_WRITE:
                                     case BOOTLOADER_STATUS.ERROR_SENDING_DATA_TO_FLASH:
                                     default:
@@ -2051,7 +2051,7 @@ namespace LANNERIO.MCV
         public bool ReadConfigLock_OpenClose(out bool locked)
         {
             bool ret, locked1;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadCoilBits(CoilBits.CONTROLLER_LOCKED) : false, out locked1, ConnectMode.OpenPortPreableGetVersion);
+            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadCoilBits(CoilBits.WRITING_PROTECT_CONFIG) : false, out locked1, ConnectMode.OpenPortPreableGetVersion);
             locked = locked1;
             return ret;
         }
@@ -2060,20 +2060,20 @@ namespace LANNERIO.MCV
         {
             return SerialPortOpenRunClose(() =>
             {
-                if ((int)CompatibleVersion >= 206) WriteSingleCoil(CoilBits.CONTROLLER_LOCKED, locked);
+                if ((int)CompatibleVersion >= 206) WriteSingleCoil(CoilBits.WRITING_PROTECT_CONFIG, locked);
             }, ConnectMode.OpenPortPreableGetVersion);
         }
         public bool GetUnsafedUDFStatus_OpenClose(out bool UdfHasunsafedData)
         {
             bool ret, isSaving;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadStateBits(StateBits.USER_DATA_SAVING_ACTIVE) : false, out isSaving, ConnectMode.OpenPortPreableGetVersion);
+            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadStateBits(StateBits.Unsaved_User_Data) : false, out isSaving, ConnectMode.OpenPortPreableGetVersion);
             UdfHasunsafedData = isSaving;
             return ret;
         }
         public bool WaitForUnsafedUDFGetCleared_OpenClose()
         {
             bool waitOK;
-            bool ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? WaitFor(() => ReadStateBits(StateBits.USER_DATA_SAVING_ACTIVE), false, 11000, (TimeSpan timeLeft) => { OnStatusUpdate("Waiting for user config gets saved before reading it. Time out in " + timeLeft.TotalSeconds.ToString("0 s")); }) : true, out waitOK, ConnectMode.OpenPortPreableGetVersion);
+            bool ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? WaitFor(() => ReadStateBits(StateBits.Unsaved_User_Data), false, 11000, (TimeSpan timeLeft) => { OnStatusUpdate("Waiting for user config gets saved before reading it. Time out in " + timeLeft.TotalSeconds.ToString("0 s")); }) : true, out waitOK, ConnectMode.OpenPortPreableGetVersion);
             return (ret && waitOK);
         }
         public bool ReadFirmwareLock_OpenClose(out bool locked)
@@ -2115,7 +2115,7 @@ namespace LANNERIO.MCV
         public bool CheckIfMOCInBootloader_OpenClose(out bool mocInBoot)
         {
             bool ret, locked;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 250) ? ReadStateBits(StateBits.MOC_IN_BOOTLOADER) : false, out locked, ConnectMode.OpenPortPreableGetVersion);
+            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 250) ? ReadStateBits(StateBits.MOC_In_Bootloader) : false, out locked, ConnectMode.OpenPortPreableGetVersion);
             mocInBoot = locked & ret;
             return ret;
         }
@@ -2173,9 +2173,9 @@ namespace LANNERIO.MCV
         private void SetHardwareLocation(ushort hwLocation)
         {
             log.Debug("SetHardwareLocation:" + hwLocation);
-            if (ReadHoldingRegister(HoldingRegister.HARDWARE_LOCATION) != hwLocation)
+            if (ReadHoldingRegister(HoldingRegister.HWCLocation) != hwLocation)
             {
-                WriteSingleRegister(HoldingRegister.HARDWARE_LOCATION, hwLocation);
+                WriteSingleRegister(HoldingRegister.HWCLocation, hwLocation);
                 System.Threading.Thread.Sleep(100);
 
             }
@@ -2632,11 +2632,11 @@ namespace LANNERIO.MCV
             ushort currentPassword = 0;
             if (!writeThrough)
             {
-                currentPassword = ReadHoldingRegister(HoldingRegister.PASSWORD);
+                currentPassword = ReadHoldingRegister(HoldingRegister.Password);
             }
             if (writeThrough || currentPassword != (ushort)password)
             {
-                WriteSingleRegister(HoldingRegister.PASSWORD, (ushort)password);
+                WriteSingleRegister(HoldingRegister.Password, (ushort)password);
                 Delays.accurateSleep(100);
             }
         }
@@ -2714,7 +2714,7 @@ namespace LANNERIO.MCV
             int retrySave = modbusPort.Retries;
             modbusPort.Retries = 1;
             ushort rawVersion;
-            bool success = SerialPortRun(ReadInputRegister, InputRegister.SOFTWARE_ID, out rawVersion);
+            bool success = SerialPortRun(ReadInputRegister, InputRegister.AOC_SW_VERSION, out rawVersion);
             if (success)
             {
                 ActualVersion = rawVersion;
@@ -2753,7 +2753,7 @@ namespace LANNERIO.MCV
             }
             catch (Exception ex)
             {
-                if (ex.GetType() == typeof(ModbusException) && ((ModbusException)ex).SlaveExceptionCode == ModbusExceptionType.IllegalDataAddress)
+                if (ex.GetType() == typeof(ModbusException) && ((ModbusException)ex).SlaveExceptionCode == ModbusExceptionType.ILLEGAL_DATA_ADDRESS)
                 {
                     return false;
                 }
@@ -2768,7 +2768,7 @@ namespace LANNERIO.MCV
             }
             catch (Exception ex)
             {
-                if (ex.GetType() == typeof(ModbusException) && ((ModbusException)ex).SlaveExceptionCode == ModbusExceptionType.IllegalDataAddress)
+                if (ex.GetType() == typeof(ModbusException) && ((ModbusException)ex).SlaveExceptionCode == ModbusExceptionType.ILLEGAL_DATA_ADDRESS)
                 {
                     return false;
                 }
@@ -2794,7 +2794,7 @@ namespace LANNERIO.MCV
         public bool GetAOC_Version_OpenClose(out Version_t ver)
         {
             ushort rawVersion;
-            bool success = SerialPortOpenRunClose<InputRegister, ushort>(ReadInputRegister, InputRegister.SOFTWARE_ID, out rawVersion, ConnectMode.OpenPortPreable);
+            bool success = SerialPortOpenRunClose<InputRegister, ushort>(ReadInputRegister, InputRegister.AOC_SW_VERSION, out rawVersion, ConnectMode.OpenPortPreable);
             ver = rawVersion;
             return success;
         }
@@ -2968,7 +2968,7 @@ namespace LANNERIO.MCV
 
         public Coils_t ReadCoilBits()
         {
-            return new Coils_t(CompatibleVersion, ReadCoilBits(CoilBits.READ_COILS_MIN, CoilCount));
+            return new Coils_t(CompatibleVersion, ReadCoilBits(CoilBits.MOTOR_ON_OFF, CoilCount));
         }
 
         public bool GetStatusBits_OpenClose(out StateBits_t status)
@@ -2989,7 +2989,7 @@ namespace LANNERIO.MCV
 
         public StateBits_t ReadStateBits()
         {
-            return new StateBits_t(CompatibleVersion, ReadStateBits(StateBits.READ_STAT_MIN, StateBitCount));
+            return new StateBits_t(CompatibleVersion, ReadStateBits(StateBits.V_LO_Alarm, StateBitCount));
         }
 
         public bool GetHoldingRegister_OpenClose(out HoldingRegister_t holdReg)
@@ -3008,7 +3008,7 @@ namespace LANNERIO.MCV
         }
         public HoldingRegister_t ReadHoldingRegister()
         {
-            return new HoldingRegister_t(CompatibleVersion,ReadHoldingRegister(HoldingRegister.READ_HOLD_MIN, HoldingRegisterCount));
+            return new HoldingRegister_t(CompatibleVersion,ReadHoldingRegister(HoldingRegister.PrcSet, HoldingRegisterCount));
         }
 
         public void WriteSingleRegister(HoldingRegister_t value, HoldingRegister offset)
@@ -3039,7 +3039,7 @@ namespace LANNERIO.MCV
 
         public InputRegister_t ReadInputRegister()
         {
-            return new InputRegister_t(CompatibleVersion, ReadInputRegister(InputRegister.READ_INP_MIN, InputRegisterCount));
+            return new InputRegister_t(CompatibleVersion, ReadInputRegister(InputRegister.DRIVE_TYPE, InputRegisterCount));
         }
         #endregion
         #endregion

@@ -312,6 +312,49 @@ namespace LANNERIO.MCV
 
             return ret;
         }
+        public static object ConvertDataType(Object obj, DataType dataType)
+        {
+            var ret = GetDefaultValue(dataType);
+
+            if (obj == null || obj.GetType() == ret.GetType())
+                return obj ?? ret;
+            if (dataType == DataType.InfoText)
+                return obj.ToString();
+            if (obj is String)
+                return Parse((String)obj, dataType);
+
+            var value = ToDouble(obj);
+            switch (dataType)
+            {
+                case DataType.U24: return new U24((int)Math.Round(value));
+                case DataType.Frac16: return (Frac16)value;
+                case DataType.SFrac16: return (SFrac16)value;
+                case DataType.Variant: return new ControllerConfigVariant((ushort)value);
+                case DataType.MotorFanConfigVariant: return new MotorFanConfigVariant((ushort)value);
+                case DataType.UserConfigVariant: return new UserConfigVariant((ushort)value);
+                case DataType.U4: return new Nibble((int)value);
+                default: return System.Convert.ChangeType(value, ret.GetType());
+            }
+        }
+        /// <summary>Numerical value of a config value (the raw value of variants).</summary>
+        private static double ToDouble(Object obj)
+        {
+            if (obj is Frac16) return (double)(Frac16)obj;
+            if (obj is SFrac16) return (double)(SFrac16)obj;
+            if (obj is IConvertible) return System.Convert.ToDouble(obj);
+            return ToRaw(obj);
+        }
+        /// <summary>Integer that is stored for a config value (little endian in the data).</summary>
+        private static long ToRaw(Object obj)
+        {
+            if (obj is Frac16) return ((Frac16)obj).RAW;
+            if (obj is U24) return ((U24)obj).value;
+            if (obj is Nibble) return ((Nibble)obj).value;
+            if (obj is ControllerConfigVariant) return ((ControllerConfigVariant)obj).RAW;
+            if (obj is MotorFanConfigVariant) return ((MotorFanConfigVariant)obj).RAW;
+            if (obj is UserConfigVariant) return ((UserConfigVariant)obj).RAW;
+            return System.Convert.ToInt64(obj);
+        }
         public object ConvertDataType(Object obj, int index)
         {
 

@@ -239,6 +239,63 @@ namespace LANNERIO.MCV
             }
             return ret;
         }
+        private static T Convert<T>(object obj)
+        {
+            if (obj is T)
+                return (T)obj;
+            if (typeof(T) == typeof(String))
+                return (T)(object)obj.ToString();
+            if (typeof(IConvertible).IsAssignableFrom(typeof(T)))
+                return (T)System.Convert.ChangeType(ToDouble(obj), typeof(T));
+            return (T)ConvertDataType(obj, GetDataType(default(T)));
+        }
+        public void SetData(object data, int index)
+        {
+            var cr = ContentDescriptions[index];
+            var EstimetLength = cr.GetNeedetLength();
+
+            if (Data == null || EstimetLength > this.Data.Length)
+                Array.Resize(ref Data, EstimetLength);
+
+            data = ConvertDataType(data, cr.DataType);
+            switch (cr.DataType)
+            {
+                case DataType.Bit:
+                    if ((bool)data)
+                        Data[cr.Offset + cr.bit / 8] |= (byte)(1 << (cr.bit % 8));
+                    else
+                        Data[cr.Offset + cr.bit / 8] &= (byte)~(1 << (cr.bit % 8));
+                    break;
+                case DataType.U4:
+                    var position = cr.Offset;
+                    var bit = cr.bit;
+                    for (int i = 0; i < 4; i++)
+                    {
+                        position += bit >> 3;
+                        bit &= 7;
+                        if ((((Nibble)data).value & (1 << i)) != 0)
+                            Data[position] |= (byte)(1 << bit);
+                        else
+                            Data[position] &= (byte)~(1 << bit);
+                        bit++;
+                    }
+                    break;
+                case DataType.SFrac16:
+                    SetBytes(cr.Offset, ((SFrac16)data).value, 2);
+                    Data[cr.Offset + 2] = (byte)((SFrac16)data).scale;
+                    break;
+                case DataType.InfoText:
+                    break;
+                default:
+                    SetBytes(cr.Offset, ToRaw(data), GetLength(cr.DataType));
+                    break;
+            }
+        }
+        private void SetBytes(int offset, long value, int length)
+        {
+            for (int i = 0; i < length; i++)
+                Data[offset + i] = (byte)(value >> (8 * i));
+        }
         public void SetData(object data, String name, int count = 1)
         {
 

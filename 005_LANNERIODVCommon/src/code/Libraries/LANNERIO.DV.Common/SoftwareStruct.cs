@@ -35,6 +35,14 @@ namespace LANNERIO.DV.Common
 
         All_DV_DVI         = All_DV+All_DVI,                              // 4600
         All_DV_DVI_ULH     = All_DV+All_DVI+All_ULH,
+
+        HW_BOB2            = 16384,
+        HW_BOB3            = 32768,
+        HW_BOB4            = 65536,
+        HW_ALL             = HW_BOB2+HW_BOB3+HW_BOB4,
+        Driver             = 131072,
+        Pump               = 262144,
+        Grid               = 524288,
     }
 
     public enum ProductNumbers :int
@@ -204,6 +212,25 @@ namespace LANNERIO.DV.Common
         public static readonly Version_t Default    = new Version_t(0);      //Default        
         public static readonly Version_t MinValue   = new Version_t(0);
         public static readonly Version_t MaxValue   = new Version_t(65535);
+
+        public static readonly Version_t ver000     = new Version_t(0);
+        public static readonly Version_t V_2022     = new Version_t(202);
+        public static readonly Version_t V_2030     = new Version_t(203);
+        public static readonly Version_t ver203     = new Version_t(203);
+        public static readonly Version_t x200_2_3   = new Version_t(203);
+        public static readonly Version_t V_2060     = new Version_t(206);
+        public static readonly Version_t V_2074     = new Version_t(207);
+        public static readonly Version_t ver207     = new Version_t(207);
+        public static readonly Version_t V_2080     = new Version_t(208);
+        public static readonly Version_t x200_2_10  = new Version_t(210);
+        public static readonly Version_t AcSio0A    = new Version_t(210);
+        public static readonly Version_t AcSio0D    = new Version_t(213);
+        public static readonly Version_t v216       = new Version_t(216);
+        public static readonly Version_t V_2160     = new Version_t(216);
+        public static readonly Version_t V_2500     = new Version_t(250);
+        public static readonly Version_t V_2510     = new Version_t(251);
+        public static readonly Version_t V_2990     = new Version_t(299);
+        public static readonly Version_t V_4000     = new Version_t(400);
 
         public ushort RAW;
 

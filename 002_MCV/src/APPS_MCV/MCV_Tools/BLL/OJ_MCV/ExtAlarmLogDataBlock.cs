@@ -1,4 +1,5 @@
 using LANNERIO.CRC;
+using LANNERIO.DataTypes;
 using LANNERIO.ModBus;
 using System;
 using System.IO;
@@ -96,55 +97,6 @@ namespace LANNERIO.MCV
             }
 
             return AlarmMessageString;
-        }
-    }
-
-    /// <summary>
-    /// LANNERIO timestamp
-    /// </summary>
-    /// <remarks>
-    /// The timestamp is stored in an 32 bit integer which contain the
-    /// number of seconds since the unix offset.
-    /// The unix offset is in LANNERIO-version 2000-01-01 00:00:00 
-    /// </remarks>
-    public struct OJTimeStamp
-    {
-        /// <summary>
-        /// LANNERIO timestamp
-        /// </summary>
-        /// <remarks>
-        /// The timestamp is stored in an 32 bit integer which contain the
-        /// number of seconds since the unix offset.
-        /// The unix offset is in LANNERIO-version 2000-01-01 00:00:00 
-        /// </remarks>
-        public uint timestamp;
-
-        /// <summary>
-        /// LANNERIO timestamp in human readable format
-        /// </summary>
-        public DateTime humanTime;
-
-        /// <summary>
-        /// Flag to decide of the time is stand alone relative time only
-        /// </summary>
-        public bool isRelativeTime;
-
-        /// <summary>
-        /// Offset for LANNERIO unix time stamp (2000-01-01 00:00:00)
-        /// </summary>
-        private static readonly long OJUnixOffset = new TimeSpan(new DateTime(2000, 1, 1, 0, 0, 0).Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks).Ticks / 10000000;
-
-        /// <summary>
-        /// Constructor
-        /// </summary>
-        /// <param name="seconds">Seconds since the offset</param>
-        /// <param name="isRelativeTime">True if the time is relative and no need to have a reference</param>
-        public OJTimeStamp(uint seconds, bool isRelativeTime)
-        {
-            this.timestamp = seconds;
-            this.isRelativeTime = isRelativeTime;
-            DateTimeOffset tempVar = DateTimeOffset.FromUnixTimeSeconds(seconds + OJUnixOffset);
-            this.humanTime = tempVar.DateTime;
         }
     }
 
@@ -270,13 +222,13 @@ namespace LANNERIO.MCV
             this.mocState = blockData[5];
 
             /* Decode igbtTemp */
-            igbtTemp = ByteArrayHelpers.GetShortFromByte(blockData, 6);
+            igbtTemp = ByteArrayHelpers.GetShortFromByte(blockData, 6, true);
 
             /* Decode RPM */
             try
             {
                 // Get RPM as short
-                rpm = System.Math.Abs(ByteArrayHelpers.GetShortFromByte(blockData, 8));
+                rpm = System.Math.Abs(ByteArrayHelpers.GetShortFromByte(blockData, 8, true));
             }
             catch (OverflowException)
             {
