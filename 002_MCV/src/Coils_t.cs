@@ -368,6 +368,7 @@ namespace LANNERIO.MCV
             ModbusOJ = 1 << 0,
             ModbusAlternative = 1 << 1,
             BACnet = 1 << 2,
+            Auto_Detect = 1 << 3,
         };
 
         public static Protocol_t ProtocolAutodetectFlagToProtocol(ProtocolAutodetect_t r)

@@ -6,7 +6,6 @@ using LANNERIO.MCV;
 using LANNERIO.DV.Common;
 using log4net;
 using System.Configuration;
-using LANNERIO.Controls;
 using LANNERIO.Forms;
 using System.Drawing;
 using System.Resources;
@@ -233,48 +232,48 @@ namespace MCV_PC_Tool
                         {
                             switch (temp)
                             {
-                                case Config_t.DataType.Bool:
+                                case Config_t.DataType.Bit:
                                     bool.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.Byte:
+                                case Config_t.DataType.U8:
                                     byte.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.SByte:
+                                case Config_t.DataType.S8:
                                     sbyte.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.Word:
+                                case Config_t.DataType.U16:
                                     ushort.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.SWord:
+                                case Config_t.DataType.S16:
                                     short.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.DWord:
+                                case Config_t.DataType.U32:
                                     uint.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.SDWord:
+                                case Config_t.DataType.S32:
                                     int.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.Frac:
+                                case Config_t.DataType.Frac16:
                                     LANNERIO.DataTypes.Frac16.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.SFrac:
+                                case Config_t.DataType.SFrac16:
                                     LANNERIO.DataTypes.SFrac16.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.ControllerInfo:
+                                case Config_t.DataType.Variant:
                                     ControllerConfigVariant.Parse(e.FormattedValue.ToString());
                                     break;
                                 case Config_t.DataType.U24:
                                     LANNERIO.DataTypes.U24.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.Nibble:
+                                case Config_t.DataType.U4:
                                     LANNERIO.DataTypes.Nibble.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.String:
+                                case Config_t.DataType.InfoText:
                                     break;
-                                case Config_t.DataType.V1MotorFanConfig:
+                                case Config_t.DataType.MotorFanConfigVariant:
                                     MotorFanConfigVariant.Parse(e.FormattedValue.ToString());
                                     break;
-                                case Config_t.DataType.V1UserConfig:
+                                case Config_t.DataType.UserConfigVariant:
                                     UserConfigVariant.Parse(e.FormattedValue.ToString());
                                     break;
                                 default:
@@ -307,7 +306,7 @@ namespace MCV_PC_Tool
             if (dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDataType"].Value == null ||
                     !Enum.TryParse<Config_t.DataType>(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDataType"].Value.ToString(), out temp))
             {
-                temp = Config_t.DataType.Word;
+                temp = Config_t.DataType.U16;
             }
 
             if ((column == "ColumnName") != InvertSelection || column == "")

@@ -68,7 +68,7 @@ namespace MCV_PC_Tool
         {
             if (dataGridViewMotorFanConfig.CurrentCell != null)
             {
-                if (ControllerMotorFanUserConfig.ContentDescriptions[dataGridViewMotorFanConfig.CurrentCell.RowIndex].DataType == Config_t.DataType.BOOL)
+                if (ControllerMotorFanUserConfig.ContentDescriptions[dataGridViewMotorFanConfig.CurrentCell.RowIndex].DataType == Config_t.DataType.Bit)
                 {
                     if ((dataGridViewMotorFanConfig.CurrentCell.OwningColumn.Name == "ColumnValue") ||
                         (dataGridViewMotorFanConfig.CurrentCell.OwningColumn.Name == "ColumnDefault_Value"))
@@ -105,9 +105,9 @@ namespace MCV_PC_Tool
                     string path = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
                     string extension = Path.GetExtension(filename);
                     if (extension == fileDialogFilterMotor)
-                        path = GetConfigPath(datalen, ConfigType_t.Motor);
+                        path = GetConfigPath(datalen, ConfigType_t.MotorConfig);
                     else if (extension == fileDialogFilterFan)
-                        path = GetConfigPath(datalen, ConfigType_t.Fan);
+                        path = GetConfigPath(datalen, ConfigType_t.FanConfig);
                     else if (extension == fileDialogFilterGrid)
                         path += ConfigurationManager.AppSettings["GridConfigDescriptorFile"];
                     else if (extension == fileDialogFilterController)
@@ -117,13 +117,13 @@ namespace MCV_PC_Tool
 
                     ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(path);
                     ControllerMotorFanUserConfig.Data = data;
-                    if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.User)
+                    if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.UserConfig)
                     {
                         //Load the correct UDF descriptor, depending on the version
                         object UDFVer = ControllerMotorFanUserConfig.GetData("Version", 1);
                         if (UDFVer != null)
                         {
-                            ushort userConfigVersion = MCV.MCV.GetUsesUDFStructureVersionFromUDFVersion((ushort)UDFVer);
+                            ushort userConfigVersion = LANNERIO.MCV.MCV.GetUsesUDFStructureVersionFromUDFVersion((ushort)UDFVer);
                             if (userConfigVersion == 2)
                                 path = ConfigurationManager.AppSettings["ConfigPath"] + "\\" + ConfigurationManager.AppSettings["UserConfigDescriptorFileVersion2"];
                             else if (userConfigVersion == 3)
@@ -138,7 +138,7 @@ namespace MCV_PC_Tool
                             }
                         }
                     }
-                    else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.Motor)
+                    else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig)
                     {
                         //Need to determine if it is DC or AC motor and load the appropiate descriptor
                         byte motorType = ControllerMotorFanUserConfig.GetData<byte>("MotorType", 1);
@@ -180,27 +180,27 @@ namespace MCV_PC_Tool
                 MessageBox.Show("There is no config present to save");
                 return;
             }
-            if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.Motor)
+            if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig)
             {
                 filter = fileDialogFilterMotorConfig;
                 path = "";
             }
-            else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.Fan)
+            else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.FanConfig)
             {
                 filter = fileDialogFilterFanConfig;
                 path = "";
             }
-            else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.Grid)
+            else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.GridConfig)
             {
                 filter = fileDialogFilterGridConfig;
                 path = "";
             }
-            else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.Controller)
+            else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.ControllerConfig)
             {
                 filter = fileDialogFilterControllerConfig;
                 path = "";
             }
-            else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.User)
+            else if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.UserConfig)
             {
                 filter = fileDialogFilterUserData;
                 path = "";

@@ -1,9 +1,7 @@
 using System;
 using System.IO.Ports;
-using AGauge;
 using System.Windows.Forms;
 using LANNERIO.MCV;
-using OJ.ISR.Buri;
 using LANNERIO.DV.Common;
 using LANNERIO;
 using LANNERIO.DataTypes;
@@ -40,7 +38,7 @@ namespace MCV_PC_Tool
         private void tabPageInfoUpdate()
         {
             //Info tab
-            textBoxInfoMCVType.Text = inputRegister[InputRegister.Variant].ToString();
+            textBoxInfoMCVType.Text = inputRegister[InputRegister.DRIVE_TYPE].ToString();
             textBoxInfoSW_Variant.Text = inputRegister.AOCSoftwareVariant.ToStringLong();            
             textBoxInfoAOC_SW_Version.Text = inputRegister.AOC_SW_Version.ToString();
             textBoxInfoAOC_BootSW_Version.Text = inputRegister.AOC_BootVersion.ToString();
@@ -105,7 +103,7 @@ namespace MCV_PC_Tool
                 textBoxInfoHMISoftwareVersion.Visible = false;
             }
 
-            if ((MCV.MCV.HasBACnet(inputRegister.Version)) && inputRegister.BACnetSoftwareVersion > 0)
+            if ((LANNERIO.MCV.MCV.HasBACnet(inputRegister.Version)) && inputRegister.BACnetSoftwareVersion > 0)
             {
                 labelInfoBACnetSoftwareVersion.Visible = true;
                 textBoxInfoBACnetSoftwareVersion.Visible = true;
@@ -120,7 +118,7 @@ namespace MCV_PC_Tool
             textBoxInfoAlarm.Lines = stateBits.GetStatus();
                         
             //Product ID            
-            if (MCV.MCV.GetHasProductID(inputRegister.Version))
+            if (LANNERIO.MCV.MCV.GetHasProductID(inputRegister.Version))
             {
                 textBoxInfoProductId.Text = productID.ToString();
                 textBoxInfoProductIDName.Enabled = true;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AGauge;
 using System.Windows.Forms;
-using MCV_PC_Tool.ControlsAndStuf.Info;
 using LANNERIO.MCV;
 using System.IO.Ports;
 using LANNERIO;
@@ -66,7 +64,7 @@ namespace MCV_PC_Tool
                 comboBoxSetupDeviceComParity.SelectedItem = holdingRegister.Parity;
                 comboBoxSetupDeviceComStopBits.SelectedItem = holdingRegister.StopBit;
 
-                if (MCV.MCV.HasBACnet(coilsBits.Version))
+                if (LANNERIO.MCV.MCV.HasBACnet(coilsBits.Version))
                 {
                     SetNumericUpDownWithAutoLimit(numericUpDownSetupBACnetMAC, holdingRegister[HoldingRegister.BACnetMAC]);
                     SetNumericUpDownWithAutoLimit(numericUpDownSetupBACnetDeviceObjectID, holdingRegister.BACnetDeviceObjectInstance);
@@ -112,7 +110,7 @@ namespace MCV_PC_Tool
             {
                 Coils_t.ProtocolAutodetect_t Protocol = (Coils_t.ProtocolAutodetect_t)comboBoxSetupActiveProtocols.SelectedItem;
 
-                groupBoxSetupModbusAlternative.Visible = Protocol.HasFlag(Coils_t.ProtocolAutodetect_t.Modbus_Alternative);
+                groupBoxSetupModbusAlternative.Visible = Protocol.HasFlag(Coils_t.ProtocolAutodetect_t.ModbusAlternative);
                 groupBoxSetupBACnet.Visible = Protocol.HasFlag(Coils_t.ProtocolAutodetect_t.BACnet);
                 if(Protocol == Coils_t.ProtocolAutodetect_t.Auto_Detect)
                 {                    

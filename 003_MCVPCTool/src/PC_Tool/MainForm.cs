@@ -38,14 +38,14 @@ namespace MCV_PC_Tool
 			}
 			else
 			{
-				this.ControllerMotorFanUserConfig.ContentDescriptions[index].DataType = LANNERIO.MCV.Config_t.DataType.Int8;
+				this.ControllerMotorFanUserConfig.ContentDescriptions[index].DataType = LANNERIO.MCV.Config_t.DataType.S8;
 			}
 
 			this.ConfigEdit_DoNotHandleValueChange = true;
 
 			switch (type)
 			{
-				case Config_t.DataType.Bool:
+				case Config_t.DataType.Bit:
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].ReadOnly = !(this.AccessLevel == MainForm.AccessLevel_t.OJINTERN);
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].Style = White;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Style = Gray;
@@ -83,15 +83,15 @@ namespace MCV_PC_Tool
 					};
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value = false;
 					break;
-				case Config_t.DataType.Float:
-				case Config_t.DataType.Double:
-				case Config_t.DataType.Int8:
-				case Config_t.DataType.Int16:
-				case Config_t.DataType.Int32:
-				case Config_t.DataType.UInt8:
-				case Config_t.DataType.UInt16:
-				case Config_t.DataType.UInt32:
-				case Config_t.DataType.UInt64:
+				case Config_t.DataType.Frac16:
+				case Config_t.DataType.SFrac16:
+				case Config_t.DataType.S8:
+				case Config_t.DataType.S16:
+				case Config_t.DataType.S32:
+				case Config_t.DataType.U8:
+				case Config_t.DataType.U16:
+				case Config_t.DataType.U32:
+				case Config_t.DataType.U24:
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].Style = Gray;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].ReadOnly = true;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Style = White;
@@ -114,7 +114,7 @@ namespace MCV_PC_Tool
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"] = new DataGridViewTextBoxCell();
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value = "";
 					break;
-				case Config_t.DataType.PasswordString:
+				case Config_t.DataType.Variant:
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].Style = Gray;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].ReadOnly = true;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Style = Gray;
@@ -138,7 +138,7 @@ namespace MCV_PC_Tool
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"] = new DataGridViewTextBoxCell();
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value = "";
 					break;
-				case Config_t.DataType.MotorConfigVariant:
+				case Config_t.DataType.MotorFanConfigVariant:
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].Style = Gray;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].ReadOnly = true;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Style = Gray;
@@ -186,7 +186,7 @@ namespace MCV_PC_Tool
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"] = new DataGridViewTextBoxCell();
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value = "";
 					break;
-				case Config_t.DataType.String:
+				case Config_t.DataType.InfoText:
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].Style = White;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].ReadOnly = !(this.AccessLevel == MainForm.AccessLevel_t.OJINTERN);
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Style = White;
@@ -283,6 +283,10 @@ namespace MCV_PC_Tool
 
 		private void tabPageComputeConfigGeneratorInit()
 		{
+			// Init mfccs
+			configGenerator_mfccs_PM = new ConfigCalc_PM();
+			configGenerator_mfccs_AC = new ConfigCalc_AC();
+
 			// Init Motor Type Combobox
 			comboBoxConfigGeneratorMotorType.DataSource = ConfigGeneratorMotorTypeList;
 			ConfigGeneratorMotorTypeList.Add((ushort)MotorType.PM);
@@ -337,10 +341,6 @@ namespace MCV_PC_Tool
 				}
 			}
 
-			// Init mfccs
-			configGenerator_mfccs_PM = new ConfigCalc_PM();
-			configGenerator_mfccs_AC = new ConfigCalc_AC();
-
 			ConfigGeneratorSanityCheck_PM();
 			ConfigGeneratorSanityCheck_AC();
 
@@ -350,11 +350,11 @@ namespace MCV_PC_Tool
 			configGenerator_mfccs_AC.IReg_gain_qChangedEventHandler += TrackBarValueChangedConfigGenerator;
 
 			// Init Motor and Fan Config Textboxes
-			TextBoxConfigGeneratorSyncFromStruct_PM();
+			TextBoxConfigGeneratorSyncFromStruct_PM(null);
 			// Init Default Config List for connected default power sizes
 			InitDefaultConfigList_PM();
 
-			TextBoxConfigGeneratorSyncFromStruct_AC();
+			TextBoxConfigGeneratorSyncFromStruct_AC(null);
 			// Init Default Config List for connected default power sizes
 			InitDefaultConfigList_AC();
 
@@ -376,10 +376,10 @@ namespace MCV_PC_Tool
 
 			try
 			{
-				all_mcf_file_names = Directory.GetFiles (ConfigurationManager.AppSettings
-					["ConfigGeneratorDefaultPath"] + @"\Motor", "*_???.mcf");
-				all_fcf_file_names = Directory.GetFiles (ConfigurationManager.AppSettings
-					["ConfigGeneratorDefaultPath"] + @"\Fan", "*_???.fcf");
+				all_mcf_file_names = Directory.GetFiles (Path.Combine(ConfigurationManager.AppSettings
+					["ConfigGeneratorDefaultPath"], "Motor"), "*_???.mcf");
+				all_fcf_file_names = Directory.GetFiles (Path.Combine(ConfigurationManager.AppSettings
+					["ConfigGeneratorDefaultPath"], "Fan"), "*_???.fcf");
 
 				file_found = true;
 			}
@@ -443,10 +443,10 @@ namespace MCV_PC_Tool
 
 			try
 			{
-				all_mcf_file_names = Directory.GetFiles (ConfigurationManager.AppSettings
-					["ConfigGeneratorDefaultPath"] + @"\Motor", "*_???.mcf");
-				all_fcf_file_names = Directory.GetFiles (ConfigurationManager.AppSettings
-					["ConfigGeneratorDefaultPath"] + @"\Fan", "*_???.fcf");
+				all_mcf_file_names = Directory.GetFiles (Path.Combine(ConfigurationManager.AppSettings
+					["ConfigGeneratorDefaultPath"], "Motor"), "*_???.mcf");
+				all_fcf_file_names = Directory.GetFiles (Path.Combine(ConfigurationManager.AppSettings
+					["ConfigGeneratorDefaultPath"], "Fan"), "*_???.fcf");
 
 				file_found = true;
 			}

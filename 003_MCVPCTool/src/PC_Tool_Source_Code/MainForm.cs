@@ -112,7 +112,7 @@ namespace MCV_PC_Tool
                         //Example: The controller AOC v0.12 and the config stored in the drive is version 2
                         //         The controller config in the PC will then get updated to version 5, but the data read from drive is version 2
 
-                        if (ControllerMotorFanUserConfig.ConfigType == LANNERIO.DV.Common.ConfigType_t.User_Config)
+                        if (ControllerMotorFanUserConfig.ConfigType == LANNERIO.DV.Common.ConfigType_t.UserConfig)
                         {
                             ushort usesUDFStructureVersion = 0;
                             usesUDFStructureVersion = LANNERIO.MCV.MCV.GetUsesUDFStructureVersionFromAOCVersion(r.AOCVersion);
@@ -155,7 +155,7 @@ namespace MCV_PC_Tool
                             }
                         }
                         //Handle AC motor config description
-                        else if (ControllerMotorFanUserConfig.ConfigType == LANNERIO.DV.Common.ConfigType_t.Motor_Config &&
+                        else if (ControllerMotorFanUserConfig.ConfigType == LANNERIO.DV.Common.ConfigType_t.MotorConfig &&
                             ControllerMotorFanUserConfig.GetData<byte>("MotorType", 1) == 2)
                         {
                             //Load AC motor config description
@@ -436,7 +436,7 @@ namespace MCV_PC_Tool
             //Config
             LANNERIO.DV.Common.ConfigStruct confStructCC;
             if (LANNERIO.DV.Common.ConfigStruct.TryParse(textBoxFirmwareControllerFile.Text, out confStructCC) &&
-                confStructCC.ConfigType == LANNERIO.DV.Common.ConfigType_t.Controller_Config)
+                confStructCC.ConfigType == LANNERIO.DV.Common.ConfigType_t.ControllerConfig)
             {
                 textBoxFirmwareCCFFileVersion.Text = confStructCC.ToStringVariantVersion();
             }
@@ -444,11 +444,11 @@ namespace MCV_PC_Tool
             {
                 textBoxFirmwareCCFFileVersion.Text = "Invalid";
             }
-            textBoxFirmwareCCFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.ControllerConfigVariant.RAW, inputRegister.ControllerConfigVersion, LANNERIO.DV.Common.ConfigType_t.Controller_Config);
+            textBoxFirmwareCCFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.ControllerConfigVariant.RAW, inputRegister.ControllerConfigVersion, LANNERIO.DV.Common.ConfigType_t.ControllerConfig);
             LANNERIO.DV.Common.ConfigStruct confStructM;
 
             if (LANNERIO.DV.Common.ConfigStruct.TryParse(textBoxFirmwareMotorFile.Text, out confStructM) &&
-                confStructM.ConfigType == LANNERIO.DV.Common.ConfigType_t.Motor_Config)
+                confStructM.ConfigType == LANNERIO.DV.Common.ConfigType_t.MotorConfig)
             {
                 textBoxFirmwareMCFFileVersion.Text = confStructM.ToStringVariantVersion();
             }
@@ -456,11 +456,11 @@ namespace MCV_PC_Tool
             {
                 textBoxFirmwareMCFFileVersion.Text = "Invalid";
             }
-            textBoxFirmwareMCFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.MotorConfigVariant.RAW, inputRegister.MotorConfigVersion, LANNERIO.DV.Common.ConfigType_t.Motor_Config);
+            textBoxFirmwareMCFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.MotorConfigVariant.RAW, inputRegister.MotorConfigVersion, LANNERIO.DV.Common.ConfigType_t.MotorConfig);
 
             LANNERIO.DV.Common.ConfigStruct confStructF;
             if (LANNERIO.DV.Common.ConfigStruct.TryParse(textBoxFirmwareFanFile.Text, out confStructF) &&
-                confStructF.ConfigType == LANNERIO.DV.Common.ConfigType_t.Fan_Config)
+                confStructF.ConfigType == LANNERIO.DV.Common.ConfigType_t.FanConfig)
             {
                 textBoxFirmwareFCFFileVersion.Text = confStructF.ToStringVariantVersion();
             }
@@ -468,11 +468,11 @@ namespace MCV_PC_Tool
             {
                 textBoxFirmwareFCFFileVersion.Text = "Invalid";
             }
-            textBoxFirmwareFCFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.FanConfigVariant.RAW, inputRegister.FanConfigVersion, LANNERIO.DV.Common.ConfigType_t.Fan_Config);
+            textBoxFirmwareFCFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.FanConfigVariant.RAW, inputRegister.FanConfigVersion, LANNERIO.DV.Common.ConfigType_t.FanConfig);
 
             LANNERIO.DV.Common.ConfigStruct confStructGrid;
             if (LANNERIO.DV.Common.ConfigStruct.TryParse(textBoxFirmwareGridFile.Text, out confStructGrid) &&
-                confStructGrid.ConfigType == LANNERIO.DV.Common.ConfigType_t.Grid_Config)
+                confStructGrid.ConfigType == LANNERIO.DV.Common.ConfigType_t.GridConfig)
             {
                 textBoxFirmwareGCFFileVersion.Text = confStructGrid.ToStringVariantVersion();
             }
@@ -480,11 +480,11 @@ namespace MCV_PC_Tool
             {
                 textBoxFirmwareGCFFileVersion.Text = "Invalid";
             }
-            textBoxFirmwareGCFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.GridConfigVariant.RAW, inputRegister.GridConfigVersion, LANNERIO.DV.Common.ConfigType_t.Grid_Config);
+            textBoxFirmwareGCFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.GridConfigVariant.RAW, inputRegister.GridConfigVersion, LANNERIO.DV.Common.ConfigType_t.GridConfig);
 
             LANNERIO.DV.Common.ConfigStruct confStructU;
             if (LANNERIO.DV.Common.ConfigStruct.TryParse(textBoxFirmwareUserFile.Text, out confStructU) &&
-                confStructU.ConfigType == LANNERIO.DV.Common.ConfigType_t.User_Config)
+                confStructU.ConfigType == LANNERIO.DV.Common.ConfigType_t.UserConfig)
             {
                 textBoxFirmwareUSFFileVersion.Text = confStructU.ToStringVariantVersion();
             }
@@ -492,7 +492,7 @@ namespace MCV_PC_Tool
             {
                 textBoxFirmwareUSFFileVersion.Text = "Invalid";
             }
-            textBoxFirmwareUSFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.UserConfigVariant.RAW, inputRegister.UserConfigVersion, LANNERIO.DV.Common.ConfigType_t.User_Config);
+            textBoxFirmwareUSFDriveVersion.Text = LANNERIO.DV.Common.ConfigStruct.ToStringVariantVersion(inputRegister.UserConfigVariant.RAW, inputRegister.UserConfigVersion, LANNERIO.DV.Common.ConfigType_t.UserConfig);
         }
         #endregion
 

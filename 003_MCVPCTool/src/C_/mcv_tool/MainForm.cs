@@ -119,13 +119,13 @@ public partial class MainForm : Form {
             if (moterByteLength != null || this.configConfigGeneratorMotor_PM.ContentDescriptions == null) {
                 var motorpath = ConfigurationManager.AppSettings["ConfigPath"] + "\\" + ConfigurationManager.AppSettings["OldMotorConfigDescriptorFilePM"];
                 if (moterByteLength is not null)
-                    motorpath = GetConfigPath((int)moterByteLength, LANNERIO.DV.Common.ConfigType_t.ConfigType_PM);
+                    motorpath = GetConfigPath((int)moterByteLength, LANNERIO.DV.Common.ConfigType_t.MotorConfig);
                 this.configConfigGeneratorMotor_PM = Config_t.LoadConfigDescription(motorpath);
             }
             if (fanByteLength != null || this.configConfigGeneratorFan_PM.ContentDescriptions == null) {
                 var fanpath = ConfigurationManager.AppSettings["ConfigPath"] + "\\" + ConfigurationManager.AppSettings["OldFanConfigDescriptorFile"];
                 if (fanByteLength is not null)
-                    fanpath = GetConfigPath((int)fanByteLength, LANNERIO.DV.Common.ConfigType_t.ConfigType_Fan);
+                    fanpath = GetConfigPath((int)fanByteLength, LANNERIO.DV.Common.ConfigType_t.FanConfig);
                 this.configConfigGeneratorFan_PM = Config_t.LoadConfigDescription(fanpath);
             }
         } catch (Exception exc) when (
@@ -274,14 +274,14 @@ public partial class MainForm : Form {
         try {
             if (Path.GetExtension(fileName) == fileDialogFilterMotor) {
                 var motorConfigBytes = Config_t.LoadConfig(fileName);
-                var motorDescriptor = GetConfigPath(motorConfigBytes.Length, LANNERIO.DV.Common.ConfigType_t.ConfigType_PM);
+                var motorDescriptor = GetConfigPath(motorConfigBytes.Length, LANNERIO.DV.Common.ConfigType_t.MotorConfig);
                 this.configConfigGeneratorMotor_PM = Config_t.LoadConfigDescription(motorDescriptor);
                 this.configConfigGeneratorMotor_PM.Data = motorConfigBytes;
                 ConfigGeneratorSetMotorConfig_PM(configConfigGeneratorMotor_PM);
                 retval = true;
             } else if (Path.GetExtension(fileName) == fileDialogFilterFan) {
                 var fanConfigBytes = Config_t.LoadConfig(fileName);
-                var fanDescriptor = GetConfigPath(fanConfigBytes.Length, LANNERIO.DV.Common.ConfigType_t.ConfigType_Fan);
+                var fanDescriptor = GetConfigPath(fanConfigBytes.Length, LANNERIO.DV.Common.ConfigType_t.FanConfig);
                 this.configConfigGeneratorFan_PM = Config_t.LoadConfigDescription(fanDescriptor);
                 this.configConfigGeneratorFan_PM.Data = fanConfigBytes;
                 ConfigGeneratorSetFanConfig_PM(this.configConfigGeneratorFan_PM);

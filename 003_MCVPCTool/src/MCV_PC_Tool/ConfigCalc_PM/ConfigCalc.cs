@@ -507,7 +507,7 @@ namespace MCV_PC_Tool
 
         public void SetMotorConfig(LANNERIO.MCV.Config_t config)
         {
-            if (config.ConfigType != ConfigType_t.Motor)
+            if (config.ConfigType != ConfigType_t.MotorConfig)
                 throw new ArgumentException();
             R = config.GetData<double>("motor_r_s");
             L_d = config.GetData<double>("motor_l_d");
@@ -531,7 +531,7 @@ namespace MCV_PC_Tool
 
         public void GetMotorConfig(ref LANNERIO.MCV.Config_t config)
         {
-            if (config.ConfigType != ConfigType_t.Motor)
+            if (config.ConfigType != ConfigType_t.MotorConfig)
                 throw new ArgumentException();
 
             config.ConvertSetData(MotorConfigVariant, "Motor Config Var");
@@ -567,7 +567,7 @@ namespace MCV_PC_Tool
 
         public void SetFanConfig(LANNERIO.MCV.Config_t config)
         {
-            if (config.ConfigType != ConfigType_t.Fan)
+            if (config.ConfigType != ConfigType_t.FanConfig)
                 throw new ArgumentException();
 
             J_fan = config.GetData<double>("impeller_j");
@@ -578,7 +578,7 @@ namespace MCV_PC_Tool
         }
         public void GetFanConfig(ref LANNERIO.MCV.Config_t config)
         {
-            if (config.ConfigType != ConfigType_t.Fan)
+            if (config.ConfigType != ConfigType_t.FanConfig)
                 throw new ArgumentException();
 
             config.ConvertSetData(FanConfigVariant, "Fan Config Var");

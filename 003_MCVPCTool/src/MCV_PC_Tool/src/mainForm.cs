@@ -11,12 +11,8 @@ using System.IO.Ports;
 using NPlot;
 using log4net;
 using System.Runtime.CompilerServices;
-using LANNERIO.Controls;
 using LANNERIO.DV.Common;
-using LANNERIO.Modbus;
 using LANNERIO.MCV;
-using LANNERIO.TimeStampDataCollection;
-using LANNERIO.Extensions;
 using LANNERIO.Forms;
 
 namespace MCV_PC_Tool
@@ -37,9 +33,9 @@ namespace MCV_PC_Tool
                 textBoxOperateRPMOut.Text = OperateGetRPMSet<float>(inputRegister.RPMout).ToString(inputRegister.RotationsInHz() ? "0.00 Hz" : "0. rpm");
                 labelOperateRPM.Text = inputRegister.RotationsInHz() ? "Hz" : "RPM";
                 textBoxOperateTemp.Text = ((double)inputRegister.Temperature * 0.01).ToString("0.00 °C");
-                textBoxOperateInputVoltage.Text = inputRegister[LANNERIO.MCV.InputRegister.VDCBus].ToString() + " V";
-                textBoxOperatePowerIn.Text = ((double)inputRegister[LANNERIO.MCV.InputRegister.PowerMotor] * 0.001).ToString("0.000 kW");
-                textBoxOperateCurrentOut.Text = ((double)inputRegister[LANNERIO.MCV.InputRegister.IMotorRMS] * 0.001).ToString("0.000 A");
+                textBoxOperateInputVoltage.Text = inputRegister[LANNERIO.MCV.InputRegister.VOLTAGE_IN].ToString() + " V";
+                textBoxOperatePowerIn.Text = ((double)inputRegister[LANNERIO.MCV.InputRegister.POWER_IN] * 0.001).ToString("0.000 kW");
+                textBoxOperateCurrentOut.Text = ((double)inputRegister[LANNERIO.MCV.InputRegister.I_OUT] * 0.001).ToString("0.000 A");
 
                 operateAlarmActive = operateData.Status.ThereIsAnWarning() || operateData.Status.ThereIsAnAlarm() || operateData.Status.ThereIsAnError();
 
@@ -77,8 +73,8 @@ namespace MCV_PC_Tool
                     radioButtonOperateDCBusRipple_graphYAxis_1.Visible = true;
                     radioButtonOperateDCBusRipple_graphYAxis_2.Visible = true;
 
-                    textBoxOperateV_DC_Bus.Text = inputRegister[LANNERIO.MCV.InputRegister.VDCBus2].ToString() + " V";
-                    textBoxOperateVMotorRMS.Text = inputRegister[LANNERIO.MCV.InputRegister.VMotorRMS].ToString() + " V";
+                    textBoxOperateV_DC_Bus.Text = inputRegister[LANNERIO.MCV.InputRegister.V_DC_Bus].ToString() + " V";
+                    textBoxOperateVMotorRMS.Text = inputRegister[LANNERIO.MCV.InputRegister.V_MotorRMS].ToString() + " V";
                     textBoxOperate_VDCBusRipple.Text = inputRegister.RelativeDCBusRipple.ToString("0.0") + " %";
                 }
                 else
@@ -473,7 +469,7 @@ namespace MCV_PC_Tool
 
             if (AccessLevel != AccessLevel_t.OJINTERN)
             {
-                list.RemoveAll(p => !p.HasFlag(Coils_t.ProtocolAutodetect_t.EnableOnSearch) || p == Coils_t.ProtocolAutodetect_t.EnableOnSearch);
+                list.RemoveAll(p => !p.HasFlag(Coils_t.ProtocolAutodetect_t.ModbusOJ) || p == Coils_t.ProtocolAutodetect_t.ModbusOJ);
             }
 
             comboBoxSetupActiveProtocols.DataSource = list;

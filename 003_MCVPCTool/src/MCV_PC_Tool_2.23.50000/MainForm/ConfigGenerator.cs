@@ -2,16 +2,11 @@ using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Linq;
-using OJ.Win32;
-using OJ.Forms;
+using LANNERIO.Forms;
 using NPlot;
-using OJ.Modbus;
 using LANNERIO.DV.Common;
-using OJ.TimeStampDataCollection;
 
 
-using U16_iq_consGenerator = MCV.LowLevel.MCVLowLevel.U16_iqCons_GenParam;
-using U16_iq_consGenerator_eDspStatus = MCV.LowLevel.MCVLowLevel.U16_iqCons_GenParam_DspStatus_type;
 
 namespace MCV_PC_Tool
 {

@@ -11,8 +11,6 @@ using System.Threading;
 using System.Diagnostics;
 using LANNERIO.MCV;
 using LANNERIO.DV.Common;
-using LANNERIO.TimeStampDataCollection;
-using LANNERIO.Controls;
 using LANNERIO.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Configuration;
@@ -291,7 +289,7 @@ namespace MCV_PC_Tool
 				// READ ONLY MainUI configuration:
 				FormWindowState windowState;
 				Point location = new System.Drawing.Point(0, 0);
-				Size size = new Size();
+				Size size = Size;
 				Rectangle workingArea = Screen.GetWorkingArea(this);
 				try {
 					string strWindowState = (string)Registry.GetValue(registryPath, "WindowState", FormWindowState.Normal.ToString());
@@ -387,6 +385,25 @@ namespace MCV_PC_Tool
 			}
 		
 		
+		void LoadConfig()
+			{
+			try {
+				config = MCV_Tool_Config_t.LoadConfig(GetToolConfigPathFile());
+			} catch (Exception ex) {
+				if (ex is IOException || ex is InvalidOperationException || ex is UnauthorizedAccessException || ex is ArgumentException) {
+					config = MCV_Tool_Config_t.GetDefault();
+				} else {
+					throw;
+				}
+			}
+
+			comboBoxSetupSerialComPort.Text = config.Port.ComPort;
+			comboBoxSetupSerialBaudRate.SelectedItem = config.Port.BaudRate;
+			comboBoxSetupSerialParity.SelectedItem = config.Port.parity;
+			comboBoxSetupSerialStopBits.SelectedItem = config.Port.stopBits;
+			SetNumericUpDownWithAutoLimit(numericUpDownSetupSerialPortModBusId, config.Port.ModBusID);
+			}
+
 		void SaveConfig()
 			{
 			string tcPathFile = GetToolConfigPathFile();
@@ -593,7 +610,7 @@ namespace MCV_PC_Tool
 			}
 			
 			if (sender != null && senderFound == false)
-				this.ReportUnknownSenderError(sender);
+				ReportUnknownSenderError(sender);
 			}
 		
 		private void NumericUpDownProductionValueChanged(object sender, EventArgs e)
@@ -612,7 +629,7 @@ namespace MCV_PC_Tool
 				senderFound = true;
 			}
 			if (sender != null && senderFound == false)
-				this.ReportUnknownSenderError(sender);
+				ReportUnknownSenderError(sender);
 			}
 		
 		private void ButtonProductionOpenClick(object sender, EventArgs e)
@@ -699,9 +716,9 @@ namespace MCV_PC_Tool
 			productionConfig.ControllerConfigWrite = checkBoxProductionWriteControllerConfig.Checked;
 			productionConfig.ControllerConfigFile = textBoxProductionControllerConfigFile.Text;
 			productionConfig.MotorConfigWrite = checkBoxProductionWriteMotorConfig.Checked;
-			productionConfig.MotorConfigFiles = this.StringToStringArray(textBoxProductionMotorConfigFiles.Text);
+			productionConfig.MotorConfigFiles = StringToStringArray(textBoxProductionMotorConfigFiles.Text);
 			productionConfig.FanConfigWrite = checkBoxProductionWriteFanConfig.Checked;
-			productionConfig.FanConfigFiles = this.StringToStringArray(textBoxProductionFanConfigFiles.Text);
+			productionConfig.FanConfigFiles = StringToStringArray(textBoxProductionFanConfigFiles.Text);
 			productionConfig.GridConfigWrite = checkBoxProductionWriteGridConfig.Checked;
 			productionConfig.GridConfigFile = textBoxProductionGridConfigFiles.Text;
 			productionConfig.UserConfigWrite = checkBoxProductionWriteUserConfig.Checked;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using LANNERIO.Forms;
-using LANNERIO.Helpers;
 using LANNERIO.MCV;
 
 namespace MCV_PC_Tool
@@ -16,42 +15,42 @@ namespace MCV_PC_Tool
 			//Update all data per drive type
 
 			if (!numericUpDownConfigureDriveType.Equals(sender))
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureDriveType, holdingRegister[HoldingRegister.DriveTypeAdr]);
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureDriveType, holdingRegister[HoldingRegister.Drive_Type]);
 
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureRampTimeDown, holdingRegister[HoldingRegister.RampTimeDnAdr]);
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureRampTimeUp, holdingRegister[HoldingRegister.RampTimeUpAdr]);
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureRPMMax, getRPMHZ(holdingRegister[HoldingRegister.MaximumSpeedAdr]));
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureRPMMin, getRPMHZ(holdingRegister[HoldingRegister.MinimumSpeedAdr]));
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureMaxIOut, ((decimal)holdingRegister[HoldingRegister.MaxCurrentAdr]) / 1000);
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureRampTimeDown, holdingRegister[HoldingRegister.RampDownTime]);
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureRampTimeUp, holdingRegister[HoldingRegister.RampUpTime]);
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureRPMMax, getRPMHZ(holdingRegister[HoldingRegister.MaxRpm]));
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureRPMMin, getRPMHZ(holdingRegister[HoldingRegister.MinRpm]));
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureMaxIOut, ((decimal)holdingRegister[HoldingRegister.Max_I_Out]) / 1000);
 			if (holdingRegister.Version >= 0x00d2 && holdingRegister.IsACMotor())
 
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureBoostIOut, ((decimal)holdingRegister[HoldingRegister.Boost_IoutReferenceAdr]) / 1000);
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureBoostIOut, ((decimal)holdingRegister[HoldingRegister.BOOST_I_OUT]) / 1000);
 
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureUMinHz, holdingRegister[HoldingRegister.Umin_HzAdr]);
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureFreqUMax, ((decimal)holdingRegister[HoldingRegister.Freq_UmaxAdr]) / 100);
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureExpSet, ((decimal)holdingRegister[HoldingRegister.Exp_SetAdr]));
-			SetNumericUpDownWithAutoLimit(numericUpDownWindmillingTime, holdingRegister[HoldingRegister.startActiveBreakingTimAdr]);
-			checkBoxConfigureAllowFieldWeakening.Checked = coilsBits[CoilBits.FieldWeakeningBit];
-			radioButtonConfigureInversAnalogControlEnabled.Checked = coilsBits[CoilBits.InverseAnalogControlBit];
-			radioButtonConfigureInversAnalogControlDisabled.Checked = !coilsBits[CoilBits.InverseAnalogControlBit];
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureUMinHz, holdingRegister[HoldingRegister.UminHz]);
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureFreqUMax, ((decimal)holdingRegister[HoldingRegister.FreqUmax]) / 100);
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureExpSet, ((decimal)holdingRegister[HoldingRegister.ExpSet]));
+			SetNumericUpDownWithAutoLimit(numericUpDownWindmillingTime, holdingRegister[HoldingRegister.MaxWindmillingTime]);
+			checkBoxConfigureAllowFieldWeakening.Checked = coilsBits[CoilBits.ALLOW_USING_FIELD_WEAKENING];
+			radioButtonConfigureInversAnalogControlEnabled.Checked = coilsBits[CoilBits.INVERSE_ANALOG_SPEED_INPUT];
+			radioButtonConfigureInversAnalogControlDisabled.Checked = !coilsBits[CoilBits.INVERSE_ANALOG_SPEED_INPUT];
 			if (coilsBits.Version >= 0xCB)
 			{
-				radioButtonConfigure3PhasePowersupplyEnabled.Checked = coilsBits[CoilBits.ThreePhasePowerSupplyBit];
-				radioButtonConfigure3PhasePowersupplyDisabled.Checked = !coilsBits[CoilBits.ThreePhasePowerSupplyBit];
+				radioButtonConfigure3PhasePowersupplyEnabled.Checked = coilsBits[CoilBits.CONFIG_3x230V];
+				radioButtonConfigure3PhasePowersupplyDisabled.Checked = !coilsBits[CoilBits.CONFIG_3x230V];
 			}
 
 			if (coilsBits.Version >= 0xCD)
-				checkBoxConfigureVeryHighFrequency.Checked = coilsBits[CoilBits.VeryHighFrequencyBit];
+				checkBoxConfigureVeryHighFrequency.Checked = coilsBits[CoilBits.VERY_HIGH_SWITCH_FREQUENCY];
 
 			comboBoxConfigureMotorVariant.Items.Clear();
 			foreach (var e in motorVarianter)
 				comboBoxConfigureMotorVariant.Items.Add(e.Variant);
-			comboBoxConfigureMotorVariant.SelectedIndex = comboBoxConfigureMotorVariant.FindStringExact(holdingRegister[HoldingRegister.MotorVariantAdr].ToString());
+			comboBoxConfigureMotorVariant.SelectedIndex = comboBoxConfigureMotorVariant.FindStringExact(holdingRegister[HoldingRegister.MotorCfg].ToString());
 
 			comboBoxConfigureFanVariant.Items.Clear();
 			foreach (var e in fanVarianter)
 				comboBoxConfigureFanVariant.Items.Add(e.Variant);
-			comboBoxConfigureFanVariant.SelectedIndex = comboBoxConfigureFanVariant.FindStringExact(holdingRegister[HoldingRegister.FanVariantAdr].ToString());
+			comboBoxConfigureFanVariant.SelectedIndex = comboBoxConfigureFanVariant.FindStringExact(holdingRegister[HoldingRegister.FanConfig].ToString());
 
 
 			//Set combo boxes
@@ -79,18 +78,18 @@ namespace MCV_PC_Tool
 			comboBoxConfigureAnalogInputHW.SelectedItem = holdingRegister.AnalogInputHW_Mode;
 			comboBoxAnalogOutputMode.SelectedItem = holdingRegister.AnalogOutput;
 
-			SetNumericUpDownWithAutoLimit(numericUpDownConfigureThermistorThreshhold, holdingRegister[HoldingRegister.ThermistorThreshholdAdr]);
+			SetNumericUpDownWithAutoLimit(numericUpDownConfigureThermistorThreshhold, holdingRegister[HoldingRegister.ThermistorThreshold]);
 
 			if (holdingRegister.Version >= 0x00d5)
 			{
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureDualSpeedMin, getRPMHZ(holdingRegister[HoldingRegister.Jumping_FrequenceMinAdr]));
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureDualSpeedMax, getRPMHZ(holdingRegister[HoldingRegister.Jumping_FrequenceMaxAdr]));
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq1Low, getRPMHZ(holdingRegister[HoldingRegister.Jumping_FrequenceMinAdr]));
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq1High, getRPMHZ(holdingRegister[HoldingRegister.Jumping_FrequenceMaxAdr]));
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq2Low, getRPMHZ(holdingRegister[HoldingRegister.secondJumping_FrequenceMinAdr]));
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq2High, getRPMHZ(holdingRegister[HoldingRegister.secondJumping_FrequenceMaxAdr]));
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq3Low, getRPMHZ(holdingRegister[HoldingRegister.thirdJumping_FrequenceMinAdr]));
-				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq3High, getRPMHZ(holdingRegister[HoldingRegister.thirdJumping_FrequenceMaxAdr]));
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureDualSpeedMin, getRPMHZ(holdingRegister[HoldingRegister.Jumping_Frequency_Low_1]));
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureDualSpeedMax, getRPMHZ(holdingRegister[HoldingRegister.Jumping_Frequency_High_1]));
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq1Low, getRPMHZ(holdingRegister[HoldingRegister.Jumping_Frequency_Low_1]));
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq1High, getRPMHZ(holdingRegister[HoldingRegister.Jumping_Frequency_High_1]));
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq2Low, getRPMHZ(holdingRegister[HoldingRegister.Jumping_Frequency_Low_2]));
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq2High, getRPMHZ(holdingRegister[HoldingRegister.Jumping_Frequency_High_2]));
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq3Low, getRPMHZ(holdingRegister[HoldingRegister.Jumping_Frequency_Low_3]));
+				SetNumericUpDownWithAutoLimit(numericUpDownConfigureJumpingFreq3High, getRPMHZ(holdingRegister[HoldingRegister.Jumping_Frequency_High_3]));
 			}
 		}
 
@@ -118,7 +117,7 @@ namespace MCV_PC_Tool
 
 		void NumericUpDownConfigureDriveTypeValueChanged(object sender, EventArgs e)
 		{
-			holdingRegister[HoldingRegister.DriveTypeAdr] = (ushort)numericUpDownConfigureDriveType.Value;
+			holdingRegister[HoldingRegister.Drive_Type] = (ushort)numericUpDownConfigureDriveType.Value;
 			textBoxConfigureMotorType.Text = HoldingRegister_t.DriveTypeToString(holdingRegister.DriveType);
 			NumericUpDownConfigure_RPMHZ(numericUpDownConfigureRPMMin, labelConfigureMinRPM);
 			NumericUpDownConfigure_RPMHZ(numericUpDownConfigureRPMMax, labelConfigureMaxRPM);
@@ -132,17 +131,17 @@ namespace MCV_PC_Tool
 			NumericUpDownConfigure_RPMHZ(numericUpDownConfigureJumpingFreq3High, labelConfigureJumpingFrequency3High);
 			labelConfigureMaxIout.Visible = holdingRegister.IsACMotor();
 			numericUpDownConfigureMaxIOut.Visible = holdingRegister.IsACMotor();
-			labelConfigureBoostIout.Visible = holdingRegister.Version >= 0xd2 && holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.DC;
-			numericUpDownConfigureBoostIOut.Visible = holdingRegister.Version >= 0xd2 && holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.DC;
-			labelConfigureUminHz.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.DC;
-			labelConfigureFreqUmax.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.DC;
-			labelConfigureExpSet.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.DC;
-			numericUpDownConfigureUMinHz.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.DC;
-			numericUpDownConfigureFreqUMax.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.DC;
-			numericUpDownConfigureExpSet.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.DC;
+			labelConfigureBoostIout.Visible = holdingRegister.Version >= 0xd2 && holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop;
+			numericUpDownConfigureBoostIOut.Visible = holdingRegister.Version >= 0xd2 && holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop;
+			labelConfigureUminHz.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop;
+			labelConfigureFreqUmax.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop;
+			labelConfigureExpSet.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop;
+			numericUpDownConfigureUMinHz.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop;
+			numericUpDownConfigureFreqUMax.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop;
+			numericUpDownConfigureExpSet.Visible = holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop;
 
 
-			bool isBLDCPermenantMotor = (holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.BLDC_PMSM || holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.BLDC);
+			bool isBLDCPermenantMotor = (holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.PM_ClosedLoop || holdingRegister.DriveType == HoldingRegister_t.DriveTypeEnum.PM_ClosedLoop);
 			tableLayoutPanelConfigureMotorVariant.Visible = isBLDCPermenantMotor;
 			tableLayoutPanelConfigureFanVariant.Visible = isBLDCPermenantMotor;
 			comboBoxConfigureMotorVariant.Visible = isBLDCPermenantMotor;
@@ -188,16 +187,16 @@ namespace MCV_PC_Tool
 
 		void ConfigureUpdateVisibility(object sender, EventArgs e)
 		{
-			labelConfigureAnalogStart.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Constant;
-			comboBoxConfigureAnalogStart.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Constant;
-			labelConfigureInversAnalogControl.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Constant;
-			radioButtonConfigureInversAnalogControlDisabled.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Constant;
-			radioButtonConfigureInversAnalogControlEnabled.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Constant;
+			labelConfigureAnalogStart.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Protocol;
+			comboBoxConfigureAnalogStart.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Protocol;
+			labelConfigureInversAnalogControl.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Protocol;
+			radioButtonConfigureInversAnalogControlDisabled.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Protocol;
+			radioButtonConfigureInversAnalogControlEnabled.Visible = coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Protocol;
 			radioButtonConfigure3PhasePowersupplyEnabled.Visible = coilsBits.Version >= 0xcb;
 			radioButtonConfigure3PhasePowersupplyDisabled.Visible = coilsBits.Version >= 0xcb;
 			labelConfigureBasicHW3x230V_Supply.Visible = coilsBits.Version >= 0xcb;
-			comboBoxConfigureStartVoltage.Visible = coilsBits.Version >= 0xcb && coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Constant && coilsBits.StartStopSource == Coils_t.StartStopSource_t.ANA;
-			labelConfigureBasicHWStartVoltage.Visible = coilsBits.Version >= 0xcb && coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Constant && coilsBits.StartStopSource == Coils_t.StartStopSource_t.ANA;
+			comboBoxConfigureStartVoltage.Visible = coilsBits.Version >= 0xcb && coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Protocol && coilsBits.StartStopSource == Coils_t.StartStopSource_t.Analog;
+			labelConfigureBasicHWStartVoltage.Visible = coilsBits.Version >= 0xcb && coilsBits.SpeedControlMode != Coils_t.SpeedControlSource_t.Protocol && coilsBits.StartStopSource == Coils_t.StartStopSource_t.Analog;
 			checkBoxConfigureVeryHighFrequency.Visible = coilsBits.Version >= 0xCD;
 			labelConfigureBasicHWVeryHighFrequency.Visible = coilsBits.Version >= 0xCD;
 

@@ -3,11 +3,8 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Linq;
 using LANNERIO;
-using LANNERIO.Communication.Packages;
 using LANNERIO.Forms;
 using LANNERIO.MCV;
-using LANNERIO.MCV.Exceptions;
-using LANNERIO.Helpers;
 
 namespace MCV_PC_Tool
 {
@@ -86,7 +83,7 @@ namespace MCV_PC_Tool
 		{
 			lock (operateData.SyncLock)
 			{
-				if (operateData.SpeedControlSource == Coils_t.SpeedControlSource_t.Constant || (operateData.SpeedControlSource == Coils_t.SpeedControlSource_t.Potientiometer && operateData.UserHasChangedControlData))
+				if (operateData.SpeedControlSource == Coils_t.SpeedControlSource_t.Protocol || (operateData.SpeedControlSource == Coils_t.SpeedControlSource_t.Analog && operateData.UserHasChangedControlData))
 					operateData.On_Off = false;
 			}
 

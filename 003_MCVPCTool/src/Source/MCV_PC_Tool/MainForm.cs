@@ -1,13 +1,11 @@
 using LANNERIO.DataTypes;
 using LANNERIO.MCV;
-using LANNERIO.Modbus;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using NPlot;
 using LANNERIO.DV.Common;
-using LANNERIO.TimeStampDataCollection;
 using System.Xml.Linq;
 
 using log4net;
@@ -18,70 +16,6 @@ namespace MCV_PC_Tool
 {
     public partial class MainForm : Form
     {
-        readonly AccessLevel_t AccessLevel;
-
-        private ComboBox comboBoxAnalogInputMode;
-
-        private ComboBox comboBoxAnalogOutputMode;
-
-        private ComboBox comboBoxConfigureAnalogInputHW;
-        private ComboBox comboBoxConfigureIOM_AnalogInput2;
-
-        private FlowLayoutPanel flowLayoutPanelConfigureJumpFrequency_DualSpeed;
-        private NumericUpDown numericUpDownConfigureJumpingFreq3High;
-        private NumericUpDown numericUpDownConfigureJumpingFreq3Low;
-        private NumericUpDown numericUpDownConfigureJumpingFreq2High;
-        private NumericUpDown numericUpDownConfigureJumpingFreq2Low;
-        private NumericUpDown numericUpDownConfigureJumpingFreq1Low;
-        private NumericUpDown numericUpDownConfigureJumpingFreq1High;
-        private NumericUpDown numericUpDownConfigureDualSpeedMin;
-        private NumericUpDown numericUpDownConfigureDualSpeedMax;
-        private ComboBox comboBoxConfigureStartVoltage;
-        private CheckBox checkBoxConfigureVeryHighFrequency;
-        private CheckBox checkBoxConfigureAllowFieldWeakening;
-        private ComboBox comboBoxConfigureAnalogStart;
-        private ComboBox comboBoxConfigureRotationDirection;
-        private ComboBox comboBoxConfigureSpeedControlleMode;
-        private NumericUpDown numericUpDownConfigureBoostIOut;
-        private ComboBox comboBoxConfigureDigitalInput4IOM;
-        private ComboBox comboBoxConfigureDigitalInput3IOM;
-        private NumericUpDown numericUpDownConfigureThermistorThreshhold;
-        private ComboBox comboBoxConfigureIOM_Option2;
-        private ComboBox comboBoxConfigureIOM_Option1;
-        private ComboBox comboBoxConfigureDigitalOutput1;
-        private ComboBox comboBoxConfigureDigitalInput2;
-        private ComboBox comboBoxConfigureDigitalInput1;
-        private RadioButton radioButtonConfigure3PhasePowersupplyEnabled;
-        private RadioButton radioButtonConfigureInversAnalogControlEnabled;
-        private GroupBox groupBoxConfigureBasicHWSettings;
-        private NumericUpDown numericUpDownConfigureExpSet;
-        private NumericUpDown numericUpDownConfigureFreqUMax;
-        private NumericUpDown numericUpDownConfigureUMinHz;
-        private NumericUpDown numericUpDownConfigureMaxIOut;
-        private NumericUpDown numericUpDownConfigureDriveType;
-        private Button buttonConfigureSetDriveType;
-        private Button buttonConfigureFanVariantSave;
-        private Button buttonConfigureMotorVariantSave;
-        private Button buttonConfigureFanVariantDeleteAll;
-        private Button buttonConfigureMotorVariantDeleteAll;
-        private Button buttonConfigureFanVariantDelete;
-        private Button buttonConfigureMotorVariantDelete;
-        private Label labelConfigureFanVariant;
-        private Label labelConfigureMotorVariant;
-        private NumericUpDown numericUpDownConfigureRampTimeDown;
-        private NumericUpDown numericUpDownConfigureRampTimeUp;
-        private NumericUpDown numericUpDownConfigureRPMMax;
-        private NumericUpDown numericUpDownConfigureRPMMin;
-        private ComboBox comboBoxConfigureSwitchFrequency;
-        private ComboBox comboBoxConfigureMotorVariant;
-        private ComboBox comboBoxConfigureFanVariant;
-        private TabPage tabPageConfigure;
-        private TabControl tabControlMain;
-        private NumericUpDown numericUpDownWindmillingTime;
-
-        private Coils_t coilsBits;
-        private HoldingRegister_t holdingRegister;
-
         private void tabPageConfigurePopultate(Version_t ver)
         {
             // Init Drop Downs
@@ -164,7 +98,7 @@ namespace MCV_PC_Tool
             }
             if (ver < 210)
             {
-                SpeedControlSource.Remove(Coils_t.SpeedControlSource_t.ExternalPWM);
+                SpeedControlSource.Remove(Coils_t.SpeedControlSource_t.Auto);
             }
             if (ver < 400)
             {
@@ -247,7 +181,7 @@ namespace MCV_PC_Tool
                     this.comboBoxConfigureMotorVariant.Hide();
                 }
 
-                if (AccessLevel == AccessLevel_t.Customer)
+                if (AccessLevel == AccessLevel_t.User)
                 {
                     numericUpDownConfigureDriveType.Enabled = false;
                     buttonConfigureSetDriveType.Enabled = false;
@@ -270,29 +204,29 @@ namespace MCV_PC_Tool
 
             if (this.numericUpDownConfigureRampTimeDown.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.Ramp_Time_Down] = (ushort)this.numericUpDownConfigureRampTimeDown.Value;
+                this.holdingRegister[HoldingRegister.RampDownTime] = (ushort)this.numericUpDownConfigureRampTimeDown.Value;
             }
             else if (this.numericUpDownConfigureRampTimeUp.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.Ramp_Time_Up] = (ushort)this.numericUpDownConfigureRampTimeUp.Value;
+                this.holdingRegister[HoldingRegister.RampUpTime] = (ushort)this.numericUpDownConfigureRampTimeUp.Value;
             }
             else if (this.numericUpDownConfigureRPMMax.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_Max] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureRPMMax);
+                this.holdingRegister[HoldingRegister.MaxRpm] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureRPMMax);
             }
             else if (this.numericUpDownConfigureRPMMin.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_min] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureRPMMin);
+                this.holdingRegister[HoldingRegister.MinRpm] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureRPMMin);
             }
             else if (this.comboBoxConfigureSwitchFrequency.Equals(sender))
             {
                 if (comboBoxConfigureSwitchFrequency.SelectedIndex >= 0)
                 {
-                    this.holdingRegister[HoldingRegister.SwitcheModeConfig] = (ushort)this.comboBoxConfigureSwitchFrequency.SelectedIndex;
+                    this.holdingRegister[HoldingRegister.SwitchMode] = (ushort)this.comboBoxConfigureSwitchFrequency.SelectedIndex;
                 }
                 else 
                 {
-                    this.holdingRegister[HoldingRegister.SwitcheModeConfig] = 0;
+                    this.holdingRegister[HoldingRegister.SwitchMode] = 0;
                 }
             }
             else if (this.comboBoxConfigureRotationDirection.Equals(sender))
@@ -305,71 +239,71 @@ namespace MCV_PC_Tool
             }
             else if (this.numericUpDownConfigureMaxIOut.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.Imax] = (ushort)(this.numericUpDownConfigureMaxIOut.Value * 1000);
+                this.holdingRegister[HoldingRegister.Max_I_Out] = (ushort)(this.numericUpDownConfigureMaxIOut.Value * 1000);
             }
             else if (this.numericUpDownConfigureBoostIOut.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.IStart] = (ushort)(this.numericUpDownConfigureBoostIOut.Value * 1000);
+                this.holdingRegister[HoldingRegister.BOOST_I_OUT] = (ushort)(this.numericUpDownConfigureBoostIOut.Value * 1000);
             }
             else if (this.numericUpDownConfigureUMinHz.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.Umin_Hz] = (ushort)this.numericUpDownConfigureUMinHz.Value;
+                this.holdingRegister[HoldingRegister.UminHz] = (ushort)this.numericUpDownConfigureUMinHz.Value;
             }
             else if (this.numericUpDownConfigureFreqUMax.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.Freq_Umax] = (ushort)(this.numericUpDownConfigureFreqUMax.Value * 100);
+                this.holdingRegister[HoldingRegister.FreqUmax] = (ushort)(this.numericUpDownConfigureFreqUMax.Value * 100);
             }
             else if (this.numericUpDownConfigureExpSet.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.CoefUoverF] = (ushort)this.numericUpDownConfigureExpSet.Value;
+                this.holdingRegister[HoldingRegister.ExpSet] = (ushort)this.numericUpDownConfigureExpSet.Value;
             }
             else if (this.numericUpDownConfigureDualSpeedMin.Equals(sender)) // Dual Speed
             {
-                holdingRegister[HoldingRegister.RPM_Value_1] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureDualSpeedMin);
+                holdingRegister[HoldingRegister.Jumping_Frequency_Low_1] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureDualSpeedMin);
             }
             // Jumping Frequency
             else if (this.numericUpDownConfigureJumpingFreq1Low.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_Value_1] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq1Low);
+                this.holdingRegister[HoldingRegister.Jumping_Frequency_Low_1] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq1Low);
             }
             else if (this.numericUpDownConfigureDualSpeedMax.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_Value_2] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureDualSpeedMax);
+                this.holdingRegister[HoldingRegister.Jumping_Frequency_High_1] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureDualSpeedMax);
             }
             else if (this.numericUpDownConfigureJumpingFreq1High.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_Value_2] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq1High);
+                this.holdingRegister[HoldingRegister.Jumping_Frequency_High_1] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq1High);
             }
             else if(this.numericUpDownConfigureJumpingFreq2Low.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_Value_3] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq2Low);
+                this.holdingRegister[HoldingRegister.Jumping_Frequency_Low_2] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq2Low);
             }
             else if (this.numericUpDownConfigureJumpingFreq2High.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_Value_4] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq2High);
+                this.holdingRegister[HoldingRegister.Jumping_Frequency_High_2] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq2High);
             }
             else if (this.numericUpDownConfigureJumpingFreq3Low.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_Value_5] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq3Low);
+                this.holdingRegister[HoldingRegister.Jumping_Frequency_Low_3] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq3Low);
             }
             else if (this.numericUpDownConfigureJumpingFreq3High.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.RPM_Value_6] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq3High);
+                this.holdingRegister[HoldingRegister.Jumping_Frequency_High_3] = getRegisterValue_fromRPMHZ(this.numericUpDownConfigureJumpingFreq3High);
             }
             /////////////////////////////
             //  One Bit Set config
             /////////////////////////////
             else if(this.radioButtonConfigureInversAnalogControlEnabled.Equals(sender))
             {
-                this.coilsBits[CoilBits.AnalogInInvert] = this.radioButtonConfigureInversAnalogControlEnabled.Checked;
+                this.coilsBits[CoilBits.INVERSE_ANALOG_SPEED_INPUT] = this.radioButtonConfigureInversAnalogControlEnabled.Checked;
             }
             else if (this.radioButtonConfigure3PhasePowersupplyEnabled.Equals(sender))
             {
-                this.coilsBits[CoilBits.ThreePHASesUSed] = this.radioButtonConfigure3PhasePowersupplyEnabled.Checked;
+                this.coilsBits[CoilBits.CONFIG_3x230V] = this.radioButtonConfigure3PhasePowersupplyEnabled.Checked;
             }
             else if (this.checkBoxConfigureVeryHighFrequency.Equals(sender))
             {
-                this.coilsBits[CoilBits.Very_High_Switching_Frequency] = this.checkBoxConfigureVeryHighFrequency.Checked;
+                this.coilsBits[CoilBits.VERY_HIGH_SWITCH_FREQUENCY] = this.checkBoxConfigureVeryHighFrequency.Checked;
             }
             else if (this.comboBoxConfigureAnalogStart.Equals(sender))
             {
@@ -425,15 +359,15 @@ namespace MCV_PC_Tool
             }
             else if(this.checkBoxConfigureAllowFieldWeakening.Equals(sender))
             {
-                    coilsBits[CoilBits.AllowFieldWeakening] = checkBoxConfigureAllowFieldWeakening.Checked;
+                    coilsBits[CoilBits.ALLOW_USING_FIELD_WEAKENING] = checkBoxConfigureAllowFieldWeakening.Checked;
             }
             else if (this.numericUpDownConfigureThermistorThreshhold.Equals(sender)) // NTC Temperature trigger level
             {
-                this.holdingRegister[HoldingRegister.Normal_Temp] = (ushort)this.numericUpDownConfigureThermistorThreshhold.Value;
+                this.holdingRegister[HoldingRegister.ThermistorThreshold] = (ushort)this.numericUpDownConfigureThermistorThreshhold.Value;
             }
             else if (this.numericUpDownWindmillingTime.Equals(sender))
             {
-                this.holdingRegister[HoldingRegister.WindmillingTime_s] = (ushort)this.numericUpDownWindmillingTime.Value;
+                this.holdingRegister[HoldingRegister.MaxWindmillingTime] = (ushort)this.numericUpDownWindmillingTime.Value;
             }
             else
             {
@@ -462,12 +396,12 @@ namespace MCV_PC_Tool
             if (comboBoxConfigureMotorVariant.Equals(sender))
             {
                 comboBoxConfigureMotorVariant.Text = value.ToString();
-                holdingRegister[HoldingRegister.userDefMotorVariant] = value;
+                holdingRegister[HoldingRegister.MotorCfg] = value;
             }
             else if(comboBoxConfigureFanVariant.Equals(sender))
             {
                 text = comboBoxConfigureFanVariant.Text = value.ToString();
-                holdingRegister[HoldingRegister.user_def_fan_variant] = value;
+                holdingRegister[HoldingRegister.FanConfig] = value;
             }
 
         }

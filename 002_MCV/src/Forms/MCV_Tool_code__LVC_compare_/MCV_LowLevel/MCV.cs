@@ -1451,7 +1451,7 @@ namespace LANNERIO.MCV
             if (coils.ProtocolAutodetect == 0)
             {
                 ModBusPortConfig lconfig = ModBusPortConfig.OJDefault;
-                if (coils[CoilBits.AUTO_DETECT_COMMUNICATION])
+                if (coils[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS])
                 {
                     if (holdReg[HoldingRegister.ModbusID] != 0)
                     {
@@ -2699,6 +2699,17 @@ namespace LANNERIO.MCV
             new MCVVersionInfo() { Version = (Version_t)400, CoilCount = 40, StatusBitCount = 41, HoldingRegisterCount = 68, InputRegisterCount = 61 }
         };
 
+        /// <summary>Software versions named by release, compared with the drive's Version_t</summary>
+        public struct MCV_Version_t
+        {
+            public static readonly MCV_Version_t v16_1_Minior = (Version_t)216;
+            public static readonly MCV_Version_t v17_0_Major = (Version_t)250;
+            public static readonly MCV_Version_t v17_3_Minor = (Version_t)400;
+            public Version_t Version;
+            public static implicit operator MCV_Version_t(Version_t version) { return new MCV_Version_t { Version = version }; }
+            public static implicit operator ushort(MCV_Version_t version) { return version.Version; }
+        }
+
         public Version_t CompatibleVersion { get; private set; }
 
         public Version_t ActualVersion { get; private set; }
@@ -2811,19 +2822,19 @@ namespace LANNERIO.MCV
             }
             return i;
         }
-        internal static ushort GetCoilCount(Version_t ver, ushort compatibleVersion = 0)
+        public static ushort GetCoilCount(Version_t ver, ushort compatibleVersion = 0)
         {
             return MCVVersionInfoMatix[GetIndexFromVersion(ver, compatibleVersion)].CoilCount;
         }
-        internal static ushort GetStateBitCount(Version_t ver, ushort compatibleVersion = 0)
+        public static ushort GetStateBitCount(Version_t ver, ushort compatibleVersion = 0)
         {
             return MCVVersionInfoMatix[GetIndexFromVersion(ver, compatibleVersion)].StatusBitCount;
         }
-        internal static ushort GetHoldingRegisterCount(Version_t ver, ushort compatibleVersion = 0)
+        public static ushort GetHoldingRegisterCount(Version_t ver, ushort compatibleVersion = 0)
         {
             return MCVVersionInfoMatix[GetIndexFromVersion(ver, compatibleVersion)].HoldingRegisterCount;
         }
-        internal static ushort GetInputRegisterCount(Version_t ver, ushort compatibleVersion = 0)
+        public static ushort GetInputRegisterCount(Version_t ver, ushort compatibleVersion = 0)
         {
             return MCVVersionInfoMatix[GetIndexFromVersion(ver, compatibleVersion)].InputRegisterCount;
         }

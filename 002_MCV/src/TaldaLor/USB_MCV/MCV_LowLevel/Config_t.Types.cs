@@ -26,6 +26,7 @@ namespace LANNERIO.MCV
             InfoText,
             MotorFanConfigVariant,
             UserConfigVariant,
+            Unknown,
         }
 
         /// <summary>Describe the config data for a unit.</summary>

@@ -1,16 +1,10 @@
 namespace MCV_PC_Tool
 {
     using MCV_PC_Tool.Properties;
-    using MCVLowLevel;
     using NPlot;
-    using LANNERIO.Controls;
     using LANNERIO.DataTypes;
     using LANNERIO.DV.Common;
-    using LANNERIO.Modbus;
     using LANNERIO.MCV;
-    using LANNERIO.MCV.Data;
-    using LANNERIO.MCV.DynamixControls;
-    using LANNERIO.TimeStampDataCollection;
     using System;
     using System.ComponentModel;
     using System.Configuration;
@@ -26,6 +20,17 @@ namespace MCV_PC_Tool
     /// </summary>
     public partial class MainForm : Form
     {
+        /// <summary>
+        /// Shows a status update of the device API in the status bar, through the worker's progress report.
+        /// </summary>
+        /// <param name="args">
+        /// The status update.
+        /// </param>
+        private void SetStatusInUi(LANNERIO.MCV.MCV.StatusUpdateEventArgs args)
+        {
+            backgroundWorkerGetVersion.ReportProgress(args.Prc, args);
+        }
+
         /// <summary>
         /// The background worker DoWork fires when a background job is about to run.
         /// </summary>
@@ -50,14 +55,14 @@ namespace MCV_PC_Tool
 
                 if ((this.buttonInfoUpdate.Equals(e.Argument)) || (this.tabPageInfo.Equals(e.Argument)))
                 {
-                    if (result.successful = mcv.GetInputRegister_OpenClose(ref this.inputRegister))
+                    if (result.successful = mcv.GetInputRegister_OpenClose(out this.inputRegister))
                     {
-                        result.successful = mcv.GetStatusBits_OpenClose(ref this.stateBits);
+                        result.successful = mcv.GetStatusBits_OpenClose(out this.stateBits);
                     }
 
                     if (result.successful && mcv.HasProductID)
                     {
-                        result.successful = mcv.GetProductId_OpenClose(ref this.productID);
+                        result.successful = mcv.GetProductId_OpenClose(out this.productID);
                     }
                 }
                 else if (this.buttonInfoProductIdSet.Equals(e.Argument))
@@ -70,33 +75,33 @@ namespace MCV_PC_Tool
                 }
                 else if ((this.tabPageConfigure.Equals(e.Argument)) || this.buttonConfigureGet.Equals(e.Argument))
                 {
-                    if (result.successful = mcv.GetHoldingRegister_OpenClose(ref this.holdingRegister))
+                    if (result.successful = mcv.GetHoldingRegister_OpenClose(out this.holdingRegister))
                     {
-                        result.successful = mcv.GetCoilsBits_OpenClose(ref this.coilsBits);
+                        result.successful = mcv.GetCoilsBits_OpenClose(out this.coilsBits);
                     }
 
                     if (result.successful)
                     {
-                        result.successful = mcv.GetInputRegister_OpenClose(ref this.inputRegister);
+                        result.successful = mcv.GetInputRegister_OpenClose(out this.inputRegister);
                     }
 
                     if (result.successful)
                     {
-                        result.successful = mcv.GetMotorConfigList_OpenClose(ref this.motorVarianter);
+                        result.successful = mcv.GetMotorConfigList_OpenClose(out this.motorVarianter);
                     }
 
                     if (result.successful)
                     {
-                        result.successful = mcv.GetFanConfigList_OpenClose(ref this.fanVarianter);
+                        result.successful = mcv.GetFanConfigList_OpenClose(out this.fanVarianter);
                     }
                 }
                 else if (this.buttonConfigureMotorVariantDelete.Equals(e.Argument))
                 {
-                    result.successful = mcv.DeleteMotorConfig_OpenClose(this.holdingRegister[HoldingRegister.Motor_Config_Var]);
+                    result.successful = mcv.DeleteMotorConfig_OpenClose(this.holdingRegister[HoldingRegister.MotorCfg]);
                 }
                 else if (this.buttonConfigureFanVariantDelete.Equals(e.Argument))
                 {
-                    result.successful = mcv.DeleteFanConfig_OpenClose(this.holdingRegister[HoldingRegister.Fan_Config_Var]);
+                    result.successful = mcv.DeleteFanConfig_OpenClose(this.holdingRegister[HoldingRegister.FanConfig]);
                 }
                 else if (this.buttonConfigureMotorVariantDeleteAll.Equals(e.Argument))
                 {
@@ -115,7 +120,7 @@ namespace MCV_PC_Tool
                     if (this.holdingRegister[HoldingRegister.Drive_Type] != this.numericUpDownConfigureDriveType.Value)
                     {
                         this.holdingRegister[HoldingRegister.Drive_Type] = (ushort)this.numericUpDownConfigureDriveType.Value;
-                        this.log.DebugFormat("holdingRegister[HoldingRegister.Drive_Type] != numericUpDownConfigureDriveType.Value");
+                        log.DebugFormat("holdingRegister[HoldingRegister.Drive_Type] != numericUpDownConfigureDriveType.Value");
                     }
 
                     result.successful = mcv.SetDriveType_OpenClose(this.holdingRegister[HoldingRegister.Drive_Type]);
@@ -140,14 +145,14 @@ namespace MCV_PC_Tool
                 {
                     byte[] data;
                     result.successful = mcv.GetMotorConfig_OpenClose(out data);
-                    this.ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.Motor));
+                    this.ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.MotorConfig));
                     result.data = data;
                 }
                 else if (this.buttonConfigureFanVariantSave.Equals(e.Argument) || this.buttonMotorFanConfigGetFanConfig.Equals(e.Argument))
                 {
                     byte[] data;
                     result.successful = mcv.GetFanConfig_OpenClose(out data);
-                    this.ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.Fan));
+                    this.ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.FanConfig));
                     result.data = data;
                 }
                 else if (this.buttonMotorFanConfigGetGridConfig.Equals(e.Argument))
@@ -163,12 +168,12 @@ namespace MCV_PC_Tool
                     result.successful = mcv.WaitForUnsafedUDFGetCleared_OpenClose();
                     if (result.successful)
                     {
-                        result.successful = mcv.GetAOC_Version_OpenClose(ref AOCVersion);
+                        result.successful = mcv.GetAOC_Version_OpenClose(out AOCVersion);
                     }
 
                     if (result.successful)
                     {
-                        result.successful = mcv.GetUserConfig_OpenClose(ref data);
+                        result.successful = mcv.GetUserConfig_OpenClose(out data);
                     }
 
                     result.data = data;
@@ -188,13 +193,13 @@ namespace MCV_PC_Tool
 
                     if (read[0])
                     {
-                        string path = this.GetConfigPath(data[0].Length, ConfigType_t.Motor);
+                        string path = this.GetConfigPath(data[0].Length, ConfigType_t.MotorConfig);
                         this.configConfigGeneratorMotor_PM = Config_t.LoadConfigDescription(path);
                     }
 
                     if (read[1])
                     {
-                        string path = this.GetConfigPath(data[1].Length, ConfigType_t.Fan);
+                        string path = this.GetConfigPath(data[1].Length, ConfigType_t.FanConfig);
                         this.configConfigGeneratorFan_PM = Config_t.LoadConfigDescription(path);
                     }
 
@@ -245,7 +250,7 @@ namespace MCV_PC_Tool
                             result.successful = mcv.SendConfigController_OpenClose(this.ControllerMotorFanUserConfig.Data);
                         }
                     }
-                    else if (this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.Motor)
+                    else if (this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig)
                     {
                         if (this.ControllerMotorFanUserConfig.GetData<ushort>("Motor Config Var", 1) == 0 || this.ControllerMotorFanUserConfig.GetData<ushort>("Motor Config Ver", 1) == 0)
                         {
@@ -259,7 +264,7 @@ namespace MCV_PC_Tool
                             mcv.SetMotorVariant_OpenClose(value);
                         }
                     }
-                    else if (this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.Fan)
+                    else if (this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.FanConfig)
                     {
                         if (this.ControllerMotorFanUserConfig.GetData<ushort>("Fan Config Var", 1) == 0 || this.ControllerMotorFanUserConfig.GetData<ushort>("Fan Config Ver", 1) == 0)
                         {
@@ -349,7 +354,7 @@ namespace MCV_PC_Tool
 
                     if (this.buttonSetupDeviceComSet.Equals(e.Argument))
                     {
-                        if (this.coilsBits.ProtocolAutodetect == Coils_t.ProtocolAutodetect_t.Disabled)
+                        if (this.coilsBits.ProtocolAutodetect == Coils_t.ProtocolAutodetect_t.None)
                         {
                             if (this.coilsBits.ActiveProtocol == Coils_t.Protocol_t.BACnet)
                             {
@@ -359,9 +364,9 @@ namespace MCV_PC_Tool
                                 }
                             }
 
-                            if (this.coilsBits.ActiveProtocol == Coils_t.Protocol_t.ModBus && this.holdingRegister[HoldingRegister.SlaveModBusId] != 0)
+                            if (this.coilsBits.ActiveProtocol == Coils_t.Protocol_t.ModbusOJ && this.holdingRegister[HoldingRegister.ModbusID] != 0)
                             {
-                                MessageBox.Show(new Form { TopMost = true }, "Fixed Modbus is selcted. The Alternativ ModbusId [" + this.holdingRegister[HoldingRegister.SlaveModBusId].ToString() + "] is used in combination with LANNERIO Default comport settings");
+                                MessageBox.Show(new Form { TopMost = true }, "Fixed Modbus is selcted. The Alternativ ModbusId [" + this.holdingRegister[HoldingRegister.ModbusID].ToString() + "] is used in combination with LANNERIO Default comport settings");
                             }
                         }
 
@@ -373,12 +378,12 @@ namespace MCV_PC_Tool
 
                     if (result.successful)
                     {
-                        result.successful = mcv.GetHoldingRegister_OpenClose(ref this.holdingRegister);
+                        result.successful = mcv.GetHoldingRegister_OpenClose(out this.holdingRegister);
                     }
 
                     if (result.successful)
                     {
-                        result.successful = mcv.GetCoilsBits_OpenClose(ref this.coilsBits);
+                        result.successful = mcv.GetCoilsBits_OpenClose(out this.coilsBits);
                     }
                 }
                 else if (this.buttonLogClear.Equals(e.Argument))
@@ -395,25 +400,25 @@ namespace MCV_PC_Tool
                 }
                 else if (this.buttonLogGet.Equals(e.Argument))
                 {
-                    result.successful = mcv.GetLog_OpenClose(ref this.logData);
+                    result.successful = mcv.GetLog_OpenClose(out this.logData);
 
                     if (result.successful)
                     {
-                        result.successful = mcv.GetInputRegister_OpenClose(ref this.inputRegister);
+                        result.successful = mcv.GetInputRegister_OpenClose(out this.inputRegister);
                     }
                 }
                 else if (this.buttonGetEventLog.Equals(e.Argument))
                 {
-                    result.successful = mcv.GetEventLog_OpenClose(ref this.logDataEvent);
+                    result.successful = mcv.GetEventLog_OpenClose(out this.logDataEvent);
 
                     if (result.successful)
                     {
-                        result.successful = mcv.GetVibrationLog_OpenClose(ref this.logDataVibration);
+                        result.successful = mcv.GetVibrationLog_OpenClose(out this.logDataVibration);
                     }
                 }
                 else if (this.buttonGetExtAlarm.Equals(e.Argument))
                 {
-                    result.successful = mcv.GetExtAlarmLog_OpenClose(ref this.logDataExtAlarm);
+                    result.successful = mcv.GetExtAlarmLog_OpenClose(out this.logDataExtAlarm);
                     textBoxMotorFanConfigFileName.Text = string.Empty;
                     try
                     {
@@ -458,7 +463,7 @@ namespace MCV_PC_Tool
                 {
                     try
                     {
-                        mcv.GetInputRegister_OpenClose(ref this.inputRegister);
+                        mcv.GetInputRegister_OpenClose(out this.inputRegister);
                         if (this.inputRegister.AOC_BootVersion == 0 && this.inputRegister.MOC_BootVersion == 0)
                         {
                             log.Debug("Invalid MOC and AOC bootversion detected!!");
@@ -599,7 +604,7 @@ namespace MCV_PC_Tool
                             ControllerConfigVariant fileControllerConfigVariant = udf.GetData<ControllerConfigVariant>("CT Config Var", 1);
 
                             bool askIfContinue = false;
-                            if (mcv.GetControllerConfigVariant_OpenClose(ref controllerConfigVariant))
+                            if (mcv.GetControllerConfigVariant_OpenClose(out controllerConfigVariant))
                             {
                                 if (controllerConfigVariant != fileControllerConfigVariant)
                                 {
@@ -624,7 +629,7 @@ namespace MCV_PC_Tool
                         else if (this.buttonFirmwareMotorDownload.Equals(e.Argument))
                         {
                             byte[] data = Config_t.LoadConfig(this.textBoxFirmwareMotorFile.Text);
-                            Config_t electricity = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.Motor));
+                            Config_t electricity = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.MotorConfig));
                             electricity.Data = data;
                             result.successful = mcv.SendConfigMotor_OpenClose(new string[] { this.textBoxFirmwareMotorFile.Text });
                             ushort value = electricity.GetData<ushort>("Motor Config Var", 1);
@@ -633,7 +638,7 @@ namespace MCV_PC_Tool
                         else if (this.buttonFirmwareFanDownload.Equals(e.Argument))
                         {
                             byte[] data = Config_t.LoadConfig(this.textBoxFirmwareFanFile.Text);
-                            Config_t dynamics = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.Fan));
+                            Config_t dynamics = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.FanConfig));
                             dynamics.Data = data;
                             result.successful = mcv.SendConfigFan_OpenClose(new string[] { this.textBoxFirmwareFanFile.Text });
                             ushort value = dynamics.GetData<ushort>("Fan Config Var", 1);
@@ -670,25 +675,25 @@ namespace MCV_PC_Tool
                             MessageBox.Show(ee.Message);
                         }
 
-                        this.log.Debug(ee);
+                        log.Debug(ee);
                     }
                 }
                 else if (this.tabPageFirmware_Config.Equals(e.Argument) || this.buttonFirmwareUpdate.Equals(e.Argument))
                 {
                     // Name Plate
-                    if (result.successful = mcv.GetInputRegister_OpenClose(ref this.inputRegister))
+                    if (result.successful = mcv.GetInputRegister_OpenClose(out this.inputRegister))
                     {
-                        result.successful = mcv.GetStatusBits_OpenClose(ref this.stateBits);
+                        result.successful = mcv.GetStatusBits_OpenClose(out this.stateBits);
                     }
 
                     if (result.successful && LANNERIO.MCV.MCV.GetHasProductID(mcv.CompatibleVersion))
                     {
-                        result.successful = mcv.GetProductId_OpenClose(ref this.productID);
+                        result.successful = mcv.GetProductId_OpenClose(out this.productID);
                     }
                 }
                 else
                 {
-                    this.ReportUnknownSenderError(e.Argument);
+                    ReportUnknownSenderError(e.Argument);
                 }
 
                 result.sender = e.Argument;
@@ -697,7 +702,7 @@ namespace MCV_PC_Tool
             }
             catch (Exception ee2)
             {
-                this.log.Error(ee2);
+                log.Error(ee2);
             }
         }
 

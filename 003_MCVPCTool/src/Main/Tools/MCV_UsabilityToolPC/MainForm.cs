@@ -11,6 +11,18 @@ namespace MCV_PC_Tool
     public partial class MainForm:Form
 	{
         #region Dialog box helper functions
+        [Flags]
+        private enum FileDialogSettings
+        {
+            None = 0,
+            FileMustExist = 1,
+        }
+
+        private static class ControllerVersion
+        {
+            public static readonly Version_t Controller_2_19 = 219;
+        }
+
         /// <summary>
         /// Check if "filter" is correct, otherwise files with any file type will be loaded.
         /// </summary>
@@ -32,6 +44,11 @@ namespace MCV_PC_Tool
                 filename = filenames[0];
             }
             return ret;
+        }
+
+        private bool ShowOpenDialog(string filter, string preSelectedFile, out string filename, FileDialogSettings settings)
+        {
+            return ShowOpenDialog(filter, preSelectedFile, out filename) && (!settings.HasFlag(FileDialogSettings.FileMustExist) || File.Exists(filename));
         }
 
         private bool OpenOpenDialog(string filter, string preSelectedFile, bool multiSelect, out string[] filename, int preSelectedFilterIndex = (int)0)
@@ -98,7 +115,7 @@ namespace MCV_PC_Tool
 
             if (SoftwareStruct.TryParse(fileName, out SoftwareStruct softwareStruct))
             {
-                if ((AccessLevel >= MainForm.AccessLevel_t.Internal) && (softwareStruct.MCU == MCU.AOC))
+                if ((AccessLevel >= MainForm.AccessLevel_t.OJINTERN) && (softwareStruct.MCU == MCU.AOC))
                 {
                     /// In case of the Internal access level firmware can be programmed without HW check
                     return true;
@@ -106,9 +123,9 @@ namespace MCV_PC_Tool
 
                 if (softwareStruct.MCU == MCU.AOC)
                 {
-                    if ((softwareStruct.ProductNumber == ProductNumber.EVO) ||
-                        (softwareStruct.ProductNumber == ProductNumber.GRID_GHREEN) ||
-                        (softwareStruct.ProductNumber == ProductNumber.GRID_FUJI))
+                    if ((softwareStruct.ProductNumber == ProductNumbers.EVO) ||
+                        (softwareStruct.ProductNumber == ProductNumbers.GRID_GHREEN) ||
+                        (softwareStruct.ProductNumber == ProductNumbers.GRID_FUJI))
                     {
                         /// We check that attached HW is the same as the one that the new firmware is build for
                         /// in case of AOC, Grid HW is one and more routines are compatible
@@ -130,7 +147,7 @@ namespace MCV_PC_Tool
 
             if (SoftwareStruct.TryParse(fileName, out SoftwareStruct softwareStruct))
             {
-                if ((AccessLevel >= MainForm.AccessLevel_t.Internal) && (softwareStruct.MCU == MCU.MOC))
+                if ((AccessLevel >= MainForm.AccessLevel_t.OJINTERN) && (softwareStruct.MCU == MCU.MOC))
                 {
                     /// In case of the Internal access level firmware can be programmed without HW check
                     log.Info("ValidMOCFirmware: Internal access detected, so hardware check will not be done!!");
@@ -139,9 +156,9 @@ namespace MCV_PC_Tool
 
                 if (softwareStruct.MCU == MCU.MOC)
                 {
-                    if ((softwareStruct.ProductNumber == ProductNumber.EVO) ||
-                        (softwareStruct.ProductNumber == ProductNumber.GRID_GHREEN) ||
-                        (softwareStruct.ProductNumber == ProductNumber.GRID_FUJI))
+                    if ((softwareStruct.ProductNumber == ProductNumbers.EVO) ||
+                        (softwareStruct.ProductNumber == ProductNumbers.GRID_GHREEN) ||
+                        (softwareStruct.ProductNumber == ProductNumbers.GRID_FUJI))
                     {
                         /// We check that attached HW is the same as the one that the new firmware is build for
                         /// in case of MOC, Grid HW is one and more routines are compatible
@@ -171,7 +188,7 @@ namespace MCV_PC_Tool
             if (SoftwareStruct.TryParse(fileName, out SoftwareStruct softwareStruct))
             {
                 //Special treatment in case of the access level internal
-                if ((AccessLevel >= MainForm.AccessLevel_t.Internal) && (softwareStruct.MCU == MCU.GOC))
+                if ((AccessLevel >= MainForm.AccessLevel_t.OJINTERN) && (softwareStruct.MCU == MCU.GOC))
                 {
                     // In case of the Internal access level firmware can be programmed without HW check
                     log.Info("ValidGOCFirmware: Internal access detected, so hardware check will not be done!!");
@@ -179,7 +196,7 @@ namespace MCV_PC_Tool
                 }
 
                 //Only Grid can be updated since HW has no capability 
-                if ((softwareStruct.ProductNumber == ProductNumber.GRID_FUJI) && (softwareStruct.MCU == MCU.GOC))
+                if ((softwareStruct.ProductNumber == ProductNumbers.GRID_FUJI) && (softwareStruct.MCU == MCU.GOC))
                 {
                     returnValue = true;
                 }
@@ -195,7 +212,7 @@ namespace MCV_PC_Tool
             {
                 /// As of now we do not do any processing checks, if it is valid file
                 /// we program it to HMI
-                if (softwareStruct.ProductNumber == ProductNumber.EVO_HMI)
+                if (softwareStruct.ProductNumber == ProductNumbers.EVO_HMI)
                 {
                     return true;
                 }
@@ -380,7 +397,7 @@ namespace MCV_PC_Tool
         {
             bool firmwareLocked = false;
 
-            bool err = mcv.ReadFirmwareLock_OpenClose(ref firmwareLocked);
+            bool err = mcv.ReadFirmwareLock_OpenClose(out firmwareLocked);
             if (err && firmwareLocked)
             {
                 MessageBox.Show("Firmware is locked");
@@ -394,9 +411,9 @@ namespace MCV_PC_Tool
             bool err = false;
 
             // Read and clear the firmware lock before the update.
-            if ((AccessLevel >= MainForm.AccessLevel_t.Internal) && (inputRegister.Version >= ControllerVersion.Controller_2_19))
+            if ((AccessLevel >= MainForm.AccessLevel_t.OJINTERN) && (inputRegister.Version >= ControllerVersion.Controller_2_19))
             {
-                err = mcv.ReadAndClearFirmwareLocked_OpenClose(ref fwLocked);
+                err = mcv.ReadAndClearFirmwareLocked_OpenClose(out fwLocked);
             }
 
             switch (mcu)
@@ -430,7 +447,7 @@ namespace MCV_PC_Tool
         {
             bool mocInBootloader = false;
 
-            if (mcv.CheckIfMOCInBootloader_OpenClose(ref mocInBootloader) && mocInBootloader)
+            if (mcv.CheckIfMOCInBootloader_OpenClose(out mocInBootloader) && mocInBootloader)
             {
                 MessageBox.Show("MOC is in Bootloader!\nFirst reprogram MOC, then GOC firmware.");
             }

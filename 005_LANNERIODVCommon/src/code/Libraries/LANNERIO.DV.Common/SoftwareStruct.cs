@@ -533,6 +533,10 @@ namespace LANNERIO.DV.Common
         GridConfig = 6,
         CompressorConfig = 7,
         KeyPadSWUpdateConfig = 8,
+        MotorConfig_ACAsync = 9,
+        User2 = 10,
+        Reserved = 11,
+        Invalid = 12,
     }
 
     public class SoftwareStruct : System.IComparable

@@ -1487,7 +1487,8 @@ namespace LANNERIO.ModBus
             serialPort.BaudRate = modBusPortConfig.BaudRate;
             serialPort.ReadTimeout = ReadTimeout;
             serialPort.WriteTimeout = modBusPortConfig.WriteTimeout;
-            serialPort.DiscardNull = modBusPortConfig.DiscardNull;
+            if (modBusPortConfig.DiscardNull)
+                serialPort.DiscardNull = true;
             serialPort.DataBits = modBusPortConfig.DataBits;
 
             int tries = 10;

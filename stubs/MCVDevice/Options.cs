@@ -1,0 +1,208 @@
+// Part of the stand-in for the MCV controller (a device that can't be had here),
+// used by tests and by hand through socat.
+// Command-line arguments: everything the stand-in reports that the tool did not send
+// comes from here (or from the defaults below).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using LANNERIO.MCV;
+using LANNERIO.ModBus;
+
+namespace MCVDevice
+{
+    internal sealed class Options
+    {
+        public const string Usage =
+@"MCVDevice - stand-in for the MCV controller: Modbus RTU on stdin/stdout.
+Typical use: socat pty,raw,echo=0,link=/dev/ttyUSB90 EXEC:""mono MCVDevice.exe --version 400 --port /dev/ttyUSB90""
+
+  --version N          AOC software version the stand-in is (map sizes, input AOC_SW_VERSION)  [400]
+  --id N               Modbus ID (holding ModbusID), 1..247                                  [54]
+  --port PATH          tty whose termios (baud/parity/stop bits) must match the active
+                       communication settings before a frame is answered                    [none: answer always]
+  --moc-version N      input MOC_SW_VERSION                                                   [400]
+  --aoc-boot N         input AOC_BOOT_VERSION                                                 [250]
+  --moc-boot N         input MOC_BOOT_VERSION                                                 [250]
+  --product N          input AOC_SW_VARIANT (Product_ID, 66 = 'B')                            [66]
+  --drive-type N       holding Drive_Type (input DRIVE_TYPE mirrors it); 0 = PM motor         [0]
+  --supply-voltage N   input VOLTAGE_IN in V                                                  [230]
+  --min-rpm N          holding MinRpm (Hz*100 for an AC open loop drive type)                 [300, Hz: 1000]
+  --max-rpm N          holding MaxRpm                                                         [3000, Hz: 5000]
+  --ramp-up N          holding RampUpTime, seconds for 0..100 %                               [10]
+  --ramp-down N        holding RampDownTime, seconds for 100..0 %                             [10]
+  --rated-power N      power in W at MaxRpm (operation model)                                 [1000]
+  --alarms a,b,...     state bits raised at start (cleared by coil RESET_ALARM); also a+b or
+                       repeated --alarms (socat EXEC splits at ',' and ':' unless escaped \, \:)  [none]
+  --clock N            drive clock at start, seconds since 2000-01-01 (local time)            [0 with bit 31 set = RTC not set]
+  --run-minutes N      operating time at start (DRIFT_DAYS/DRIFT_MIN)                         [0]
+  --energy-wh N        total energy at start (TOTAL_POWER_CONSUMPTION_*)                      [0]
+  --pid-password N     password for the product ID write (0x1000 and 8211 must hold it)      [4660]
+  --product-id W/ORDER/SERIAL/Y/NAME   product ID at start (week, order no, batch serial,
+                       year, name; ':' works too outside socat); the tool's ProductID layout  [all registers 0]
+  --baud N             alternate settings: holding BaudRate (9600/19200/38400/115200/57600)
+  --parity none|odd|even   alternate settings: holding Parity
+  --stop-bits 1|2      alternate settings: holding StopBits
+                       (any of --baud/--parity/--stop-bits also sets coil USE_ALTERNATE_COMMUNICATION_SETTINGS)
+  --autodetect         set coil AUTO_DETECT_COMMUNICATION (answer on default and alternate settings)
+  --verbose            log frames and decisions to stderr
+  --help               this text (on stderr)";
+
+        public ushort Version = 400;
+        public byte Id = 54;
+        public string Port;
+        public bool Verbose;
+        public bool Help;
+        public ushort MocVersion = 400;
+        public ushort AocBoot = 250;
+        public ushort MocBoot = 250;
+        public ushort Product = 66;
+        public ushort DriveType = 0;
+        public ushort SupplyVoltage = 230;
+        public ushort? MinRpm;
+        public ushort? MaxRpm;
+        public ushort RampUp = 10;
+        public ushort RampDown = 10;
+        public ushort RatedPower = 1000;
+        public readonly List<int> Alarms = new List<int>();
+        public uint? Clock;
+        public uint RunMinutes;
+        public double EnergyWh;
+        public ushort PidPassword = 4660;
+        public ushort[] ProductId;
+        public int? BaudIndex;
+        public ushort? Parity;
+        public ushort? StopBits;
+        public bool AutoDetect;
+
+        public static Options Parse(string[] args)
+        {
+            var o = new Options();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string name = args[i];
+                string value = null;
+                int eq = name.IndexOf('=');
+                if (name.StartsWith("--", StringComparison.Ordinal) && eq > 0)
+                {
+                    value = name.Substring(eq + 1);
+                    name = name.Substring(0, eq);
+                }
+                Func<string> next = () =>
+                {
+                    if (value != null) return value;
+                    if (i + 1 >= args.Length) throw new ArgumentException("missing value for " + name);
+                    return args[++i];
+                };
+                switch (name)
+                {
+                    case "--version": o.Version = U16(next(), name); break;
+                    case "--id":
+                        {
+                            ushort id = U16(next(), name);
+                            if (id < 1 || id > 247) throw new ArgumentException("--id must be 1..247");
+                            o.Id = (byte)id;
+                            break;
+                        }
+                    case "--port": o.Port = next(); break;
+                    case "--moc-version": o.MocVersion = U16(next(), name); break;
+                    case "--aoc-boot": o.AocBoot = U16(next(), name); break;
+                    case "--moc-boot": o.MocBoot = U16(next(), name); break;
+                    case "--product": o.Product = U16(next(), name); break;
+                    case "--drive-type": o.DriveType = U16(next(), name); break;
+                    case "--supply-voltage": o.SupplyVoltage = U16(next(), name); break;
+                    case "--min-rpm": o.MinRpm = U16(next(), name); break;
+                    case "--max-rpm": o.MaxRpm = U16(next(), name); break;
+                    case "--ramp-up": o.RampUp = U16(next(), name); break;
+                    case "--ramp-down": o.RampDown = U16(next(), name); break;
+                    case "--rated-power": o.RatedPower = U16(next(), name); break;
+                    case "--alarms":
+                        foreach (var part in next().Split(new[] { ',', '+' }, StringSplitOptions.RemoveEmptyEntries))
+                            o.Alarms.Add(U16(part.Trim(), name));
+                        break;
+                    case "--clock":
+                        {
+                            uint c = U32(next(), name);
+                            if ((c & 0x80000000u) != 0) throw new ArgumentException("--clock must be below 2^31");
+                            o.Clock = c;
+                            break;
+                        }
+                    case "--run-minutes": o.RunMinutes = U32(next(), name); break;
+                    case "--energy-wh": o.EnergyWh = U32(next(), name); break;
+                    case "--pid-password": o.PidPassword = U16(next(), name); break;
+                    case "--product-id": o.ProductId = ParseProductId(next()); break;
+                    case "--baud":
+                        {
+                            int baud = (int)U32(next(), name);
+                            int index = HoldingRegister_t.BaudRateToIndex(baud);
+                            if (index < 0) throw new ArgumentException("--baud must be one of " + string.Join("/", HoldingRegister_t.BaudRateList()));
+                            o.BaudIndex = index;
+                            break;
+                        }
+                    case "--parity":
+                        switch (next().ToLowerInvariant())
+                        {
+                            case "none": case "n": case "0": o.Parity = 0; break;
+                            case "odd": case "o": case "1": o.Parity = 1; break;
+                            case "even": case "e": case "2": o.Parity = 2; break;
+                            default: throw new ArgumentException("--parity must be none, odd or even");
+                        }
+                        break;
+                    case "--stop-bits":
+                        {
+                            ushort s = U16(next(), name);
+                            if (s != 1 && s != 2) throw new ArgumentException("--stop-bits must be 1 or 2");
+                            o.StopBits = s;
+                            break;
+                        }
+                    case "--autodetect": o.AutoDetect = true; break;
+                    case "--verbose": o.Verbose = true; break;
+                    case "--help": case "-h": o.Help = true; break;
+                    default: throw new ArgumentException("unknown argument " + args[i]);
+                }
+            }
+            return o;
+        }
+
+        /// <summary>W/ORDER/SERIAL/Y/NAME (or with ':') -> the 19 registers, built by the tool's own ProductID.</summary>
+        private static ushort[] ParseProductId(string text)
+        {
+            char separator = text.IndexOf('/') >= 0 ? '/' : ':';
+            var parts = text.Split(new[] { separator }, 5);
+            if (parts.Length != 5)
+                throw new ArgumentException("--product-id must be WEEK/ORDER/SERIAL/YEAR/NAME");
+            try
+            {
+                var pid = new ProductID
+                {
+                    ProductionWeek = (byte)U16(parts[0], "--product-id week"),
+                    ProductionOrderNumber = (int)U32(parts[1], "--product-id order"),
+                    SerialNumberOfBatch = U16(parts[2], "--product-id serial"),
+                    ProductionYear = (byte)U16(parts[3], "--product-id year"),
+                    ProductName = parts[4],
+                };
+                return pid.GetModbusRegisters();
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                throw new ArgumentException("--product-id out of range (week 1..53, year 0..99, order < 10^8, name <= 28 chars)");
+            }
+        }
+
+        private static ushort U16(string s, string name)
+        {
+            uint v = U32(s, name);
+            if (v > ushort.MaxValue) throw new ArgumentException(name + ": value too large: " + s);
+            return (ushort)v;
+        }
+
+        private static uint U32(string s, string name)
+        {
+            uint v;
+            bool ok = s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                ? uint.TryParse(s.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out v)
+                : uint.TryParse(s, NumberStyles.None, CultureInfo.InvariantCulture, out v);
+            if (!ok) throw new ArgumentException(name + ": not a number: " + s);
+            return v;
+        }
+    }
+}
