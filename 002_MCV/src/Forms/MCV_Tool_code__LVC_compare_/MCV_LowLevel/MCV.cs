@@ -2455,12 +2455,15 @@ namespace LANNERIO.MCV
             OnStatusUpdate("starting search....");
             foreach (int baudrate in lscan.Baudrates)
             {
+                if (found) break;
                 scanPort.BaudRate = baudrate;
                 foreach (Parity parity in lscan.Parities)
                 {
+                    if (found) break;
                     scanPort.Parity = parity;
                     foreach (StopBits stopBits in lscan.StopBits)
                     {
+                        if (found) break;
                         scanPort.StopBits = stopBits;
                         scanPort.ClearBuffer();
                         try

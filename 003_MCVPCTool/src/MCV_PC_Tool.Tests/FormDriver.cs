@@ -1,0 +1,124 @@
+using System;
+using System.ComponentModel;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using LANNERIO.MCV;
+using NUnit.Framework;
+
+namespace MCV_PC_Tool_Test
+{
+  /// <summary>Drives MainForm the way a user does: shows it, selects tabs, clicks, answers dialogs and waits for the workers.</summary>
+  public sealed class FormDriver : IDisposable
+  {
+    public readonly MCV_PC_Tool.MainForm Form;
+    readonly System.Windows.Forms.Timer dialogTimer = new System.Windows.Forms.Timer { Interval = 100 };
+    public readonly Queue<string> Answers = new Queue<string>();
+    public readonly List<string> Messages = new List<string>();
+
+    /// <summary>Starts the program with the tool config naming the port (as LoadConfig reads it).</summary>
+    public FormDriver(string port = "/dev/ttyUSB0", byte modbusId = 54)
+    {
+      var config = MCV_Tool_Config_t.GetDefault();
+      config.Port.ComPort = port;
+      config.Port.ModBusID = modbusId;
+      Directory.CreateDirectory("Config");
+      MCV_Tool_Config_t.SaveConfig("Config/ToolConfig.xml", config);
+      Form = new MCV_PC_Tool.MainForm();
+      dialogTimer.Tick += AnswerDialogs;
+      dialogTimer.Start();
+      Form.Show();
+      Pump(300);
+    }
+
+    public T Get<T>(string name) where T : Control
+    {
+      return (T)Form.Controls.Find(name, true).Single();
+    }
+
+    public T Field<T>(string name)
+    {
+      return (T)typeof(MCV_PC_Tool.MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+    }
+
+    public string Status { get { return Form.Controls.OfType<StatusStrip>().Single().Items["toolStripStatusLabelStatus"].Text; } }
+
+    public void Tab(string name)
+    {
+      var page = Get<TabPage>(name);
+      ((TabControl)page.Parent).SelectedTab = page;
+      Pump(200);
+      WaitIdle();
+    }
+
+    /// <summary>Clicks a button and waits until the device worker it starts has finished (and its follow-ups).</summary>
+    public void Click(string button, int timeoutMs = 60000)
+    {
+      var page = Get<Button>(button).Parent;
+      while (!(page is TabPage))
+        page = page.Parent;
+      if (((TabControl)page.Parent).SelectedTab != page)
+        Tab(page.Name);
+      Get<Button>(button).PerformClick();
+      WaitIdle(timeoutMs);
+    }
+
+    public void WaitIdle(int timeoutMs = 60000)
+    {
+      var workers = new[] { "backgroundWorkerGetVersion", "backgroundWorkerProgram" }.Select(Field<BackgroundWorker>).ToArray();
+      var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+      do
+      {
+        Pump(100);
+      } while ((workers.Any(w => w.IsBusy) || Answers.Count > 0 && Application.OpenForms.Count > 1) && DateTime.UtcNow < end);
+      Assert.IsFalse(workers.Any(w => w.IsBusy), "the device job did not finish");
+      Pump(300);
+    }
+
+    public void Pump(int milliseconds)
+    {
+      var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+      while (DateTime.UtcNow < end)
+      {
+        Application.DoEvents();
+        Thread.Sleep(10);
+      }
+    }
+
+    /// <summary>File dialogs get the next queued path, message boxes are noted and answered with the next queued button text (default OK).</summary>
+    void AnswerDialogs(object sender, EventArgs e)
+    {
+      foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Visible).ToArray())
+      {
+        var controls = All(dialog).ToList();
+        var fileName = controls.OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
+        var buttons = controls.OfType<Button>().Where(b => b.Visible).ToList();
+        if (fileName != null)
+        {
+          fileName.Text = Answers.Count > 0 ? Answers.Dequeue() : "";
+          buttons.First(b => b.Text.Contains("Open") || b.Text.Contains("Save")).PerformClick();
+        }
+        else if (buttons.Count > 0)
+        {
+          Messages.Add((string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) ?? dialog.Text);
+          var answer = Answers.Count > 0 && buttons.Any(b => b.Text.Replace("&", "") == Answers.Peek()) ? Answers.Dequeue() : "OK";
+          buttons.First(b => b.Text.Replace("&", "") == answer).PerformClick();
+        }
+      }
+    }
+
+    static IEnumerable<Control> All(Control c)
+    {
+      return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+    }
+
+    public void Dispose()
+    {
+      dialogTimer.Stop();
+      Form.Dispose();
+    }
+  }
+}
