@@ -29,24 +29,13 @@ namespace MCVDevice
             this.pidPassword = pidPassword;
         }
 
-        /// <summary>Whether a request at this ID is meant for the stand-in (0 = broadcast: carried out, not answered).</summary>
-        public bool IsAddressed(byte id)
-        {
-            return id == 0 || id == regs.ModbusId || boot.AnswersAt(id);
-        }
-
-        /// <summary>Carries out the request; the reply is left in reply (empty: none).</summary>
+        /// <summary>Carries out a request at the device's own ID (or broadcast); the reply is left in reply (empty: none).</summary>
         public void Handle(byte[] q, int length, Reply reply)
         {
             reply.Clear();
             op.Advance();
 
             byte id = q[0];
-            if (id != 0 && id != regs.ModbusId && boot.AnswersAt(id))
-            {
-                boot.HandleAtBootloaderId(q, length, reply);
-                return;
-            }
 
             switch ((MB_cmd)q[1])
             {
@@ -148,6 +137,14 @@ namespace MCVDevice
             if (address >= regs.Coils.Length) { reply.Exception(q[0], q[1], ModbusExceptionType.ILLEGAL_DATA_ADDRESS); return; }
             var code = CheckCoil(address, value != 0);
             if (code != Ok) { reply.Exception(q[0], q[1], code); return; }
+            if (address == (int)CoilBits.JUMP_TO_BOOTLOADER && value != 0)
+            {
+                // the AOC jumps at once and does not answer; MOC/GOC: the AOC answers
+                regs.Coils[address] = false;
+                if (boot.Jump())
+                    reply.Echo6(q);
+                return;
+            }
             bool latch = ApplyCoil(address, value != 0);
             reply.Echo6(q);
             if (latch) comm.Latch();   // taken over after the reply (the reply is computed already)
@@ -174,6 +171,8 @@ namespace MCVDevice
 
         private ModbusExceptionType CheckCoil(int coil, bool value)
         {
+            if (coil == (int)CoilBits.JUMP_TO_BOOTLOADER && value)
+                return boot.CheckJump();   // 04 while FIRMWARE_LOCKED, with a wrong password or location
             if (coil == (int)CoilBits.SET_MOC_TIME && value && regs.Password != Registers.TimeSetPassword)
             {
                 Log.Line("SET_MOC_TIME refused: password register holds 0x" + regs.Password.ToString("X4"));
@@ -205,8 +204,12 @@ namespace MCVDevice
                     regs.Coils[coil] = false;       // self-clearing
                     return false;
                 case CoilBits.JUMP_TO_BOOTLOADER:
+                    regs.Coils[coil] = false;       // self-clearing
+                    if (value) boot.Jump();
+                    return false;
+                case CoilBits.FIRE_MODE_ACTIVE:
+                    op.FireModeWritten(regs.Coils[coil], value);
                     regs.Coils[coil] = value;
-                    boot.OnJumpCoil(value);
                     return false;
                 default:
                     regs.Coils[coil] = value;

@@ -10,6 +10,51 @@ using LANNERIO.MCV;
 
 namespace MCVDevice
 {
+    /// <summary>What the operation model reports at one moment, in the units of the input registers.</summary>
+    internal struct OperationState
+    {
+        /// <summary>Model time, seconds since the stand-in started.</summary>
+        public double Time;
+        /// <summary>Drive clock: seconds since 2000-01-01, bit 31 set while the RTC was never set.</summary>
+        public uint Clock;
+        /// <summary>Operating time (DRIFT_DAYS/DRIFT_MIN) in whole minutes.</summary>
+        public uint RunMinutes;
+        /// <summary>INT_TEMPERATURE, 0.01 degC.</summary>
+        public short Temperature;
+        /// <summary>VOLTAGE_IN, V.</summary>
+        public ushort SupplyVoltage;
+        /// <summary>V_DC_Bus, V.</summary>
+        public ushort DcVoltage;
+        /// <summary>V_MotorRMS, V.</summary>
+        public ushort MotorVoltage;
+        /// <summary>I_OUT, mA.</summary>
+        public ushort Current;
+        /// <summary>I_DC_BUS, mA.</summary>
+        public ushort DcCurrent;
+        /// <summary>U_RIPPLE_BUS, V.</summary>
+        public ushort Ripple;
+        /// <summary>PRC_OUT, 0.01 %.</summary>
+        public ushort PrcOut;
+        /// <summary>RPM_OUT (Hz x 100 for AC open loop).</summary>
+        public ushort Rpm;
+        public bool Running;
+        /// <summary>Whether RPM_OUT is in Hz x 100 (drive type AC open loop).</summary>
+        public bool RpmInHz;
+    }
+
+    /// <summary>Who keeps a record of what happens in the operation model (the logs).</summary>
+    internal interface IOperationObserver
+    {
+        /// <summary>The model advanced by seconds; state is the state after the step.</summary>
+        void OnStep(double seconds, OperationState state);
+        /// <summary>An alarm state bit went from 0 to 1.</summary>
+        void OnAlarmRaised(int bit, OperationState state);
+        /// <summary>An alarm state bit raised before was cleared (RESET_ALARM, restart).</summary>
+        void OnAlarmCleared(int bit, OperationState state);
+        /// <summary>Coil FIRE_MODE_ACTIVE went from 0 to 1.</summary>
+        void OnFireMode(OperationState state);
+    }
+
     internal sealed class Operation
     {
         private const double StepSeconds = 0.1;          // model tick
@@ -30,6 +75,7 @@ namespace MCVDevice
         private double runSeconds;
         private double energyWh;
         private double power, current, dcCurrent, motorVoltage, rpm;
+        private bool isRunning;
 
         // clock: seconds since 2000-01-01, bit 31 set while the RTC was never set
         private uint clockBase;
@@ -37,10 +83,13 @@ namespace MCVDevice
         private bool clockValid;
 
         private readonly List<int> latchedAlarms = new List<int>();
+        private readonly List<KeyValuePair<double, int>> scheduledAlarms = new List<KeyValuePair<double, int>>();
+        private readonly IOperationObserver observer;
 
-        public Operation(Registers regs, Options o)
+        public Operation(Registers regs, Options o, IOperationObserver observer)
         {
             this.regs = regs;
+            this.observer = observer;
             supplyVoltage = o.SupplyVoltage;
             ratedPower = o.RatedPower;
             runSeconds = o.RunMinutes * 60.0;
@@ -52,6 +101,13 @@ namespace MCVDevice
             }
             foreach (int bit in o.Alarms)
                 RaiseAlarm(bit);
+            foreach (var at in o.AlarmsAt)
+            {
+                if (at.Key < 0 || at.Key >= regs.StateBits.Length)
+                    throw new ArgumentException("--alarm-at: state bit " + at.Key + " is beyond the state bit map of version " + regs.Version);
+                scheduledAlarms.Add(new KeyValuePair<double, int>(at.Value, at.Key));
+            }
+            scheduledAlarms.Sort((a, b) => a.Key.CompareTo(b.Key));
         }
 
         public double Now { get { return clock.Elapsed.TotalSeconds; } }
@@ -66,13 +122,54 @@ namespace MCVDevice
             {
                 Step(step);
                 modelTime += step;
+                AfterStep(step);
             }
             if (now > modelTime)
             {
-                Step(now - modelTime);
+                double h = now - modelTime;
+                Step(h);
                 modelTime = now;
+                AfterStep(h);
             }
             WriteInputs();
+        }
+
+        private void AfterStep(double h)
+        {
+            if (observer != null)
+                observer.OnStep(h, State);
+            while (scheduledAlarms.Count > 0 && scheduledAlarms[0].Key <= modelTime)
+            {
+                int bit = scheduledAlarms[0].Value;
+                scheduledAlarms.RemoveAt(0);
+                Log.Line("scheduled alarm: state bit " + bit + " at " + modelTime.ToString("0.0") + " s");
+                RaiseAlarm(bit);
+            }
+        }
+
+        /// <summary>The model's values now, rounded as the input registers show them.</summary>
+        public OperationState State
+        {
+            get
+            {
+                return new OperationState
+                {
+                    Time = modelTime,
+                    Clock = ClockAt(modelTime),
+                    RunMinutes = (uint)Math.Min(runSeconds / 60, uint.MaxValue),
+                    Temperature = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, Math.Round(temperature))),
+                    SupplyVoltage = Clamp(supplyVoltage),
+                    DcVoltage = Clamp(supplyVoltage * 1.41),
+                    MotorVoltage = Clamp(motorVoltage),
+                    Current = Clamp(current * 1000),
+                    DcCurrent = Clamp(dcCurrent * 1000),
+                    Ripple = Clamp(power / 100.0),
+                    PrcOut = (ushort)Math.Round(prcOut),
+                    Rpm = Clamp(rpm),
+                    Running = isRunning,
+                    RpmInHz = HoldingRegister_t.RotationsInHz(regs.Hold(HoldingRegister.Drive_Type)),
+                };
+            }
         }
 
         private void Step(double h)
@@ -92,6 +189,7 @@ namespace MCVDevice
             double maxRpm = Math.Max(minRpm, regs.Hold(HoldingRegister.MaxRpm));
             bool zeroAsStop = regs.Coil(CoilBits.ZERO_PERCENT_AS_ZERO_RPM);
             bool running = prcOut > 0 || (on && !zeroAsStop);
+            isRunning = running;
             rpm = running ? minRpm + (maxRpm - minRpm) * prcOut / 10000.0 : 0;
             double f = maxRpm > 0 ? rpm / maxRpm : 0;   // speed relative to max
 
@@ -157,11 +255,14 @@ namespace MCVDevice
         /// <summary>Seconds since 2000-01-01; bit 31 set (relative time) while never set.</summary>
         public uint ClockValue
         {
-            get
-            {
-                uint elapsed = (uint)(Now - clockSetAt);
-                return clockValid ? clockBase + elapsed : 0x80000000u | (elapsed & 0x7FFFFFFFu);
-            }
+            get { return ClockAt(Now); }
+        }
+
+        /// <summary>The clock at a model time (seconds since start).</summary>
+        private uint ClockAt(double time)
+        {
+            uint elapsed = (uint)Math.Max(0, time - clockSetAt);
+            return clockValid ? clockBase + elapsed : 0x80000000u | (elapsed & 0x7FFFFFFFu);
         }
 
         public void SetClock(uint secondsSince2000)
@@ -180,17 +281,48 @@ namespace MCVDevice
         {
             if (bit < 0 || bit >= regs.StateBits.Length)
                 throw new ArgumentException("state bit " + bit + " is beyond the state bit map of version " + regs.Version);
+            bool wasSet = regs.StateBits[bit];
             regs.StateBits[bit] = true;
             if (!latchedAlarms.Contains(bit))
                 latchedAlarms.Add(bit);
+            if (!wasSet && observer != null)
+                observer.OnAlarmRaised(bit, State);
         }
 
         /// <summary>Coil RESET_ALARM: clears every alarm state bit raised.</summary>
         public void ResetAlarms()
         {
+            var state = State;
             foreach (int bit in latchedAlarms)
-                regs.StateBits[bit] = false;
+            {
+                if (bit < regs.StateBits.Length)
+                    regs.StateBits[bit] = false;
+                if (observer != null)
+                    observer.OnAlarmCleared(bit, state);
+            }
             latchedAlarms.Clear();
+        }
+
+        /// <summary>Coil FIRE_MODE_ACTIVE written; counts a switch-on.</summary>
+        public void FireModeWritten(bool wasOn, bool on)
+        {
+            if (on && !wasOn && observer != null)
+                observer.OnFireMode(State);
+        }
+
+        /// <summary>
+        /// The AOC restarted (after programming; the register maps are new): the alarms it had end,
+        /// the output starts again from 0 and the inputs are written anew. Clock, operating time and
+        /// energy go on.
+        /// </summary>
+        public void Restart()
+        {
+            ResetAlarms();
+            prcOut = 0;
+            rpm = 0;
+            isRunning = false;
+            power = current = dcCurrent = motorVoltage = 0;
+            WriteInputs();
         }
     }
 }

@@ -17,33 +17,57 @@ namespace MCVDevice
 Typical use: socat pty,raw,echo=0,link=/dev/ttyUSB90 EXEC:""mono MCVDevice.exe --version 400 --port /dev/ttyUSB90""
 
   --version N          AOC software version the stand-in is (map sizes, input AOC_SW_VERSION)  [400]
-  --id N               Modbus ID (holding ModbusID), 1..247                                  [54]
+  --id N               Modbus ID (holding ModbusID), 1..247                                    [54]
   --port PATH          tty whose termios (baud/parity/stop bits) must match the active
-                       communication settings before a frame is answered                    [none: answer always]
-  --moc-version N      input MOC_SW_VERSION                                                   [400]
-  --aoc-boot N         input AOC_BOOT_VERSION                                                 [250]
-  --moc-boot N         input MOC_BOOT_VERSION                                                 [250]
-  --product N          input AOC_SW_VARIANT (Product_ID, 66 = 'B')                            [66]
-  --drive-type N       holding Drive_Type (input DRIVE_TYPE mirrors it); 0 = PM motor         [0]
-  --supply-voltage N   input VOLTAGE_IN in V                                                  [230]
-  --min-rpm N          holding MinRpm (Hz*100 for an AC open loop drive type)                 [300, Hz: 1000]
-  --max-rpm N          holding MaxRpm                                                         [3000, Hz: 5000]
-  --ramp-up N          holding RampUpTime, seconds for 0..100 %                               [10]
-  --ramp-down N        holding RampDownTime, seconds for 100..0 %                             [10]
-  --rated-power N      power in W at MaxRpm (operation model)                                 [1000]
+                       communication settings before a frame is answered                       [none: answer always]
+  --moc-version N      input MOC_SW_VERSION                                                    [400]
+  --aoc-boot N         input AOC_BOOT_VERSION                                                  [250]
+  --moc-boot N         input MOC_BOOT_VERSION                                                  [250]
+  --product N          input AOC_SW_VARIANT (Product_ID, 66 = 'B')                             [66]
+  --drive-type N       holding Drive_Type (input DRIVE_TYPE mirrors it); 0 = PM motor          [0]
+  --supply-voltage N   input VOLTAGE_IN in V                                                   [230]
+  --min-rpm N          holding MinRpm (Hz*100 for an AC open loop drive type)                  [300, Hz: 1000]
+  --max-rpm N          holding MaxRpm                                                          [3000, Hz: 5000]
+  --ramp-up N          holding RampUpTime, seconds for 0..100 %                                [10]
+  --ramp-down N        holding RampDownTime, seconds for 100..0 %                              [10]
+  --rated-power N      power in W at MaxRpm (operation model)                                  [1000]
   --alarms a,b,...     state bits raised at start (cleared by coil RESET_ALARM); also a+b or
                        repeated --alarms (socat EXEC splits at ',' and ':' unless escaped \, \:)  [none]
-  --clock N            drive clock at start, seconds since 2000-01-01 (local time)            [0 with bit 31 set = RTC not set]
-  --run-minutes N      operating time at start (DRIFT_DAYS/DRIFT_MIN)                         [0]
-  --energy-wh N        total energy at start (TOTAL_POWER_CONSUMPTION_*)                      [0]
-  --pid-password N     password for the product ID write (0x1000 and 8211 must hold it)      [4660]
+  --clock N            drive clock at start, seconds since 2000-01-01 (local time)             [0 with bit 31 set = RTC not set]
+  --run-minutes N      operating time at start (DRIFT_DAYS/DRIFT_MIN)                          [0]
+  --energy-wh N        total energy at start (TOTAL_POWER_CONSUMPTION_*)                       [0]
+  --pid-password N     password for the product ID write (0x1000 and 8211 must hold it)        [4660]
   --product-id W/ORDER/SERIAL/Y/NAME   product ID at start (week, order no, batch serial,
-                       year, name; ':' works too outside socat); the tool's ProductID layout  [all registers 0]
+                       year, name; ':' works too outside socat); the tool's ProductID layout   [all registers 0]
   --baud N             alternate settings: holding BaudRate (9600/19200/38400/115200/57600)
   --parity none|odd|even   alternate settings: holding Parity
   --stop-bits 1|2      alternate settings: holding StopBits
                        (any of --baud/--parity/--stop-bits also sets coil USE_ALTERNATE_COMMUNICATION_SETTINGS)
   --autodetect         set coil AUTO_DETECT_COMMUNICATION (answer on default and alternate settings)
+  --alarm-at BIT@S     raise state bit BIT S seconds after start (repeatable; logged like --alarms)  [none]
+ logs (files as the tool saves them):
+  --clf PATH           alarm/operation log (D1) at start: the tool's .clf, >= 246 bytes        [all 0]
+  --vlf PATH           event (D3) and vibration (D4) logs: the tool's .vlf, 60 + 32 bytes,
+                       both with valid CRCs                                                    [all 0]
+  --xlf PATH           extended alarm log (D2): the tool's .xlf, 7104 (+12 scaling) bytes,
+                       header and 17 blocks with valid CRCs                                    [empty]
+ configs (raw blobs as the tool saves them: variant LE16, version LE16, ..., own CRC):
+  --ccf PATH           controller config                                                       [none]
+  --gcf PATH           grid config                                                             [none]
+  --udf PATH           user data                                                               [none]
+  --mcf PATH           motor config, repeatable (at most 40; same variant: the later one)      [none]
+  --fcf PATH           fan config, repeatable (at most 36)                                     [none]
+  --motor-variant N    holding MotorCfg: the active motor config                               [variant of the first --mcf, else 0]
+  --fan-variant N      holding FanConfig: the active fan config                                [variant of the first --fcf, else 0]
+ firmware and bootloaders (Modbus ID 248):
+  --goc-version N      input GOC_SW_VERSION; 0 = no GOC fitted (GOC jump refused)              [0]
+  --goc-boot N         input GOC_BOOT_VERSION                                                  [250]
+  --bootloader-product N   input 1 of the AOC/MOC/GOC bootloader (BootloaderProductId)         [54 = DV]
+  --hmi                an HMI on the bus: its bootloader answers at ID 248 at 115200 8N1
+                       (needs --port to tell it from other traffic at 248)                     [no HMI]
+  --hmi-product N      input 1 of the HMI bootloader                                           [244 = DV_HMI35]
+  --hmi-boot N         input 0 of the HMI bootloader (its version)                             [100]
+  --hmi-version N      input HMI_SOFTWARE_VERSION while an HMI is there                        [100]
   --verbose            log frames and decisions to stderr
   --help               this text (on stderr)";
 
@@ -73,6 +97,25 @@ Typical use: socat pty,raw,echo=0,link=/dev/ttyUSB90 EXEC:""mono MCVDevice.exe -
         public ushort? Parity;
         public ushort? StopBits;
         public bool AutoDetect;
+        /// <summary>--alarm-at: (state bit, seconds after start).</summary>
+        public readonly List<KeyValuePair<int, double>> AlarmsAt = new List<KeyValuePair<int, double>>();
+        public string ClfFile;
+        public string VlfFile;
+        public string XlfFile;
+        public string CcfFile;
+        public string GcfFile;
+        public string UdfFile;
+        public readonly List<string> McfFiles = new List<string>();
+        public readonly List<string> FcfFiles = new List<string>();
+        public ushort? MotorVariant;
+        public ushort? FanVariant;
+        public ushort GocVersion = 0;
+        public ushort GocBoot = 250;
+        public ushort BootloaderProduct = 54;
+        public bool Hmi;
+        public ushort HmiProduct = 244;
+        public ushort HmiBoot = 100;
+        public ushort HmiVersion = 100;
 
         public static Options Parse(string[] args)
         {
@@ -80,6 +123,8 @@ Typical use: socat pty,raw,echo=0,link=/dev/ttyUSB90 EXEC:""mono MCVDevice.exe -
             for (int i = 0; i < args.Length; i++)
             {
                 string name = args[i];
+                if (name.Length == 0)
+                    continue;   // e.g. a trailing blank inside socat's EXEC:"..."
                 string value = null;
                 int eq = name.IndexOf('=');
                 if (name.StartsWith("--", StringComparison.Ordinal) && eq > 0)
@@ -155,11 +200,41 @@ Typical use: socat pty,raw,echo=0,link=/dev/ttyUSB90 EXEC:""mono MCVDevice.exe -
                             break;
                         }
                     case "--autodetect": o.AutoDetect = true; break;
+                    case "--alarm-at":
+                        {
+                            string v = next();
+                            int at = v.IndexOf('@');
+                            if (at <= 0) throw new ArgumentException("--alarm-at must be BIT@SECONDS");
+                            double seconds;
+                            if (!double.TryParse(v.Substring(at + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) || seconds < 0)
+                                throw new ArgumentException("--alarm-at: not a number of seconds: " + v.Substring(at + 1));
+                            o.AlarmsAt.Add(new KeyValuePair<int, double>(U16(v.Substring(0, at), name), seconds));
+                            break;
+                        }
+                    case "--clf": o.ClfFile = next(); break;
+                    case "--vlf": o.VlfFile = next(); break;
+                    case "--xlf": o.XlfFile = next(); break;
+                    case "--ccf": o.CcfFile = next(); break;
+                    case "--gcf": o.GcfFile = next(); break;
+                    case "--udf": o.UdfFile = next(); break;
+                    case "--mcf": o.McfFiles.Add(next()); break;
+                    case "--fcf": o.FcfFiles.Add(next()); break;
+                    case "--motor-variant": o.MotorVariant = U16(next(), name); break;
+                    case "--fan-variant": o.FanVariant = U16(next(), name); break;
+                    case "--goc-version": o.GocVersion = U16(next(), name); break;
+                    case "--goc-boot": o.GocBoot = U16(next(), name); break;
+                    case "--bootloader-product": o.BootloaderProduct = U16(next(), name); break;
+                    case "--hmi": o.Hmi = true; break;
+                    case "--hmi-product": o.HmiProduct = U16(next(), name); break;
+                    case "--hmi-boot": o.HmiBoot = U16(next(), name); break;
+                    case "--hmi-version": o.HmiVersion = U16(next(), name); break;
                     case "--verbose": o.Verbose = true; break;
                     case "--help": case "-h": o.Help = true; break;
                     default: throw new ArgumentException("unknown argument " + args[i]);
                 }
             }
+            if (o.Hmi && o.Port == null && !o.Help)
+                throw new ArgumentException("--hmi needs --port: the HMI bootloader is told apart from other traffic at ID 248 by its 115200 baud");
             return o;
         }
 

@@ -1,7 +1,7 @@
 // Part of the stand-in for the MCV controller (a device that can't be had here),
 // used by tests and by hand through socat.
-// Entry point: arguments, the stdin reader thread, the request loop (frame splitting,
-// addressing, line-settings check) and the replies on stdout.
+// Entry point: arguments, the stdin reader thread, the request loop (frame splitting, the
+// tty's line settings; addressing and the rest in Device) and the replies on stdout.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -92,26 +92,16 @@ namespace MCVDevice
                 if (Log.Enabled) Log.Line("rx " + Log.Hex(frame, 0, length));
 
                 byte id = frame[0];
-                if (!device.Slave.IsAddressed(id))
+                LineSettings? line = null;
+                if (tty != null && (id == 0 || id == device.Registers.ModbusId || id == Bootloader.BootloaderId))
                 {
-                    if (Log.Enabled) Log.Line("not for me (ID " + id + ", mine " + device.Registers.ModbusId + ")");
-                    continue;
-                }
-                if (tty != null)
-                {
-                    LineSettings line;
-                    if (tty.TryRead(out line))
-                    {
-                        if (!device.Comm.Accepts(line))
-                        {
-                            if (Log.Enabled) Log.Line("line is " + line + ", device is on " + device.Comm.Describe() + ": no answer");
-                            continue;
-                        }
-                    }
+                    LineSettings l;
+                    if (tty.TryRead(out l))
+                        line = l;
                     // if the tty cannot be read (not there any more), answer as without --port
                 }
 
-                device.Slave.Handle(frame, length, reply);
+                device.Handle(frame, length, line, reply);   // addressing, line settings, bootloaders
                 if (id == 0 || reply.Length == 0)
                     continue;   // broadcast: carried out, not answered
                 if (Log.Enabled) Log.Line("tx " + Log.Hex(reply.Buffer, 0, reply.Length));

@@ -50,6 +50,20 @@ namespace MCVDevice
             Finish();
         }
 
+        /// <summary>CRC-16/MODBUS of data[offset .. offset+count) (0 for a block that ends with its own CRC).</summary>
+        public static ushort Crc(byte[] data, int offset, int count)
+        {
+            return LANNERIO.CRC.Modbus.CalculateCrc<ushort>(new ArraySegment<byte>(data, offset, count));
+        }
+
+        /// <summary>Writes the CRC of data[offset .. offset+count) behind it, low byte first.</summary>
+        public static void PutCrc(byte[] data, int offset, int count)
+        {
+            ushort crc = Crc(data, offset, count);
+            data[offset + count] = (byte)crc;
+            data[offset + count + 1] = (byte)(crc >> 8);
+        }
+
         /// <summary>Echo of the first 6 bytes of the request (FC 05/06/0F/10 answers).</summary>
         public void Echo6(byte[] request)
         {

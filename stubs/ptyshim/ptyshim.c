@@ -52,7 +52,7 @@ int ioctl(int fd, unsigned long request, ...)
 
 /*
  * Parity on a pty: the Linux pty driver silently drops PARENB (pty_set_termios clears CSIZE|PARENB, sets CS8),
- * and glibc's tcsetattr then reports EINVAL, so Mono's SerialPort.Open with Parity.Even/Odd
+ * and glibc's tcsetattr then reports EINVAL (or succeeds, when the baud changed too), so Mono's SerialPort.Open with Parity.Even/Odd
  * fails on a pty whenever that leaves the settings otherwise unchanged. Here the EINVAL is
  * absorbed and the parity kept in CMSPAR, which the pty keeps (mark/space parity, never used
  * by the tool), so the other side of the pty (the MCV device stand-in) can read it with
@@ -90,10 +90,11 @@ int tcsetattr(int fd, int act, const struct termios *t)
     struct termios k, m;
     resolve_termios();
     rc = real_tcsetattr(fd, act, t);
-    if (rc == 0 || errno != EINVAL || !(t->c_cflag & PARENB))
+    if ((rc != 0 && errno != EINVAL) || !(t->c_cflag & PARENB))
         return rc;
     if (real_tcgetattr(fd, &k) != 0 || (k.c_cflag & PARENB)) {
-        errno = EINVAL;
+        if (rc != 0)
+            errno = EINVAL;
         return rc;
     }
     /* a pty: everything but PARENB applied; mark the parity with CMSPAR (applied the same way) */
