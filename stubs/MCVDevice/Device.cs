@@ -52,6 +52,7 @@ namespace MCVDevice
 
             Logs = new LogStore(r, o);                 // --clf, --vlf, --xlf
             Configs = new ConfigStore(r, o);           // --ccf ... and the mirrors
+            Logs.Configs = Configs;
             Logs.Begin(o);
             Operation = new Operation(r, o, Logs);     // raises --alarms (logged), sets the clock
             Logs.AddEvent(Operation.ClockValue, Firmware.Aoc, Firmware.Moc);   // power up

@@ -50,6 +50,8 @@ namespace MCVDevice
         private const byte ExtEmptyId = 0xFF;
 
         private readonly Registers regs;
+        /// <summary>The config store: the controller config's full-scale values scale the extended alarm samples.</summary>
+        public ConfigStore Configs;
         private readonly byte[] alarmLog = new byte[AlarmLogSize];
         private readonly double[] stressSeconds = new double[StressBins];
         /// <summary>Temperature, voltage, current, ripple, DC current at the step before (maxima are recorded while rising).</summary>
@@ -370,31 +372,30 @@ namespace MCVDevice
             int at = ExtHeaderSize + slot * ExtBlockSize;
             var b = new byte[ExtBlockSize];
 
-            // time: big endian as ExtAlarmLogDataBlock decodes it; its RTC flag is bit 7 of byte 3
-            uint seconds = s.Clock & 0x7FFFFFFFu;
-            b[0] = (byte)(seconds >> 24);
-            b[1] = (byte)(seconds >> 16);
-            b[2] = (byte)(seconds >> 8);
-            b[3] = (byte)seconds;
-            if ((s.Clock & 0x80000000u) != 0)
-                b[3] |= 0x80;
+            // time: big endian as ExtAlarmLogDataBlock decodes it; bit 31 (bit 7 of byte 0) = RTC not set
+            b[0] = (byte)(s.Clock >> 24);
+            b[1] = (byte)(s.Clock >> 16);
+            b[2] = (byte)(s.Clock >> 8);
+            b[3] = (byte)s.Clock;
             b[4] = (byte)bit;
             b[5] = (byte)(s.Running ? 1 : 0);
             PutS16BE(b, 6, s.Temperature);
             PutS16BE(b, 8, Math.Min((int)s.Rpm, short.MaxValue));
 
-            // 8 waveforms x 25 samples, each over one period, in the input registers' units
+            // 8 waveforms x 25 samples, each over one period, as Q15 fractions of the controller
+            // config's full-scale values (idc_sat at 4, i_max at 7, u_dcb_max at 10, u_input_max at 13)
+            double iMax = FullScale(7), idcSat = FullScale(4), udcbMax = FullScale(10), uInputMax = FullScale(13);
             for (int n = 0; n < ExtSampleCount; n++)
             {
                 double angle = 2 * Math.PI * n / ExtSampleCount;
                 for (int phase = 0; phase < 3; phase++)
                 {
                     double shift = phase * 2 * Math.PI / 3;
-                    PutSample(b, phase, n, s.Current * Math.Sin(angle - shift));            // phase A, B, C currents, mA
-                    PutSample(b, 5 + phase, n, s.SupplyVoltage * Math.Sin(angle - shift));  // L1, L2, L3 voltages, V
+                    PutSample(b, phase, n, s.Current / 1000.0 / iMax * Math.Sin(angle - shift));            // phase A, B, C currents
+                    PutSample(b, 5 + phase, n, s.SupplyVoltage / uInputMax * Math.Sin(angle - shift));  // L1, L2, L3 voltages
                 }
-                PutSample(b, 3, n, s.DcCurrent);    // DC link current, mA
-                PutSample(b, 4, n, s.DcVoltage);    // DC link voltage, V
+                PutSample(b, 3, n, s.DcCurrent / 1000.0 / idcSat);    // DC link current
+                PutSample(b, 4, n, s.DcVoltage / udcbMax);            // DC link voltage
             }
             Reply.PutCrc(b, 0, ExtBlockSize - 2);
             Buffer.BlockCopy(b, 0, extLog, at, ExtBlockSize);
@@ -405,9 +406,19 @@ namespace MCVDevice
             Log.Line("extended alarm log: state bit " + bit + " in block " + (slot + 1));
         }
 
-        private static void PutSample(byte[] b, int wave, int n, double value)
+        private static void PutSample(byte[] b, int wave, int n, double fraction)
         {
-            PutS16BE(b, ExtSamplesAt + wave * 2 * ExtSampleCount + 2 * n, (int)Math.Round(value));
+            PutS16BE(b, ExtSamplesAt + wave * 2 * ExtSampleCount + 2 * n, (int)Math.Round(fraction * 32767));
+        }
+
+        /// <summary>A full-scale value of the stored controller config as the tool reads it (SFrac16 LE); 1 when there is none.</summary>
+        private double FullScale(int at)
+        {
+            byte[] ccf = Configs == null ? null : Configs.Read(ConfigKind.Controller);
+            if (ccf == null || ccf.Length < at + 3)
+                return 1;
+            double value = (float)LANNERIO.DataTypes.SFrac16.FromByteArray(ccf, at, false);
+            return value > 0 ? value : 1;
         }
 
         /// <summary>

@@ -48,8 +48,10 @@ namespace MCV_PC_Tool_Test
 
     public void Tab(string name)
     {
-      var page = Get<TabPage>(name);
-      ((TabControl)page.Parent).SelectedTab = page;
+      // the page and the pages it lies in
+      for (Control page = Get<TabPage>(name); page != null; page = page.Parent)
+        if (page is TabPage)
+          ((TabControl)page.Parent).SelectedTab = (TabPage)page;
       Pump(200);
       WaitIdle();
     }
@@ -60,7 +62,7 @@ namespace MCV_PC_Tool_Test
       var page = Get<Button>(button).Parent;
       while (!(page is TabPage))
         page = page.Parent;
-      if (((TabControl)page.Parent).SelectedTab != page)
+      if (!page.Visible)
         Tab(page.Name);
       Get<Button>(button).PerformClick();
       WaitIdle(timeoutMs);
@@ -99,6 +101,11 @@ namespace MCV_PC_Tool_Test
         if (fileName != null)
         {
           fileName.Text = Answers.Count > 0 ? Answers.Dequeue() : "";
+          // the file type whose pattern names the answer's extension
+          var types = controls.OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDownList);
+          var type = types?.Items.Cast<object>().FirstOrDefault(i => i.ToString().EndsWith("*" + Path.GetExtension(fileName.Text)));
+          if (type != null)
+            types.SelectedItem = type;
           buttons.First(b => b.Text.Contains("Open") || b.Text.Contains("Save")).PerformClick();
         }
         else if (buttons.Count > 0)

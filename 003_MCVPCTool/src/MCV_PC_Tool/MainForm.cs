@@ -314,6 +314,7 @@ namespace MCV_PC_Tool
 		{
 			LANNERIO.MCV.ExtAlarmLogDataBlock extAlarmLogDataBlock = this.logDataExtAlarm.ExtendedAlarmLogs[this.comboBoxAlarmNumber.SelectedIndex];
 			this.textBoxAlarmTime.Text = extAlarmLogDataBlock.timeStamp.humanTime.ToString();
+			this.textBoxAlarmTime.ResetBackColor();
 			if (extAlarmLogDataBlock.timeStamp.isRelativeTime)
 			{
 				this.textBoxAlarmTime.BackColor = Color.LightGoldenrodYellow;
@@ -343,7 +344,7 @@ namespace MCV_PC_Tool
 			double[] array = new double[(int)extendedAlarmLogs[index].phaseL1.Length];
 			double[] array2 = new double[(int)extendedAlarmLogs[index].phaseL2.Length];
 			double[] array3 = new double[(int)extendedAlarmLogs[index].phaseL3.Length];
-			for (int i = 0; i < (int)extendedAlarmLogs[index].phaseA.Length; i++)
+			for (int i = 0; i < (int)extendedAlarmLogs[index].phaseL1.Length; i++)
 			{
 				array[i] = (double)((float)extendedAlarmLogs[index].phaseL1[i] * ((float)scaleFactor / 32767f));
 				array2[i] = (double)((float)extendedAlarmLogs[index].phaseL2[i] * ((float)scaleFactor / 32767f));
@@ -391,7 +392,7 @@ namespace MCV_PC_Tool
 			double[] array = new double[(int)extendedAlarmLogs[index].phaseA.Length];
 			double[] array2 = new double[(int)extendedAlarmLogs[index].phaseB.Length];
 			double[] array3 = new double[(int)extendedAlarmLogs[index].phaseC.Length];
-			for (int i = 0; i < (int)extendedAlarmLogs[index].phaseL1.Length; i++)
+			for (int i = 0; i < (int)extendedAlarmLogs[index].phaseA.Length; i++)
 			{
 				array[i] = (double)((float)extendedAlarmLogs[index].phaseA[i] * ((float)scaleFactor / 32767f));
 				array2[i] = (double)((float)extendedAlarmLogs[index].phaseB[i] * ((float)scaleFactor / 32767f));

@@ -202,11 +202,11 @@ namespace LANNERIO.MCV
             /* Decode timestamp */
             bool isRelative = false;
             // If the first bit is 1, then the time is considered as relative time only and not altered to some offset
-            if ((blockData[3] & 0x80) == 0x80)
+            if ((blockData[0] & 0x80) == 0x80)
             {
                 isRelative = true;
                 // Reset the relative time flag bit
-                blockData[3] = (byte)(blockData[3] & 0x7f);
+                blockData[0] = (byte)(blockData[0] & 0x7f);
             }
 
             /* Decode timestamp */
