@@ -99,6 +99,8 @@ namespace MCVDevice
         private readonly CommSettings comm;
         private readonly ushort product;
         private readonly ushort hmiProduct;
+        /// <summary>Data lines still to be answered with a flash write error (--flash-errors).</summary>
+        private int flashErrors;
         /// <summary>The AOC, MOC or GOC bootloader that runs (one at a time), null: none.</summary>
         private Session app;
         /// <summary>The HMI's bootloader (with --hmi it is always there).</summary>
@@ -114,6 +116,7 @@ namespace MCVDevice
             this.comm = comm;
             product = o.BootloaderProduct;
             hmiProduct = o.HmiProduct;
+            flashErrors = o.FlashErrors;
             if (o.Hmi)
                 hmi = new Session(Target.HMI);
         }
@@ -243,7 +246,8 @@ namespace MCVDevice
         /// FC 0x42: start [248 42 00] -> echo, the image starts anew; data [248 42 L addr data(L-4)] ->
         /// [248 42 L-4 addr]; end [248 42 04 addr] -> [248 42 04 addr], then the target leaves its bootloader.
         /// Errors [248 C2 status]: data before a start BS_PROGRAMING_WITHOUT_START, an address below the end
-        /// of the previous line BS_PACKET_ADDRESS_OUT_OF_ORDER, L 1..3 BS_DATA_SIZE_ERROR.
+        /// of the previous line BS_PACKET_ADDRESS_OUT_OF_ORDER, L 1..3 BS_DATA_SIZE_ERROR, the first
+        /// --flash-errors data lines BS_FLASH_WRITE_ERROR.
         /// </summary>
         private void Program(Session s, byte[] q, Reply reply)
         {
@@ -276,6 +280,13 @@ namespace MCVDevice
                 reply.AddBytes(q, 3, 4);
                 reply.Finish();
                 Finish(s);
+                return;
+            }
+            if (flashErrors > 0)
+            {
+                flashErrors--;
+                Log.Line(s.Target + " bootloader: flash write error at 0x" + address.ToString("X8") + " (--flash-errors)");
+                Status(q, reply, BOOTLOADER_STATUS.BS_FLASH_WRITE_ERROR);
                 return;
             }
             if (address < s.End)

@@ -46,6 +46,8 @@ namespace MCVDevice
                 r.SetCoil(CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS, true);
             if (o.AutoDetect)
                 r.SetCoil(CoilBits.AUTO_DETECT_COMMUNICATION, true);
+            if (o.FirmwareLocked)
+                r.SetCoil(CoilBits.FIRMWARE_LOCKED, true);
 
             if (o.ProductId != null)
                 System.Array.Copy(o.ProductId, r.ProductId, Registers.ProductIdCount);
@@ -136,6 +138,8 @@ namespace MCVDevice
             {
                 // the AOC restarts with the new software: maps of its size, what the EEPROM keeps survives
                 Registers.Restart(now);
+                if (Options.IdAfterAoc != 0)
+                    Registers.SetHold(HoldingRegister.ModbusID, Options.IdAfterAoc);
                 WriteIdentity();
                 Operation.Restart();
                 Comm.Latch();

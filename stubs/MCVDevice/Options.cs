@@ -44,6 +44,10 @@ Typical use: socat pty,raw,echo=0,link=/dev/ttyUSB90 EXEC:""mono MCVDevice.exe -
   --stop-bits 1|2      alternate settings: holding StopBits
                        (any of --baud/--parity/--stop-bits also sets coil USE_ALTERNATE_COMMUNICATION_SETTINGS)
   --autodetect         set coil AUTO_DETECT_COMMUNICATION (answer on default and alternate settings)
+  --firmware-locked    set coil FIRMWARE_LOCKED (entering a bootloader is refused)
+  --flash-errors N     the bootloaders answer the first N data lines with BS_FLASH_WRITE_ERROR   [0]
+  --id-after-aoc N     Modbus ID the AOC comes up with after it is programmed (the default ID of
+                       a production firmware)                                                  [0: it keeps its ID]
   --alarm-at BIT@S     raise state bit BIT S seconds after start (repeatable; logged like --alarms)  [none]
  logs (files as the tool saves them):
   --clf PATH           alarm/operation log (D1) at start: the tool's .clf, >= 246 bytes        [all 0]
@@ -97,6 +101,9 @@ Typical use: socat pty,raw,echo=0,link=/dev/ttyUSB90 EXEC:""mono MCVDevice.exe -
         public ushort? Parity;
         public ushort? StopBits;
         public bool AutoDetect;
+        public bool FirmwareLocked;
+        public ushort IdAfterAoc;
+        public int FlashErrors;
         /// <summary>--alarm-at: (state bit, seconds after start).</summary>
         public readonly List<KeyValuePair<int, double>> AlarmsAt = new List<KeyValuePair<int, double>>();
         public string ClfFile;
@@ -200,6 +207,9 @@ Typical use: socat pty,raw,echo=0,link=/dev/ttyUSB90 EXEC:""mono MCVDevice.exe -
                             break;
                         }
                     case "--autodetect": o.AutoDetect = true; break;
+                    case "--firmware-locked": o.FirmwareLocked = true; break;
+                    case "--id-after-aoc": o.IdAfterAoc = U16(next(), name); break;
+                    case "--flash-errors": o.FlashErrors = U16(next(), name); break;
                     case "--alarm-at":
                         {
                             string v = next();

@@ -433,6 +433,7 @@ namespace MCV_PC_Tool
             {
                 textBoxFirmwareHMIFileVersion.Text = "Invalid";
             }
+            textBoxFirmwareHMIDriveVersion.Text = inputRegister.HMISoftwareVersion.ToString();
             //Config
             LANNERIO.DV.Common.ConfigStruct confStructCC;
             if (LANNERIO.DV.Common.ConfigStruct.TryParse(textBoxFirmwareControllerFile.Text, out confStructCC) &&

@@ -8,7 +8,7 @@ namespace LANNERIO.DV.Common
 	{
 		public static string GetNormalizedFileName(string pathFileName)
 		{
-			if (!(string.IsNullOrWhiteSpace(pathFileName) || pathFileName.Length <= 2 || pathFileName[1] != ':' )) 
+			if (!(string.IsNullOrWhiteSpace(pathFileName) || !Path.IsPathRooted(pathFileName))) 
 			{
 				return Path.GetFileName(pathFileName).ToUpper();
 			}

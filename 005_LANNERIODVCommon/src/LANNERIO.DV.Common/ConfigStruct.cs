@@ -33,7 +33,7 @@ namespace LANNERIO.DV.Common
 		public string FileName { get; set; }
 		public static readonly Dictionary<ConfigType_t, string> ConfigTypeFileExtention = new Dictionary<ConfigType_t, string>
 		{
-			{ConfigType_t.CompressorConfig,".ccf"},
+			{ConfigType_t.ControllerConfig,".ccf"},
 			{ConfigType_t.FanConfig,".fcf"},
 			{ConfigType_t.MotorConfig,".mcf"},
 			{ConfigType_t.RotorConfig,".rcf"},

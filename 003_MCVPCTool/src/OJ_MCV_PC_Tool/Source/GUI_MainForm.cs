@@ -78,6 +78,7 @@ namespace MCV_PC_Tool
 			tabPageAboutInit();
 			tabPageInfoInit();
 			tabPageComputeConfigGeneratorInit();
+			ProductionInit();
 
 			LoadConfig();
 
@@ -500,7 +501,7 @@ namespace MCV_PC_Tool
 			};
 
 			try {
-				mcv.RunProductionConfigFile(productionConfig, 5000);
+				result.successful = mcv.RunProductionConfigFile(productionConfig, 5000);
 			} catch (Exception ex) {
 				if (
 					ex is ArgumentException ||
@@ -532,6 +533,11 @@ namespace MCV_PC_Tool
 			{
 			buttonProductionProgramStart.Enabled = true;
 			buttonProductionProgramCancel.Enabled = false;
+			BackgroundWorkerResult result = e.Result as BackgroundWorkerResult;
+			if (result != null) {
+				toolStripStatusLabelStatus.Text = "Production successful : " + result.successful;
+				toolStripStatusLabelStatus.ForeColor = result.successful ? ApplicationLookAndFeel.FontWhite : ApplicationLookAndFeel.FontRed;
+			}
 			}
 
 		private void CheckBoxProductionCheckedChanged(object sender, EventArgs e)
@@ -696,6 +702,8 @@ namespace MCV_PC_Tool
 			textBoxProductionUserConfigFile.Text = productionConfig.UserConfigFile;
 			checkBoxProductionWriteUserConfig.Checked = productionConfig.UserConfigWrite;
 
+			checkBoxProductionSetDefaultMotorVariant.Checked = productionConfig.SetDefaultMotorVariant;
+			checkBoxProductionSetDefaultFanVariant.Checked = productionConfig.SetDefaultFanVariant;
 			SetNumericUpDownWithAutoLimit(numericUpDownProductionMotorVariant, productionConfig.MotorVariant);
 			SetNumericUpDownWithAutoLimit(numericUpDownProductionFanVariant, productionConfig.FanVariant);
 			

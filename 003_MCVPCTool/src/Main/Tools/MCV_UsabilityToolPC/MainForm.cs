@@ -249,6 +249,7 @@ namespace MCV_PC_Tool
 
             if (buttonProductionWriteAOC_SW_Select.Equals(sender) ||
                 buttonProductionWriteMOC_SW_Select.Equals(sender) ||
+                buttonProductionWriteGOC_SW_Select.Equals(sender) ||
                 buttonFirmwareAOCSelectFile.Equals(sender) ||
                 buttonFirmwareMOCSelectFile.Equals(sender) ||
                 buttonFirmwareGOCSelectFile.Equals(sender) ||
