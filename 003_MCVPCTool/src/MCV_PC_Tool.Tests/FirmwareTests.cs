@@ -92,7 +92,7 @@ namespace MCV_PC_Tool_Test
 
     /// <summary>
     /// Starts the stand-in, puts the file into a group of the Firmware &amp; Config tab, clicks its download button
-    /// (answering a message box with <paramref name="answer"/>), reads the versions again and checks the drive's.
+    /// (answering a message box with <paramref name="answer"/>) and checks the drive's version shown afterwards.
     /// </summary>
     static List<string> Download(string standIn, string group, string file, string versionBox, string version, string answer = null)
     {
@@ -104,7 +104,6 @@ namespace MCV_PC_Tool_Test
         if (answer != null)
           ui.Answers.Enqueue(answer);
         ui.Click("buttonFirmware" + group + "Download");
-        ui.Click("buttonFirmwareUpdate");
         Assert.AreEqual(version, ui.Get<TextBox>("textBoxFirmware" + versionBox + "DriveVersion").Text, ui.Status + string.Join("|", ui.Messages));
         return ui.Messages;
       }
@@ -211,12 +210,25 @@ namespace MCV_PC_Tool_Test
         ui.Tab("tabPageFirmware_Config");
         ui.Get<TextBox>("textBoxFirmwareHMIFile").Text = SRecord("1024P101.APP.S", 101);
         ui.Click("buttonFirmwareHMIDownload");
-        ui.Click("buttonFirmwareUpdate");
         Assert.AreEqual("1.00", ui.Get<TextBox>("textBoxFirmwareHMIDriveVersion").Text, "six restarts (3 tries each): given up");
 
         ui.Click("buttonFirmwareHMIDownload");
-        ui.Click("buttonFirmwareUpdate");
         Assert.AreEqual("1.01", ui.Get<TextBox>("textBoxFirmwareHMIDriveVersion").Text, "five restarts: programmed");
+      }
+    }
+
+    [Test]
+    public void TestRefusedJumpFailsTheJob()
+    {
+      using (var device = new StandIn("--goc-version 0"))
+      using (var ui = new FormDriver(device.Port))
+      {
+        ui.Tab("tabPageFirmware_Config");
+        ui.Get<TextBox>("textBoxFirmwareGOCFile").Text = SRecord("1042G101.APP.S", 101);
+        ui.Click("buttonFirmwareGOCDownload");
+        Assert.AreEqual("Programing of GOC successful : False", ui.Status);
+        ui.Click("buttonFirmwareUpdate");
+        Assert.AreEqual("4.00", ui.Get<TextBox>("textBoxFirmwareAOCDriveVersion").Text);
       }
     }
   }

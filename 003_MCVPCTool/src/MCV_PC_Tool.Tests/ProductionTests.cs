@@ -16,6 +16,15 @@ namespace MCV_PC_Tool_Test
       get { return Path.Combine(Folder, "recipe.xml"); }
     }
 
+    /// <summary>Saves the recipe and opens it on the Production tab, as a user does.</summary>
+    static void Open(FormDriver ui, MCV_Production_Config_t recipe)
+    {
+      MCV_Production_Config_t.SaveConfig(Recipe, recipe);
+      ui.Tab("tabPageProduction");
+      ui.Answers.Enqueue(Recipe);
+      ui.Click("buttonProductionOpen");
+    }
+
     [Test]
     public void TestOpenRecipe()
     {
@@ -24,12 +33,9 @@ namespace MCV_PC_Tool_Test
       recipe.MotorConfigFiles = new[] { "a.mcf", "b.mcf" };
       recipe.ModbusIdAfterProgramming = 60;
       recipe.SetDefaultMotorVariant = true;
-      MCV_Production_Config_t.SaveConfig(Recipe, recipe);
       using (var ui = new FormDriver())
       {
-        ui.Tab("tabPageProduction");
-        ui.Answers.Enqueue(Recipe);
-        ui.Click("buttonProductionOpen");
+        Open(ui, recipe);
 
         Assert.IsTrue(ui.Get<CheckBox>("checkBoxProductionWriteMOC_SW").Checked);
         Assert.IsTrue(ui.Get<Button>("buttonProductionWriteMOC_SW_Select").Enabled);
@@ -115,13 +121,10 @@ namespace MCV_PC_Tool_Test
       recipe.SetDefaultMotorVariant = recipe.SetDefaultFanVariant = true;
       recipe.MotorVariant = 1235;
       recipe.FanVariant = 567;
-      MCV_Production_Config_t.SaveConfig(Recipe, recipe);
       using (var device = new StandIn("--moc-version 215 --goc-version 100 --id-after-aoc 79"))
       using (var ui = new FormDriver(device.Port))
       {
-        ui.Tab("tabPageProduction");
-        ui.Answers.Enqueue(Recipe);
-        ui.Click("buttonProductionOpen");
+        Open(ui, recipe);
         ui.Click("buttonProductionProgramStart", 180000);
         Assert.AreEqual("Production successful : True", ui.Status);
 
@@ -135,6 +138,43 @@ namespace MCV_PC_Tool_Test
         Assert.AreEqual("00567 1.00", ui.Get<TextBox>("textBoxFirmwareFCFDriveVersion").Text);
         Assert.AreEqual("AC 1.03", ui.Get<TextBox>("textBoxFirmwareGCFDriveVersion").Text);
         Assert.AreEqual("UB 1.04", ui.Get<TextBox>("textBoxFirmwareUSFDriveVersion").Text);
+      }
+    }
+
+    [Test]
+    public void TestCancelProduction()
+    {
+      var recipe = MCV_Production_Config_t.GetDefault();
+      recipe.MOC_ProgrammWrite = true;
+      recipe.MOC_ProgrammFile = SRecord("1014F216.APP.S", 216, 40);
+      using (var device = new StandIn("--moc-version 215"))
+      using (var ui = new FormDriver(device.Port))
+      {
+        Open(ui, recipe);
+        ui.Get<Button>("buttonProductionProgramStart").PerformClick();
+        ui.Pump(1500);
+        Assert.IsFalse(ui.Get<Button>("buttonProductionProgramStart").Enabled);
+        ui.Click("buttonProductionProgramCancel");
+        Assert.AreEqual("Production successful : False", ui.Status);
+        Assert.IsTrue(ui.Get<Button>("buttonProductionProgramStart").Enabled);
+      }
+    }
+
+    [Test]
+    public void TestRunProductionOnAlternateLineSettings()
+    {
+      var recipe = MCV_Production_Config_t.GetDefault();
+      recipe.AOC_ProgrammWrite = recipe.ControllerConfigWrite = true;
+      recipe.AOC_ProgrammFile = SRecord("1014A401.APP.S", 401);
+      recipe.ControllerConfigFile = Blob("1014AB102.ccf", 64, 0x4142, 102);
+      using (var device = new StandIn("--baud 19200 --parity odd"))
+      using (var ui = new FormDriver(device.Port))
+      {
+        ui.Get<ComboBox>("comboBoxSetupSerialBaudRate").SelectedItem = 19200;
+        ui.Get<ComboBox>("comboBoxSetupSerialParity").SelectedItem = System.IO.Ports.Parity.Odd;
+        Open(ui, recipe);
+        ui.Click("buttonProductionProgramStart", 120000);
+        Assert.AreEqual("Production successful : True", ui.Status, "the AOC bootloader runs on 38400 8N1, the drive again on 19200 8O1");
       }
     }
   }

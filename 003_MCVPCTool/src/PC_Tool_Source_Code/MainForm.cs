@@ -170,6 +170,8 @@ namespace MCV_PC_Tool
                     //Firmware Download file buttons
                     if (buttonFirmwareAOCDownload.Equals(r.sender) ||
                         buttonFirmwareMOCDownload.Equals(r.sender) ||
+                        buttonFirmwareGOCDownload.Equals(r.sender) ||
+                        buttonFirmwareHMIDownload.Equals(r.sender) ||
                         buttonFirmwareControllerDownload.Equals(r.sender) ||
                         buttonFirmwareMotorDownload.Equals(r.sender) ||
                         buttonFirmwareFanDownload.Equals(r.sender) ||

@@ -1761,6 +1761,11 @@ namespace LANNERIO.MCV
                         failure = true;
                     }
                 }
+                catch (ModbusException)
+                {
+                    OnStatusUpdate("Can not connect to bootloader", 0, true);
+                    failure = true;
+                }
                 finally
                 {
                     modbusPort.ReadTimeout = 1000;
@@ -1829,6 +1834,8 @@ namespace LANNERIO.MCV
 
             modbusPort.ModBusSlaveAddress = config.Port.ModBusID;
             modbusPort.BaudRate = config.Port.BaudRate;
+            modbusPort.Parity = config.Port.parity;
+            modbusPort.StopBits = config.Port.stopBits;
 
             if (modbusIdAfterPrograming > 0 && modbusIdAfterPrograming <= 255)
             {
