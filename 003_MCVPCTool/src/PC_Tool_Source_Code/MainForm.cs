@@ -170,6 +170,8 @@ namespace MCV_PC_Tool
                     //Firmware Download file buttons
                     if (buttonFirmwareAOCDownload.Equals(r.sender) ||
                         buttonFirmwareMOCDownload.Equals(r.sender) ||
+                        buttonFirmwareGOCDownload.Equals(r.sender) ||
+                        buttonFirmwareHMIDownload.Equals(r.sender) ||
                         buttonFirmwareControllerDownload.Equals(r.sender) ||
                         buttonFirmwareMotorDownload.Equals(r.sender) ||
                         buttonFirmwareFanDownload.Equals(r.sender) ||
@@ -433,6 +435,7 @@ namespace MCV_PC_Tool
             {
                 textBoxFirmwareHMIFileVersion.Text = "Invalid";
             }
+            textBoxFirmwareHMIDriveVersion.Text = inputRegister.HMISoftwareVersion.ToString();
             //Config
             LANNERIO.DV.Common.ConfigStruct confStructCC;
             if (LANNERIO.DV.Common.ConfigStruct.TryParse(textBoxFirmwareControllerFile.Text, out confStructCC) &&
