@@ -154,8 +154,8 @@ namespace MCV_PC_Tool
             MaxMotorPhaseCurrentRMS = config.GetData<double>("i_ph_max");
             J_motor = config.GetData<double>("motor_j");
             Motor_MaxPower = config.GetData<double>("pwr _max");
-            IReg_gain_d = FindGain_IReg(L_s, R_s, IReg_s_d, config.GetData<double>("D_KPs"));
-            IReg_gain_q = FindGain_IReg(L_r, R_s, IReg_s_q, config.GetData<double>("Q_KPs"));
+            IReg_gain_d = FindGain_IReg(Sigma * L_s, R_s, IReg_s_d, config.GetData<double>("D_KPs"));
+            IReg_gain_q = FindGain_IReg(Sigma * L_s, R_s, IReg_s_q, config.GetData<double>("Q_KPs"));
             MotorConfigVariant = config.GetData<UInt16>("Motor Config Var");
             MotorConfigVersion = config.GetData<UInt16>("Motor Config Ver");
             MotorType = config.GetData<UInt16>("MotorType");

@@ -102,15 +102,24 @@ public partial class MainForm : Form {
 
     void ConfigGeneratorGetMotorConfig_PM(ref Config_t config) {
         this.configGenerator_mfccs_PM.GetMotorConfig(ref config);
+        ConfigGeneratorSetCrc(ref config);
     }
     void ConfigGeneratorGetMotorConfig_AC(ref Config_t config) {
         this.configGenerator_mfccs_AC.GetMotorConfig_AC(ref config);
+        ConfigGeneratorSetCrc(ref config);
     }
     void ConfigGeneratorGetFanConfig_PM(ref Config_t config) {
         this.configGenerator_mfccs_PM.GetFanConfig(ref config);
+        ConfigGeneratorSetCrc(ref config);
     }
     void ConfigGeneratorGetFanConfig_AC(ref Config_t config) {
         this.configGenerator_mfccs_AC.GetFanConfig(ref config);
+        ConfigGeneratorSetCrc(ref config);
+    }
+    // the generated config gets its full length and ends in its own CRC-16/MODBUS, as the drive checks it
+    void ConfigGeneratorSetCrc(ref Config_t config) {
+        config.Trim();
+        config.ConvertSetData(LANNERIO.CRC.Modbus.CalculateCrc<ushort>(config.Data.Take(config.Data.Length - 2)), "CRC");
     }
     #endregion
 
@@ -272,7 +281,12 @@ public partial class MainForm : Form {
     bool ConfigGenerator_OpenConfig(string fileName) {
         bool retval = false;
         try {
-            if (Path.GetExtension(fileName) == fileDialogFilterMotor) {
+            if (Path.GetExtension(fileName) == fileDialogFilterMotor && ConfigGeneratorUsingAC) {
+                ConfigGeneratorLoadDescriptor_AC();
+                this.configConfigGeneratorMotor_AC.Data = Config_t.LoadConfig(fileName);
+                ConfigGeneratorSetMotorConfig_AC(this.configConfigGeneratorMotor_AC);
+                retval = true;
+            } else if (Path.GetExtension(fileName) == fileDialogFilterMotor) {
                 var motorConfigBytes = Config_t.LoadConfig(fileName);
                 var motorDescriptor = GetConfigPath(motorConfigBytes.Length, LANNERIO.DV.Common.ConfigType_t.MotorConfig);
                 this.configConfigGeneratorMotor_PM = Config_t.LoadConfigDescription(motorDescriptor);
@@ -282,9 +296,15 @@ public partial class MainForm : Form {
             } else if (Path.GetExtension(fileName) == fileDialogFilterFan) {
                 var fanConfigBytes = Config_t.LoadConfig(fileName);
                 var fanDescriptor = GetConfigPath(fanConfigBytes.Length, LANNERIO.DV.Common.ConfigType_t.FanConfig);
-                this.configConfigGeneratorFan_PM = Config_t.LoadConfigDescription(fanDescriptor);
-                this.configConfigGeneratorFan_PM.Data = fanConfigBytes;
-                ConfigGeneratorSetFanConfig_PM(this.configConfigGeneratorFan_PM);
+                if (ConfigGeneratorUsingAC) {
+                    this.configConfigGeneratorFan_AC = Config_t.LoadConfigDescription(fanDescriptor);
+                    this.configConfigGeneratorFan_AC.Data = fanConfigBytes;
+                    ConfigGeneratorSetFanConfig_AC(this.configConfigGeneratorFan_AC);
+                } else {
+                    this.configConfigGeneratorFan_PM = Config_t.LoadConfigDescription(fanDescriptor);
+                    this.configConfigGeneratorFan_PM.Data = fanConfigBytes;
+                    ConfigGeneratorSetFanConfig_PM(this.configConfigGeneratorFan_PM);
+                }
                 retval = true;
             }
         } catch (Exception exc) when (
@@ -531,7 +551,11 @@ public partial class MainForm : Form {
             }
             e.Handled = true;
         } else if (e.KeyChar == (char)Keys.Escape) {
-            TextBoxConfigGeneratorSyncFromStruct_PM(sender);
+            if (ConfigGeneratorUsingAC) {
+                TextBoxConfigGeneratorSyncFromStruct_AC(sender);
+            } else {
+                TextBoxConfigGeneratorSyncFromStruct_PM(sender);
+            }
             e.Handled = true;
         }
     }

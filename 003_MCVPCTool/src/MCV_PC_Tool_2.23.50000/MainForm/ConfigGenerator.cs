@@ -137,7 +137,7 @@ namespace MCV_PC_Tool
 
                 DrawIRegResponseGraf_AC();
                 DrawSpeedRegResponseGraf();
-
+            }
 
                 if (sender == null || sender.Equals(textBoxConfigGeneratorMotor_R_s))
                 {
@@ -247,7 +247,6 @@ namespace MCV_PC_Tool
                 // Must be initialized at last so no red background is set if something else does not parse the first time
                 // Its called on every postback to "clean" background
                 ConfigGeneratorSanityCheck_AC();
-            }
         }
 
         private void TextBoxConfigGeneratorSyncFromStruct_PM(object sender)
