@@ -66,6 +66,14 @@ namespace MCV_PC_Tool_Test
       WaitIdle(timeoutMs);
     }
 
+    /// <summary>Picks an item of a combo box as a user does (the choice is committed).</summary>
+    public void Choose(string combo, object item)
+    {
+      var box = Get<ComboBox>(combo);
+      box.SelectedItem = item;
+      typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
+    }
+
     public void WaitIdle(int timeoutMs = 60000)
     {
       var workers = new[] { "backgroundWorkerGetVersion", "backgroundWorkerProgram" }.Select(Field<BackgroundWorker>).ToArray();
