@@ -40,6 +40,10 @@ namespace MCVDevice
             r.SetHold(HoldingRegister.BaudRate, (ushort)(o.BaudIndex ?? HoldingRegister_t.BaudRateToIndex(38400)));
             r.SetHold(HoldingRegister.Parity, o.Parity ?? 0);
             r.SetHold(HoldingRegister.StopBits, o.StopBits ?? 1);
+            // analog input 0-10 V speed control, analog output 10 V supply (0 is no setting of these registers)
+            r.SetHold(HoldingRegister.AnalogInHWConfig, (ushort)HoldingRegister_t.DV_AnalogInputHW_Mode.SpeedControl_0_10V);
+            r.SetHold(HoldingRegister.AnalogInFunct, (ushort)HoldingRegister_t.DV_AnalogInputFunct.SpeedControl);
+            r.SetHold(HoldingRegister.AnalogOutConfigNew, (ushort)HoldingRegister_t.AnalogOutputHWConfig.supply_10V);
 
             // communication coils
             if (o.BaudIndex.HasValue || o.Parity.HasValue || o.StopBits.HasValue)

@@ -140,6 +140,8 @@ namespace MCV_PC_Tool_Test
     {
       var motor = Path.Combine(TestContext.CurrentContext.WorkDirectory, "drive.mcf");
       var fan = Path.Combine(TestContext.CurrentContext.WorkDirectory, "drive.fcf");
+      File.Delete(motor);
+      File.Delete(fan);
       using (var device = new StandIn(Configs + " --motor-variant 1500"))
       using (var ui = new FormDriver(device.Port))
       {
@@ -151,6 +153,250 @@ namespace MCV_PC_Tool_Test
       }
       Assert.AreEqual(File.ReadAllBytes(Std("01500_001.mcf")), File.ReadAllBytes(motor));
       Assert.AreEqual(File.ReadAllBytes(Std("00750_001.fcf")), File.ReadAllBytes(fan));
+    }
+  }
+
+  [TestFixture, Apartment(ApartmentState.STA)]
+  public class ConfigEditorTest
+  {
+    /// <summary>Writes a config blob laid out by a shipped descriptor, with the given values and its CRC (name, value, ...).</summary>
+    static string Blob(string file, string descriptor, params object[] values)
+    {
+      var config = Config_t.LoadConfigDescription(Path.Combine("Config", descriptor));
+      config.Data = new byte[config.EstimerConfigLength()];
+      for (int i = 0; i < values.Length; i += 2)
+        config.SetData(values[i + 1], (string)values[i]);
+      config.SetData(LANNERIO.CRC.Modbus.CalculateCrc<ushort>(config.Data, 0, config.Data.Length - 2), "CRC");
+      File.Delete(file);
+      File.WriteAllBytes(file, config.Data);
+      return file;
+    }
+
+    static object Value(FormDriver ui, string name)
+    {
+      return Row(ui, name).Cells["ColumnValue"].Value;
+    }
+
+    static DataGridViewRow Row(FormDriver ui, string name)
+    {
+      var grid = ui.Get<DataGridView>("dataGridViewMotorFanConfig");
+      return grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["ColumnName"].Value == name);
+    }
+
+    /// <summary>Types a text into a cell of the grid as a user does; false when the grid refuses it.</summary>
+    static bool Edit(FormDriver ui, DataGridViewRow row, string column, string text)
+    {
+      var grid = ui.Get<DataGridView>("dataGridViewMotorFanConfig");
+      grid.CurrentCell = row.Cells[column];
+      grid.BeginEdit(true);
+      if (grid.EditingControl is ComboBox)
+        ((ComboBox)grid.EditingControl).SelectedItem = text;
+      else
+        grid.EditingControl.Text = text;
+      grid.NotifyCurrentCellDirty(true);
+      var ok = grid.EndEdit();
+      ui.Pump(100);
+      return ok;
+    }
+
+    static Config_t Config(FormDriver ui)
+    {
+      return ui.Field<Config_t>("ControllerMotorFanUserConfig");
+    }
+
+    static string Type(FormDriver ui)
+    {
+      return ui.Get<ComboBox>("comboBoxMotorFanConfigConfigType").Text;
+    }
+
+    static void Open(FormDriver ui, string button, string file)
+    {
+      ui.Answers.Enqueue(Path.GetFullPath(file));
+      ui.Click(button);
+    }
+
+    [Test]
+    public void TestReadConfigsFromDrive()
+    {
+      Blob("drive.ccf", "ControllerConfigDescriptor.xml", "CT Config Var", (ushort)3, "CT Config Ver", (ushort)2);
+      Blob("drive.udf", "UserConfigDescriptorV4.xml", "Variant", (ushort)9, "Version", (ushort)510, "ModbusID_E_S", (ushort)17);
+      using (var device = new StandIn("--ccf drive.ccf --udf drive.udf --mcf " + ConfigureTest.Std("01500_001.mcf")))
+      using (var ui = new FormDriver(device.Port))
+      {
+        ui.Click("buttonMotorFanConfigGetControllerConfig");
+        Assert.AreEqual("ControllerConfig", Type(ui));
+        Assert.AreEqual((ushort)2, Value(ui, "CT Config Ver"));
+
+        ui.Click("buttonMotorFanConfigGetMotorConfig");
+        Assert.AreEqual("MotorConfig", Type(ui));
+        Assert.AreEqual("01500", Value(ui, "Motor Config Var").ToString());
+
+        ui.Click("buttonMotorFanConfigGetUserConfig");
+        Assert.AreEqual("UserConfig", Type(ui));
+        Assert.AreEqual(4, ui.Get<NumericUpDown>("numericUpDownMotorFanConfigConfigVersion").Value);
+        Assert.AreEqual((ushort)17, Value(ui, "ModbusID_E_S"));
+      }
+    }
+
+    [Test]
+    public void TestOpenFilesWithDescriptorByExtensionAndLength()
+    {
+      Blob("v5.udf", "UserConfigDescriptorV5.xml", "Variant", (ushort)9, "Version", (ushort)600, "ModbusID_S_M", (ushort)33);
+      using (var ui = new FormDriver())
+      {
+        Open(ui, "buttonMotorFanConfigOpenConfig", ConfigureTest.Std("00750_001.mcf"));
+        Assert.AreEqual("MotorConfig", Type(ui));
+        Assert.AreEqual(28, ui.Get<DataGridView>("dataGridViewMotorFanConfig").Rows.Count - 1);
+
+        Open(ui, "buttonMotorFanConfigOpenConfig", ConfigureTest.Std("00750_001.fcf"));
+        Assert.AreEqual("FanConfig", Type(ui));
+        Assert.AreEqual("00750", Value(ui, "Fan Config Var").ToString());
+
+        Open(ui, "buttonMotorFanConfigOpenConfig", "v5.udf");
+        Assert.AreEqual(5, ui.Get<NumericUpDown>("numericUpDownMotorFanConfigConfigVersion").Value);
+        Assert.AreEqual((ushort)33, Value(ui, "ModbusID_S_M"));
+        Assert.AreEqual(Path.GetFullPath("v5.udf"), ui.Get<TextBox>("textBoxMotorFanConfigFileName").Text);
+      }
+    }
+
+    [Test]
+    public void TestEditValuesAndDescriptor()
+    {
+      using (var ui = new FormDriver())
+      {
+        Open(ui, "buttonMotorFanConfigOpenConfig", ConfigureTest.Std("00750_001.mcf"));
+        Assert.IsTrue(Edit(ui, Row(ui, "Motor Config Ver"), "ColumnValue", "7"));
+        Assert.AreEqual(7, Config(ui).Data[2]);
+        Assert.IsFalse(Edit(ui, Row(ui, "Motor Config Ver"), "ColumnValue", "seven"));
+        Assert.IsTrue(Edit(ui, Row(ui, "Motor Config Ver"), "ColumnValue", "1000"));
+        Assert.AreEqual(System.Drawing.Color.Yellow, Row(ui, "Motor Config Ver").Cells["ColumnValue"].Style.BackColor);
+
+        var grid = ui.Get<DataGridView>("dataGridViewMotorFanConfig");
+        grid.CurrentCell = Row(ui, "CRC").Cells["ColumnName"];
+        ui.Click("buttonMotorFanConfigDescriptorInsertLine");
+        Assert.AreEqual(29, Config(ui).ContentDescriptions.Length);
+        var added = grid.Rows[28];
+        Assert.IsTrue(Edit(ui, added, "ColumnName", "spare"));
+        Assert.IsTrue(Edit(ui, added, "ColumnOffset", "80"));
+        Assert.IsTrue(Edit(ui, added, "ColumnDataType", "U8"));
+        Assert.IsFalse(Edit(ui, added, "ColumnValue", "300"));
+        Assert.IsTrue(Edit(ui, added, "ColumnValue", "200"));
+        Assert.AreEqual(Config_t.DataType.U8, Config(ui).ContentDescriptions[28].DataType);
+        Assert.AreEqual(200, Config(ui).Data[80]);
+      }
+    }
+
+    [Test]
+    public void TestSaveConfigFile()
+    {
+      File.Delete("edited.mcf");
+      using (var ui = new FormDriver())
+      {
+        Open(ui, "buttonMotorFanConfigOpenConfig", ConfigureTest.Std("00750_001.mcf"));
+        Edit(ui, Row(ui, "motor_pp"), "ColumnValue", "5");
+        Open(ui, "buttonMotorFanConfigSaveConfig", "edited.mcf");
+      }
+      var expected = File.ReadAllBytes(ConfigureTest.Std("00750_001.mcf"));
+      expected[9] = 5;
+      expected[10] = 0;
+      Assert.AreEqual(expected, File.ReadAllBytes("edited.mcf"));
+    }
+
+    [Test]
+    public void TestSendConfigToDrive()
+    {
+      Blob("new.mcf", "MotorConfigDescriptorPM_102.xml", "Motor Config Var", (ushort)2000, "Motor Config Ver", (ushort)3, "motor_pp", (ushort)4);
+      Blob("zero.fcf", "FanConfigDescriptor_36.xml", "Fan Config Ver", (ushort)3);
+      using (var device = new StandIn(""))
+      using (var ui = new FormDriver(device.Port))
+      {
+        Open(ui, "buttonMotorFanConfigOpenConfig", "zero.fcf");
+        ui.Click("buttonMotorFanConfigSendConfig");
+        Assert.AreEqual(new[] { "The config is invalid. It is forbidden to have Variant or version to be zero." }, ui.Messages);
+
+        Open(ui, "buttonMotorFanConfigOpenConfig", "new.mcf");
+        Edit(ui, Row(ui, "motor_pp"), "ColumnValue", "6");
+        ui.Click("buttonMotorFanConfigSendConfig");
+        ui.Click("buttonMotorFanConfigGetMotorConfig");
+        Assert.IsEmpty(Config(ui).ContentDescriptions, "a config with a stale CRC is refused, so the drive has none to read");
+
+        Open(ui, "buttonMotorFanConfigOpenConfig", "new.mcf");
+        ui.Click("buttonMotorFanConfigSendConfig");
+        ui.Click("buttonMotorFanConfigGetMotorConfig");
+        Assert.AreEqual("02000", Value(ui, "Motor Config Var").ToString());
+        Assert.AreEqual((ushort)4, Value(ui, "motor_pp"));
+      }
+    }
+
+    [Test]
+    public void TestSaveDescriptor()
+    {
+      File.Delete("saved.xml");
+      using (var ui = new FormDriver())
+      {
+        Open(ui, "buttonMotorFanConfigOpenConfig", ConfigureTest.Std("00750_001.fcf"));
+        Edit(ui, Row(ui, "OmegaMax"), "ColumnUnit", "rad/s");
+        Open(ui, "buttonMotorFanConfigDescriptorSave", "saved.xml");
+      }
+      var saved = Config_t.LoadConfigDescription("saved.xml");
+      Assert.AreEqual(LANNERIO.DV.Common.ConfigType_t.FanConfig, saved.ConfigType);
+      Assert.AreEqual(7, saved.ContentDescriptions.Length);
+      Assert.AreEqual("rad/s", saved.ContentDescriptions[2].Unit);
+    }
+
+    [Test]
+    public void TestOpenDescriptorGivesEmptyConfig()
+    {
+      using (var ui = new FormDriver())
+      {
+        Open(ui, "buttonMotorFanConfigDescriptorOpen", "Config/GridConfigDescriptor.xml");
+        Assert.AreEqual("GridConfig", Type(ui));
+        Assert.AreEqual(3, Config(ui).ContentDescriptions.Length);
+        Assert.IsTrue(Config(ui).EmptyConfig);
+        Assert.AreEqual(4, ui.Get<DataGridView>("dataGridViewMotorFanConfig").Rows.Count);
+      }
+    }
+
+    [Test]
+    public void TestReplaceDescriptorKeepsData()
+    {
+      using (var ui = new FormDriver())
+      {
+        Open(ui, "buttonMotorFanConfigOpenConfig", ConfigureTest.Std("00750_001.mcf"));
+        Open(ui, "buttonMotorFanConfigDescriptorOpenAndReplace", "Config/MotorConfigDescriptorPM_128.xml");
+        Assert.AreEqual(126, Config(ui).ContentDescriptions.Single(d => d.Name == "CRC").Offset);
+        Assert.AreEqual(File.ReadAllBytes(ConfigureTest.Std("00750_001.mcf")).Take(100), Config(ui).Data.Take(100));
+        Assert.AreEqual("00750", Value(ui, "Motor Config Var").ToString());
+      }
+    }
+
+    [Test]
+    public void TestOpenRefusesBadLengths()
+    {
+      File.WriteAllBytes("long.udf", new byte[300]);
+      File.WriteAllBytes("short.mcf", File.ReadAllBytes(ConfigureTest.Std("00750_001.mcf")).Take(50).ToArray());
+      using (var ui = new FormDriver())
+      {
+        Open(ui, "buttonMotorFanConfigOpenConfig", "long.udf");
+        Open(ui, "buttonMotorFanConfigOpenConfig", "short.mcf");
+        Assert.AreEqual(2, ui.Messages.Count);
+        StringAssert.Contains("to longe", ui.Messages[0]);
+        StringAssert.Contains("ByteLength: 50", ui.Messages[1]);
+        Assert.AreEqual("", ui.Get<TextBox>("textBoxMotorFanConfigFileName").Text);
+      }
+    }
+
+    [Test]
+    public void TestDescriptorsHoldTheBlobLayouts()
+    {
+      foreach (var key in System.Configuration.ConfigurationManager.AppSettings.AllKeys.Where(k => k.Contains("DescriptorFile")))
+      {
+        var file = System.Configuration.ConfigurationManager.AppSettings[key];
+        var config = Config_t.LoadConfigDescription(Path.Combine("Config", file));
+        var length = file.Contains("_102") ? 102 : file.Contains("_36") ? 36 : file.Contains("Motor") ? 128 : 64;
+        Assert.AreEqual(length, config.EstimerConfigLength(), file);
+        Assert.AreEqual(length - 2, config.ContentDescriptions[config.FindIndex("CRC")].Offset, file);
+      }
     }
   }
 }

@@ -173,7 +173,8 @@ namespace MCV_PC_Tool
         private void DataGridViewMotorFanConfig_UserAddedRow(object sender, DataGridViewRowEventArgs e)
         {
 
-            int index = e.Row.Index - 1;
+            // the added row is the one after the last description (Mono raises this already when the new row is entered, with e.Row being that row)
+            int index = ControllerMotorFanUserConfig.ContentDescriptions == null ? 0 : ControllerMotorFanUserConfig.ContentDescriptions.Length;
             ControllerMotorFanUserConfig.Insert(index);
             MotorFanConfig_CopyConfigDescriptionToGridView(index, "");
         }
@@ -475,6 +476,9 @@ namespace MCV_PC_Tool
         /// </summary>
         void MotorFanConfig_CopyConfigDescriptionToGridView(int index, string column = "")
         {
+            // the cells written here must not be copied back (Mono raises CellValueChanged for equal values too, which would never end)
+            bool loading = ConfigEdit_LoadingConfigDiscriptor;
+            ConfigEdit_LoadingConfigDiscriptor = true;
             if (ControllerMotorFanUserConfig.ContentDescriptions != null && ControllerMotorFanUserConfig.ContentDescriptions.Length > index)
             {
                 var temp = ControllerMotorFanUserConfig.ContentDescriptions[index];
@@ -546,6 +550,7 @@ namespace MCV_PC_Tool
                 dataGridViewMotorFanConfig.NotifyCurrentCellDirty(false);
 
             }
+            ConfigEdit_LoadingConfigDiscriptor = loading;
         }
         /// <summary>
         /// Copys the Contentdescription at index to the dataGridViewMotorFanConfig gridView

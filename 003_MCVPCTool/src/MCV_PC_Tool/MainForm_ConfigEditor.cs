@@ -18,9 +18,9 @@ namespace MCV_PC_Tool
         {            
             comboBoxMotorFanConfigConfigType.Items.Clear();
             comboBoxMotorFanConfigConfigType.Items.AddRange(Enum.GetNames(typeof(ConfigType_t)));
-            comboBoxMotorFanConfigConfigType.Items.Remove(ConfigType_t.User2);
-            comboBoxMotorFanConfigConfigType.Items.Remove(ConfigType_t.Reserved);
-            comboBoxMotorFanConfigConfigType.Items.Remove(ConfigType_t.Invalid);
+            comboBoxMotorFanConfigConfigType.Items.Remove(ConfigType_t.User2.ToString());
+            comboBoxMotorFanConfigConfigType.Items.Remove(ConfigType_t.Reserved.ToString());
+            comboBoxMotorFanConfigConfigType.Items.Remove(ConfigType_t.Invalid.ToString());
             comboBoxMotorFanConfigConfigType.SelectedIndex = 0;
             ColumnDataType.Items.Clear();
             ColumnDataType.Items.AddRange(Enum.GetNames(typeof(Config_t.DataType)));            
@@ -130,6 +130,8 @@ namespace MCV_PC_Tool
                                 path = ConfigurationManager.AppSettings["ConfigPath"] + "\\" + ConfigurationManager.AppSettings["UserConfigDescriptorFileVersion3"];
                             else if (userConfigVersion == 4)
                                 path = ConfigurationManager.AppSettings["ConfigPath"] + "\\" + ConfigurationManager.AppSettings["UserConfigDescriptorFileVersion4"];
+                            else if (userConfigVersion == 5)
+                                path = ConfigurationManager.AppSettings["ConfigPath"] + "\\" + ConfigurationManager.AppSettings["UserConfigDescriptorFileVersion5"];
                             if (userConfigVersion >= 2)
                             {
                                 Config_t UDFDescriptor = Config_t.LoadConfigDescription(path);
@@ -160,6 +162,7 @@ namespace MCV_PC_Tool
                         ex is FileNotFoundException ||
                         ex is DirectoryNotFoundException ||
                         ex is IOException ||
+                        ex is InvalidDataException ||
                         ex is InvalidOperationException)
                     {
                         MessageBox.Show(ex.Message);

@@ -2569,7 +2569,8 @@ namespace MCV_PC_Tool
             this.tabPageOperate.Enter += new System.EventHandler(this.TabPageOperateEnter);
             this.tabPageOperate.Leave += new System.EventHandler(this.TabPageOperateLeave);
             this.tabPageInfo.Enter += new System.EventHandler(this.ButtonStartBackgroundWorkerClick);
-            this.tabPageConfigure.Enter += new System.EventHandler(this.ButtonStartBackgroundWorkerClick);
+            // Configure: read when its tab is selected (Mono raises Enter again whenever a combo box list closes, which would read over the user's edits)
+            this.tabControlMain.Selected += (s, e) => { if (this.tabPageConfigure.Equals(e.TabPage)) this.ButtonStartBackgroundWorkerClick(e.TabPage, e); };
             this.tabPageFirmware_Config.Enter += new System.EventHandler(this.ButtonStartBackgroundWorkerClick);
             this.comboBoxSetupSerialComPort.SelectedIndexChanged += new System.EventHandler(this.SetupEventHandler);
             this.comboBoxSetupSerialBaudRate.SelectedIndexChanged += new System.EventHandler(this.SetupEventHandler);

@@ -324,7 +324,8 @@ namespace LANNERIO.MCV
             if (obj is String)
                 return Parse((String)obj, dataType);
 
-            var value = ToDouble(obj);
+            // a value beyond the new type's range (e.g. a Max when the type of an item is changed) becomes its limit
+            var value = Math.Min(Math.Max(ToDouble(obj), ToDouble(GetMinValue(dataType))), ToDouble(GetMaxValue(dataType)));
             switch (dataType)
             {
                 case DataType.U24: return new U24((int)Math.Round(value));

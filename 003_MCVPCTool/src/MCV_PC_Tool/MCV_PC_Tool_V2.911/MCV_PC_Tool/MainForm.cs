@@ -144,15 +144,21 @@ namespace MCV_PC_Tool
                 else if (this.buttonConfigureMotorVariantSave.Equals(e.Argument) || this.buttonMotorFanConfigGetMotorConfig.Equals(e.Argument))
                 {
                     byte[] data;
-                    result.successful = mcv.GetMotorConfig_OpenClose(out data);
-                    this.ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.MotorConfig));
+                    if (result.successful = mcv.GetMotorConfig_OpenClose(out data))
+                    {
+                        this.ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.MotorConfig));
+                    }
+
                     result.data = data;
                 }
                 else if (this.buttonConfigureFanVariantSave.Equals(e.Argument) || this.buttonMotorFanConfigGetFanConfig.Equals(e.Argument))
                 {
                     byte[] data;
-                    result.successful = mcv.GetFanConfig_OpenClose(out data);
-                    this.ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.FanConfig));
+                    if (result.successful = mcv.GetFanConfig_OpenClose(out data))
+                    {
+                        this.ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.FanConfig));
+                    }
+
                     result.data = data;
                 }
                 else if (this.buttonMotorFanConfigGetGridConfig.Equals(e.Argument))
