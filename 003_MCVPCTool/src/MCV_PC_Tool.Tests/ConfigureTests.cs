@@ -96,12 +96,16 @@ namespace MCV_PC_Tool_Test
       using (var ui = new FormDriver(device.Port))
       {
         ui.Tab("tabPageConfigure");
-        ui.Get<NumericUpDown>("numericUpDownConfigureDriveType").Value = 2;
+        ui.Get<NumericUpDown>("numericUpDownConfigureDriveType").Value = 1;
         ui.Click("buttonConfigureSetDriveType");
+        Assert.AreEqual(1, ui.Field<HoldingRegister_t>("holdingRegister")[HoldingRegister.Drive_Type]);
 
+        // the write of an AC open loop drive carries its U/f settings
+        ui.Get<NumericUpDown>("numericUpDownConfigureFreqUMax").Value = 42;
+        ui.Click("buttonConfigureSet");
         ui.Click("buttonConfigureGet");
-        Assert.AreEqual(2, ui.Get<NumericUpDown>("numericUpDownConfigureDriveType").Value);
-        Assert.AreEqual(2, ui.Field<HoldingRegister_t>("holdingRegister")[HoldingRegister.Drive_Type]);
+        Assert.AreEqual(1, ui.Get<NumericUpDown>("numericUpDownConfigureDriveType").Value);
+        Assert.AreEqual(42, ui.Get<NumericUpDown>("numericUpDownConfigureFreqUMax").Value);
       }
     }
 

@@ -174,7 +174,7 @@ namespace MCV_PC_Tool
         {
 
             // the added row is the one after the last description (Mono raises this already when the new row is entered, with e.Row being that row)
-            int index = ControllerMotorFanUserConfig.ContentDescriptions == null ? 0 : ControllerMotorFanUserConfig.ContentDescriptions.Length;
+            int index = Math.Min(e.Row.Index, ControllerMotorFanUserConfig.ContentDescriptions == null ? 0 : ControllerMotorFanUserConfig.ContentDescriptions.Length);
             ControllerMotorFanUserConfig.Insert(index);
             MotorFanConfig_CopyConfigDescriptionToGridView(index, "");
         }

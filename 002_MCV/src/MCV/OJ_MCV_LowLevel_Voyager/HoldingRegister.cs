@@ -74,9 +74,10 @@ namespace LANNERIO.MCV
         DIOPullUp = 65,
         SetTimeOffsetLow = 66,
         SetTimeOffsetHigh = 67,
-        SENSOR_FILTER = 68,
-        SENSOR_THRESHOLD = 69,
-        VOLTAGE_MODE = 70,
+        // written by SetConfigure for an AC open loop drive only: its U/f settings (68-70 lie beyond every map)
+        SENSOR_FILTER = UminHz,
+        SENSOR_THRESHOLD = FreqUmax,
+        VOLTAGE_MODE = ExpSet,
         Password = 0x1000, 
         HWCLocation = 0x1003, 
     }
