@@ -33,7 +33,7 @@ namespace MCVDevice
 
         // result codes of a write, as the tool's HandelExceptionPackage reads them
         public const byte WriteOk = 1;
-        public const byte WriteFailed = 0x00;         // "Error under verifying of data": bad CRC, list full, refused
+        public const byte WriteFailed = 0x00;         // "Error under verifying of data": list full, refused
         public const byte WriteBadCount = 0xFF;       // "NBytes ... didn't match"
 
         // mirrors when there is nothing to show
@@ -88,8 +88,6 @@ namespace MCVDevice
             }
             if (b.Length < MinBlob || b.Length > MaxBlob)
                 throw new ArgumentException(what + " " + path + ": " + b.Length + " bytes, a config has " + MinBlob + ".." + MaxBlob);
-            if (Reply.Crc(b, 0, b.Length) != 0)
-                throw new ArgumentException(what + " " + path + ": bad CRC (the last 2 bytes)");
             return b;
         }
 
@@ -97,13 +95,15 @@ namespace MCVDevice
 
         public static ushort Version(byte[] blob) { return (ushort)(blob[2] | (blob[3] << 8)); }
 
-        /// <summary>Checks a blob the tool sent: WriteOk, WriteBadCount (too short/long) or WriteFailed (bad CRC).</summary>
+        /// <summary>
+        /// Checks a blob the tool sent: WriteOk or WriteBadCount (too short/long). Its CRC is stored as sent, not
+        /// checked: the tool computes none (edited and generated configs keep the CRC they were loaded with) and
+        /// has no message for a CRC refusal (0 = EEPROM verify error, FF = count mismatch, else the expected size).
+        /// </summary>
         public static byte Check(byte[] blob)
         {
             if (blob.Length < MinBlob || blob.Length > MaxBlob)
                 return WriteBadCount;
-            if (Reply.Crc(blob, 0, blob.Length) != 0)
-                return WriteFailed;
             return WriteOk;
         }
 

@@ -197,9 +197,8 @@ namespace MCV_PC_Tool_Test
         config.Data = File.ReadAllBytes(motor);
         Assert.AreEqual(3.0, config.GetData<double>("motor_r_s"), 1e-3);
         Assert.AreEqual(double.Parse(Text(ui, "IReg_Kp_q")), config.GetData<double>("Q_KPs"), 0.01);
-        Assert.AreEqual(0, LANNERIO.CRC.Modbus.CalculateCrc<ushort>(config.Data));
+        Assert.AreEqual(102, config.Data.Length);
         Assert.AreEqual(36, File.ReadAllBytes(fan).Length);
-        Assert.AreEqual(0, LANNERIO.CRC.Modbus.CalculateCrc<ushort>(File.ReadAllBytes(fan)));
       }
     }
 

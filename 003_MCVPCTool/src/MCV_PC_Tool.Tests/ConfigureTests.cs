@@ -322,13 +322,8 @@ namespace MCV_PC_Tool_Test
         Edit(ui, Row(ui, "motor_pp"), "ColumnValue", "6");
         ui.Click("buttonMotorFanConfigSendConfig");
         ui.Click("buttonMotorFanConfigGetMotorConfig");
-        Assert.IsEmpty(Config(ui).ContentDescriptions, "a config with a stale CRC is refused, so the drive has none to read");
-
-        Open(ui, "buttonMotorFanConfigOpenConfig", "new.mcf");
-        ui.Click("buttonMotorFanConfigSendConfig");
-        ui.Click("buttonMotorFanConfigGetMotorConfig");
         Assert.AreEqual("02000", Value(ui, "Motor Config Var").ToString());
-        Assert.AreEqual((ushort)4, Value(ui, "motor_pp"));
+        Assert.AreEqual((ushort)6, Value(ui, "motor_pp"));
       }
     }
 

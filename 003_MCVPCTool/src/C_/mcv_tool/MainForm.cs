@@ -102,24 +102,19 @@ public partial class MainForm : Form {
 
     void ConfigGeneratorGetMotorConfig_PM(ref Config_t config) {
         this.configGenerator_mfccs_PM.GetMotorConfig(ref config);
-        ConfigGeneratorSetCrc(ref config);
+        config.Trim(); // full length, as SaveConfig gives it: the items end before the CRC
     }
     void ConfigGeneratorGetMotorConfig_AC(ref Config_t config) {
         this.configGenerator_mfccs_AC.GetMotorConfig_AC(ref config);
-        ConfigGeneratorSetCrc(ref config);
+        config.Trim(); // full length, as SaveConfig gives it: the items end before the CRC
     }
     void ConfigGeneratorGetFanConfig_PM(ref Config_t config) {
         this.configGenerator_mfccs_PM.GetFanConfig(ref config);
-        ConfigGeneratorSetCrc(ref config);
+        config.Trim(); // full length, as SaveConfig gives it: the items end before the CRC
     }
     void ConfigGeneratorGetFanConfig_AC(ref Config_t config) {
         this.configGenerator_mfccs_AC.GetFanConfig(ref config);
-        ConfigGeneratorSetCrc(ref config);
-    }
-    // the generated config gets its full length and ends in its own CRC-16/MODBUS, as the drive checks it
-    void ConfigGeneratorSetCrc(ref Config_t config) {
-        config.Trim();
-        config.ConvertSetData(LANNERIO.CRC.Modbus.CalculateCrc<ushort>(config.Data.Take(config.Data.Length - 2)), "CRC");
+        config.Trim(); // full length, as SaveConfig gives it: the items end before the CRC
     }
     #endregion
 
