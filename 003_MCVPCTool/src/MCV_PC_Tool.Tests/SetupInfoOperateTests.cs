@@ -181,6 +181,19 @@ namespace MCV_PC_Tool_Test
     }
 
     [Test]
+    public void TestTabSelectedAfterOperateReadsOnceOperateHasEnded()
+    {
+      using (var device = new StandIn(""))
+      using (var ui = new FormDriver(device.Port))
+      {
+        ui.Tab("tabPageOperate");
+        WaitFor(ui, () => ui.Get<TextBox>("textBoxOperateRPMOut").Text == "0 rpm", "live data");
+        ui.Tab("tabPageInfo");
+        WaitFor(ui, () => ui.Get<TextBox>("textBoxInfoAOC_SW_Version").Text != "", "versions read");
+      }
+    }
+
+    [Test]
     public void TestConstantDCurrentAndLogToFile()
     {
       var file = Path.Combine(TestContext.CurrentContext.WorkDirectory, "operate.csv");
