@@ -19,6 +19,14 @@ namespace MCV_PC_Tool_Test
     public readonly Queue<string> Answers = new Queue<string>();
     public readonly List<string> Messages = new List<string>();
 
+    static FormDriver()
+    {
+      // Mono's file dialogs open in the last folder they remember; one that an earlier run deleted stops them on a message box
+      var dialogState = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "mwf_config");
+      if (File.Exists(dialogState))
+        File.Delete(dialogState);
+    }
+
     /// <summary>Starts the program with the tool config naming the port (as LoadConfig reads it).</summary>
     public FormDriver(string port = "/dev/ttyUSB0", byte modbusId = 54)
     {

@@ -190,6 +190,7 @@ namespace MCV_PC_Tool_Test
         WaitFor(ui, () => ui.Get<TextBox>("textBoxOperateRPMOut").Text == "0 rpm", "live data");
         ui.Tab("tabPageInfo");
         WaitFor(ui, () => ui.Get<TextBox>("textBoxInfoAOC_SW_Version").Text != "", "versions read");
+        ui.WaitIdle();
       }
     }
 
