@@ -39,6 +39,10 @@ namespace MCV_PC_Tool_Test
       dialogTimer.Tick += AnswerDialogs;
       dialogTimer.Start();
       Form.Show();
+      // The program asks some questions from its workers' threads. Under Mono a window opening or closing beneath the pointer
+      // starts or stops a hover timer shared by all threads, and two threads doing so at once break it: keep the pointer in a
+      // corner, away from the dialogs
+      Cursor.Position = new System.Drawing.Point(Screen.PrimaryScreen.Bounds.Right - 1, Screen.PrimaryScreen.Bounds.Bottom - 1);
       Pump(300);
     }
 
