@@ -34,7 +34,7 @@ namespace LANNERIO.MCV
             else
                 log.Error(s);
             if (save != null)
-                save.BeginInvoke(this, new StatusUpdateEventArgs(s, prc, error), null, null);
+                save(this, new StatusUpdateEventArgs(s, prc, error));
         }
         private void OnStatusUpdate(string s, int count, int max, bool error)
         {
