@@ -54,6 +54,9 @@ namespace MCV_PC_Tool_Test
         ui.Get<NumericUpDown>("numericUpDownConfigureRPMMax").Value = 2800;
         ui.Choose("comboBoxConfigureRotationDirection", Coils_t.RotationDirection_t.CW);
         ui.Get<ComboBox>("comboBoxConfigureMotorVariant").Text = "1500";
+        ui.Choose("comboBoxConfigureSwitchFrequency", HoldingRegister_t.SwitcheModeConfig.Constant8kHz);
+        ui.Get<CheckBox>("checkBoxConfigureAllowFieldWeakening").Checked = true;
+        ui.Get<NumericUpDown>("numericUpDownConfigureJumpingFreq1Low").Value = 1000;
         ui.Click("buttonConfigureSet");
 
         ui.Click("buttonConfigureGet");
@@ -61,6 +64,9 @@ namespace MCV_PC_Tool_Test
         Assert.AreEqual(2800, ui.Get<NumericUpDown>("numericUpDownConfigureRPMMax").Value);
         Assert.AreEqual(Coils_t.RotationDirection_t.CW, ui.Get<ComboBox>("comboBoxConfigureRotationDirection").SelectedItem);
         Assert.AreEqual("1500", ui.Get<ComboBox>("comboBoxConfigureMotorVariant").Text);
+        Assert.AreEqual(HoldingRegister_t.SwitcheModeConfig.Constant8kHz, ui.Get<ComboBox>("comboBoxConfigureSwitchFrequency").SelectedItem);
+        Assert.IsTrue(ui.Get<CheckBox>("checkBoxConfigureAllowFieldWeakening").Checked);
+        Assert.AreEqual(1000, ui.Get<NumericUpDown>("numericUpDownConfigureJumpingFreq1Low").Value);
       }
     }
 

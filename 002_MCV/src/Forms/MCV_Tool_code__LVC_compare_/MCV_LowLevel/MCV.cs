@@ -1229,14 +1229,19 @@ namespace LANNERIO.MCV
             WriteSingleCoil(coil, CoilBits.ROTATION_DIRECTION);
             WriteSingleCoil(coil, CoilBits.ANALOG_START_SIGNAL);
             WriteSingleCoil(coil, CoilBits.CONTROL_ON_OFF_AI_2);
+            WriteSingleCoil(coil, CoilBits.INVERSE_ANALOG_SPEED_INPUT);
+            WriteSingleCoil(coil, CoilBits.ALLOW_USING_FIELD_WEAKENING);
             if (CompatibleVersion >= (Version_t)203)
             {
                 WriteSingleCoil(coil, CoilBits.INVERT_AO_1);
                 WriteSingleCoil(coil, CoilBits.INVERT_AO_2);
+                WriteSingleCoil(coil, CoilBits.CONFIG_3x230V);
+                WriteSingleCoil(coil, CoilBits.START_VOLTAGE_1V);
             }
             if (CompatibleVersion >= (Version_t)205)
             {
                 WriteSingleCoil(coil, CoilBits.FIRE_MODE_POLARITY);
+                WriteSingleCoil(coil, CoilBits.VERY_HIGH_SWITCH_FREQUENCY);
             }
             if (CompatibleVersion >= (Version_t)210)
             {
@@ -1247,7 +1252,17 @@ namespace LANNERIO.MCV
             WriteSingleRegister(holdReg, HoldingRegister.MOTOR_PHASES);
             WriteSingleRegister(holdReg, HoldingRegister.MinRpm);
             WriteSingleRegister(holdReg, HoldingRegister.MaxRpm);
+            WriteSingleRegister(holdReg, HoldingRegister.SwitchMode);
             WriteSingleRegister(holdReg, HoldingRegister.DigIn1Cfg);
+            WriteSingleRegister(holdReg, HoldingRegister.DigIn2Cfg);
+            WriteSingleRegister(holdReg, HoldingRegister.DigOutCfg);
+            WriteSingleRegister(holdReg, HoldingRegister.IOM_DigIn3Cfg);
+            WriteSingleRegister(holdReg, HoldingRegister.IOM_DigIn4Cfg);
+            WriteSingleRegister(holdReg, HoldingRegister.IOM_IO_OPTION_1_Cfg);
+            WriteSingleRegister(holdReg, HoldingRegister.IOM_IO_OPTION_2_Cfg);
+            WriteSingleRegister(holdReg, HoldingRegister.IOM_AnalogIn2Cfg);
+            WriteSingleRegister(holdReg, HoldingRegister.ThermistorThreshold);
+            WriteSingleRegister(holdReg, HoldingRegister.MaxWindmillingTime);
             WriteSingleRegister(holdReg, HoldingRegister.CONSTANT_DC_MODE);
             WriteSingleRegister(holdReg, HoldingRegister.AnalogOutConfigNew);
             WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_1_SOURCE_2);
@@ -1263,6 +1278,10 @@ namespace LANNERIO.MCV
             {
                 WriteSingleRegister(holdReg, HoldingRegister.TACHO_SENSOR_TYPE);
                 WriteSingleRegister(holdReg, HoldingRegister.Encoder_Config);
+                if (CompatibleVersion >= (Version_t)210)
+                {
+                    WriteSingleRegister(holdReg, HoldingRegister.BOOST_I_OUT);
+                }
             }
 
             if (driveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop)
@@ -1286,6 +1305,12 @@ namespace LANNERIO.MCV
                 WriteSingleRegister(holdReg, HoldingRegister.MIN_SPEED_COUNTER_CLOCKWISE);
                 WriteSingleRegister(holdReg, HoldingRegister.AnalogInFunct);
                 WriteSingleRegister(holdReg, HoldingRegister.Max_I_Out);
+                WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_Low_1);
+                WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_High_1);
+                WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_Low_2);
+                WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_High_2);
+                WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_Low_3);
+                WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_High_3);
             }
             if (CompatibleVersion >= (Version_t)400)
             {
