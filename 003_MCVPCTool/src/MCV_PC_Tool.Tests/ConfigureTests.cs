@@ -334,6 +334,23 @@ namespace MCV_PC_Tool_Test
     }
 
     [Test]
+    public void TestSendAfterReplaceWithAcDescriptor()
+    {
+      Blob("ac.mcf", "MotorConfigDescriptorPM_128.xml", "Motor Config Var", (ushort)2001, "Motor Config Ver", (ushort)3, "MotorType", (byte)2);
+      using (var device = new StandIn(""))
+      using (var ui = new FormDriver(device.Port))
+      {
+        Open(ui, "buttonMotorFanConfigOpenConfig", "ac.mcf");
+        Open(ui, "buttonMotorFanConfigDescriptorOpenAndReplace", "Config/MotorConfigDescriptorAC.xml");
+        ui.Click("buttonMotorFanConfigSendConfig");
+
+        Open(ui, "buttonMotorFanConfigOpenConfig", ConfigureTest.Std("00750_001.mcf"));
+        ui.Click("buttonMotorFanConfigGetMotorConfig");
+        Assert.AreEqual(File.ReadAllBytes("ac.mcf"), Config(ui).Data);
+      }
+    }
+
+    [Test]
     public void TestSaveDescriptor()
     {
       File.Delete("saved.xml");
@@ -347,6 +364,8 @@ namespace MCV_PC_Tool_Test
       Assert.AreEqual(LANNERIO.DV.Common.ConfigType_t.FanConfig, saved.ConfigType);
       Assert.AreEqual(7, saved.ContentDescriptions.Length);
       Assert.AreEqual("rad/s", saved.ContentDescriptions[2].Unit);
+      // loading the descriptor left its defaults as they were
+      Assert.AreEqual(Config_t.LoadConfigDescription("Config/FanConfigDescriptor_36.xml").ContentDescriptions.Select(d => d.DefaultValue), saved.ContentDescriptions.Select(d => d.DefaultValue));
     }
 
     [Test]

@@ -457,8 +457,9 @@ namespace MCV_PC_Tool
                     ConfigEdit_LoadingConfigDiscriptor = true;
                     int newRow = dataGridViewMotorFanConfig.Rows.Add();
                     MotorFanConfig_CopyConfigDescriptionToGridView(newRow, "", ControllerMotorFanUserConfig.ContentDescriptions.Length);
-                    ConfigEdit_LoadingConfigDiscriptor = false;
                     DataGridViewMotorFanConfig_CellDataTypeChangedUpdate(index, false);
+                    MotorFanConfig_CopyConfigDescriptionToGridView(index, "");
+                    ConfigEdit_LoadingConfigDiscriptor = false;
                 }
                 ConfigEdit_LoadingConfigDiscriptor = false;
             }

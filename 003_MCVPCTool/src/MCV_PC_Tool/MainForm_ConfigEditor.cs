@@ -183,7 +183,7 @@ namespace MCV_PC_Tool
                 MessageBox.Show("There is no config present to save");
                 return;
             }
-            if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig)
+            if (ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig || ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig_ACAsync)
             {
                 filter = fileDialogFilterMotorConfig;
                 path = "";

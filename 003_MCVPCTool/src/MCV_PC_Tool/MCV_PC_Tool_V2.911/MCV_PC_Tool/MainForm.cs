@@ -256,7 +256,7 @@ namespace MCV_PC_Tool
                             result.successful = mcv.SendConfigController_OpenClose(this.ControllerMotorFanUserConfig.Data);
                         }
                     }
-                    else if (this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig)
+                    else if (this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig || this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.MotorConfig_ACAsync)
                     {
                         if (this.ControllerMotorFanUserConfig.GetData<ushort>("Motor Config Var", 1) == 0 || this.ControllerMotorFanUserConfig.GetData<ushort>("Motor Config Ver", 1) == 0)
                         {
