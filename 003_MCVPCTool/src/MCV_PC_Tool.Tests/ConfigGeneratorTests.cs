@@ -82,7 +82,7 @@ namespace MCV_PC_Tool_Test
     {
       using (var ui = new FormDriver())
       {
-        ui.Tab("tabPageConfigGenerator");
+        NewConfig(ui, 1);
         var type = ui.Get<ComboBox>("comboBoxConfigGeneratorMotorType");
         type.SelectedIndex = 1;
         Assert.AreEqual("AC", type.Text);
@@ -90,6 +90,11 @@ namespace MCV_PC_Tool_Test
         Assert.IsFalse(ui.Get<TextBox>("textBoxConfigGeneratorMotorR").Visible);
         Assert.IsTrue(ui.Get<Button>("buttonConfigGeneratorSave_AC").Visible);
         Assert.IsFalse(ui.Get<Button>("buttonConfigGeneratorNewConfig_PM").Visible);
+
+        // the boxes both types share show the PM values again, not those of the AC structure
+        Type(ui, "Motor_R_s", "2");
+        type.SelectedIndex = 0;
+        Assert1500WShown(ui);
 
         type.SelectedIndex = 2;
         Assert.AreEqual("PM NZ", type.Text);

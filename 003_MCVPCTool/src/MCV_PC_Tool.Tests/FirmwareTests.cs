@@ -157,6 +157,29 @@ namespace MCV_PC_Tool_Test
     }
 
     [Test]
+    public void TestRefusedMotorConfigLeavesMotorVariant()
+    {
+      using (var device = new StandIn("--mcf " + ConfigureTest.Std("01500_001.mcf")))
+      {
+        // the drive's motor list filled up through the device API
+        var config = MCV_Tool_Config_t.GetDefault();
+        config.Port.ComPort = device.Port;
+        using (var mcv = new MCV(config, null))
+          for (ushort variant = 1; variant < MCV.MaxMotorConfigCount; variant++)
+            Assert.IsTrue(mcv.SendConfigMotor_OpenClose(File.ReadAllBytes(Blob("full.mcf", 128, variant, 100))));
+        using (var ui = new FormDriver(device.Port))
+        {
+          ui.Tab("tabPageFirmware_Config");
+          ui.Get<TextBox>("textBoxFirmwareMotorFile").Text = Blob("02345_103.mcf", 128, 2345, 103);
+          ui.Click("buttonFirmwareMotorDownload");
+          ui.Tab("tabPageConfigure");
+          ui.Tab("tabPageFirmware_Config");
+          Assert.AreEqual("01500 0.01", ui.Get<TextBox>("textBoxFirmwareMCFDriveVersion").Text);
+        }
+      }
+    }
+
+    [Test]
     public void TestDownloadFanConfig()
     {
       Download("", "Fan", Blob("00567_100.fcf", 36, 567, 100), "FCF", "00567 1.00");

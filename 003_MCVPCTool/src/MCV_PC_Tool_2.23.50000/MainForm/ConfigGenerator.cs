@@ -419,6 +419,14 @@ namespace MCV_PC_Tool
             configGenerator_mfccs_AC.MotorType = (ushort)comboBoxConfigGeneratorMotorType.SelectedItem;
 
             ConfigGeneratorUpdateVisibility();
+            if (ConfigGeneratorUsingAC)
+            {
+                TextBoxConfigGeneratorSyncFromStruct_AC(null);
+            }
+            else
+            {
+                TextBoxConfigGeneratorSyncFromStruct_PM(null);
+            }
         }
 
         private void ConfigGeneratorUpdateVisibility()

@@ -219,10 +219,13 @@ namespace MCV_PC_Tool
                         result.successful = mcv.SendConfigFan_OpenClose(this.configConfigGeneratorFan_PM.Data);
                     }
 
-                    ushort value = this.configConfigGeneratorMotor_PM.GetData<ushort>("Motor Config Var", 1);
-                    mcv.SetMotorVariant_OpenClose(value);
-                    value = this.configConfigGeneratorFan_PM.GetData<ushort>("Fan Config Var", 1);
-                    mcv.SetFanVariant_OpenClose(value);
+                    if (result.successful)
+                    {
+                        ushort value = this.configConfigGeneratorMotor_PM.GetData<ushort>("Motor Config Var", 1);
+                        mcv.SetMotorVariant_OpenClose(value);
+                        value = this.configConfigGeneratorFan_PM.GetData<ushort>("Fan Config Var", 1);
+                        mcv.SetFanVariant_OpenClose(value);
+                    }
                 }
                 else if (this.buttonConfigGeneratorSendConfigToDrive_AC.Equals(e.Argument))
                 {
@@ -232,10 +235,13 @@ namespace MCV_PC_Tool
                         result.successful = mcv.SendConfigFan_OpenClose(this.configConfigGeneratorFan_AC.Data);
                     }
 
-                    ushort value = this.configConfigGeneratorMotor_AC.GetData<ushort>("Motor Config Var", 1);
-                    mcv.SetMotorVariant_OpenClose(value);
-                    value = this.configConfigGeneratorFan_AC.GetData<ushort>("Fan Config Var", 1);
-                    mcv.SetFanVariant_OpenClose(value);
+                    if (result.successful)
+                    {
+                        ushort value = this.configConfigGeneratorMotor_AC.GetData<ushort>("Motor Config Var", 1);
+                        mcv.SetMotorVariant_OpenClose(value);
+                        value = this.configConfigGeneratorFan_AC.GetData<ushort>("Fan Config Var", 1);
+                        mcv.SetFanVariant_OpenClose(value);
+                    }
                 }
                 else if (this.buttonMotorFanConfigSendConfig.Equals(e.Argument))
                 {
@@ -267,7 +273,10 @@ namespace MCV_PC_Tool
                         {
                             result.successful = mcv.SendConfigMotor_OpenClose(this.ControllerMotorFanUserConfig.Data);
                             ushort value = this.ControllerMotorFanUserConfig.GetData<ushort>("Motor Config Var", 1);
-                            mcv.SetMotorVariant_OpenClose(value);
+                            if (result.successful)
+                            {
+                                mcv.SetMotorVariant_OpenClose(value);
+                            }
                         }
                     }
                     else if (this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.FanConfig)
@@ -281,7 +290,10 @@ namespace MCV_PC_Tool
                         {
                             result.successful = mcv.SendConfigFan_OpenClose(this.ControllerMotorFanUserConfig.Data);
                             ushort value = this.ControllerMotorFanUserConfig.GetData<ushort>("Fan Config Var", 1);
-                            mcv.SetFanVariant_OpenClose(value);
+                            if (result.successful)
+                            {
+                                mcv.SetFanVariant_OpenClose(value);
+                            }
                         }
                     }
                     else if (this.ControllerMotorFanUserConfig.ConfigType == ConfigType_t.GridConfig)
@@ -639,7 +651,10 @@ namespace MCV_PC_Tool
                             electricity.Data = data;
                             result.successful = mcv.SendConfigMotor_OpenClose(new string[] { this.textBoxFirmwareMotorFile.Text });
                             ushort value = electricity.GetData<ushort>("Motor Config Var", 1);
-                            mcv.SetMotorVariant_OpenClose(value);
+                            if (result.successful)
+                            {
+                                mcv.SetMotorVariant_OpenClose(value);
+                            }
                         }
                         else if (this.buttonFirmwareFanDownload.Equals(e.Argument))
                         {
@@ -648,7 +663,10 @@ namespace MCV_PC_Tool
                             dynamics.Data = data;
                             result.successful = mcv.SendConfigFan_OpenClose(new string[] { this.textBoxFirmwareFanFile.Text });
                             ushort value = dynamics.GetData<ushort>("Fan Config Var", 1);
-                            mcv.SetFanVariant_OpenClose(value);
+                            if (result.successful)
+                            {
+                                mcv.SetFanVariant_OpenClose(value);
+                            }
                         }
                         else if (this.buttonFirmwareGridDownload.Equals(e.Argument))
                         {
