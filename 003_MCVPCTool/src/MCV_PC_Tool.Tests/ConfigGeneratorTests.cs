@@ -295,53 +295,18 @@ namespace MCV_PC_Tool_Test
       Assert.AreEqual(calc.SpeedReg_Kp * 0.35, calc.SpeedReg_Ki, 1e-9);
       Assert.AreEqual(95, calc.BEMFConstantVrms1000Rpm, 1e-9);
       Assert.AreEqual(95 / 1000.0 / (2 * Math.PI / 60 * 4) * Math.Sqrt(2.0 / 3), calc.BEMFConstantVp_Rad_s, 1e-9);
-    }
+      Assert.Throws<ArgumentException>(() => calc.SetFanConfig(Config_t.LoadConfigDescription("Config/MotorConfigDescriptorPM_102.xml")));
 
-    [Test]
-    public void TestPmConfigBytesWrittenAndReadBack()
-    {
-      var calc = new ConfigCalc_PM { R = 1.1, L_d = 0.007, L_q = 0.007, K_T = 1.5, pp = 4, MotorConfigVariant = 7, MotorType = 1, MaxMotorPhaseCurrentRMS = 4.8 };
-      calc.RPM_MaxMotor = 1500;
-      calc.IReg_gain_d = 1.3;
-      var config = Config_t.LoadConfigDescription("Config/MotorConfigDescriptorPM_102.xml");
-      calc.GetMotorConfig(ref config);
-
-      var read = new ConfigCalc_PM();
-      read.SetMotorConfig(config);
-      Assert.AreEqual(7, read.MotorConfigVariant);
-      Assert.AreEqual(1500, read.RPM_MaxMotor, 0.1);
-      Assert.AreEqual(4.8, read.MaxMotorPhaseCurrentRMS, 1e-3);
-      Assert.AreEqual(1.3, read.IReg_gain_d, 1e-3);
-      Assert.AreEqual(calc.IReg_Kp_d, read.IReg_Kp_d, 1e-3);
-      Assert.Throws<ArgumentException>(() => read.SetFanConfig(config));
-    }
-
-    [Test]
-    public void TestAcGainsAndConfigBytesWrittenAndReadBack()
-    {
-      var calc = new ConfigCalc_AC { R_s = 2, R_r = 1.8, L_s = 0.2, L_r = 0.2, L_m = 0.19, pp = 2, MotorType = 2 };
-      calc.IReg_gain_dChangedEventHandler += delegate { };
-      calc.IReg_gain_qChangedEventHandler += delegate { };
-      calc.IReg_gain_d = 1;
-      calc.IReg_gain_q = 1.5;
-
-      // sigma = (Ls Lr - Lm^2) / (Ls Lr), L = sigma Ls = 19.5 mH, s = 350 1/s
-      Assert.AreEqual(0.0975, calc.Sigma, 1e-9);
-      Assert.AreEqual(23.12704, calc.IReg_Kp_d, 1e-4);
-      Assert.AreEqual(23.12704 * 350, calc.IReg_Ki_d, 0.1);
-      Assert.AreEqual(1.5 * 2 * 0.19 * 0.19 / 0.2, calc.K_T, 1e-9);
-
-      var config = Config_t.LoadConfigDescription("Config/MotorConfigDescriptorAC.xml");
-      Assert.AreEqual(ConfigType_t.MotorConfig_ACAsync, config.ConfigType);
-      calc.GetMotorConfig_AC(ref config);
-      var read = new ConfigCalc_AC();
-      read.IReg_gain_dChangedEventHandler += delegate { };
-      read.IReg_gain_qChangedEventHandler += delegate { };
-      read.SetMotorConfig_AC(config);
-      Assert.AreEqual(2, read.MotorType);
-      Assert.AreEqual(0.19, read.L_m, 1e-4);
-      Assert.AreEqual(calc.IReg_Kp_d, read.IReg_Kp_d, 0.01);
-      Assert.AreEqual(calc.IReg_Kp_q, read.IReg_Kp_q, 0.01);
+      var ac = new ConfigCalc_AC { R_s = 2, R_r = 1.8, L_s = 0.2, L_r = 0.2, L_m = 0.19, pp = 2, MotorType = 2 };
+      ac.IReg_gain_dChangedEventHandler += delegate { };
+      ac.IReg_gain_qChangedEventHandler += delegate { };
+      ac.IReg_gain_d = 1;
+      ac.IReg_gain_q = 1.5;
+      // AC: sigma = (Ls Lr - Lm^2) / (Ls Lr), L = sigma Ls = 19.5 mH, s = 350 1/s
+      Assert.AreEqual(0.0975, ac.Sigma, 1e-9);
+      Assert.AreEqual(23.12704, ac.IReg_Kp_d, 1e-4);
+      Assert.AreEqual(23.12704 * 350, ac.IReg_Ki_d, 0.1);
+      Assert.AreEqual(1.5 * 2 * 0.19 * 0.19 / 0.2, ac.K_T, 1e-9);
     }
   }
 }

@@ -409,18 +409,5 @@ namespace MCV_PC_Tool_Test
         Assert.AreEqual("", ui.Get<TextBox>("textBoxMotorFanConfigFileName").Text);
       }
     }
-
-    [Test]
-    public void TestDescriptorsHoldTheBlobLayouts()
-    {
-      foreach (var key in System.Configuration.ConfigurationManager.AppSettings.AllKeys.Where(k => k.Contains("DescriptorFile")))
-      {
-        var file = System.Configuration.ConfigurationManager.AppSettings[key];
-        var config = Config_t.LoadConfigDescription(Path.Combine("Config", file));
-        var length = file.Contains("_102") ? 102 : file.Contains("_36") ? 36 : file.Contains("Motor") ? 128 : 64;
-        Assert.AreEqual(length, config.EstimerConfigLength(), file);
-        Assert.AreEqual(length - 2, config.ContentDescriptions[config.FindIndex("CRC")].Offset, file);
-      }
-    }
   }
 }

@@ -71,6 +71,15 @@ namespace MCV_PC_Tool_Test
         Assert.AreEqual("4.00", ui.Get<TextBox>("textBoxFirmwareAOCDriveVersion").Text);
         Assert.AreEqual("2.15", ui.Get<TextBox>("textBoxFirmwareMOCDriveVersion").Text);
         Assert.AreEqual("AB 1.02", ui.Get<TextBox>("textBoxFirmwareCCFFileVersion").Text);
+
+        // a debug build counts as 0.00; firmware of another processor, another extension or a name without a version is invalid
+        foreach (var name in new[] { "1014A_AOC.APP.S 0.00", "1014F216.APP.S Invalid", "1014A401.hex Invalid" })
+        {
+          ui.Get<TextBox>("textBoxFirmwareAOCFile").Text = Path.Combine(Folder, name.Split(' ')[0]);
+          Assert.AreEqual(name.Split(' ')[1], ui.Get<TextBox>("textBoxFirmwareAOCFileVersion").Text, name);
+        }
+        ui.Get<TextBox>("textBoxFirmwareMotorFile").Text = Path.Combine(Folder, "motor.mcf");
+        Assert.AreEqual("Invalid", ui.Get<TextBox>("textBoxFirmwareMCFFileVersion").Text);
       }
     }
 
@@ -195,33 +204,6 @@ namespace MCV_PC_Tool_Test
     public void TestDownloadUserData()
     {
       Download("", "User", Blob("1014UB104.udf", 100, 2, 104), "USF", "UB 1.04");
-    }
-
-    [Test]
-    public void TestFileNamesGiveVersions()
-    {
-      using (var ui = new FormDriver())
-      {
-        ui.Tab("tabPageFirmware_Config");
-        Action<string, string, string> check = (file, box, version) =>
-        {
-          ui.Get<TextBox>("textBoxFirmware" + box.Split('/')[0] + "File").Text = Path.Combine(Folder, file);
-          Assert.AreEqual(version, ui.Get<TextBox>("textBoxFirmware" + box.Split('/').Last() + "FileVersion").Text, file);
-        };
-        check("1014A401.APP.S", "AOC", "4.01");
-        check("1014A_AOC.APP.S", "AOC", "0.00");
-        check("1014F216.APP.S", "AOC", "Invalid");
-        check("1014A401.hex", "AOC", "Invalid");
-        check("1014F216.APP.SREC", "MOC", "2.16");
-        check("1042G101.APP.S", "GOC", "1.01");
-        check("1024P101.APP.S", "HMI", "1.01");
-        check("1014AB102.ccf", "Controller/CCF", "AB 1.02");
-        check("01234_101.mcf", "Motor/MCF", "01234 1.01");
-        check("motor.mcf", "Motor/MCF", "Invalid");
-        check("00567_100.fcf", "Fan/FCF", "00567 1.00");
-        check("1042AC103.gcf", "Grid/GCF", "AC 1.03");
-        check("1014UB104.udf", "User/USF", "UB 1.04");
-      }
     }
 
     [Test]

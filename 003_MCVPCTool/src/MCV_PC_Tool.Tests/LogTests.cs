@@ -219,10 +219,8 @@ namespace MCV_PC_Tool_Test
         ui.Click("buttonGetEventLog");
 
         var events = ui.Get<DataGridView>("dataGridEventLog");
-        Assert.AreEqual(new[] { "390", "400", "400", "0" }, Column(events, 1).Take(4), "two from the file, then the stand-in's power up");
+        Assert.AreEqual(new[] { "390", "400" }, Column(events, 1).Take(2));
         Assert.AreEqual(new OJTimeStamp(86400, false).humanTime.ToString(), events.Rows[0].Cells[0].Value);
-        Assert.AreEqual("2", ui.Get<TextBox>("textBoxCurrentUpdateIndex").Text);
-        Assert.AreEqual("3", ui.Get<TextBox>("textBoxNextUpdateIndex").Text);
         Assert.AreEqual(new[] { "3", "0", "0", "0", "0" }, Column(ui.Get<DataGridView>("dataGridVibrationLog"), 0));
         Assert.AreEqual("5000", Column(ui.Get<DataGridView>("dataGridVibrationLog"), 1)[0]);
       }

@@ -2568,12 +2568,8 @@ namespace MCV_PC_Tool
             this.tabPageSetup.Leave += new System.EventHandler(this.TabPageSetupLeave);
             this.tabPageOperate.Enter += new System.EventHandler(this.TabPageOperateEnter);
             this.tabPageOperate.Leave += new System.EventHandler(this.TabPageOperateLeave);
-            // Info, Configure, Firmware & Config: read when the tab is selected (Mono raises Enter again whenever a combo box list closes,
-            // which would read over the user's edits, and when a button of the page is pressed, which swallows that button's click);
-            // coming from Operate, when the operate worker has ended (it outlasts the 1.5 s the read waits for it)
-            System.EventHandler readSelectedTab = (s, e) => { var page = this.tabControlMain.SelectedTab; if (!this.backgroundWorkerOperate.IsBusy && (this.tabPageInfo.Equals(page) || this.tabPageConfigure.Equals(page) || this.tabPageFirmware_Config.Equals(page))) this.ButtonStartBackgroundWorkerClick(page, e); };
-            this.tabControlMain.Selected += (s, e) => readSelectedTab(s, e);
-            this.backgroundWorkerOperate.RunWorkerCompleted += (s, e) => readSelectedTab(s, e);
+            this.tabControlMain.Selected += new System.Windows.Forms.TabControlEventHandler(this.ReadSelectedTab);
+            this.backgroundWorkerOperate.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.ReadSelectedTab);
             this.comboBoxSetupSerialComPort.SelectedIndexChanged += new System.EventHandler(this.SetupEventHandler);
             this.comboBoxSetupSerialBaudRate.SelectedIndexChanged += new System.EventHandler(this.SetupEventHandler);
             this.comboBoxSetupSerialParity.SelectedIndexChanged += new System.EventHandler(this.SetupEventHandler);

@@ -388,6 +388,18 @@ namespace MCV_PC_Tool
             }
         }
 		
+		// Info, Configure, Firmware & Config: read when the tab is selected (Mono raises Enter again whenever a combo box list closes,
+		// which would read over the user's edits, and when a button of the page is pressed, which swallows that button's click);
+		// coming from Operate, when the operate worker has ended (it outlasts the 1.5 s the read waits for it)
+		void ReadSelectedTab(object sender, EventArgs e)
+		{
+			var page = tabControlMain.SelectedTab;
+			if (!backgroundWorkerOperate.IsBusy && (tabPageInfo.Equals(page) || tabPageConfigure.Equals(page) || tabPageFirmware_Config.Equals(page)))
+			{
+				ButtonStartBackgroundWorkerClick(page, e);
+			}
+		}
+
 		void ButtonCancelClick(object sender, EventArgs e)
 		{
 			backgroundWorkerGetVersion.CancelAsync();
