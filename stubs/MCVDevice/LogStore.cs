@@ -28,8 +28,10 @@ namespace MCVDevice
         private const int AlarmEntrySize = 6;     // type u8, duration min u8, day u16, minute u16
         private const int StressAt = 204;
         private const int StressBins = 10;        // u32 minutes each
-        /// <summary>Alarm types are the state bit numbers 0..15 (LogAlarmType_t's texts).</summary>
+        /// <summary>Alarm state bits 0..15; an entry's type is the bit's code in the tool's LogAlarmType_t.</summary>
         public const int AlarmBits = 16;
+        /// <summary>State bit -> LogAlarmType_t code of the same alarm; 200 + bit (shown as unknown) where the tool has none.</summary>
+        private static readonly byte[] AlarmTypes = { 1, 2, 0, 10, 7, 5, 206, 207, 6, 209, 210, 3, 15, 8, 214, 12 };
 
         // ---- event log (D3) and vibration log (D4) ----
         public const int EventLogSize = 60;
@@ -304,7 +306,7 @@ namespace MCVDevice
                 return;
             int slot = FreeAlarmSlot();
             int at = AlarmEntriesAt + slot * AlarmEntrySize;
-            alarmLog[at] = (byte)bit;
+            alarmLog[at] = AlarmTypes[bit];
             alarmLog[at + 1] = 0;
             PutU16(alarmLog, at + 2, (ushort)Math.Min(s.RunMinutes / 1440, ushort.MaxValue));
             PutU16(alarmLog, at + 4, (ushort)(s.RunMinutes % 1440));
@@ -322,7 +324,7 @@ namespace MCVDevice
                 return;
             openAlarms.Remove(bit);
             int at = AlarmEntriesAt + open.Key * AlarmEntrySize;
-            if (alarmLog[at] != bit)
+            if (alarmLog[at] != AlarmTypes[bit])
                 return;   // the entry was overwritten meanwhile
             double minutes = Math.Max(0, s.Time - open.Value) / 60;
             alarmLog[at + 1] = (byte)Math.Min(255, Math.Floor(minutes));
@@ -377,7 +379,7 @@ namespace MCVDevice
             b[1] = (byte)(s.Clock >> 16);
             b[2] = (byte)(s.Clock >> 8);
             b[3] = (byte)s.Clock;
-            b[4] = (byte)bit;
+            b[4] = AlarmTypes[bit];
             b[5] = (byte)(s.Running ? 1 : 0);
             PutS16BE(b, 6, s.Temperature);
             PutS16BE(b, 8, Math.Min((int)s.Rpm, short.MaxValue));

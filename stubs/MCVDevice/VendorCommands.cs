@@ -1,7 +1,7 @@
 // Part of the stand-in for the MCV controller (a device that can't be had here),
 // used by tests and by hand through socat.
-// FC 0x43 vendor sub-commands: checks the password register (and for config writes the
-// hardware location) each sub needs, hands the sub to the log buffers (LogStore, D1-D4 and
+// FC 0x43 vendor sub-commands: checks the password register (and for config writes but user
+// data the hardware location) each sub needs, hands the sub to the log buffers (LogStore, D1-D4 and
 // DC-DF) or the config store (ConfigStore, E0-F1), and builds the reply or the vendor error
 // [id C3 sub ...] in the length the tool's ModBusPort.DetermineByteCount expects for that sub.
 using LANNERIO.ModBus;
@@ -133,7 +133,7 @@ namespace MCVDevice
         private void Write(byte[] q, Reply reply, ConfigKind kind, ushort password)
         {
             int n = q[3];
-            if (regs.Password != password || regs.HwcLocation != 0)
+            if (regs.Password != password || (regs.HwcLocation != 0 && kind != ConfigKind.User))
             {
                 Log.Line((OJ_SUB_cmd)q[2] + " refused: 0x1000 = 0x" + regs.Password.ToString("X4") + " (needs 0x" + password.ToString("X4")
                     + "), 0x1003 = 0x" + regs.HwcLocation.ToString("X4") + " (needs 0)");
