@@ -1,4 +1,4 @@
-// Stand-in for System.Windows.Forms.DataVisualization (not served by any package registry for .NET Framework/Mono; Mono's own is an empty shell): only the members MCV PC Tool calls, holding the chart areas, legends, series and points the Chart control draws.
+// Stand-in for System.Windows.Forms.DataVisualization (not served by any package registry for .NET Framework/Mono; Mono's own is an empty shell): only the members MCV PC Tool calls, holding the chart areas, series and points the Chart control draws.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -54,9 +54,8 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class ChartAreaCollection : ChartNamedElementCollection<ChartArea> { internal ChartAreaCollection(Chart owner) : base(owner) { } }
     public class SeriesCollection : ChartNamedElementCollection<Series> { internal SeriesCollection(Chart owner) : base(owner) { } }
-    public class LegendCollection : ChartNamedElementCollection<Legend> { internal LegendCollection(Chart owner) : base(owner) { } }
 
-    /// <summary>An axis; only the tick spacing is settable (0 = automatic).</summary>
+    /// <summary>An axis; only the tick spacing is settable (kept, not used for drawing).</summary>
     public class Axis { public double Interval { get; set; } }
 
     public class ChartArea : ChartNamedElement
@@ -64,11 +63,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public ChartArea(string name) => Name = name;
 
         public Axis AxisX { get; } = new Axis();
-    }
-
-    public class Legend : ChartNamedElement
-    {
-        public Legend(string name) => Name = name;
     }
 
     /// <summary>The points of one series; adding never throws, non-finite values are kept but not drawn.</summary>
@@ -112,7 +106,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
         public DataPointCollection Points { get; }
 
-        public Color Color { get; set; } = Color.Empty;
+        public Color Color { get; set; } = Color.Black;
 
         public bool IsXValueIndexed { get; set; }
 

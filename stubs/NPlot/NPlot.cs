@@ -49,8 +49,6 @@ namespace NPlot
             set { worldMax = value; hasRange = true; }
         }
 
-        internal bool IsTime { get; set; }
-
         internal int UserCount { get; set; }
 
         internal void Reset()
@@ -58,7 +56,6 @@ namespace NPlot
             worldMin = 0.0;
             worldMax = 1.0;
             hasRange = false;
-            IsTime = false;
             UserCount = 0;
         }
 
@@ -90,45 +87,16 @@ namespace NPlot
             return (float)Math.Max(-1e6, Math.Min(1e6, pixel));
         }
 
+        /// <summary>Five evenly spaced values from the lower to the upper end of the range.</summary>
         internal List<double> Ticks()
         {
             DrawRange(out double min, out double max);
-            double lo = Math.Min(min, max);
-            double hi = Math.Max(min, max);
-            double unit = IsTime ? TimeSpan.TicksPerSecond : 1.0;
-            double step = NiceStep((hi - lo) / unit / 5.0) * unit;
-            if (IsTime && step < TimeSpan.TicksPerSecond)
-            {
-                step = TimeSpan.TicksPerSecond;
-            }
             var ticks = new List<double>();
-            for (double t = Math.Ceiling(lo / step) * step; t <= hi + step * 1e-9 && ticks.Count < 50; t += step)
+            for (int i = 0; i <= 4; i++)
             {
-                ticks.Add(Math.Abs(t) < step * 1e-9 ? 0.0 : t);
+                ticks.Add(min + i * (max - min) / 4);
             }
             return ticks;
-        }
-
-        internal string Format(double value, IList<double> ticks)
-        {
-            if (IsTime && value >= 0 && value <= DateTime.MaxValue.Ticks)
-            {
-                return new DateTime((long)value).ToString("HH:mm:ss");
-            }
-            double step = ticks.Count > 1 ? Math.Abs(ticks[1] - ticks[0]) : 1.0;
-            int decimals = Math.Max(0, Math.Min(10, -(int)Math.Floor(Math.Log10(step))));
-            return value.ToString("F" + decimals);
-        }
-
-        private static double NiceStep(double rough)
-        {
-            if (!(rough > 0) || double.IsInfinity(rough))
-            {
-                return 1.0;
-            }
-            double magnitude = Math.Pow(10, Math.Floor(Math.Log10(rough)));
-            double f = rough / magnitude;
-            return (f < 1.5 ? 1 : f < 3 ? 2 : f < 7 ? 5 : 10) * magnitude;
         }
 
         internal static bool IsFinite(double v)
@@ -153,18 +121,6 @@ namespace NPlot
         }
 
         public string Label { get; set; }
-
-        internal bool AbscissaIsTime
-        {
-            get
-            {
-                foreach (object o in AbscissaData as IEnumerable ?? new object[0])
-                {
-                    return o is DateTime;
-                }
-                return false;
-            }
-        }
 
         internal void GetPoints(out List<double> xs, out List<double> ys)
         {
@@ -285,10 +241,10 @@ namespace NPlot
             Line
         }
 
-        public BorderType BorderStyle { get; set; } = BorderType.Line;
+        public BorderType BorderStyle { get; set; }
     }
 
-    /// <summary>A box listing the labelled line plots, placed at one corner of the plot area.</summary>
+    /// <summary>Holds the settings the program gives its legend; the stand-in draws no legend.</summary>
     public class Legend : LegendBase
     {
         public enum Placement
@@ -297,61 +253,12 @@ namespace NPlot
             Outside
         }
 
-        public Placement VerticalEdgePlacement { get; set; } = Placement.Inside;
+        public Placement VerticalEdgePlacement { get; set; }
 
-        public Placement HorizontalEdgePlacement { get; set; } = Placement.Outside;
-
-        internal PlotSurface2D.XAxisPosition XAttach { get; private set; } = PlotSurface2D.XAxisPosition.Top;
-
-        internal PlotSurface2D.YAxisPosition YAttach { get; private set; } = PlotSurface2D.YAxisPosition.Right;
+        public Placement HorizontalEdgePlacement { get; set; }
 
         public void AttachTo(PlotSurface2D.XAxisPosition xp, PlotSurface2D.YAxisPosition yp)
         {
-            XAttach = xp;
-            YAttach = yp;
-        }
-
-        private const int Swatch = 20;
-        private const int Pad = 4;
-
-        /// <summary>Lays the entries out left to right, wrapping at maxWidth (0 = one per row); returns the box size.</summary>
-        internal Size Layout(Graphics g, Font font, IList<LinePlot> plots, int maxWidth, List<Point> origins)
-        {
-            origins.Clear();
-            int x = Pad, y = Pad, width = 0;
-            int rowHeight = font.Height + 2;
-            foreach (LinePlot p in plots)
-            {
-                int w = Swatch + Pad + (int)Math.Ceiling(g.MeasureString(p.Label, font).Width) + Pad;
-                if (x > Pad && x + w > maxWidth)
-                {
-                    x = Pad;
-                    y += rowHeight;
-                }
-                origins.Add(new Point(x, y));
-                width = Math.Max(width, x + w);
-                x += w;
-            }
-            return plots.Count == 0 ? Size.Empty : new Size(width + Pad, y + rowHeight + Pad);
-        }
-
-        internal void Draw(Graphics g, Font font, IList<LinePlot> plots, Rectangle box, List<Point> origins)
-        {
-            g.FillRectangle(Brushes.White, box);
-            if (BorderStyle == BorderType.Line)
-            {
-                g.DrawRectangle(Pens.Black, box);
-            }
-            for (int i = 0; i < plots.Count; i++)
-            {
-                int x = box.X + origins[i].X;
-                int y = box.Y + origins[i].Y + (font.Height + 2) / 2;
-                using (var pen = new Pen(plots[i].Color, Math.Max(2f, plots[i].Pen?.Width ?? 1f)))
-                {
-                    g.DrawLine(pen, x, y, x + Swatch, y);
-                }
-                g.DrawString(plots[i].Label, font, Brushes.Black, x + Swatch + Pad, box.Y + origins[i].Y + 1);
-            }
         }
     }
 }

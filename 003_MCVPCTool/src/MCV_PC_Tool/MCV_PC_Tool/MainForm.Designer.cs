@@ -2971,7 +2971,6 @@ namespace MCV_PC_Tool
             chart.Name = name;
             chart.Dock = System.Windows.Forms.DockStyle.Fill;
             chart.ChartAreas.Add(new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1"));
-            chart.Legends.Add(new System.Windows.Forms.DataVisualization.Charting.Legend("Legend1"));
         }
 
         private void DesignerColumn(System.Windows.Forms.DataGridViewColumn column, string name, string headerText, int width)
