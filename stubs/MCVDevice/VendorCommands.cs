@@ -135,8 +135,8 @@ namespace MCVDevice
             int n = q[3];
             if (regs.Password != password || (regs.HwcLocation != 0 && kind != ConfigKind.User))
             {
-                Log.Line((OJ_SUB_cmd)q[2] + " refused: 0x1000 = 0x" + regs.Password.ToString("X4") + " (needs 0x" + password.ToString("X4")
-                    + "), 0x1003 = 0x" + regs.HwcLocation.ToString("X4") + " (needs 0)");
+                Log.Line((OJ_SUB_cmd)q[2] + " refused: 0x1000 = 0x" + regs.Password.ToString("X4") + " (needs 0x" + password.ToString("X4") + ")"
+                    + (kind == ConfigKind.User ? "" : ", 0x1003 = 0x" + regs.HwcLocation.ToString("X4") + " (needs 0)"));
                 Error(q, reply, ConfigStore.WriteFailed);
                 return;
             }
