@@ -71,6 +71,33 @@ namespace MCV_PC_Tool_Test
     }
 
     [Test]
+    public void TestWriteOnOlderVersions()
+    {
+      using (var device = new StandIn("--version 250 --drive-type 1"))
+      using (var ui = new FormDriver(device.Port))
+      {
+        ui.Tab("tabPageConfigure");
+        ui.Get<NumericUpDown>("numericUpDownConfigureBoostIOut").Value = 2.5M;
+        ui.Get<NumericUpDown>("numericUpDownConfigureJumpingFreq1Low").Value = 30;
+        ui.Click("buttonConfigureSet");
+
+        ui.Click("buttonConfigureGet");
+        Assert.AreEqual(2.5M, ui.Get<NumericUpDown>("numericUpDownConfigureBoostIOut").Value);
+        Assert.AreEqual(30, ui.Get<NumericUpDown>("numericUpDownConfigureJumpingFreq1Low").Value);
+      }
+      using (var device = new StandIn("--version 203 --drive-type 1"))
+      using (var ui = new FormDriver(device.Port))
+      {
+        ui.Tab("tabPageConfigure");
+        ui.Get<NumericUpDown>("numericUpDownConfigureRampTimeUp").Value = 25;
+        ui.Click("buttonConfigureSet");
+
+        ui.Click("buttonConfigureGet");
+        Assert.AreEqual(25, ui.Get<NumericUpDown>("numericUpDownConfigureRampTimeUp").Value);
+      }
+    }
+
+    [Test]
     public void TestEditFollowsDriveTypeAndVersionRules()
     {
       using (var device = new StandIn("--version 250"))

@@ -1228,19 +1228,15 @@ namespace LANNERIO.MCV
             WriteSingleCoil(coil, CoilBits.CONTROL_ANALOG_INPUT);
             WriteSingleCoil(coil, CoilBits.ROTATION_DIRECTION);
             WriteSingleCoil(coil, CoilBits.ANALOG_START_SIGNAL);
-            WriteSingleCoil(coil, CoilBits.CONTROL_ON_OFF_AI_2);
             WriteSingleCoil(coil, CoilBits.INVERSE_ANALOG_SPEED_INPUT);
             WriteSingleCoil(coil, CoilBits.ALLOW_USING_FIELD_WEAKENING);
             if (CompatibleVersion >= (Version_t)203)
             {
-                WriteSingleCoil(coil, CoilBits.INVERT_AO_1);
-                WriteSingleCoil(coil, CoilBits.INVERT_AO_2);
                 WriteSingleCoil(coil, CoilBits.CONFIG_3x230V);
                 WriteSingleCoil(coil, CoilBits.START_VOLTAGE_1V);
             }
             if (CompatibleVersion >= (Version_t)205)
             {
-                WriteSingleCoil(coil, CoilBits.FIRE_MODE_POLARITY);
                 WriteSingleCoil(coil, CoilBits.VERY_HIGH_SWITCH_FREQUENCY);
             }
             if (CompatibleVersion >= (Version_t)210)
@@ -1264,11 +1260,7 @@ namespace LANNERIO.MCV
             WriteSingleRegister(holdReg, HoldingRegister.ThermistorThreshold);
             WriteSingleRegister(holdReg, HoldingRegister.MaxWindmillingTime);
             WriteSingleRegister(holdReg, HoldingRegister.CONSTANT_DC_MODE);
-            WriteSingleRegister(holdReg, HoldingRegister.AnalogOutConfigNew);
-            WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_1_SOURCE_2);
             WriteSingleRegister(holdReg, HoldingRegister.IOM_AnalogOut1Cfg);
-            WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_2_SOURCE_2);
-            WriteSingleRegister(holdReg, HoldingRegister.AnalogInHWConfig);
             WriteSingleRegister(holdReg, HoldingRegister.CALIBRATION_VALUE);
             WriteSingleRegister(holdReg, HoldingRegister.RampUpTime);
             WriteSingleRegister(holdReg, HoldingRegister.RampDownTime);
@@ -1276,11 +1268,17 @@ namespace LANNERIO.MCV
 
             if (driveType == HoldingRegister_t.DriveTypeEnum.AC_ClosedLoop || driveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop)
             {
-                WriteSingleRegister(holdReg, HoldingRegister.TACHO_SENSOR_TYPE);
-                WriteSingleRegister(holdReg, HoldingRegister.Encoder_Config);
                 if (CompatibleVersion >= (Version_t)210)
                 {
                     WriteSingleRegister(holdReg, HoldingRegister.BOOST_I_OUT);
+                }
+                if (CompatibleVersion >= (Version_t)213)
+                {
+                    WriteSingleRegister(holdReg, HoldingRegister.TACHO_SENSOR_TYPE);
+                }
+                if (CompatibleVersion >= (Version_t)250)
+                {
+                    WriteSingleRegister(holdReg, HoldingRegister.Encoder_Config);
                 }
             }
 
@@ -1299,11 +1297,16 @@ namespace LANNERIO.MCV
             }
             if (CompatibleVersion >= (Version_t)213)
             {
+                WriteSingleCoil(coil, CoilBits.CONTROL_ON_OFF_AI_2);
+                WriteSingleCoil(coil, CoilBits.INVERT_AO_1);
+                WriteSingleCoil(coil, CoilBits.INVERT_AO_2);
+                WriteSingleCoil(coil, CoilBits.FIRE_MODE_POLARITY);
+                WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_1_SOURCE_2);
+                WriteSingleRegister(holdReg, HoldingRegister.ANALOG_OUT_2_SOURCE_2);
                 WriteSingleRegister(holdReg, HoldingRegister.MaxRpm);
                 WriteSingleRegister(holdReg, HoldingRegister.MAX_SPEED_COUNTER_CLOCKWISE);
                 WriteSingleRegister(holdReg, HoldingRegister.MinRpm);
                 WriteSingleRegister(holdReg, HoldingRegister.MIN_SPEED_COUNTER_CLOCKWISE);
-                WriteSingleRegister(holdReg, HoldingRegister.AnalogInFunct);
                 WriteSingleRegister(holdReg, HoldingRegister.Max_I_Out);
                 WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_Low_1);
                 WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_High_1);
@@ -1314,6 +1317,9 @@ namespace LANNERIO.MCV
             }
             if (CompatibleVersion >= (Version_t)400)
             {
+                WriteSingleRegister(holdReg, HoldingRegister.AnalogInHWConfig);
+                WriteSingleRegister(holdReg, HoldingRegister.AnalogInFunct);
+                WriteSingleRegister(holdReg, HoldingRegister.AnalogOutConfigNew);
                 WriteSingleRegister(holdReg, HoldingRegister.MOTOR_DIRECTION_SWITCH_RAMPUP_DELAY_MODE);
                 WriteSingleRegister(holdReg, HoldingRegister.MOTOR_DIRECTION_SWITCH_RAMPUP_RAMPDOWN_TIME);
                 WriteSingleRegister(holdReg, HoldingRegister.MOTOR_DIRECTION_SWITCH_STOP_TIME);
