@@ -37,6 +37,9 @@ namespace NPlot
 
         public string Label { get; set; }
 
+        /// <summary>Set when a line with DateTime abscissa values is added; the tick labels then read as clock times.</summary>
+        internal bool IsTime { get; set; }
+
         public double WorldMin
         {
             get { return worldMin; }
@@ -57,6 +60,7 @@ namespace NPlot
             worldMax = 1.0;
             hasRange = false;
             UserCount = 0;
+            IsTime = false;
         }
 
         internal void Extend(double min, double max)
@@ -97,6 +101,11 @@ namespace NPlot
                 ticks.Add(min + i * (max - min) / 4);
             }
             return ticks;
+        }
+
+        internal string TickText(double t)
+        {
+            return IsTime ? new DateTime((long)t).ToString("HH:mm:ss") : t.ToString("G4");
         }
 
         internal static bool IsFinite(double v)
@@ -244,7 +253,7 @@ namespace NPlot
         public BorderType BorderStyle { get; set; }
     }
 
-    /// <summary>Holds the settings the program gives its legend; the stand-in draws no legend.</summary>
+    /// <summary>Holds the settings the program gives its legend; the stand-in ignores them and lists the lines' labels inside the plot area.</summary>
     public class Legend : LegendBase
     {
         public enum Placement
