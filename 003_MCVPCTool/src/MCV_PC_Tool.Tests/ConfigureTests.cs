@@ -90,10 +90,12 @@ namespace MCV_PC_Tool_Test
       {
         ui.Tab("tabPageConfigure");
         ui.Get<NumericUpDown>("numericUpDownConfigureRampTimeUp").Value = 25;
+        ui.Get<NumericUpDown>("numericUpDownConfigureMaxIOut").Value = 4.2M;
         ui.Click("buttonConfigureSet");
 
         ui.Click("buttonConfigureGet");
         Assert.AreEqual(25, ui.Get<NumericUpDown>("numericUpDownConfigureRampTimeUp").Value);
+        Assert.AreEqual(4.2M, ui.Get<NumericUpDown>("numericUpDownConfigureMaxIOut").Value);
       }
     }
 

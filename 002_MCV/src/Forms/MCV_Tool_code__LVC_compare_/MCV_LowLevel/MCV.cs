@@ -1265,6 +1265,7 @@ namespace LANNERIO.MCV
             WriteSingleRegister(holdReg, HoldingRegister.RampUpTime);
             WriteSingleRegister(holdReg, HoldingRegister.RampDownTime);
             WriteSingleRegister(holdReg, HoldingRegister.START_DELAY);
+            WriteSingleRegister(holdReg, HoldingRegister.Max_I_Out);
 
             if (driveType == HoldingRegister_t.DriveTypeEnum.AC_ClosedLoop || driveType == HoldingRegister_t.DriveTypeEnum.AC_OpenLoop)
             {
@@ -1307,7 +1308,6 @@ namespace LANNERIO.MCV
                 WriteSingleRegister(holdReg, HoldingRegister.MAX_SPEED_COUNTER_CLOCKWISE);
                 WriteSingleRegister(holdReg, HoldingRegister.MinRpm);
                 WriteSingleRegister(holdReg, HoldingRegister.MIN_SPEED_COUNTER_CLOCKWISE);
-                WriteSingleRegister(holdReg, HoldingRegister.Max_I_Out);
                 WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_Low_1);
                 WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_High_1);
                 WriteSingleRegister(holdReg, HoldingRegister.Jumping_Frequency_Low_2);
