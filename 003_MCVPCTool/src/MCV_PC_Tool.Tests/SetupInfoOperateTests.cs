@@ -174,6 +174,9 @@ namespace MCV_PC_Tool_Test
         ui.Click("buttonOperateStartStop");
         WaitFor(ui, () => ui.Get<TextBox>("textBoxOperateRPMOut").Text == "1500 rpm", "running at the set speed");
         Assert.AreEqual("Stop", ui.Get<Button>("buttonOperateStartStop").Text);
+        var graph = ui.Field<LANNERIO.TimeStampDataCollection<OperateData_t>>("OperatingDataCollection");
+        Assert.IsEmpty(graph.GetDatapointsInRange(graph.LastTime.AddHours(1), graph.LastTime.AddHours(2)), "graph data after the last point");
+        Assert.IsEmpty(graph.GetDatapointsInRange(graph.FirstTime.AddHours(-2), graph.FirstTime.AddHours(-1)), "graph data before the first point");
 
         ui.Click("buttonOperateStartStop");
         WaitFor(ui, () => ui.Get<TextBox>("textBoxOperateRPMOut").Text == "0 rpm", "stopped");

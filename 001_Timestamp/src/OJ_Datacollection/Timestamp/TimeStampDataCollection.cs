@@ -117,7 +117,7 @@ namespace LANNERIO
         /// <returns></returns>
         public bool ContainsKey(DateTime dt)
         {
-            return dataCollection.ContainsKey(dt);
+            lock (dataCollection) { return dataCollection.ContainsKey(dt); }
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace LANNERIO
         /// <returns>Index of timstamp</returns>
         public int FindIndex(DateTime dt, bool exactMatch)
         {
-            return FindIndex(dt, exactMatch, 0, dataCollection.Count);
+            lock (dataCollection) { return FindIndex(dt, exactMatch, 0, dataCollection.Count); }
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace LANNERIO
         /// <param name="start"></param>
         /// <returns>Index of timestamp</returns>
         public int FindIndex(DateTime dt, bool exactMatch, int start) {
-            return FindIndex(dt, exactMatch, start, dataCollection.Count - start);
+            lock (dataCollection) { return FindIndex(dt, exactMatch, start, dataCollection.Count - start); }
         } 
 
         /// <summary>
@@ -231,51 +231,54 @@ namespace LANNERIO
         /// <exception cref="ArgumentOutOfRangeException"></exception>
         public int FindIndex(DateTime dt, bool exactMatch, int start, int count)
         {
-            if (start < 0 || start >= dataCollection.Count) throw new ArgumentOutOfRangeException();
-            if (count < 1 || (start + count > dataCollection.Count)) throw new ArgumentOutOfRangeException();
-            int ind = start + (count / 2);
-            int startTest = -1;
-            int endTest = -1;
-            int resDiff = count / 2;
+            lock (dataCollection)
+            {
+                if (start < 0 || start >= dataCollection.Count) throw new ArgumentOutOfRangeException();
+                if (count < 1 || (start + count > dataCollection.Count)) throw new ArgumentOutOfRangeException();
+                int ind = start + (count / 2);
+                int startTest = -1;
+                int endTest = -1;
+                int resDiff = count / 2;
 
-            int boundDir = start + count;
+                int boundDir = start + count;
             
-            while ((ind != startTest) && (ind != endTest) && ind >= start && ind < boundDir)
-            {
-
-                resDiff = resDiff / 2;
-                if (resDiff <= 0) resDiff = 1;
-
-                endTest = startTest;
-                startTest = ind;
-                if (dataCollection.Keys[ind] > dt && (ind - resDiff >= start))
+                while ((ind != startTest) && (ind != endTest) && ind >= start && ind < boundDir)
                 {
-                    // search before
-                    ind = ind - resDiff;
+
+                    resDiff = resDiff / 2;
+                    if (resDiff <= 0) resDiff = 1;
+
+                    endTest = startTest;
+                    startTest = ind;
+                    if (dataCollection.Keys[ind] > dt && (ind - resDiff >= start))
+                    {
+                        // search before
+                        ind = ind - resDiff;
+                    }
+                    else if (dataCollection.Keys[ind] < dt && (ind + resDiff < boundDir))
+                    {
+                        // search after
+                        ind = ind + resDiff;
+                    }
                 }
-                else if (dataCollection.Keys[ind] < dt && (ind + resDiff < boundDir))
+
+                if (dataCollection.Keys[ind] != dt)
                 {
-                    // search after
-                    ind = ind + resDiff;
+                    if (exactMatch)
+                    {
+                        // not found return nearest greatest
+                        if (dataCollection.Keys[ind] < dt && ind + 1 < boundDir) ind = ind + 1;
+
+                    }
+                    else
+                    {
+                        // not found return the nearest lowest 
+                        if (dataCollection.Keys[ind] > dt && ind > start) ind = ind - 1;
+                    }
                 }
+
+                return ind;
             }
-
-            if (dataCollection.Keys[ind] != dt)
-            {
-                if (exactMatch)
-                {
-                    // not found return nearest greatest
-                    if (dataCollection.Keys[ind] < dt && ind + 1 < boundDir) ind = ind + 1;
-
-                }
-                else
-                {
-                    // not found return the nearest lowest 
-                    if (dataCollection.Keys[ind] > dt && ind > start) ind = ind - 1;
-                }
-            }
-
-            return ind;
 
 
         }
@@ -363,7 +366,7 @@ namespace LANNERIO
                     int startInd = FindIndex(start, true);
                     int endInd = FindIndex(end, false);
 
-                    return dataCollection.Skip(startInd).Take(endInd - startInd + 1).ToList(); 
+                    return dataCollection.Skip(startInd).Take(endInd - startInd + 1).Where(d => d.Key >= start && d.Key <= end).ToList(); 
                 }
               
             }
