@@ -216,11 +216,16 @@ namespace MCV_PC_Tool_Test
       using (var ui = new FormDriver(device.Port))
       {
         ui.Click("buttonLogGet");
-        ui.Click("buttonGetEventLog");
+        // a PC off UTC: the drive's clock keeps its local time (Info: Set to PC time)
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Copenhagen");
+        TimeZoneInfo.ClearCachedData();
+        try { ui.Click("buttonGetEventLog"); }
+        finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
 
         var events = ui.Get<DataGridView>("dataGridEventLog");
         Assert.AreEqual(new[] { "390", "400" }, Column(events, 1).Take(2));
-        Assert.AreEqual(new OJTimeStamp(86400, false).humanTime.ToString(), events.Rows[0].Cells[0].Value);
+        Assert.AreEqual(new DateTime(2000, 1, 2).ToString(), events.Rows[0].Cells[0].Value);
         Assert.AreEqual(new[] { "3", "0", "0", "0", "0" }, Column(ui.Get<DataGridView>("dataGridVibrationLog"), 0));
         Assert.AreEqual("5000", Column(ui.Get<DataGridView>("dataGridVibrationLog"), 1)[0]);
       }

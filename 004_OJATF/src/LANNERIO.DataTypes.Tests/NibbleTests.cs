@@ -76,6 +76,7 @@ namespace LANNERIO.DataTypes_Test
       AssertAreEqual(9, x);
     }
 
+    [Test]
     public void TestLogic()
     {
       var x = (Nibble)8;

@@ -166,6 +166,7 @@ namespace LANNERIO.DataTypes_Test
       AssertAreEqual( 2.5f, x);
     }
 
+    [Test]
     public void TestLogic()
     {
       var x = (SFrac16)0.5f;
@@ -188,6 +189,8 @@ namespace LANNERIO.DataTypes_Test
       Assert.AreEqual(false, x < y);
       Assert.AreEqual(true, x >= y);
       Assert.AreEqual(false, x <= y);
+      Assert.AreEqual(true, -x < y);
+      Assert.AreEqual(true, (SFrac16)0 < (SFrac16)0.25f);
     }
 
 

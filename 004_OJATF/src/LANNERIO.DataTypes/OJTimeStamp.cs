@@ -32,7 +32,7 @@ namespace LANNERIO.DataTypes
     {
       timestamp = seconds;
       this.isRelativeTime = isRelativeTime;
-      humanTime = new DateTime(new DateTime(1970, 1, 1).Ticks + ((OJUnixOffset + seconds) * 10000000), DateTimeKind.Utc).ToLocalTime();
+      humanTime = new DateTime(new DateTime(1970, 1, 1).Ticks + ((OJUnixOffset + seconds) * 10000000));
     }
   }
 }

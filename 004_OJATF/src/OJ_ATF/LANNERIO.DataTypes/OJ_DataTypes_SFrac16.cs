@@ -35,12 +35,12 @@ namespace LANNERIO.DataTypes
 			int diff = x.scale - y.scale;
 			if (diff > 0)
 			{
-				x.value = (short)((x.value >> 1) + (y.value >> (diff + 1)));
+				x.value = (short)((x.value >> 1) + (y.value >> Math.Min(diff + 1, 31)));
 				x.scale = (sbyte)(x.scale + 1);
 			}
 			else
 			{
-				x.value = (short)((x.value >> (-diff + 1)) + (y.value >> 1));
+				x.value = (short)((x.value >> Math.Min(-diff + 1, 31)) + (y.value >> 1));
 				x.scale = (sbyte)(y.scale + 1);
 			}
 			return Scale(x);
@@ -69,12 +69,12 @@ namespace LANNERIO.DataTypes
 			int diff = x.scale - y.scale;
 			if (diff > 0)
 			{
-				x.value = (short)((x.value >> 1) - (y.value >> (diff + 1)));
+				x.value = (short)((x.value >> 1) - (y.value >> Math.Min(diff + 1, 31)));
 				x.scale = (sbyte)(x.scale + 1);
 			}
 			else
 			{
-				x.value = (short)((x.value >> (-diff + 1)) - (y.value >> 1));
+				x.value = (short)((x.value >> Math.Min(-diff + 1, 31)) - (y.value >> 1));
 				x.scale = (sbyte)(y.scale + 1);
 			}
 			return Scale(x);
@@ -114,14 +114,14 @@ namespace LANNERIO.DataTypes
 		{
 			SFrac16 xs = Scale(x);
 			SFrac16 ys = Scale(y);
-			return (xs.scale > ys.scale || (xs.scale == ys.scale && xs.frac16 > ys.frac16));
+			return ((float)xs > (float)ys);
 		}
 
 		public static bool operator <(SFrac16 x, SFrac16 y)
 		{
 			SFrac16 xs = Scale(x);
 			SFrac16 ys = Scale(y);
-			return (xs.scale < ys.scale || (xs.scale == ys.scale && xs.frac16 < ys.frac16));
+			return ((float)xs < (float)ys);
 		}
 
 		public static bool operator >=(SFrac16 x, SFrac16 y)
