@@ -42,6 +42,10 @@ namespace LANNERIO.ModBus_Test
       Assert.AreEqual(new byte[] { 0x00, 0x00, 0x10, 0x00, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07 }, lines[1]);
       Assert.AreEqual(new byte[] { 0x00, 0x00, 0x20, 0x00, 0xAA, 0xBB }, lines[2]);
       Assert.AreEqual(new byte[] { 0x00, 0x00, 0x10, 0x00 }, lines[3]);
+
+      // S1 (and S2) addresses are sent with four bytes too
+      Assert.AreEqual(ModBusPort.InvalidDataCode.None, ModBusPort.ConvertSRecordToNewFormat(new[] { "S107100001020304DE", "S9031000EC" }, out lines));
+      Assert.AreEqual(new[] { new byte[] { 0x00, 0x00, 0x10, 0x00, 0x01, 0x02, 0x03, 0x04 }, new byte[] { 0x00, 0x00, 0x10, 0x00 } }, lines);
     }
 
     [Test]
@@ -51,6 +55,16 @@ namespace LANNERIO.ModBus_Test
 
       Assert.AreEqual(ModBusPort.InvalidDataCode.InvalidData, ModBusPort.ConvertSRecordToNewFormat(new[] { "S00600004844521B", "X3090000100001020304" }, out lines));
       Assert.AreEqual(ModBusPort.InvalidDataCode.InvalidData, ModBusPort.ConvertSRecordToNewFormat(new[] { "S4090000100001020304" }, out lines));
+    }
+  }
+
+  [TestFixture]
+  public class ProductIdTest
+  {
+    [Test]
+    public void TestRegistersOfProductIdWithoutName()
+    {
+      Assert.AreEqual(new ushort[19], new ProductID().GetModbusRegisters());
     }
   }
 }

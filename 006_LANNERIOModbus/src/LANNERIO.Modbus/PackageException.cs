@@ -10,6 +10,8 @@ namespace LANNERIO.ModBus
             private set;
         }
 
+        private string messageText;
+
         public PackageException():base()
         {
            
@@ -31,6 +33,7 @@ namespace LANNERIO.ModBus
             : base(message)
         {
             ErrorType = errorCode;
+            messageText = message;
         }
 
         public PackageException(PackageExceptionType errorCode)
@@ -44,6 +47,8 @@ namespace LANNERIO.ModBus
             {
 
                 string msg = "Got communication error : " + ErrorType.ToString();
+                if (messageText != null)
+                    msg += " : " + messageText;
                
                 return msg;
             }

@@ -68,8 +68,8 @@ namespace LANNERIO.ModBus
                 throw new ArgumentException("Data length not equal to 19");
             var ret = new ProductID();
 
-            int year = (data[0] & 0xFF) % 99;
-            int week = (((int)(data[0] >> 8) - 1) % 52) + 1;
+            int year = (data[0] & 0xFF) % 100;
+            int week = (((int)(data[0] >> 8) - 1) % 53) + 1;
             ret.productionYearWeek = (ushort)((week << 8) | year);
             ret.productionOrderNumber = data[1] + data[2] * 10000;
             ret.serialNumberOfBatch = (ushort)data[3];
@@ -109,9 +109,9 @@ namespace LANNERIO.ModBus
             ret[1] = (ushort)(productionOrderNumber % 10000);
             ret[2] = (ushort)(productionOrderNumber / 10000);
             ret[3] = serialNumberOfBatch;
-            ret[4] = (ushort)(productName.Length << 8);
+            ret[4] = (ushort)((productName ?? "").Length << 8);
 
-            Byte[] arr = Encoding.ASCII.GetBytes(productName);
+            Byte[] arr = Encoding.ASCII.GetBytes(productName ?? "");
             for (int i = 0; i < arr.Length; i++)
             {
                 ret[4 + (i + 1) / 2] |= (ushort)(arr[i] << ((i % 2) * 8));

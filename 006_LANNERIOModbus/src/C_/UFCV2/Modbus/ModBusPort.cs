@@ -29,6 +29,7 @@ namespace LANNERIO.ModBus
         private SerialPort serialPort;
         private ModBusPortConfig modBusPortConfig;
         private string portName;
+        private bool serialPortDiscardNull;
         #endregion Privates
 
 
@@ -66,11 +67,11 @@ namespace LANNERIO.ModBus
 
             for (; i < sRecord.Length && dataLineCounter <= dataOut.Length && ret == 0; i++)
             {
-                if (dataLineCounter < dataOut.Length)
+                if (dataLineCounter < dataOut.Length - 1)
                 {
                     ret = 1;
-                    if (sRecord[i][0] == 'S'
-                        || sRecord[i][0] == 's')
+                    if (sRecord[i].Length > 0 && (sRecord[i][0] == 'S'
+                        || sRecord[i][0] == 's'))
                     {
                         byte dataCounterOffset = 0;
                         int dataOffset = 0;
@@ -151,7 +152,7 @@ namespace LANNERIO.ModBus
                                     programmedBytes++;
                                     dataLineCounter++;
                                     dataOut[dataLineCounter][1] = 0x42;
-                                    dataOut[dataLineCounter][2] = dataCounterOffset;
+                                    dataOut[dataLineCounter][2] = 4;
                                     dataOut[dataLineCounter][3] = (byte)((addr >> 24) & 0xff);
                                     dataOut[dataLineCounter][4] = (byte)((addr >> 16) & 0xff);
                                     dataOut[dataLineCounter][5] = (byte)((addr >> 8) & 0xff);
@@ -1487,8 +1488,8 @@ namespace LANNERIO.ModBus
             serialPort.BaudRate = modBusPortConfig.BaudRate;
             serialPort.ReadTimeout = ReadTimeout;
             serialPort.WriteTimeout = modBusPortConfig.WriteTimeout;
-            if (modBusPortConfig.DiscardNull)
-                serialPort.DiscardNull = true;
+            if (modBusPortConfig.DiscardNull || serialPortDiscardNull)
+                serialPortDiscardNull = serialPort.DiscardNull = modBusPortConfig.DiscardNull;
             serialPort.DataBits = modBusPortConfig.DataBits;
 
             int tries = 10;
@@ -1501,6 +1502,8 @@ namespace LANNERIO.ModBus
                 }
                 catch (System.IO.IOException)
                 {
+                    if (tries == 1)
+                        throw;
                     Delays.accurateSleep(50);
                     continue;
                 }
