@@ -48,7 +48,7 @@ namespace LANNERIO.DV.Common
 				letter = "Invalid";
 			}
 
-			if (!ValidLetter(RAW))
+			else if (!ValidLetter(RAW))
 			{
 				letter = RAW.ToString();
 			}

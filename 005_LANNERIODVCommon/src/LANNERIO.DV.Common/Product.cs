@@ -44,7 +44,7 @@ namespace LANNERIO.DV.Common
 
 				if (GetDuplicates(ProductMatrix.Where(p => p.ProductNumber == productType).SelectMany(x => x.ValidSWVariants)).Count() > 0)
 				{
-                    if (productType != ProductNumbers.DV || productType != ProductNumbers.ULH || productType != ProductNumbers.DV) 
+                    if (productType != ProductNumbers.DV && productType != ProductNumbers.ULH && productType != ProductNumbers.DV) 
                     {
                         throw new Exception("More than one ProductNumbers is defined with same variant");
                     }
@@ -87,7 +87,7 @@ namespace LANNERIO.DV.Common
 			try
 			{
 				product = Parse(s);
-				return true;
+				return product != null;
 			}
 			catch { }
 			product = null;

@@ -17,7 +17,7 @@ namespace LANNERIO
 
             try
             {
-                return (T)(object)value;
+                return (T)Enum.ToObject(typeof(T), value);
             }
             catch
             {

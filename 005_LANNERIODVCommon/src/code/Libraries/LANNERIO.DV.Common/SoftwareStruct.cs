@@ -828,7 +828,7 @@ namespace LANNERIO.DV.Common
             {
                 var vers = Version_t.CompareThreadingDebugVersionHigher(Version, other.Version);
                 var produc = GetProduct();
-                var hw = produc.HwType.CompareTo(other.GetProduct().HwType);
+                var hw = (produc?.HwType ?? HWType.Unknown).CompareTo(other.GetProduct()?.HwType ?? HWType.Unknown);
                 var mcv = MCU.CompareTo(other.MCU);
                 if (hw != 0)
                 {
