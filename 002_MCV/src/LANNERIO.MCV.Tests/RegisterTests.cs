@@ -32,6 +32,12 @@ namespace LANNERIO.MCV_Test
     }
 
     [Test]
+    public void TestStateBitNameFollowsVersion()
+    {
+      Assert.AreEqual("STO Fault", new StateBits_t(400).ToString(StateBits.Brake_Chopper_Fault));
+    }
+
+    [Test]
     public void TestInputRegisterVersionedValues()
     {
       var input = new InputRegister_t(207);

@@ -121,6 +121,9 @@ namespace MCV_PC_Tool_Test
         Assert.IsTrue(ui.Get<NumericUpDown>("numericUpDownConfigureUMinHz").Visible);
         Assert.IsFalse(ui.Get<ComboBox>("comboBoxConfigureMotorVariant").Visible);
         Assert.AreEqual("Min. speed [Hz]", ui.Get<Label>("labelConfigureMinRPM").Text);
+        ui.Get<NumericUpDown>("numericUpDownConfigureDriveType").Value = 10000;
+        Assert.AreEqual("IM/AC Motor, Closed loop", ui.Get<TextBox>("textBoxConfigureMotorType").Text);
+        Assert.AreEqual("Min. speed [RPM]", ui.Get<Label>("labelConfigureMinRPM").Text);
       }
     }
 

@@ -34,8 +34,8 @@ namespace LANNERIO.MCV
             if (stateBits != null)
             {
                 data = stateBits.data;
-                Array.Resize(ref data, (int)MCV.GetStateBitCount(ver, 0));
             }
+            Array.Resize(ref data, (int)MCV.GetStateBitCount(ver, 0));
 
             Version = ver;
         }
@@ -173,7 +173,7 @@ namespace LANNERIO.MCV
 
         public string ToString(StateBits state)
         {
-            var result = StatusBitInfoList.Where((s) => s.StateBit == state).ToList();
+            var result = StatusBitInfoList.Where((s) => s.StateBit == state && s.Compatible(Version)).ToList();
 
             if (result.Count == 0 || string.IsNullOrWhiteSpace(result[0].Name))
             {
@@ -190,7 +190,7 @@ namespace LANNERIO.MCV
 
         List<StatusBitInfo> GetActualStateBits()
         {
-            return StatusBitInfoList.Where((s) => s.Compatible(Version)).ToList();
+            return StatusBitInfoList.Where((s) => s.Compatible(Version)).GroupBy((s) => s.StateBit).Select((g) => g.First()).ToList();
         }
 
         public string GetCSVHeader()

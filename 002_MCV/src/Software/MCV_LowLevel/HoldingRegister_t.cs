@@ -312,7 +312,7 @@ namespace LANNERIO.MCV
 			}
 			if (10000 <= driveType && driveType <= 10999)
 			{
-				return DriveTypeEnum.AC_OpenLoop;
+				return DriveTypeEnum.AC_ClosedLoop;
 			}
 			else
 			{

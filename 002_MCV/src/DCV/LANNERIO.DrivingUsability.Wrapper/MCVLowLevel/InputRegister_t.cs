@@ -29,8 +29,8 @@ namespace LANNERIO.MCV
             if (inputRegister != null)
             {
                 data = inputRegister.data;
-                Array.Resize<ushort>(ref data, MCV.GetInputRegisterCount(ver));
             }
+            Array.Resize<ushort>(ref data, MCV.GetInputRegisterCount(ver));
             Version = ver;
         }
         public ushort this[InputRegister register]
