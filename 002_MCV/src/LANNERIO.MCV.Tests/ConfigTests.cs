@@ -31,7 +31,10 @@ namespace LANNERIO.MCV_Test
       var file = Path.GetTempFileName();
       File.WriteAllText(file, Descriptor);
       var config = Config_t.LoadConfigDescription(file);
+      config.SaveConfig(file);
+      Assert.AreEqual(new byte[12], File.ReadAllBytes(file), "a descriptor alone saves an empty config");
       File.Delete(file);
+      Assert.AreEqual("", config.GetData<string>("no such item"));
 
       Assert.AreEqual(ConfigType_t.MotorConfig, config.ConfigType);
       Assert.AreEqual(6, config.ContentDescriptions.Length);

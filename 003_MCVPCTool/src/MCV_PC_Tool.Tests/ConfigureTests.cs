@@ -320,6 +320,7 @@ namespace MCV_PC_Tool_Test
         var added = grid.Rows[28];
         Assert.IsTrue(Edit(ui, added, "ColumnName", "spare"));
         Assert.IsTrue(Edit(ui, added, "ColumnOffset", "80"));
+        Assert.IsTrue(Edit(ui, added, "ColumnDataType", "InfoText"));
         Assert.IsTrue(Edit(ui, added, "ColumnDataType", "U8"));
         Assert.IsFalse(Edit(ui, added, "ColumnValue", "300"));
         Assert.IsTrue(Edit(ui, added, "ColumnValue", "200"));

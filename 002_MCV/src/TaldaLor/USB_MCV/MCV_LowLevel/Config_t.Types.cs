@@ -75,17 +75,17 @@ namespace LANNERIO.MCV
             }
             private void UpdataMinMaxDefaultValue()
             {
-                if (Min == null)
+                if (Min == null || Min is String) // an InfoText has no limits or default to convert
                     Min = GetMinValue(DataType);
                 else
                     Min = Config_t.ConvertDataType(Min, DataType);
 
-                if (Max == null)
+                if (Max == null || Max is String)
                     Max = GetMaxValue(DataType);
                 else
                     Max = Config_t.ConvertDataType(Max, DataType);
 
-                if (DefaultValue == null)
+                if (DefaultValue == null || DefaultValue is String)
                     DefaultValue = GetDefaultValue(DataType);
                 else
                     DefaultValue = Config_t.ConvertDataType(DefaultValue, DataType);

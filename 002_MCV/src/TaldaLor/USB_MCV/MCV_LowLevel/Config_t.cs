@@ -231,7 +231,7 @@ namespace LANNERIO.MCV
             }
             else if (type.IsClass)
             {
-                ret = (T)Activator.CreateInstance(type);
+                ret = (T)(type == typeof(String) ? String.Empty : Activator.CreateInstance(type));
             }
             else
             {
@@ -298,12 +298,16 @@ namespace LANNERIO.MCV
         }
         public void SetData(object data, String name, int count = 1)
         {
-
-            SetData(data, FindIndex(name, count));
+            var index = FindIndex(name, count);
+            if (index < 0)
+                throw new ArgumentException("There is no data named " + name, "name");
+            SetData(data, index);
         }
         public void ConvertSetData(object data, String name, int count = 1)
         {
             var index = FindIndex(name, count);
+            if (index < 0)
+                throw new ArgumentException("There is no data named " + name, "name");
 
             data = ConvertDataType(data, index);
 
@@ -327,7 +331,7 @@ namespace LANNERIO.MCV
         public void Trim()
         {
             var length = EstimerConfigLength();
-            if (length != Data.Length)
+            if (Data == null || length != Data.Length)
                 Array.Resize(ref Data, length);
         }
         public string GetCSV()
