@@ -101,7 +101,7 @@ namespace LANNERIO.MCV
             // Verify data
             //
             if (data == null) throw new ArgumentNullException();
-            if (data.Length < 246) throw new ArgumentException("The log should be " + 246 + " bytes or longer");
+            if (data.Length < 248) throw new ArgumentException("The log should be " + 248 + " bytes or longer");
 
             //
             // Copy data

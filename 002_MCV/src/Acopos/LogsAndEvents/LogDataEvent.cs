@@ -76,7 +76,7 @@ namespace LANNERIO.MCV
             sr.WriteLine();
             sr.WriteLine();
             // Write the title row
-            sr.WriteLine("\"Time\";\"AOC SW\";\"MOC SW\";");
+            sr.WriteLine("\"Event Nr\";\"Time\";\"AOC SW\";\"MOC SW\";");
 
             EventLog[] el = events;
             for (int i = 0; i < el.Length; i++)
