@@ -121,6 +121,9 @@ namespace MCV_PC_Tool_Test
         Assert.IsTrue(ui.Get<NumericUpDown>("numericUpDownConfigureUMinHz").Visible);
         Assert.IsFalse(ui.Get<ComboBox>("comboBoxConfigureMotorVariant").Visible);
         Assert.AreEqual("Min. speed [Hz]", ui.Get<Label>("labelConfigureMinRPM").Text);
+        ui.Get<NumericUpDown>("numericUpDownConfigureDriveType").Value = 10000;
+        Assert.AreEqual("IM/AC Motor, Closed loop", ui.Get<TextBox>("textBoxConfigureMotorType").Text);
+        Assert.AreEqual("Min. speed [RPM]", ui.Get<Label>("labelConfigureMinRPM").Text);
       }
     }
 
@@ -317,6 +320,7 @@ namespace MCV_PC_Tool_Test
         var added = grid.Rows[28];
         Assert.IsTrue(Edit(ui, added, "ColumnName", "spare"));
         Assert.IsTrue(Edit(ui, added, "ColumnOffset", "80"));
+        Assert.IsTrue(Edit(ui, added, "ColumnDataType", "InfoText"));
         Assert.IsTrue(Edit(ui, added, "ColumnDataType", "U8"));
         Assert.IsFalse(Edit(ui, added, "ColumnValue", "300"));
         Assert.IsTrue(Edit(ui, added, "ColumnValue", "200"));
