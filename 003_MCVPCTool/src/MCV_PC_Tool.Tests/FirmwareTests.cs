@@ -153,6 +153,42 @@ namespace MCV_PC_Tool_Test
     }
 
     [Test]
+    public void TestProgrammingWithoutPortFails()
+    {
+      using (var ui = new FormDriver("/dev/ttyUSB-gone"))
+      {
+        ui.Tab("tabPageFirmware_Config");
+        ui.Get<TextBox>("textBoxFirmwareGOCFile").Text = SRecord("1042G101.APP.S", 101);
+        ui.Click("buttonFirmwareGOCDownload");
+        Assert.AreEqual("Programing of GOC successful : False", ui.Status);
+        ui.Get<TextBox>("textBoxFirmwareHMIFile").Text = SRecord("1024P101.APP.S", 101);
+        ui.Click("buttonFirmwareHMIDownload");
+        Assert.AreEqual("Programing of HMI successful : False", ui.Status);
+      }
+    }
+
+    [Test]
+    public void TestBootloadersGiveBackTheLineSettings()
+    {
+      using (var device = new StandIn("--hmi --baud 19200 --parity odd"))
+      {
+        var config = MCV_Tool_Config_t.GetDefault();
+        config.Port.ComPort = device.Port;
+        config.Port.BaudRate = 19200;
+        config.Port.parity = System.IO.Ports.Parity.Odd;
+        InputRegister_t inputs;
+        using (var mcv = new MCV(config, null))
+        {
+          // the HMI bootloader runs on 115200 8N1, the AOC bootloader (here none answers) on 38400 8N1, the drive on 19200 8O1
+          Assert.IsTrue(mcv.ProgramHMI_OpenClose(SRecord("1024P101.APP.S", 101), null));
+          Assert.IsTrue(mcv.GetInputRegister_OpenClose(out inputs), "after the HMI");
+          Assert.IsFalse(mcv.ProgramBootloader_OpenClose(SRecord("1014A401.APP.S", 401), -1, 1));
+          Assert.IsTrue(mcv.GetInputRegister_OpenClose(out inputs), "after no bootloader answered");
+        }
+      }
+    }
+
+    [Test]
     public void TestDownloadControllerConfigAfterVariantQuestion()
     {
       var messages = Download("--ccf " + Blob("1014AA100.ccf", 64, 0x4141, 100), "Controller", Blob("1014AB102.ccf", 64, 0x4142, 102), "CCF", "AB 1.02", "Yes");

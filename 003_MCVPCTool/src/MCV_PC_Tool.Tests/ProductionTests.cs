@@ -161,6 +161,26 @@ namespace MCV_PC_Tool_Test
     }
 
     [Test]
+    public void TestFailedFirmwareStepFailsProduction()
+    {
+      using (var device = new StandIn("--moc-version 215 --goc-version 100"))
+      using (var ui = new FormDriver(device.Port))
+      {
+        // a MOC or GOC file that can't be read, a GOC file whose name gives no version
+        foreach (var file in new[] { Path.Combine(Folder, "gone", "1014F216.APP.S"), Path.Combine(Folder, "gone", "1042G101.APP.S"), SRecord("goc.APP.S", 101) })
+        {
+          var recipe = MCV_Production_Config_t.GetDefault();
+          recipe.MOC_ProgrammWrite = file.EndsWith("1014F216.APP.S");
+          recipe.GOC_ProgrammWrite = !recipe.MOC_ProgrammWrite;
+          recipe.MOC_ProgrammFile = recipe.GOC_ProgrammFile = file;
+          Open(ui, recipe);
+          ui.Click("buttonProductionProgramStart");
+          Assert.AreEqual("Production successful : False", ui.Status, file);
+        }
+      }
+    }
+
+    [Test]
     public void TestRunProductionOnAlternateLineSettings()
     {
       var recipe = MCV_Production_Config_t.GetDefault();

@@ -343,14 +343,19 @@ namespace LANNERIO.MCV
                     }
 
                 }
-                modbusPort.ModBusSlaveAddress = config.Port.ModBusID;
-                modbusPort.BaudRate = config.Port.BaudRate;
+                if (modbusPort != null)
+                {
+                    modbusPort.ModBusSlaveAddress = config.Port.ModBusID;
+                    modbusPort.BaudRate = config.Port.BaudRate;
+                    modbusPort.Parity = config.Port.parity;
+                    modbusPort.StopBits = config.Port.stopBits;
+                }
 
                 if (ret)
                 {
                     OnStatusUpdate("Ready");
                 }
-                modbusPort.Close();
+                SerialPortClose(false);
             }
             else if (checkFile == ModBusPort.InvalidDataCode.InvalidData)
             {
@@ -414,6 +419,14 @@ namespace LANNERIO.MCV
                     string[] data = File.ReadAllLines(filename);
                     OnStatusUpdate("Start programing of AOC");
                     ret = ProgramAPP_OpenClose(data, MCU.AOC, modbusIdAfterPrograming);
+                }
+                else
+                {
+                    modbusPort.ModBusSlaveAddress = config.Port.ModBusID;
+                    modbusPort.BaudRate = config.Port.BaudRate;
+                    modbusPort.Parity = config.Port.parity;
+                    modbusPort.StopBits = config.Port.stopBits;
+                    modbusPort.Close();
                 }
             }
             return ret;
@@ -1041,6 +1054,7 @@ namespace LANNERIO.MCV
                 }
                 catch (Exception ex)
                 {
+                    ret = false;
                     log.Debug(ex);
                 }
             }
@@ -1062,9 +1076,14 @@ namespace LANNERIO.MCV
                             log.Debug("This is not a valid GOC firmware software variant!");
                         }
                     }
+                    else
+                    {
+                        ret = false;
+                    }
                 }
                 catch (Exception ex)
                 {
+                    ret = false;
                     log.Debug(ex);
                 }
 
@@ -1863,14 +1882,17 @@ namespace LANNERIO.MCV
                 OnStatusUpdate("Unknown error : Device ProgramApp", 0, true);
             }
 
-            modbusPort.ModBusSlaveAddress = config.Port.ModBusID;
-            modbusPort.BaudRate = config.Port.BaudRate;
-            modbusPort.Parity = config.Port.parity;
-            modbusPort.StopBits = config.Port.stopBits;
-
-            if (modbusIdAfterPrograming > 0 && modbusIdAfterPrograming <= 255)
+            if (modbusPort != null)
             {
-                modbusPort.ModBusSlaveAddress = (byte)modbusIdAfterPrograming;
+                modbusPort.ModBusSlaveAddress = config.Port.ModBusID;
+                modbusPort.BaudRate = config.Port.BaudRate;
+                modbusPort.Parity = config.Port.parity;
+                modbusPort.StopBits = config.Port.stopBits;
+
+                if (modbusIdAfterPrograming > 0 && modbusIdAfterPrograming <= 255)
+                {
+                    modbusPort.ModBusSlaveAddress = (byte)modbusIdAfterPrograming;
+                }
             }
 
             if (ret && (worker == null || !worker.CancellationPending))
@@ -1900,7 +1922,7 @@ namespace LANNERIO.MCV
             }
 
             OnStatusUpdate("Programing of " + target.ToString() + " successful : " + ret, 0, !ret);
-            modbusPort.Close();
+            SerialPortClose(false);
             return ret;
         }
         public bool ProgramAPP(byte[][] data, int MaxRetriesFirstLine = 6, bool LongTimeoutOnLastLine = false)
@@ -2493,15 +2515,15 @@ namespace LANNERIO.MCV
             OnStatusUpdate("starting search....");
             foreach (int baudrate in lscan.Baudrates)
             {
-                if (found) break;
+                if (found || CancellationPending) break;
                 scanPort.BaudRate = baudrate;
                 foreach (Parity parity in lscan.Parities)
                 {
-                    if (found) break;
+                    if (found || CancellationPending) break;
                     scanPort.Parity = parity;
                     foreach (StopBits stopBits in lscan.StopBits)
                     {
-                        if (found) break;
+                        if (found || CancellationPending) break;
                         scanPort.StopBits = stopBits;
                         scanPort.ClearBuffer();
                         try
