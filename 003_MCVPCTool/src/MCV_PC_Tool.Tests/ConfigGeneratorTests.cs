@@ -307,6 +307,12 @@ namespace MCV_PC_Tool_Test
       Assert.AreEqual(23.12704, ac.IReg_Kp_d, 1e-4);
       Assert.AreEqual(23.12704 * 350, ac.IReg_Ki_d, 0.1);
       Assert.AreEqual(1.5 * 2 * 0.19 * 0.19 / 0.2, ac.K_T, 1e-9);
+      // speeds in electrical rad/s, as ConfigCalc_PM keeps them: the fan config holds 2800 rpm at 2 pole pairs as 2800 * 2 pi / 60 * 2
+      ac.RPM_MaxFan = 2800;
+      var fan = Config_t.LoadConfigDescription("Config/FanConfigDescriptor_36.xml");
+      ac.GetFanConfig(ref fan);
+      Assert.AreEqual(2800 * 2 * Math.PI / 60 * 2, fan.GetData<double>("OmegaMax"), 0.1);
+      Assert.AreEqual(95, ConfigCalc_AC.Convert_Urms_per_KRPM_TO_Up_phase_per_rad_s(ConfigCalc_AC.Convert_Up_phase_per_rad_s_TO_Urms_per_KRPM(95, 2), 2), 1e-9);
     }
   }
 }

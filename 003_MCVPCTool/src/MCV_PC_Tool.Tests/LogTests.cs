@@ -268,7 +268,13 @@ namespace MCV_PC_Tool_Test
       using (var ui = new FormDriver(device.Port))
       {
         ui.Click("buttonLogGet");
+        // the read clears the config editor's file name (its config is replaced), from the UI thread
+        var fileName = ui.Get<TextBox>("textBoxMotorFanConfigFileName");
+        fileName.Text = "drive.mcf";
+        Thread changedOn = null;
+        fileName.TextChanged += delegate { changedOn = Thread.CurrentThread; };
         ui.Click("buttonGetExtAlarm");
+        Assert.AreEqual(Thread.CurrentThread, changedOn);
 
         Assert.AreEqual("AB", ui.Get<TextBox>("textBoxCcfVarExtAlarmHeader").Text);
         Assert.AreEqual("7", ui.Get<TextBox>("textBoxMcfVarExtAlarmHeader").Text);

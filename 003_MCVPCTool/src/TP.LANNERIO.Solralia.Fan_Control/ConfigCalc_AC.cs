@@ -38,9 +38,9 @@ namespace MCV_PC_Tool
         // parameters calc:
         public double Sigma { get { return (L_s * L_r - L_m * L_m) / (L_s * L_r); } }
         public double K_T { get { return 3.0 / 2.0 * pp * ((L_m * L_m) / L_r); } }
-        public double pp { get { if (_pp <= 0) { _pp = 1; } return _pp; } set { _pp = value; } }
-        public double RPM_MaxMotor { get { return omega_MaxMotor * MarginFaktor; } set { omega_MaxMotor = Convert_MecanicalRPM_TO_Electrical_Rad_s(value / MarginFaktor, pp); } }
-        public double RPM_MaxFan { get { return omega_MaxFan * MarginFaktor; }set { omega_MaxFan= Convert_MecanicalRPM_TO_Electrical_Rad_s(value / MarginFaktor, pp); } }
+        public double pp { get { if (_pp <= 0) { _pp = 1; } return _pp; } set { omega_MaxMotor = (omega_MaxMotor / pp) * value; omega_MaxFan = (omega_MaxFan / pp) * value; _pp = value; } }
+        public double RPM_MaxMotor { get { return Convert_Electrical_Rad_s_TO_MecanicalRPM(omega_MaxMotor, pp) * MarginFaktor; } set { omega_MaxMotor = Convert_MecanicalRPM_TO_Electrical_Rad_s(value / MarginFaktor, pp); } }
+        public double RPM_MaxFan { get { return Convert_Electrical_Rad_s_TO_MecanicalRPM(omega_MaxFan, pp) * MarginFaktor; }set { omega_MaxFan= Convert_MecanicalRPM_TO_Electrical_Rad_s(value / MarginFaktor, pp); } }
         public double MergingPercentage { get { return MergingNumber * 100.0 / (32767.0); } set { MergingNumber = value * (32767.0) / 100.0; } }
         public double Start_DCurrent_Irms { get { return D_Current_Start / Math.Sqrt(2); } set { D_Current_Start = value * Math.Sqrt(2); } }
         public double Min_DCurrent_Irms { get { return D_Current_Min / Math.Sqrt(2); } set { D_Current_Min = value * Math.Sqrt(2); } }
@@ -48,13 +48,13 @@ namespace MCV_PC_Tool
         public double MaxMotorPhaseCurrentRMS_2 { get { return MaxMotorPhaseCurrentRMS / Math.Sqrt(2); } set { Start_DCurrent_Irms = value * 0.707; Min_DCurrent_Irms = value * 0.4; Max_DCurrent_Irms = value * 0.707; MaxMotorPhaseCurrentRMS = value * Math.Sqrt(2); } }
 
         private double omega_Max_config { get { return Math.Min(omega_MaxFan, omega_MaxMotor); } }
-        public double Nominal_Omega_AC { get { return 3000.0 / pp; } }
+        public double Nominal_Omega_AC { get { return Convert_MecanicalRPM_TO_Electrical_Rad_s(3000.0 / pp, pp); } }
         private double omega_Max { get { return Math.Min(omega_Max_config, Nominal_Omega_AC); } }
         public double J_tot { get { return J_fan + J_motor; } }
         #endregion vars/const
 
         #region FOC
-        public double T_fan { get { return T_fan_nominal / ((omega_Max / 9.549) * pp); } }
+        public double T_fan { get { return T_fan_nominal / omega_Max; } }
         // AC parameters calc:
         private double _IReg_gain_d = 0;
         public double IReg_gain_d { 
@@ -150,7 +150,7 @@ namespace MCV_PC_Tool
             L_r = config.GetData<double>("motor_l_r");
             L_m = config.GetData<double>("motor_l_m");
             _pp = config.GetData<double>("motor_pp");
-            omega_MaxMotor = config.GetData<double>("RPM Max");
+            RPM_MaxMotor = config.GetData<double>("RPM Max");
             MaxMotorPhaseCurrentRMS = config.GetData<double>("i_ph_max");
             J_motor = config.GetData<double>("motor_j");
             Motor_MaxPower = config.GetData<double>("pwr _max");
@@ -170,7 +170,7 @@ namespace MCV_PC_Tool
             config.ConvertSetData(MotorConfigVersion, "Motor Config Ver");
             config.ConvertSetData(MotorType,"MotorType");
             config.ConvertSetData(_pp, "motor_pp");
-            config.ConvertSetData(omega_MaxMotor, "RPM Max");
+            config.ConvertSetData(RPM_MaxMotor, "RPM Max");
             config.ConvertSetData(R_s, "motor_r_s");
             config.ConvertSetData(R_r, "motor_r_r");
             config.ConvertSetData(L_s, "motor_l_s");
@@ -245,7 +245,7 @@ namespace MCV_PC_Tool
 
         // Convert functions
         private static double Convert_MecanicalRPM_TO_Electrical_Rad_s(double rpm, double pp) {
-            return rpm * MarginFaktor * MarginFaktor;
+            return rpm * rpmRad_s_factor * pp;
         }
         private static double Convert_Electrical_Rad_s_TO_MecanicalRPM(double rad_s, double pp) {
             return rad_s / (rpmRad_s_factor * pp);

@@ -437,7 +437,7 @@ namespace MCV_PC_Tool
                 else if (this.buttonGetExtAlarm.Equals(e.Argument))
                 {
                     result.successful = mcv.GetExtAlarmLog_OpenClose(out this.logDataExtAlarm);
-                    textBoxMotorFanConfigFileName.Text = string.Empty;
+                    this.BeginInvoke(new Action(() => textBoxMotorFanConfigFileName.Text = string.Empty));
                     try
                     {
                         byte[] data;
