@@ -360,7 +360,7 @@ namespace MCV_PC_Tool
                 }
                 else
                 {
-                    ControllerMotorFanUserConfig.ContentDescriptions[index].DefaultValue = Config_t.GetDefaultValue(ControllerMotorFanUserConfig.ContentDescriptions[index].DataType);
+                    ControllerMotorFanUserConfig.SetData(Config_t.GetDefaultValue(ControllerMotorFanUserConfig.ContentDescriptions[index].DataType), index);
                 }
             }
             if ((column == "ColumnMin") != InvertSelection || column == "")

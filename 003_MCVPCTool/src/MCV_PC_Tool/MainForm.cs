@@ -431,9 +431,12 @@ namespace MCV_PC_Tool
 			NPlot.Grid drawable = new NPlot.Grid();
 			this.plotSurfaceDCLinkI.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
 			this.plotSurfaceDCLinkU.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
-			if (IScaleFactor == (SFrac16)(short)1 && UScaleFactor == (SFrac16)(short)1)
+			if (IScaleFactor == (SFrac16)(short)1)
 			{
 				this.plotSurfaceDCLinkI.Title += " Not scaled";
+			}
+			if (UScaleFactor == (SFrac16)(short)1)
+			{
 				this.plotSurfaceDCLinkU.Title += " Not scaled";
 			}
 			NPlot.LinePlot lp = new NPlot.LinePlot();

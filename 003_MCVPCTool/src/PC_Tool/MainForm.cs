@@ -38,7 +38,8 @@ namespace MCV_PC_Tool
 			}
 			else
 			{
-				this.ControllerMotorFanUserConfig.ContentDescriptions[index].DataType = LANNERIO.MCV.Config_t.DataType.S8;
+				type = LANNERIO.MCV.Config_t.DataType.S8;
+				this.ControllerMotorFanUserConfig.ContentDescriptions[index].DataType = type;
 			}
 
 			this.ConfigEdit_DoNotHandleValueChange = true;
@@ -402,7 +403,7 @@ namespace MCV_PC_Tool
 					Config_t config = default(Config_t);
 					config.ContentDescriptions = configConfigGeneratorMotor_PM.ContentDescriptions;
 
-					if (mcf_file_noPath.Substring(0, mcf_file_noPath.Length - 8) == fcf_file_noPath.Substring(0, fcf_file_noPath.Length - 8) & file_found )	//mixing defaults by filename
+					if (mcf_file_noPath.Substring(0, mcf_file_noPath.Length - 8) == fcf_file_noPath.Substring(0, fcf_file_noPath.Length - 8))	//mixing defaults by filename
 					{
 						file_found = false;
 
@@ -420,8 +421,11 @@ namespace MCV_PC_Tool
 							MessageBox.Show(ex.Message);
 						}
 
-						ps.Name = config.GetData<ushort>("pwr _max", 1).ToString("0 W");
-						liste.Add(ps);
+						if (file_found)
+						{
+							ps.Name = config.GetData<ushort>("pwr _max", 1).ToString("0 W");
+							liste.Add(ps);
+						}
 					}
 				}
 
@@ -469,7 +473,7 @@ namespace MCV_PC_Tool
 					Config_t config = default(Config_t);
 					config.ContentDescriptions = configConfigGeneratorMotor_AC.ContentDescriptions;
 
-					if (mcf_file_noPath.Substring(0, mcf_file_noPath.Length - 8) == fcf_file_noPath.Substring(0, fcf_file_noPath.Length - 8) & file_found )
+					if (mcf_file_noPath.Substring(0, mcf_file_noPath.Length - 8) == fcf_file_noPath.Substring(0, fcf_file_noPath.Length - 8))
 					{
 						file_found = false; 
 
@@ -487,8 +491,11 @@ namespace MCV_PC_Tool
 							MessageBox.Show(ex.Message);
 						}
 
-						ps.Name = config.GetData<ushort>("pwr _max", 1).ToString("0 W");
-						liste.Add(ps);
+						if (file_found)
+						{
+							ps.Name = config.GetData<ushort>("pwr _max", 1).ToString("0 W");
+							liste.Add(ps);
+						}
 					}
 				}
 

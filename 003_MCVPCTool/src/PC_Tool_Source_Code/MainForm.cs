@@ -730,7 +730,7 @@ namespace MCV_PC_Tool
                         else if (openFileDialog.FilterIndex == 2)
                         {
                             input.Read(temp, 0, (int)input.Length);
-                            byte[] temp2 = temp.Skip(3).Where(x => x != 0x20).ToArray();
+                            byte[] temp2 = temp.Take((int)input.Length).Skip(3).Where(x => x != 0x20).ToArray();
                             byte[] temp3 = temp2.Where((x, i) => i % 2 == 0).Select((x, i) => Convert.ToByte(new string(new char[] { (char)x, (char)temp2[(i * 2) + 1] }), 16)).ToArray();
                             logDataExtAlarm = new LANNERIO.MCV.LogDataExtAlarm(temp3);
                             DisableExtendedLogs(false);
