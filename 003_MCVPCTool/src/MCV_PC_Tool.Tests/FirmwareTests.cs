@@ -130,6 +130,16 @@ namespace MCV_PC_Tool_Test
         Assert.AreEqual("4.01", ui.Get<TextBox>("textBoxFirmwareAOCDriveVersion").Text, ui.Status);
         ui.Tab("tabPageConfigure");
         Assert.IsTrue(ui.Field<Coils_t>("coilsBits")[CoilBits.FIRMWARE_LOCKED], "locked again");
+
+        // another locked drive whose MOC flash fails until the tool gives up: locked again, and the failed job says so
+        using (var failing = new StandIn("--version 400 --firmware-locked --flash-errors 18"))
+        {
+          ui.Get<ComboBox>("comboBoxSetupSerialComPort").Text = failing.Port;
+          ui.Tab("tabPageFirmware_Config");
+          ui.Get<TextBox>("textBoxFirmwareMOCFile").Text = SRecord("1014F216.APP.S", 216);
+          ui.Click("buttonFirmwareMOCDownload");
+          Assert.AreEqual(new[] { "Firmware is locked" }, ui.Messages);
+        }
       }
     }
 

@@ -31,7 +31,7 @@ namespace MCV_PC_Tool_Test
       var recipe = MCV_Production_Config_t.GetDefault();
       recipe.MOC_ProgrammWrite = true;
       recipe.MotorConfigFiles = new[] { "a.mcf", "b.mcf" };
-      recipe.ModbusIdAfterProgramming = 60;
+      recipe.ModbusIdAfterProgramming = 200;
       recipe.SetDefaultMotorVariant = true;
       using (var ui = new FormDriver())
       {
@@ -41,7 +41,7 @@ namespace MCV_PC_Tool_Test
         Assert.IsTrue(ui.Get<Button>("buttonProductionWriteMOC_SW_Select").Enabled);
         Assert.AreEqual("1014B_MOC_033.s", ui.Get<TextBox>("textBoxProductionMOC_SW_File").Text);
         Assert.AreEqual("a.mcf|b.mcf", ui.Get<TextBox>("textBoxProductionMotorConfigFiles").Text);
-        Assert.AreEqual(60, ui.Get<NumericUpDown>("numericUpDownProductionModbusAfterProgramming").Value);
+        Assert.AreEqual(200, ui.Get<NumericUpDown>("numericUpDownProductionModbusAfterProgramming").Value);
         Assert.IsTrue(ui.Get<CheckBox>("checkBoxProductionSetDefaultMotorVariant").Checked);
       }
     }
@@ -156,6 +156,13 @@ namespace MCV_PC_Tool_Test
         Assert.IsFalse(ui.Get<Button>("buttonProductionProgramStart").Enabled);
         ui.Click("buttonProductionProgramCancel");
         Assert.AreEqual("Production successful : False", ui.Status);
+        Assert.IsTrue(ui.Get<Button>("buttonProductionProgramStart").Enabled);
+
+        // Start pressed while the Info tab's read runs: nothing starts, and Start stays usable
+        ui.Get<TabControl>("tabControlMain").SelectedTab = ui.Get<TabPage>("tabPageInfo");
+        ui.Get<TabControl>("tabControlMain").SelectedTab = ui.Get<TabPage>("tabPageProduction");
+        ui.Get<Button>("buttonProductionProgramStart").PerformClick();
+        ui.WaitIdle();
         Assert.IsTrue(ui.Get<Button>("buttonProductionProgramStart").Enabled);
       }
     }

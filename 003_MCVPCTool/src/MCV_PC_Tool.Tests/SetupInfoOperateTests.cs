@@ -107,6 +107,17 @@ namespace MCV_PC_Tool_Test
         Assert.AreEqual("2.51", ui.Get<TextBox>("textBoxInfoAOC_BootSW_Version").Text);
         Assert.AreEqual(new[] { "Rotor Blocked" }, ui.Get<TextBox>("textBoxInfoAlarm").Lines);
         Assert.AreEqual("P/N: MCV-STANDIN  S/N: 12:12345678:0007:24", ui.Get<TextBox>("textBoxInfoProductId").Text);
+
+        // a drive below 2.50 (17.0) hides the grid config; the next drive from 2.50 shows it again
+        using (var older = new StandIn("--version 203"))
+        {
+          ui.Get<ComboBox>("comboBoxSetupSerialComPort").Text = older.Port;
+          ui.Click("buttonInfoUpdate");
+          Assert.IsFalse(ui.Get<TextBox>("textBoxInfoGridConfigVersion").Visible);
+        }
+        ui.Get<ComboBox>("comboBoxSetupSerialComPort").Text = device.Port;
+        ui.Click("buttonInfoUpdate");
+        Assert.IsTrue(ui.Get<TextBox>("textBoxInfoGridConfigVariant").Visible && ui.Get<TextBox>("textBoxInfoGridConfigVersion").Visible);
       }
     }
 

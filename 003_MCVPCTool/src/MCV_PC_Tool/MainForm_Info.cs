@@ -54,6 +54,8 @@ namespace MCV_PC_Tool
                 labelInfoGOC_BootSW_Version.Visible = true;
                 labelInfoGridConfigVariant.Visible = true;
                 labelInfoGridConfigVersion.Visible = true;
+                textBoxInfoGridConfigVariant.Visible = true;
+                textBoxInfoGridConfigVersion.Visible = true;
 
                 textBoxInfoGOC_SW_Version.Text = inputRegister.GOC_SW_Version.ToString();
                 textBoxInfoGOC_BootSW_Version.Text = inputRegister.GOC_BootVersion.ToString();

@@ -509,7 +509,7 @@ namespace MCV_PC_Tool
                 {
                     if (!ports.Contains(ComportList[i]))
                     {
-                        ComportList.RemoveAt(i);
+                        ComportList.RemoveAt(i--);
                     }
                 }
 

@@ -472,13 +472,13 @@ namespace MCV_PC_Tool
 
 		private void ButtonProductionProgramClick(object sender, EventArgs e)
 			{
-			buttonProductionProgramStart.Enabled = false;
-			buttonProductionProgramCancel.Enabled = true;
 			if (!(
 				backgroundWorkerGetVersion.IsBusy ||
 				backgroundWorkerOperate.IsBusy ||
 				backgroundWorkerProgram.IsBusy
 			)) {
+				buttonProductionProgramStart.Enabled = false;
+				buttonProductionProgramCancel.Enabled = true;
 				// Make sure textboxes and checkboxes are synced to class,
 				// before class is used in BackgroundWorker
 				SyncProductionConfig();
@@ -708,7 +708,7 @@ namespace MCV_PC_Tool
 			SetNumericUpDownWithAutoLimit(numericUpDownProductionFanVariant, productionConfig.FanVariant);
 			
 			checkBoxProductionModbusAfterProgramming.Checked = productionConfig.ChangeModbusIdAfterProgramming;
-			if (productionConfig.ModbusIdAfterProgramming < 1 || productionConfig.ModbusIdAfterProgramming > 148)
+			if (productionConfig.ModbusIdAfterProgramming < 1 || productionConfig.ModbusIdAfterProgramming > 247)
 				productionConfig.ModbusIdAfterProgramming = 0x4F;
 			SetNumericUpDownWithAutoLimit(numericUpDownProductionModbusAfterProgramming, productionConfig.ModbusIdAfterProgramming);
 			}
@@ -807,6 +807,7 @@ namespace MCV_PC_Tool
 				result  = true;
 				filename = saveDialog.FileName;
 				}
+			saveDialog.Dispose();
 
 			return result;
 			}

@@ -16,7 +16,7 @@ namespace MCV_PC_Tool
 			int loggingTimeOnGraph = getAppsetting_int("OperateLogTimeOnGraph", 60);
 			int loggingTimeInRam = getAppsetting_int("OperateLogTimeInRam", 60);
 			int loggingToFileInterval = getAppsetting_int("OperateLogToFileIntervalMs", 1000);
-			loggingTimeInRam = Math.Max(loggingTimeInRam, Math.Max(loggingToFileInterval, loggingTimeOnGraph));
+			loggingTimeInRam = Math.Max(loggingTimeInRam, Math.Max(loggingToFileInterval / 1000, loggingTimeOnGraph));
 
 			timerOperate.Interval = refreshTimeMs;
 			Operate_LoggingTimeSpanInRam = TimeSpan.FromSeconds(loggingTimeInRam);
@@ -134,7 +134,7 @@ namespace MCV_PC_Tool
 				var dates = OperatingDataCollection.GetLastSpan(TimeSpan.FromSeconds(pullRateCalcPeriod)).Select(opd => opd.Key).ToList();
 				DateTime first = dates.First();
 				DateTime last = dates.Last();
-				double pullRate = 1 / ((first - last).TotalSeconds / dates.Count);
+				double pullRate = 1 / ((last - first).TotalSeconds / dates.Count);
 				toolStripStatusLabelPullRate.Text = pullRate.ToString("Pull rate 0.00 Hz");
 			}
 

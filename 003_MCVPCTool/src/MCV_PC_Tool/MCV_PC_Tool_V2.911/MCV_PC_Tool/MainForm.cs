@@ -698,6 +698,10 @@ namespace MCV_PC_Tool
                         {
                             MessageBox.Show(ee.Message);
                         }
+                        else
+                        {
+                            throw;
+                        }
 
                         log.Debug(ee);
                     }
@@ -727,6 +731,8 @@ namespace MCV_PC_Tool
             catch (Exception ee2)
             {
                 log.Error(ee2);
+                MessageBox.Show(ee2.Message);
+                e.Result = new BackgroundWorkerResult() { sender = e.Argument };
             }
         }
 

@@ -449,7 +449,7 @@ namespace MCV_PC_Tool
             // Lock the Firmware again when it was locked before firmware update.
             if (fwLocked)
             {
-                err = mcv.LockTheFirmware_OpenClose();
+                err &= mcv.LockTheFirmware_OpenClose();
             }
             return err;
         }
