@@ -321,6 +321,7 @@ namespace MCV_PC_Tool_Test
         Assert.IsTrue(Edit(ui, added, "ColumnName", "spare"));
         Assert.IsTrue(Edit(ui, added, "ColumnOffset", "80"));
         Assert.IsTrue(Edit(ui, added, "ColumnDataType", "InfoText"));
+        Assert.IsTrue(Edit(ui, added, "ColumnDataType", "U4"));
         Assert.IsTrue(Edit(ui, added, "ColumnDataType", "U8"));
         Assert.IsFalse(Edit(ui, added, "ColumnValue", "300"));
         Assert.IsTrue(Edit(ui, added, "ColumnValue", "200"));

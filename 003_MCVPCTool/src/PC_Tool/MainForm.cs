@@ -93,6 +93,7 @@ namespace MCV_PC_Tool
 				case Config_t.DataType.U16:
 				case Config_t.DataType.U32:
 				case Config_t.DataType.U24:
+				case Config_t.DataType.U4:
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].Style = Gray;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].ReadOnly = true;
 					dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Style = White;

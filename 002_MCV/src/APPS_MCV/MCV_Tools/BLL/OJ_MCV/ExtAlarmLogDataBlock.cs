@@ -235,8 +235,8 @@ namespace LANNERIO.MCV
                 // Max value  RPM   = -32768
                 // Min value  RPM   = 32767
 
-                // -32768 has no positive short: it reads as the largest
-                rpm = short.MaxValue;
+                // If short is not enough read as integer and cast to short
+                short.TryParse((System.Math.Abs((int)ByteArrayHelpers.GetShortFromByte(blockData, 8, true)) - 1).ToString(), out rpm);
             }
 
             /* Decode current values from log */
