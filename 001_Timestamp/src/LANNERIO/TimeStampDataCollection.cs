@@ -79,12 +79,12 @@ namespace LANNERIO
         {
            get
             {
-                DateTime first;
+                DateTime last;
                 lock (dataCollection)
                 {
-                    first = dataCollection.Keys.Last();
+                    last = dataCollection.Keys.Last();
                 }
-                return first;
+                return last;
             }
         }
 
