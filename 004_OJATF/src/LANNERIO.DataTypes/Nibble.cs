@@ -5,15 +5,15 @@ namespace LANNERIO.DataTypes
   [Serializable]
   public struct Nibble : IComparable
   {
-    public static readonly Nibble MaxValue = new Nibble(15);
-    public static readonly Nibble MinValue = new Nibble(0);
+    public static readonly Nibble MaxValue = new Nibble(maxValue);
+    public static readonly Nibble MinValue = new Nibble(minValue);
     private const byte maxValue = 15;
     private const byte minValue = 0;
     public byte value; // 4-bit unsigned value
 
     public Nibble(int x)
     {
-      if ((x > 15) || (x < 0))
+      if ((x > maxValue) || (x < minValue))
         throw new OverflowException();
       value = (byte)x;
     }

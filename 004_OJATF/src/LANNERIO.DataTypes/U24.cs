@@ -13,7 +13,7 @@ namespace LANNERIO.DataTypes
 
 		public U24(int x)
 		{
-			if (x > maxValue || x < 0) throw new OverflowException();
+			if (x > maxValue || x < minValue) throw new OverflowException();
 			value = x;
 		}
 
@@ -164,7 +164,7 @@ namespace LANNERIO.DataTypes
 				throw new ArgumentException("Object is not a U24");
 		}
 
-		public static readonly U24 MaxValue = new U24(16777215);
-		public static readonly U24 MinValue = new U24(0);
+		public static readonly U24 MaxValue = new U24(maxValue);
+		public static readonly U24 MinValue = new U24(minValue);
 	}
 }
