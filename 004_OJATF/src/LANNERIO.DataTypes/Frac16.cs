@@ -120,9 +120,9 @@ namespace LANNERIO.DataTypes
     // Conversion
     public static implicit operator Frac16(float x)
     {
-      if (x > (float)(Frac16)MaxValue)
+      if (x > (float)MaxValue)
         throw new OverflowException();
-      else if (x < (float)(Frac16)MinValue)
+      else if (x < (float)MinValue)
         throw new OverflowException();
       return Normelise((int)(x * 32768f));
      
@@ -140,7 +140,7 @@ namespace LANNERIO.DataTypes
 
     public static explicit operator double(Frac16 x)
     {
-      return (float)(Frac16)x;
+      return (float)x;
     }
 
     // Other
