@@ -162,12 +162,12 @@ namespace LANNERIO.DataTypes
 					}
 				else
 				{
-					var flag = (x * 2) <= (float)Frac16.MaxValue && (x * 2) >= (float)Frac16.MinValue;
-					while (flag)
+					var canDouble = (x * 2) <= (float)Frac16.MaxValue && (x * 2) >= (float)Frac16.MinValue;
+					while (canDouble)
 					{
 						sfrac16.scale--;
 						x *= 2;
-						flag = (x * 2) <= (float)Frac16.MaxValue && (x * 2) >= (float)Frac16.MinValue;
+						canDouble = (x * 2) <= (float)Frac16.MaxValue && (x * 2) >= (float)Frac16.MinValue;
 					}
 				}
 
