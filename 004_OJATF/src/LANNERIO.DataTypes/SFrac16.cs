@@ -208,22 +208,22 @@ namespace LANNERIO.DataTypes
 
 		public static SFrac16 FromByteArray(byte[] bytes, int offset, bool isBigEndian = true)
 		{
-			SFrac16 frac16;
+			SFrac16 sfrac16;
 			if (isBigEndian)
 			{
 				if (bytes[offset] == 0 && bytes[offset + 1] == 0 && bytes[offset + 2] == 0)
-					frac16 = (SFrac16)1;
+					sfrac16 = (SFrac16)1;
 				else
-					frac16 = new SFrac16((short)(((int)bytes[offset] << 8) | ((int)bytes[offset + 1])), (sbyte)bytes[offset + 2]);
+					sfrac16 = new SFrac16((short)(((int)bytes[offset] << 8) | ((int)bytes[offset + 1])), (sbyte)bytes[offset + 2]);
 			}
 			else
 			{
 				if (bytes[offset] == 0 && bytes[offset + 1] == 0 && bytes[offset + 2] == 0)
-					frac16 = (SFrac16)1;
+					sfrac16 = (SFrac16)1;
 				else
-					frac16 = new SFrac16((short)(((int)bytes[offset + 1] << 8) | ((int)bytes[offset])), (sbyte)bytes[offset + 2]);
+					sfrac16 = new SFrac16((short)(((int)bytes[offset + 1] << 8) | ((int)bytes[offset])), (sbyte)bytes[offset + 2]);
 			}
-			return frac16;
+			return sfrac16;
 		}
 
 		public static byte[] GetBytes(SFrac16 x, bool isBigEndian = true)
