@@ -161,9 +161,7 @@ namespace LANNERIO.DV.Common
 
         public static string ToStringFilename(ushort var)
         {
-            var to_filename = var.ToString("00000");
-
-            return to_filename;
+            return var.ToString("00000");
         }
 
         public static string ToString(ushort var)                  // xx.yy.zz
@@ -295,9 +293,7 @@ namespace LANNERIO.DV.Common
 
         public static string ToStringFilename(ushort var)
         {
-            var to_filename = var.ToString("000");
-
-            return to_filename;
+            return var.ToString("000");
         }
 
         public static string ToString(ushort var) // xx.yy
@@ -395,9 +391,7 @@ namespace LANNERIO.DV.Common
             var c1 = (char)((RAW-1) / 26 + 0x55); //UX + UZ
             var c2 = (char)((RAW-1) % 26 + 0x41); //AX + AZ
 
-            var str = c1.ToString() + c2.ToString();
-
-            return str;
+            return c1.ToString() + c2.ToString();
         }
 
         public string ToStringLong()
