@@ -122,17 +122,17 @@ namespace LANNERIO.DV.Common
 		public static ControllerConfigVariant Parse(string s)
 		{
 
-			ushort ul = 0;
+			ushort variantRaw = 0;
 			s = s.ToUpper();
-			if (!ushort.TryParse(s, out ul))
+			if (!ushort.TryParse(s, out variantRaw))
 			{
 				if (s == "EMPTY")
 				{
-					ul = ControllerConfigVariant.Empty.RAW;
+					variantRaw = ControllerConfigVariant.Empty.RAW;
 				}
 				else if (s == "INVALID")
 				{
-					ul = ControllerConfigVariant.Invalid.RAW;
+					variantRaw = ControllerConfigVariant.Invalid.RAW;
 
 				}
 				else
@@ -142,10 +142,10 @@ namespace LANNERIO.DV.Common
 						throw new ArgumentOutOfRangeException();
 					}
 
-					ul = (ushort)(((s[0] & 0xFF) << 8) + (s[1] & 0xFF));
+					variantRaw = (ushort)(((s[0] & 0xFF) << 8) + (s[1] & 0xFF));
 				}
 			}
-			return new ControllerConfigVariant(ul);
+			return new ControllerConfigVariant(variantRaw);
 		}
 
 

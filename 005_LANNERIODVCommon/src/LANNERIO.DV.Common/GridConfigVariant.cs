@@ -122,17 +122,17 @@ namespace LANNERIO.DV.Common
         public static GridConfigVariant Parse(string s)
         {
 
-            ushort ul = 0;
+            ushort variantRaw = 0;
             s = s.ToUpper();
-            if (!ushort.TryParse(s, out ul))
+            if (!ushort.TryParse(s, out variantRaw))
             {
                 if (s == "EMPTY")
                 {
-                    ul = GridConfigVariant.Empty.RAW;
+                    variantRaw = GridConfigVariant.Empty.RAW;
                 }
                 else if (s == "INVALID")
                 {
-                    ul = GridConfigVariant.Invalid.RAW;
+                    variantRaw = GridConfigVariant.Invalid.RAW;
 
                 }
                 else
@@ -142,10 +142,10 @@ namespace LANNERIO.DV.Common
                         throw new ArgumentOutOfRangeException();
                     }
 
-                    ul = (ushort)(((s[0] & 0xFF) << 8) + (s[1] & 0xFF));
+                    variantRaw = (ushort)(((s[0] & 0xFF) << 8) + (s[1] & 0xFF));
                 }
             }
-            return new GridConfigVariant(ul);
+            return new GridConfigVariant(variantRaw);
         }
 
 

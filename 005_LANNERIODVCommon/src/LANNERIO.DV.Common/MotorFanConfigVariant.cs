@@ -83,24 +83,24 @@ namespace LANNERIO.DV.Common
         public static MotorFanConfigVariant Parse(string s)
         {
             
-            ushort ul = 0;
+            ushort variantRaw = 0;
             s = s.ToUpper();
-            if (!ushort.TryParse(s, out ul))
+            if (!ushort.TryParse(s, out variantRaw))
             {
                 if (s == "INVALID")
                 {
-                    ul = MotorFanConfigVariant.Invalid.RAW;
+                    variantRaw = MotorFanConfigVariant.Invalid.RAW;
                 }
                 else if (s == "EMPTY")
                 {
-                    ul = MotorFanConfigVariant.Empty.RAW;
+                    variantRaw = MotorFanConfigVariant.Empty.RAW;
                 }
                 else
                 {
                     throw new ArgumentOutOfRangeException();
                 }
             }
-            return new MotorFanConfigVariant(ul);
+            return new MotorFanConfigVariant(variantRaw);
         }
 
 

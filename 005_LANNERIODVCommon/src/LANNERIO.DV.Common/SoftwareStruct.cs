@@ -453,23 +453,23 @@ namespace LANNERIO.DV.Common
 
         public static UserConfigVariant Parse(string s)
         {
-            ushort ver = 0;
+            ushort variantRaw = 0;
             s = s.ToUpper();
-            if(UInt16.TryParse(s, out ver) == false)
+            if(UInt16.TryParse(s, out variantRaw) == false)
             {
                 if (s == invalid_string.ToUpper())
                 {
-                    ver = Invalid.RAW;
+                    variantRaw = Invalid.RAW;
                 }
                 else if (s == empty_string.ToUpper())
                 {
-                    ver = Empty.RAW;
+                    variantRaw = Empty.RAW;
                 }
                 else if (ValidFilenameVariant(s))
                 {
                     var hi_part = s[0] - 0x55;              // 'U' - 0x55
                     var lo_part = s[1] - 0x41 + 1;          // 'A' - 0x41 + 1
-                    ver = (ushort)(hi_part * 26 + lo_part);
+                    variantRaw = (ushort)(hi_part * 26 + lo_part);
                 }
                 else
                 {
@@ -477,7 +477,7 @@ namespace LANNERIO.DV.Common
                 }
             }
 
-            return new UserConfigVariant(ver);
+            return new UserConfigVariant(variantRaw);
         }
 
         public static bool TryParse(string s, out UserConfigVariant var)
@@ -761,8 +761,8 @@ namespace LANNERIO.DV.Common
             else
             {
                 fileName = fileName.Replace("_", "");
-                var mcv_filename  = fileName.Substring(5, 3);
-                config.Version = ushort.Parse(mcv_filename);
+                var file_version  = fileName.Substring(5, 3);
+                config.Version = ushort.Parse(file_version);
             }
 
             config.DebugBuild = config.DebugBuild || config.Version.IsDebugVersion;
