@@ -823,14 +823,14 @@ namespace LANNERIO.DV.Common
                 var vers = Version_t.CompareThreadingDebugVersionHigher(Version, other.Version);
                 var produc = GetProduct();
                 var hw = (produc?.HwType ?? HWType.Unknown).CompareTo(other.GetProduct()?.HwType ?? HWType.Unknown);
-                var mcv = MCU.CompareTo(other.MCU);
+                var mcu = MCU.CompareTo(other.MCU);
                 if (hw != 0)
                 {
                     return hw;
                 }
-                if (mcv != 0)
+                if (mcu != 0)
                 {
-                    return mcv;
+                    return mcu;
                 }
 
                 return vers;
@@ -857,17 +857,17 @@ namespace LANNERIO.DV.Common
             return false;
         }
 
-        public static bool IsValidSoftware(ProductNumbers ProductId, MCU mcv, Version_t BootloadVer, string variant)
+        public static bool IsValidSoftware(ProductNumbers productNumber, MCU mcu, Version_t BootloadVer, string variant)
         {
-            return SoftwareMatrix.Any(i => i.ProductNumber == ProductId &&
+            return SoftwareMatrix.Any(i => i.ProductNumber == productNumber &&
                                            i.Variant == variant &&
                                             BootloadVer.InRange(i.minBootloaderVer, i.maxBootloaderVer) &&
-                                            (i.MCU == mcv));
+                                            (i.MCU == mcu));
         }
 
-        public static bool IsValidBootloader(ProductNumbers ProductId, Version_t BootloadVer)
+        public static bool IsValidBootloader(ProductNumbers productNumber, Version_t BootloadVer)
         {
-            return SoftwareMatrix.Any(i => i.ProductNumber == ProductId && BootloadVer.InRange(i.minBootloaderVer, i.maxBootloaderVer) && (i.MCU == MCU.AOC || i.MCU == MCU.MOC));
+            return SoftwareMatrix.Any(i => i.ProductNumber == productNumber && BootloadVer.InRange(i.minBootloaderVer, i.maxBootloaderVer) && (i.MCU == MCU.AOC || i.MCU == MCU.MOC));
         }
     }
 }
