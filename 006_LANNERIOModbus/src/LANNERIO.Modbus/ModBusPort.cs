@@ -52,11 +52,11 @@ namespace LANNERIO.ModBus
 
             Func<char, byte> hexCharToByte = delegate(char c)
             {
-                byte ret2 = 0;
-                if (c >= '0' && c <= '9') ret2 = (byte)(c - '0');
-                else if (c >= 'A' && c <= 'F') ret2 = (byte)(c - 'A' + 10);
-                else if (c >= 'a' && c <= 'f') ret2 = (byte)(c - 'a' + 10);
-                return ret2;
+                byte nibble = 0;
+                if (c >= '0' && c <= '9') nibble = (byte)(c - '0');
+                else if (c >= 'A' && c <= 'F') nibble = (byte)(c - 'A' + 10);
+                else if (c >= 'a' && c <= 'f') nibble = (byte)(c - 'a' + 10);
+                return nibble;
             };
             dataOut = new byte[8056][];
 
@@ -133,17 +133,17 @@ namespace LANNERIO.ModBus
                             if (dataCounterOffset > 0)
                             {
                                 byte dataCounter = 0;
-                                int j2 = 0;
+                                int charIndex = 0;
                                 int lengthDataStr = 0;
                                 long addr = 0;
 
                                 dataCounter = (byte)((hexCharToByte(sRecord[i][2]) << 4) + hexCharToByte(sRecord[i][3]));
                                 dataCounter = (byte)(dataCounter - (dataCounterOffset + 1));
                                 lengthDataStr = dataOffset + (dataCounter * 2);
-                                for (j2 = 4; j2 <= dataOffset; j2++)
+                                for (charIndex = 4; charIndex <= dataOffset; charIndex++)
                                 {
                                     addr <<= 4;
-                                    addr += hexCharToByte(sRecord[i][j2]);
+                                    addr += hexCharToByte(sRecord[i][charIndex]);
                                 }
 
                                 if (addr != nextAddress
@@ -160,9 +160,9 @@ namespace LANNERIO.ModBus
                                     byteCounter = 7;
                                 }
 
-                                for (j2 = (dataOffset + 1); j2 <= lengthDataStr; j2 += 2)
+                                for (charIndex = (dataOffset + 1); charIndex <= lengthDataStr; charIndex += 2)
                                 {
-                                    int dataByte = ((hexCharToByte(sRecord[i][j2]) << 4) + hexCharToByte(sRecord[i][j2 + 1]));
+                                    int dataByte = ((hexCharToByte(sRecord[i][charIndex]) << 4) + hexCharToByte(sRecord[i][charIndex + 1]));
                                     dataOut[dataLineCounter][byteCounter] = (byte)dataByte;
                                     byteCounter++;
                                 }
