@@ -1070,7 +1070,7 @@ namespace LANNERIO.ModBus
         private void HandelExceptionPackage(byte[] dataRx)
         {
             Exception exception = null;
-            MB_cmd functionCode = (MB_cmd)((byte)(dataRx[1] & 0x7F));
+            MB_cmd functionCode = (MB_cmd)(dataRx[1] & 0x7F);
             if (functionCode == MB_cmd.OJ_SUB_CMD)
             {
                 OJ_SUB_cmd subCmd = (OJ_SUB_cmd)dataRx[2];
@@ -1390,7 +1390,7 @@ namespace LANNERIO.ModBus
             command.Add(ModBusSlaveAddress);
             command.Add((byte)MB_cmd.OJ_SUB_CMD);
             command.Add((byte)cmd);
-            command.Add((byte)data);
+            command.Add(data);
             command.AddRange(CalculateCrc<byte[]>(command.ToArray()));
 
             byte[] dataOut;
@@ -1560,7 +1560,7 @@ namespace LANNERIO.ModBus
                 default:
                     throw new Exception("Invalid value for StopBits");
             }
-            if ((int)modBusPortConfig.Parity != (int)System.IO.Ports.Parity.None)
+            if (modBusPortConfig.Parity != System.IO.Ports.Parity.None)
             {
                 bitCount++;
             }

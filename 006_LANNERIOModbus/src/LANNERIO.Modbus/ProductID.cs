@@ -69,10 +69,10 @@ namespace LANNERIO.ModBus
             var ret = new ProductID();
 
             int year = (data[0] & 0xFF) % 100;
-            int week = (((int)(data[0] >> 8) - 1) % 53) + 1;
+            int week = (((data[0] >> 8) - 1) % 53) + 1;
             ret.productionYearWeek = (ushort)((week << 8) | year);
             ret.productionOrderNumber = data[1] + data[2] * 10000;
-            ret.serialNumberOfBatch = (ushort)data[3];
+            ret.serialNumberOfBatch = data[3];
             int len = (int)data[4] >> 8;
             ret.productName = "";
 
