@@ -85,7 +85,7 @@ namespace LANNERIO.ModBus
                             //Value of data size is not neccesarry saved
                             programmedBytes++;
                             dataLineCounter++;
-                            dataOut[dataLineCounter][1] = 0x42;
+                            dataOut[dataLineCounter][1] = (byte)MB_cmd.PROGRAM_APP;
                             dataOut[dataLineCounter][2] = 0;
                         }
                         else
@@ -151,7 +151,7 @@ namespace LANNERIO.ModBus
                                 {
                                     programmedBytes++;
                                     dataLineCounter++;
-                                    dataOut[dataLineCounter][1] = 0x42;
+                                    dataOut[dataLineCounter][1] = (byte)MB_cmd.PROGRAM_APP;
                                     dataOut[dataLineCounter][2] = 4;
                                     dataOut[dataLineCounter][3] = (byte)((addr >> 24) & 0xff);
                                     dataOut[dataLineCounter][4] = (byte)((addr >> 16) & 0xff);
@@ -775,7 +775,7 @@ namespace LANNERIO.ModBus
             command.Add(ModBusSlaveAddress);
             command.Add((byte)MB_cmd.WRITE_SINGLE_COIL);
             command.AddRange(ByteArrayHelpers.GetBytes(offset));
-            command.AddRange(ByteArrayHelpers.GetBytes((value == true ? (UInt16)0xff00 : (UInt16)0)));
+            command.AddRange(ByteArrayHelpers.GetBytes((value == true ? (UInt16)CoilState.CoilOn : (UInt16)CoilState.CoilOff)));
             command.AddRange(CalculateCrc<byte[]>(command.ToArray()));
 
             byte[] dataOut;
@@ -935,7 +935,7 @@ namespace LANNERIO.ModBus
             {
                 functionCode = (MB_cmd)(((byte)functionCode) & 0x7F);
                 if (functionCode == MB_cmd.OJ_SUB_CMD
-                    && (dataRx[2] != 01))
+                    && (dataRx[2] != (byte)ModbusExceptionType.ILLEGAL_FUNCTION))
                 {
                     OJ_SUB_cmd subCmd = (OJ_SUB_cmd)dataRx[2];
                     switch (subCmd)
@@ -1133,7 +1133,7 @@ namespace LANNERIO.ModBus
                     ModbusExceptionType code = (ModbusExceptionType)dataRx[2];
                     exception = new ModbusException(dataRx, code);
                 }
-                else if (dataRx[2] == 01)
+                else if (dataRx[2] == (byte)ModbusExceptionType.ILLEGAL_FUNCTION)
                 {
                     exception = new ModbusException(dataRx, ModbusExceptionType.ILLEGAL_FUNCTION);
                 }
