@@ -56,18 +56,14 @@ namespace LANNERIO.ModBus
                 
         public override string ToString()
         {
-            string res = string.Format("[ModBusPortConfig BaudRate={0}, Parity={1}, DataBits={2}, StopBits={3}, DiscardNull={4}, ModBusSlaveAddress={5}, ReadTimeout={6}, WriteTimeout={7}, Retries={8}]",
+            return string.Format("[ModBusPortConfig BaudRate={0}, Parity={1}, DataBits={2}, StopBits={3}, DiscardNull={4}, ModBusSlaveAddress={5}, ReadTimeout={6}, WriteTimeout={7}, Retries={8}]",
             new object[] { BaudRate, Parity, DataBits, StopBits, DiscardNull, ModBusSlaveAddress, ReadTimeout, WriteTimeout, Retries });
-
-            return res;
         }
 
         public string ToStringModbusDevice()
         {
-            string res = string.Format("ModBusSlaveAddress={0} BaudRate={1}, Parity={2}, StopBits={3}",
+            return string.Format("ModBusSlaveAddress={0} BaudRate={1}, Parity={2}, StopBits={3}",
             new object[] { ModBusSlaveAddress, BaudRate, Parity, StopBits });
-
-            return res;
         }
 
         public bool NeedReconfigSerialPort(ModBusPortConfig other)

@@ -40,8 +40,7 @@ namespace LANNERIO.ModBus
         {
             get
             {
-                string msg = "Got bootloader error code : " + Status.ToString();
-                return msg;
+                return "Got bootloader error code : " + Status.ToString();
             }
         }
     }
