@@ -221,8 +221,8 @@ namespace LANNERIO.DV.Common
         public static readonly Version_t ver207     = new Version_t(207);
         public static readonly Version_t V_2080     = new Version_t(208);
         public static readonly Version_t x200_2_10  = new Version_t(210);
-        public static readonly Version_t ver210     = new Version_t(210);
-        public static readonly Version_t ver213     = new Version_t(213);
+        public static readonly Version_t AcSio0A    = new Version_t(210);
+        public static readonly Version_t AcSio0D    = new Version_t(213);
         public static readonly Version_t v216       = new Version_t(216);
         public static readonly Version_t V_2160     = new Version_t(216);
         public static readonly Version_t V_2500     = new Version_t(250);

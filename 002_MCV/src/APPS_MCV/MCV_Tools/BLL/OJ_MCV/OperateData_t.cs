@@ -660,11 +660,11 @@ namespace LANNERIO.MCV
             StringBuilder sb = new StringBuilder();
 
             sb.AppendFormat($"On_Off;ResetAlarm;Control_10V_Input;PrcSet;MinRPM;MaxRPM;FiremodeActive;");
-            if (this.Version >= Version_t.ver210)
+            if (this.Version >= Version_t.AcSio0A)
             {
                 sb.Append($"AutoDetectControlMode;");
             }
-            if (this.Version >= Version_t.ver213)
+            if (this.Version >= Version_t.AcSio0D)
             {
                 sb.Append($"HMIManualOverride;");
             }
@@ -690,11 +690,11 @@ namespace LANNERIO.MCV
             sb.Append($"{MaxRPM};");
             sb.Append($"{(char)(FiremodeActive ? '1' : '0')};");
 
-            if (this.Version >= Version_t.ver210)
+            if (this.Version >= Version_t.AcSio0A)
             {
                 sb.Append($"{(char)(AutoDetectControlMode ? '1' : '0')};");
             }
-            if (this.Version >= Version_t.ver213)
+            if (this.Version >= Version_t.AcSio0D)
             {
                 sb.Append($"{(char)(HMIManualOverrride ? '1' : '0')};");
             }
