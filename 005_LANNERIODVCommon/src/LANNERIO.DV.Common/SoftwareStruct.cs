@@ -161,9 +161,7 @@ namespace LANNERIO.DV.Common
 
         public static string ToStringFilename(ushort var)
         {
-            var to_filename = var.ToString("00000");
-
-            return to_filename;
+            return var.ToString("00000");
         }
 
         public static string ToString(ushort var)                  // xx.yy.zz
@@ -295,9 +293,7 @@ namespace LANNERIO.DV.Common
 
         public static string ToStringFilename(ushort var)
         {
-            var to_filename = var.ToString("000");
-
-            return to_filename;
+            return var.ToString("000");
         }
 
         public static string ToString(ushort var) // xx.yy
@@ -395,9 +391,7 @@ namespace LANNERIO.DV.Common
             var c1 = (char)((RAW-1) / 26 + 0x55); //UX + UZ
             var c2 = (char)((RAW-1) % 26 + 0x41); //AX + AZ
 
-            var str = c1.ToString() + c2.ToString();
-
-            return str;
+            return c1.ToString() + c2.ToString();
         }
 
         public string ToStringLong()
@@ -459,23 +453,23 @@ namespace LANNERIO.DV.Common
 
         public static UserConfigVariant Parse(string s)
         {
-            ushort ver = 0;
+            ushort variantRaw = 0;
             s = s.ToUpper();
-            if(UInt16.TryParse(s, out ver) == false)
+            if(UInt16.TryParse(s, out variantRaw) == false)
             {
                 if (s == invalid_string.ToUpper())
                 {
-                    ver = Invalid.RAW;
+                    variantRaw = Invalid.RAW;
                 }
                 else if (s == empty_string.ToUpper())
                 {
-                    ver = Empty.RAW;
+                    variantRaw = Empty.RAW;
                 }
                 else if (ValidFilenameVariant(s))
                 {
                     var hi_part = s[0] - 0x55;              // 'U' - 0x55
                     var lo_part = s[1] - 0x41 + 1;          // 'A' - 0x41 + 1
-                    ver = (ushort)(hi_part * 26 + lo_part);
+                    variantRaw = (ushort)(hi_part * 26 + lo_part);
                 }
                 else
                 {
@@ -483,7 +477,7 @@ namespace LANNERIO.DV.Common
                 }
             }
 
-            return new UserConfigVariant(ver);
+            return new UserConfigVariant(variantRaw);
         }
 
         public static bool TryParse(string s, out UserConfigVariant var)
@@ -767,8 +761,8 @@ namespace LANNERIO.DV.Common
             else
             {
                 fileName = fileName.Replace("_", "");
-                var mcv_filename  = fileName.Substring(5, 3);
-                config.Version = ushort.Parse(mcv_filename);
+                var file_version  = fileName.Substring(5, 3);
+                config.Version = ushort.Parse(file_version);
             }
 
             config.DebugBuild = config.DebugBuild || config.Version.IsDebugVersion;
@@ -829,14 +823,14 @@ namespace LANNERIO.DV.Common
                 var vers = Version_t.CompareThreadingDebugVersionHigher(Version, other.Version);
                 var produc = GetProduct();
                 var hw = (produc?.HwType ?? HWType.Unknown).CompareTo(other.GetProduct()?.HwType ?? HWType.Unknown);
-                var mcv = MCU.CompareTo(other.MCU);
+                var mcu = MCU.CompareTo(other.MCU);
                 if (hw != 0)
                 {
                     return hw;
                 }
-                if (mcv != 0)
+                if (mcu != 0)
                 {
-                    return mcv;
+                    return mcu;
                 }
 
                 return vers;
@@ -863,17 +857,17 @@ namespace LANNERIO.DV.Common
             return false;
         }
 
-        public static bool IsValidSoftware(ProductNumbers ProductId, MCU mcv, Version_t BootloadVer, string variant)
+        public static bool IsValidSoftware(ProductNumbers productNumber, MCU mcu, Version_t BootloadVer, string variant)
         {
-            return SoftwareMatrix.Any(i => i.ProductNumber == ProductId &&
+            return SoftwareMatrix.Any(i => i.ProductNumber == productNumber &&
                                            i.Variant == variant &&
                                             BootloadVer.InRange(i.minBootloaderVer, i.maxBootloaderVer) &&
-                                            (i.MCU == mcv));
+                                            (i.MCU == mcu));
         }
 
-        public static bool IsValidBootloader(ProductNumbers ProductId, Version_t BootloadVer)
+        public static bool IsValidBootloader(ProductNumbers productNumber, Version_t BootloadVer)
         {
-            return SoftwareMatrix.Any(i => i.ProductNumber == ProductId && BootloadVer.InRange(i.minBootloaderVer, i.maxBootloaderVer) && (i.MCU == MCU.AOC || i.MCU == MCU.MOC));
+            return SoftwareMatrix.Any(i => i.ProductNumber == productNumber && BootloadVer.InRange(i.minBootloaderVer, i.maxBootloaderVer) && (i.MCU == MCU.AOC || i.MCU == MCU.MOC));
         }
     }
 }

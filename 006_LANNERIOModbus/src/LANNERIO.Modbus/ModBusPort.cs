@@ -52,11 +52,11 @@ namespace LANNERIO.ModBus
 
             Func<char, byte> hexCharToByte = delegate(char c)
             {
-                byte ret2 = 0;
-                if (c >= '0' && c <= '9') ret2 = (byte)(c - '0');
-                else if (c >= 'A' && c <= 'F') ret2 = (byte)(c - 'A' + 10);
-                else if (c >= 'a' && c <= 'f') ret2 = (byte)(c - 'a' + 10);
-                return ret2;
+                byte nibble = 0;
+                if (c >= '0' && c <= '9') nibble = (byte)(c - '0');
+                else if (c >= 'A' && c <= 'F') nibble = (byte)(c - 'A' + 10);
+                else if (c >= 'a' && c <= 'f') nibble = (byte)(c - 'a' + 10);
+                return nibble;
             };
             dataOut = new byte[8056][];
 
@@ -85,7 +85,7 @@ namespace LANNERIO.ModBus
                             //Value of data size is not neccesarry saved
                             programmedBytes++;
                             dataLineCounter++;
-                            dataOut[dataLineCounter][1] = 0x42;
+                            dataOut[dataLineCounter][1] = (byte)MB_cmd.PROGRAM_APP;
                             dataOut[dataLineCounter][2] = 0;
                         }
                         else
@@ -133,17 +133,17 @@ namespace LANNERIO.ModBus
                             if (dataCounterOffset > 0)
                             {
                                 byte dataCounter = 0;
-                                int j2 = 0;
+                                int charIndex = 0;
                                 int lengthDataStr = 0;
                                 long addr = 0;
 
                                 dataCounter = (byte)((hexCharToByte(sRecord[i][2]) << 4) + hexCharToByte(sRecord[i][3]));
                                 dataCounter = (byte)(dataCounter - (dataCounterOffset + 1));
                                 lengthDataStr = dataOffset + (dataCounter * 2);
-                                for (j2 = 4; j2 <= dataOffset; j2++)
+                                for (charIndex = 4; charIndex <= dataOffset; charIndex++)
                                 {
                                     addr <<= 4;
-                                    addr += hexCharToByte(sRecord[i][j2]);
+                                    addr += hexCharToByte(sRecord[i][charIndex]);
                                 }
 
                                 if (addr != nextAddress
@@ -151,7 +151,7 @@ namespace LANNERIO.ModBus
                                 {
                                     programmedBytes++;
                                     dataLineCounter++;
-                                    dataOut[dataLineCounter][1] = 0x42;
+                                    dataOut[dataLineCounter][1] = (byte)MB_cmd.PROGRAM_APP;
                                     dataOut[dataLineCounter][2] = 4;
                                     dataOut[dataLineCounter][3] = (byte)((addr >> 24) & 0xff);
                                     dataOut[dataLineCounter][4] = (byte)((addr >> 16) & 0xff);
@@ -160,9 +160,9 @@ namespace LANNERIO.ModBus
                                     byteCounter = 7;
                                 }
 
-                                for (j2 = (dataOffset + 1); j2 <= lengthDataStr; j2 += 2)
+                                for (charIndex = (dataOffset + 1); charIndex <= lengthDataStr; charIndex += 2)
                                 {
-                                    int dataByte = ((hexCharToByte(sRecord[i][j2]) << 4) + hexCharToByte(sRecord[i][j2 + 1]));
+                                    int dataByte = ((hexCharToByte(sRecord[i][charIndex]) << 4) + hexCharToByte(sRecord[i][charIndex + 1]));
                                     dataOut[dataLineCounter][byteCounter] = (byte)dataByte;
                                     byteCounter++;
                                 }
@@ -775,7 +775,7 @@ namespace LANNERIO.ModBus
             command.Add(ModBusSlaveAddress);
             command.Add((byte)MB_cmd.WRITE_SINGLE_COIL);
             command.AddRange(ByteArrayHelpers.GetBytes(offset));
-            command.AddRange(ByteArrayHelpers.GetBytes((value == true ? (UInt16)0xff00 : (UInt16)0)));
+            command.AddRange(ByteArrayHelpers.GetBytes((value == true ? (UInt16)CoilState.CoilOn : (UInt16)CoilState.CoilOff)));
             command.AddRange(CalculateCrc<byte[]>(command.ToArray()));
 
             byte[] dataOut;
@@ -935,7 +935,7 @@ namespace LANNERIO.ModBus
             {
                 functionCode = (MB_cmd)(((byte)functionCode) & 0x7F);
                 if (functionCode == MB_cmd.OJ_SUB_CMD
-                    && (dataRx[2] != 01))
+                    && (dataRx[2] != (byte)ModbusExceptionType.ILLEGAL_FUNCTION))
                 {
                     OJ_SUB_cmd subCmd = (OJ_SUB_cmd)dataRx[2];
                     switch (subCmd)
@@ -1070,7 +1070,7 @@ namespace LANNERIO.ModBus
         private void HandelExceptionPackage(byte[] dataRx)
         {
             Exception exception = null;
-            MB_cmd functionCode = (MB_cmd)((byte)(dataRx[1] & 0x7F));
+            MB_cmd functionCode = (MB_cmd)(dataRx[1] & 0x7F);
             if (functionCode == MB_cmd.OJ_SUB_CMD)
             {
                 OJ_SUB_cmd subCmd = (OJ_SUB_cmd)dataRx[2];
@@ -1133,7 +1133,7 @@ namespace LANNERIO.ModBus
                     ModbusExceptionType code = (ModbusExceptionType)dataRx[2];
                     exception = new ModbusException(dataRx, code);
                 }
-                else if (dataRx[2] == 01)
+                else if (dataRx[2] == (byte)ModbusExceptionType.ILLEGAL_FUNCTION)
                 {
                     exception = new ModbusException(dataRx, ModbusExceptionType.ILLEGAL_FUNCTION);
                 }
@@ -1390,7 +1390,7 @@ namespace LANNERIO.ModBus
             command.Add(ModBusSlaveAddress);
             command.Add((byte)MB_cmd.OJ_SUB_CMD);
             command.Add((byte)cmd);
-            command.Add((byte)data);
+            command.Add(data);
             command.AddRange(CalculateCrc<byte[]>(command.ToArray()));
 
             byte[] dataOut;
@@ -1560,7 +1560,7 @@ namespace LANNERIO.ModBus
                 default:
                     throw new Exception("Invalid value for StopBits");
             }
-            if ((int)modBusPortConfig.Parity != (int)System.IO.Ports.Parity.None)
+            if (modBusPortConfig.Parity != System.IO.Ports.Parity.None)
             {
                 bitCount++;
             }
