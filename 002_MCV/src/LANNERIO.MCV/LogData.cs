@@ -38,7 +38,7 @@ namespace LANNERIO.MCV
             {
                 List<LogDataType2> list = new List<LogDataType2>(28);
                 for (int i = 0; i < 28; i++)
-                    list.Add(new LogDataType2(data, 36 + i * 6, i));
+                    list.Add(new LogDataType2(data, 36 + i * LogDataType2.SizeInBytes, i));
                 list.Sort();
                 list.Reverse();
                 list.RemoveAll(l => l.Duration.CompareTo(new LogTime_t(0, 0)) == 0 && l.Time.CompareTo(new LogTime_t(0, 0)) == 0 && l.Type.data == 0);

@@ -947,7 +947,7 @@ namespace LANNERIO.MCV
                                 }
                                 catch (ModbusException mex)
                                 {
-                                    if (ignoreVerificationError && mex.MBCommand == MB_cmd.OJ_SUB_CMD && (int)mex.MB_OJ_Sub_Command == 240 && mex.Response[3] == 0)
+                                    if (ignoreVerificationError && mex.MBCommand == MB_cmd.OJ_SUB_CMD && mex.MB_OJ_Sub_Command == OJ_SUB_cmd.CONFIG_USER_WRITE && mex.Response[3] == 0)
                                     {
                                         success = true;
                                     }
@@ -1309,7 +1309,7 @@ namespace LANNERIO.MCV
                 WriteSingleRegister(holdReg, HoldingRegister.VOLTAGE_MODE);
             }
 
-            if (driveType == 0)
+            if (driveType == HoldingRegister_t.DriveTypeEnum.PM_ClosedLoop)
             {
                 WriteSingleRegister(holdReg, HoldingRegister.MotorCfg);
                 WriteSingleRegister(holdReg, HoldingRegister.FanConfig);
@@ -1455,7 +1455,7 @@ namespace LANNERIO.MCV
             Coils_t oCoils = ReadCoilBits();
             HoldingRegister_t oholdReg = ReadHoldingRegister();
             WriteSingleRegister(holdReg, HoldingRegister.ModbusID);
-            if (oCoils.ProtocolAutodetect == 0)
+            if (oCoils.ProtocolAutodetect == Coils_t.ProtocolAutodetect_t.None)
             {
                 if ((byte)holdReg[HoldingRegister.ModbusID] != 0)
                 {
@@ -1498,7 +1498,7 @@ namespace LANNERIO.MCV
                 if (oCoils[CoilBits.AUTO_DETECT_COMMUNICATION] == coils[CoilBits.AUTO_DETECT_COMMUNICATION])
                     throw;
             }
-            if (coils.ProtocolAutodetect == 0)
+            if (coils.ProtocolAutodetect == Coils_t.ProtocolAutodetect_t.None)
             {
                 ModBusPortConfig lconfig = ModBusPortConfig.OJDefault;
                 if (coils[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS])
@@ -2100,7 +2100,7 @@ namespace LANNERIO.MCV
                     {
                         log.Warn("This is probably not a DV");
                     }
-                    if (hardwareID[1] != 0x36)
+                    if (hardwareID[1] != (ushort)BootloaderProductId.DV)
                     {
                         log.Warn("Product id of boot loader does not match DV");
                     }
@@ -2988,7 +2988,7 @@ namespace LANNERIO.MCV
         }
         internal static bool IsDVI(ushort swVar)
         {
-            return (swVar == 0xC8);
+            return (swVar == (ushort)Product_ID.DVI);
         }
         public bool HasBACnet()
         {
