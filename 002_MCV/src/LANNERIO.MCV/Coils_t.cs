@@ -176,7 +176,7 @@ namespace LANNERIO.MCV
 
         public static SpeedControlSource_t SpeedControlSourceFromCoils(bool AUTODETECT_CONTROL_MODE, bool CONTROL_ANALOG_INPUT, DV.Common.Version_t Version)
         {
-            if (((DV.Common.Version_t)Version >= DV.Common.Version_t.x200_2_10) && AUTODETECT_CONTROL_MODE)
+            if ((Version >= DV.Common.Version_t.x200_2_10) && AUTODETECT_CONTROL_MODE)
             {
                 return SpeedControlSource_t.Auto;
             }
@@ -194,14 +194,14 @@ namespace LANNERIO.MCV
         {
             get
             {
-                bool AUTODETECT_CONTROL_MODE = ((DV.Common.Version_t)Version >= DV.Common.Version_t.x200_2_10) ? (this[CoilBits.AUTODETECT_CONTROL_MODE]) : false;
+                bool AUTODETECT_CONTROL_MODE = (Version >= DV.Common.Version_t.x200_2_10) ? (this[CoilBits.AUTODETECT_CONTROL_MODE]) : false;
                 bool CONTROL_ANALOG_INPUT = this[CoilBits.CONTROL_ANALOG_INPUT];
                 return SpeedControlSourceFromCoils(AUTODETECT_CONTROL_MODE, CONTROL_ANALOG_INPUT, Version);
             }
 
             set
             {
-                if ((DV.Common.Version_t)Version >= DV.Common.Version_t.x200_2_10)
+                if (Version >= DV.Common.Version_t.x200_2_10)
                 {
                     this[CoilBits.AUTODETECT_CONTROL_MODE] = (value == SpeedControlSource_t.Auto);
                     this[CoilBits.CONTROL_ANALOG_INPUT] = (value == SpeedControlSource_t.Analog);
@@ -236,7 +236,7 @@ namespace LANNERIO.MCV
         {
             get
             {
-                if ((DV.Common.Version_t)Version >= DV.Common.Version_t.x200_2_3)
+                if (Version >= DV.Common.Version_t.x200_2_3)
                 {
                     if (this[CoilBits.START_VOLTAGE_1V])
                     {
@@ -255,7 +255,7 @@ namespace LANNERIO.MCV
 
             set
             {
-                if ((DV.Common.Version_t)Version >= DV.Common.Version_t.x200_2_3)
+                if (Version >= DV.Common.Version_t.x200_2_3)
                 {
                     this[CoilBits.START_VOLTAGE_1V] = (value == AnalogStartVoltage_t._1V);
                 }

@@ -589,7 +589,7 @@ namespace LANNERIO.MCV
         /// <remarks>
         /// May alter based on the controlling state in MODBUS, 10v input etc.
         /// </remarks>
-        public float AbsPrcOut => (float)(((this.InputRegister.RPMout - this.MinRPM) / (this.MaxRPM - this.MinRPM)) * 100.0f);
+        public float AbsPrcOut => ((this.InputRegister.RPMout - this.MinRPM) / (this.MaxRPM - this.MinRPM)) * 100.0f;
 
 
         /// <summary>
@@ -682,21 +682,21 @@ namespace LANNERIO.MCV
         {
             StringBuilder sb = new StringBuilder();
 
-            sb.Append($"{(char)(On_Off ? '1' : '0')};");
-            sb.Append($"{(char)(ResetAlarm ? '1' : '0')};");
-            sb.Append($"{(char)(Control_10V_Input ? '1' : '0')};");
+            sb.Append($"{(On_Off ? '1' : '0')};");
+            sb.Append($"{(ResetAlarm ? '1' : '0')};");
+            sb.Append($"{(Control_10V_Input ? '1' : '0')};");
             sb.Append($"{PrcSet};");
             sb.Append($"{MinRPM};");
             sb.Append($"{MaxRPM};");
-            sb.Append($"{(char)(FiremodeActive ? '1' : '0')};");
+            sb.Append($"{(FiremodeActive ? '1' : '0')};");
 
             if (this.Version >= Version_t.AcSio0A)
             {
-                sb.Append($"{(char)(AutoDetectControlMode ? '1' : '0')};");
+                sb.Append($"{(AutoDetectControlMode ? '1' : '0')};");
             }
             if (this.Version >= Version_t.AcSio0D)
             {
-                sb.Append($"{(char)(HMIManualOverrride ? '1' : '0')};");
+                sb.Append($"{(HMIManualOverrride ? '1' : '0')};");
             }
 
             sb.Append($"{this.Status.GetCsv()};");
