@@ -305,8 +305,7 @@ namespace LANNERIO.MCV
                 float value = this[InputRegister.U_RIPPLE_BUS];
                 float dC = this[InputRegister.V_DC_Bus];
                 if (dC == 0) return 100f;
-                float perunit = value / dC * 100;
-                return perunit;
+                return value / dC * 100;
             }
         }
 

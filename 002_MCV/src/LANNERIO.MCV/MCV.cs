@@ -2110,10 +2110,7 @@ namespace LANNERIO.MCV
         }
         public bool ReadConfigLock_OpenClose(out bool locked)
         {
-            bool ret, locked1;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadCoilBits(CoilBits.WRITING_PROTECT_CONFIG) : false, out locked1, ConnectMode.OpenPortPreableGetVersion);
-            locked = locked1;
-            return ret;
+            return SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadCoilBits(CoilBits.WRITING_PROTECT_CONFIG) : false, out locked, ConnectMode.OpenPortPreableGetVersion);
         }
 
         public bool SetConfigLock_OpenClose(bool locked)
@@ -2125,10 +2122,7 @@ namespace LANNERIO.MCV
         }
         public bool GetUnsafedUDFStatus_OpenClose(out bool UdfHasunsafedData)
         {
-            bool ret, isSaving;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadStateBits(StateBits.Unsaved_User_Data) : false, out isSaving, ConnectMode.OpenPortPreableGetVersion);
-            UdfHasunsafedData = isSaving;
-            return ret;
+            return SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadStateBits(StateBits.Unsaved_User_Data) : false, out UdfHasunsafedData, ConnectMode.OpenPortPreableGetVersion);
         }
         public bool WaitForUnsafedUDFGetCleared_OpenClose()
         {
