@@ -107,7 +107,7 @@ namespace LANNERIO.MCV
             byte[] logData = new byte[0];
             ushort[] power;
             float totalPowerConsumption = 0;
-            ushort DGTotalEnRev = 0;
+            ushort overVoltageCount = 0;
 
             SetPassword(PASSWORDS.LOG_DATA);
             logData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.LOG_READ);
@@ -118,9 +118,9 @@ namespace LANNERIO.MCV
             }
             if (CompatibleVersion >= (Version_t)208)
             {
-                DGTotalEnRev = ReadInputRegister(InputRegister.OVER_VOLTAGE_COUNT);
+                overVoltageCount = ReadInputRegister(InputRegister.OVER_VOLTAGE_COUNT);
             }
-            return new LogData(logData, totalPowerConsumption, DGTotalEnRev, CompatibleVersion);
+            return new LogData(logData, totalPowerConsumption, overVoltageCount, CompatibleVersion);
         }
 
         public LogDataEvent GetEventLog()
@@ -401,11 +401,11 @@ namespace LANNERIO.MCV
                 do
                 {
                     OnStatusUpdate(string.Format("Connecting to bootloader {0:0.0}s before timeout", (timeOut - DateTime.UtcNow).TotalSeconds));
-                    ushort id = 0;
+                    ushort bootloaderVersion = 0;
                     ushort product = 0;
-                    SerialPortRun(modbusPort.ReadInputRegister, (ushort)0, out id);
+                    SerialPortRun(modbusPort.ReadInputRegister, (ushort)0, out bootloaderVersion);
                     SerialPortRun(modbusPort.ReadInputRegister, (ushort)1, out product);
-                    Version_t ver = new Version_t(id);
+                    Version_t ver = new Version_t(bootloaderVersion);
                     SoftwareStruct fileID = default(SoftwareStruct);
                     if ((SoftwareStruct.TryParse(filename, out fileID))&&(SoftwareStruct.IsValidBootloader(fileID.ProductNumber,ver)))
                     {
@@ -2168,18 +2168,18 @@ namespace LANNERIO.MCV
         }
         public bool CheckIfMOCInBootloader_OpenClose(out bool mocInBoot)
         {
-            bool ret, locked;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 250) ? ReadStateBits(StateBits.MOC_In_Bootloader) : false, out locked, ConnectMode.OpenPortPreableGetVersion);
-            mocInBoot = locked & ret;
+            bool ret, inBootloader;
+            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 250) ? ReadStateBits(StateBits.MOC_In_Bootloader) : false, out inBootloader, ConnectMode.OpenPortPreableGetVersion);
+            mocInBoot = inBootloader & ret;
             return ret;
         }
 
         public bool CheckIfAOCInBootloader_OpenClose(out bool aocInBoot)
         {
             OnStatusUpdate("Validating firmware compatibility");
-            bool ret, locked;
-            ret = SerialPortOpenRunClose(IsInBootloader, MCU.AOC, out locked, ConnectMode.OpenPort);
-            aocInBoot = locked & ret;
+            bool ret, inBootloader;
+            ret = SerialPortOpenRunClose(IsInBootloader, MCU.AOC, out inBootloader, ConnectMode.OpenPort);
+            aocInBoot = inBootloader & ret;
             return ret;
         }
 
