@@ -113,9 +113,9 @@ namespace LANNERIO.MCV
             {
                 if (DataType != DataType.InfoText)
                 {
-                    var a = ((IComparable)Max).CompareTo(value) >= 0;
-                    var b = ((IComparable)Min).CompareTo(value) <= 0;
-                    return a && b;
+                    var notAboveMax = ((IComparable)Max).CompareTo(value) >= 0;
+                    var notBelowMin = ((IComparable)Min).CompareTo(value) <= 0;
+                    return notAboveMax && notBelowMin;
                 }
                 return true;
             }

@@ -359,10 +359,10 @@ namespace LANNERIO.MCV
 		{
 			set
 			{
-				int val = BaudRateToIndex(value);
-				if (val != -1)
+				int index = BaudRateToIndex(value);
+				if (index != -1)
 				{
-					this[HoldingRegister.BaudRate] = (ushort)val;
+					this[HoldingRegister.BaudRate] = (ushort)index;
 				}
 				else
 				{

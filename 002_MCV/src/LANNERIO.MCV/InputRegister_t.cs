@@ -309,18 +309,18 @@ namespace LANNERIO.MCV
             }
         }
 
-        private List<InputRegisterInfo> GetActualStateBits()
+        private List<InputRegisterInfo> GetActualInputRegisters()
         {
             return InputRegisterInfoList.Where(s => s.Compatible(this.Version)).ToList();
         }
 
         public string GetCSVHeader()
         {
-            return string.Join("; ", GetActualStateBits().Select(s => s.Name));
+            return string.Join("; ", GetActualInputRegisters().Select(s => s.Name));
         }
         public string GetCSV()
         {
-            return string.Join("; ", GetActualStateBits().Select(s => this[s.InputRegister].ToString()));
+            return string.Join("; ", GetActualInputRegisters().Select(s => this[s.InputRegister].ToString()));
         }
 
         public static bool SignedDataType(InputRegister reg)

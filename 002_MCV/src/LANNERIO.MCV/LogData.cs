@@ -50,13 +50,13 @@ namespace LANNERIO.MCV
         {
             get
             {
-                uint[] a = DeviceStress;
+                uint[] stress = DeviceStress;
                 float[] result = new float[DeviceStress.Length];
                 double totalTime = TotalOperationTime.Time.TotalMinutes;
                 if (totalTime != 0)
                 {
                     for (int i = 0; i < DeviceStress.Length; i++)
-                        result[i] = (float)((double)a[i] * 100.0 / totalTime);
+                        result[i] = (float)((double)stress[i] * 100.0 / totalTime);
                 }
                 else
                 {
@@ -74,8 +74,8 @@ namespace LANNERIO.MCV
                 LogTime_t result = new LogTime_t();
                 try
                 {
-                    foreach (uint data in DeviceStress)
-                        result.Add(data);
+                    foreach (uint minutes in DeviceStress)
+                        result.Add(minutes);
                 }
                 catch (OverflowException)
                 {
