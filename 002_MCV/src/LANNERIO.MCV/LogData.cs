@@ -256,9 +256,9 @@ namespace LANNERIO.MCV
         //
         public LogDataType1(byte[] data, int offset, bool signed)
         {
-            ushort[] tmp = data.GetUShortArrayFromByte(offset, 3, false);
-            Value_raw = tmp[0];
-            Time = new LogTime_t(tmp[1], tmp[2]);
+            ushort[] words = data.GetUShortArrayFromByte(offset, 3, false);
+            Value_raw = words[0];
+            Time = new LogTime_t(words[1], words[2]);
             Resulution = 1;
             Unit = "";
             Signed = signed;
@@ -319,12 +319,12 @@ namespace LANNERIO.MCV
         //
         public LogDataType2(byte[] data, int offset, int index)
         {
-            ushort[] tmp = data.GetUShortArrayFromByte(offset + 2, 2, false);
+            ushort[] timeWords = data.GetUShortArrayFromByte(offset + 2, 2, false);
             // Type and duration
             _Type.data = data[offset];
             Duration = new LogTime_t(0, data[offset + 1]);
             // Time
-            Time = new LogTime_t(tmp[0], tmp[1]);
+            Time = new LogTime_t(timeWords[0], timeWords[1]);
             Index = index;
         }
 

@@ -40,18 +40,18 @@ namespace LANNERIO.MCV
                 EventLog[] result = new EventLog[7];
                 for (int i = 0; i < 7; i++)
                 {
-                    byte[] temp = new byte[8];
-                    Array.Copy(data, i * 8 + 2, temp, 0, 8);
+                    byte[] entry = new byte[8];
+                    Array.Copy(data, i * 8 + 2, entry, 0, 8);
                     bool error_flag = false;
-                    if((temp[3] & 0x80) == 0x80)
+                    if((entry[3] & 0x80) == 0x80)
                     {
                         // An error was detected with the RTC
                         error_flag = true;
-                        temp[3] &= 0x7F;
+                        entry[3] &= 0x7F;
                     }
-                    OJTimeStamp time = new OJTimeStamp(temp.GetUIntArrayFromByte(0, 1, false)[0], error_flag);
-                    ushort AOC = temp.GetUShortFromByte(4, false);
-                    ushort MOC = temp.GetUShortFromByte(6, false);
+                    OJTimeStamp time = new OJTimeStamp(entry.GetUIntArrayFromByte(0, 1, false)[0], error_flag);
+                    ushort AOC = entry.GetUShortFromByte(4, false);
+                    ushort MOC = entry.GetUShortFromByte(6, false);
                     result[i] = new EventLog(time, AOC, MOC);
                 }
                 return result;

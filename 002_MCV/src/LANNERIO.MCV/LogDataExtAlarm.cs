@@ -19,10 +19,10 @@ namespace LANNERIO.MCV
             { return SFrac16.FromByteArray(scalingFactors, 0, true); }
             set
             {
-                byte[] temp = SFrac16.GetBytes(value, true);
-                scalingFactors[0] = temp[0];
-                scalingFactors[1] = temp[1];
-                scalingFactors[2] = temp[2];
+                byte[] bytes = SFrac16.GetBytes(value, true);
+                scalingFactors[0] = bytes[0];
+                scalingFactors[1] = bytes[1];
+                scalingFactors[2] = bytes[2];
             }
         }
         public SFrac16 i_max
@@ -31,10 +31,10 @@ namespace LANNERIO.MCV
             { return SFrac16.FromByteArray(scalingFactors, 3, true); }
             set
             {
-                byte[] temp = SFrac16.GetBytes(value, true);
-                scalingFactors[3] = temp[0];
-                scalingFactors[4] = temp[1];
-                scalingFactors[5] = temp[2];
+                byte[] bytes = SFrac16.GetBytes(value, true);
+                scalingFactors[3] = bytes[0];
+                scalingFactors[4] = bytes[1];
+                scalingFactors[5] = bytes[2];
             }
         }
         public SFrac16 u_dcb_max
@@ -43,10 +43,10 @@ namespace LANNERIO.MCV
             { return SFrac16.FromByteArray(scalingFactors, 6, true); }
             set
             {
-                byte[] temp = SFrac16.GetBytes(value, true);
-                scalingFactors[6] = temp[0];
-                scalingFactors[7] = temp[1];
-                scalingFactors[8] = temp[2];
+                byte[] bytes = SFrac16.GetBytes(value, true);
+                scalingFactors[6] = bytes[0];
+                scalingFactors[7] = bytes[1];
+                scalingFactors[8] = bytes[2];
             }
         }
         public SFrac16 u_input_max
@@ -55,10 +55,10 @@ namespace LANNERIO.MCV
             { return SFrac16.FromByteArray(scalingFactors, 9, true); }
             set
             {
-                byte[] temp = SFrac16.GetBytes(value, true);
-                scalingFactors[9] = temp[0];
-                scalingFactors[10] = temp[1];
-                scalingFactors[11] = temp[2];
+                byte[] bytes = SFrac16.GetBytes(value, true);
+                scalingFactors[9] = bytes[0];
+                scalingFactors[10] = bytes[1];
+                scalingFactors[11] = bytes[2];
             }
         }
 
@@ -99,8 +99,8 @@ namespace LANNERIO.MCV
                 ExtAlarmLogDataBlock[] list = new ExtAlarmLogDataBlock[17];
                 for (int i = 0; i < 17; i++)
                 {
-                    ArraySegment<byte> tmp = new ArraySegment<byte>(data, i * 13 * 32 + 32, 416);
-                    list[i] = new ExtAlarmLogDataBlock(tmp.ToArray());
+                    ArraySegment<byte> block = new ArraySegment<byte>(data, i * 13 * 32 + 32, 416);
+                    list[i] = new ExtAlarmLogDataBlock(block.ToArray());
                 }
                 return list.Where(o => o.alarmID.data != 0xFF).Count();
             }
@@ -112,8 +112,8 @@ namespace LANNERIO.MCV
                 ExtAlarmLogDataBlock[] list = new ExtAlarmLogDataBlock[this.SavedLogs];
                 for (int i = 0; i < this.SavedLogs; i++)
                 {
-                    ArraySegment<byte> tmp = new ArraySegment<byte>(data, i * 13 * 32 + 32, 416);
-                    list[i] = new ExtAlarmLogDataBlock(tmp.ToArray());
+                    ArraySegment<byte> block = new ArraySegment<byte>(data, i * 13 * 32 + 32, 416);
+                    list[i] = new ExtAlarmLogDataBlock(block.ToArray());
                 }
                 return list;
             }
@@ -172,32 +172,32 @@ namespace LANNERIO.MCV
             if (data == null) throw new ArgumentNullException();
             if (data.Length > 7 * 1024) throw new ArgumentException("The data should not be longer than " + (7 * 1024) + " bytes");
 
-            byte[] tmp = new byte[32];
-            Array.Copy(data, 0, tmp, 0, 32);
-            if (CRC.Modbus.CalculateCrc<ushort>(tmp) != 0) throw new ArgumentException("Error while checking data integrity (CRC) of the header");
+            byte[] header = new byte[32];
+            Array.Copy(data, 0, header, 0, 32);
+            if (CRC.Modbus.CalculateCrc<ushort>(header) != 0) throw new ArgumentException("Error while checking data integrity (CRC) of the header");
 
             bool error_flag = false;
-            if ((tmp[3] & 0x80) == 0x80)
+            if ((header[3] & 0x80) == 0x80)
             {
                 // An error was detected with the RTC
                 error_flag = true;
-                tmp[3] &= 0x7F;
+                header[3] &= 0x7F;
             }
 
-            timeStamp = new OJTimeStamp(tmp.GetUIntArrayFromByte(0, 1, false)[0], error_flag);
+            timeStamp = new OJTimeStamp(header.GetUIntArrayFromByte(0, 1, false)[0], error_flag);
 
-            byte[] txt_tmp = new ArraySegment<byte>(tmp, 4, 2).Reverse().ToArray();
-            ccfVariant = Encoding.Default.GetString(txt_tmp);
+            byte[] variantBytes = new ArraySegment<byte>(header, 4, 2).Reverse().ToArray();
+            ccfVariant = Encoding.Default.GetString(variantBytes);
 
 
-            ccfVersion = tmp.GetUShortFromByte(6, false);
-            mcfVariant = tmp.GetUShortFromByte(8, false);
-            mcfVersion = tmp.GetUShortFromByte(10, false);
-            fcfVariant = tmp.GetUShortFromByte(12, false);
-            fcfVersion = tmp.GetUShortFromByte(14, false);
-            swVersion = tmp.GetUShortFromByte(16, false);
-            nextIndex = tmp[28];
-            lastIndex = tmp[29];
+            ccfVersion = header.GetUShortFromByte(6, false);
+            mcfVariant = header.GetUShortFromByte(8, false);
+            mcfVersion = header.GetUShortFromByte(10, false);
+            fcfVariant = header.GetUShortFromByte(12, false);
+            fcfVersion = header.GetUShortFromByte(14, false);
+            swVersion = header.GetUShortFromByte(16, false);
+            nextIndex = header[28];
+            lastIndex = header[29];
         }
     }
 }

@@ -35,10 +35,10 @@ namespace LANNERIO.MCV
                 VibrationLog[] result = new VibrationLog[5];
                 for (int i = 0; i < 5; i++)
                 {
-                    byte[] temp = new byte[6];
-                    Array.Copy(data, i * 6, temp, 0, 6);
-                    ushort Level = temp.GetUShortFromByte(0, false);
-                    uint Duration = temp.GetUIntArrayFromByte(2, 1, false)[0];
+                    byte[] entry = new byte[6];
+                    Array.Copy(data, i * 6, entry, 0, 6);
+                    ushort Level = entry.GetUShortFromByte(0, false);
+                    uint Duration = entry.GetUIntArrayFromByte(2, 1, false)[0];
                     result[i] = new VibrationLog(Level, Duration);
                 }
                 return result;
