@@ -305,23 +305,22 @@ namespace LANNERIO.MCV
                 float value = this[InputRegister.U_RIPPLE_BUS];
                 float dC = this[InputRegister.V_DC_Bus];
                 if (dC == 0) return 100f;
-                float perunit = value / dC * 100;
-                return perunit;
+                return value / dC * 100;
             }
         }
 
-        private List<InputRegisterInfo> GetActualStateBits()
+        private List<InputRegisterInfo> GetActualInputRegisters()
         {
             return InputRegisterInfoList.Where(s => s.Compatible(this.Version)).ToList();
         }
 
         public string GetCSVHeader()
         {
-            return string.Join("; ", GetActualStateBits().Select(s => s.Name));
+            return string.Join("; ", GetActualInputRegisters().Select(s => s.Name));
         }
         public string GetCSV()
         {
-            return string.Join("; ", GetActualStateBits().Select(s => this[s.InputRegister].ToString()));
+            return string.Join("; ", GetActualInputRegisters().Select(s => this[s.InputRegister].ToString()));
         }
 
         public static bool SignedDataType(InputRegister reg)

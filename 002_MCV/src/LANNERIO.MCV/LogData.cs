@@ -38,7 +38,7 @@ namespace LANNERIO.MCV
             {
                 List<LogDataType2> list = new List<LogDataType2>(28);
                 for (int i = 0; i < 28; i++)
-                    list.Add(new LogDataType2(data, 36 + i * 6, i));
+                    list.Add(new LogDataType2(data, 36 + i * LogDataType2.SizeInBytes, i));
                 list.Sort();
                 list.Reverse();
                 list.RemoveAll(l => l.Duration.CompareTo(new LogTime_t(0, 0)) == 0 && l.Time.CompareTo(new LogTime_t(0, 0)) == 0 && l.Type.data == 0);
@@ -50,13 +50,13 @@ namespace LANNERIO.MCV
         {
             get
             {
-                uint[] a = DeviceStress;
+                uint[] stress = DeviceStress;
                 float[] result = new float[DeviceStress.Length];
                 double totalTime = TotalOperationTime.Time.TotalMinutes;
                 if (totalTime != 0)
                 {
                     for (int i = 0; i < DeviceStress.Length; i++)
-                        result[i] = (float)((double)a[i] * 100.0 / totalTime);
+                        result[i] = (float)((double)stress[i] * 100.0 / totalTime);
                 }
                 else
                 {
@@ -74,8 +74,8 @@ namespace LANNERIO.MCV
                 LogTime_t result = new LogTime_t();
                 try
                 {
-                    foreach (uint data in DeviceStress)
-                        result.Add(data);
+                    foreach (uint minutes in DeviceStress)
+                        result.Add(minutes);
                 }
                 catch (OverflowException)
                 {
@@ -256,9 +256,9 @@ namespace LANNERIO.MCV
         //
         public LogDataType1(byte[] data, int offset, bool signed)
         {
-            ushort[] tmp = data.GetUShortArrayFromByte(offset, 3, false);
-            Value_raw = tmp[0];
-            Time = new LogTime_t(tmp[1], tmp[2]);
+            ushort[] words = data.GetUShortArrayFromByte(offset, 3, false);
+            Value_raw = words[0];
+            Time = new LogTime_t(words[1], words[2]);
             Resulution = 1;
             Unit = "";
             Signed = signed;
@@ -319,12 +319,12 @@ namespace LANNERIO.MCV
         //
         public LogDataType2(byte[] data, int offset, int index)
         {
-            ushort[] tmp = data.GetUShortArrayFromByte(offset + 2, 2, false);
+            ushort[] timeWords = data.GetUShortArrayFromByte(offset + 2, 2, false);
             // Type and duration
             _Type.data = data[offset];
             Duration = new LogTime_t(0, data[offset + 1]);
             // Time
-            Time = new LogTime_t(tmp[0], tmp[1]);
+            Time = new LogTime_t(timeWords[0], timeWords[1]);
             Index = index;
         }
 

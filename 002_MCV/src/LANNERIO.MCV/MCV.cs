@@ -107,7 +107,7 @@ namespace LANNERIO.MCV
             byte[] logData = new byte[0];
             ushort[] power;
             float totalPowerConsumption = 0;
-            ushort DGTotalEnRev = 0;
+            ushort overVoltageCount = 0;
 
             SetPassword(PASSWORDS.LOG_DATA);
             logData = modbusPort.OJWriteCommand<byte[]>(OJ_SUB_cmd.LOG_READ);
@@ -118,9 +118,9 @@ namespace LANNERIO.MCV
             }
             if (CompatibleVersion >= (Version_t)208)
             {
-                DGTotalEnRev = ReadInputRegister(InputRegister.OVER_VOLTAGE_COUNT);
+                overVoltageCount = ReadInputRegister(InputRegister.OVER_VOLTAGE_COUNT);
             }
-            return new LogData(logData, totalPowerConsumption, DGTotalEnRev, CompatibleVersion);
+            return new LogData(logData, totalPowerConsumption, overVoltageCount, CompatibleVersion);
         }
 
         public LogDataEvent GetEventLog()
@@ -401,11 +401,11 @@ namespace LANNERIO.MCV
                 do
                 {
                     OnStatusUpdate(string.Format("Connecting to bootloader {0:0.0}s before timeout", (timeOut - DateTime.UtcNow).TotalSeconds));
-                    ushort id = 0;
+                    ushort bootloaderVersion = 0;
                     ushort product = 0;
-                    SerialPortRun(modbusPort.ReadInputRegister, (ushort)0, out id);
+                    SerialPortRun(modbusPort.ReadInputRegister, (ushort)0, out bootloaderVersion);
                     SerialPortRun(modbusPort.ReadInputRegister, (ushort)1, out product);
-                    Version_t ver = new Version_t(id);
+                    Version_t ver = new Version_t(bootloaderVersion);
                     SoftwareStruct fileID = default(SoftwareStruct);
                     if ((SoftwareStruct.TryParse(filename, out fileID))&&(SoftwareStruct.IsValidBootloader(fileID.ProductNumber,ver)))
                     {
@@ -947,7 +947,7 @@ namespace LANNERIO.MCV
                                 }
                                 catch (ModbusException mex)
                                 {
-                                    if (ignoreVerificationError && mex.MBCommand == MB_cmd.OJ_SUB_CMD && (int)mex.MB_OJ_Sub_Command == 240 && mex.Response[3] == 0)
+                                    if (ignoreVerificationError && mex.MBCommand == MB_cmd.OJ_SUB_CMD && mex.MB_OJ_Sub_Command == OJ_SUB_cmd.CONFIG_USER_WRITE && mex.Response[3] == 0)
                                     {
                                         success = true;
                                     }
@@ -1309,7 +1309,7 @@ namespace LANNERIO.MCV
                 WriteSingleRegister(holdReg, HoldingRegister.VOLTAGE_MODE);
             }
 
-            if (driveType == 0)
+            if (driveType == HoldingRegister_t.DriveTypeEnum.PM_ClosedLoop)
             {
                 WriteSingleRegister(holdReg, HoldingRegister.MotorCfg);
                 WriteSingleRegister(holdReg, HoldingRegister.FanConfig);
@@ -1455,7 +1455,7 @@ namespace LANNERIO.MCV
             Coils_t oCoils = ReadCoilBits();
             HoldingRegister_t oholdReg = ReadHoldingRegister();
             WriteSingleRegister(holdReg, HoldingRegister.ModbusID);
-            if (oCoils.ProtocolAutodetect == 0)
+            if (oCoils.ProtocolAutodetect == Coils_t.ProtocolAutodetect_t.None)
             {
                 if ((byte)holdReg[HoldingRegister.ModbusID] != 0)
                 {
@@ -1498,7 +1498,7 @@ namespace LANNERIO.MCV
                 if (oCoils[CoilBits.AUTO_DETECT_COMMUNICATION] == coils[CoilBits.AUTO_DETECT_COMMUNICATION])
                     throw;
             }
-            if (coils.ProtocolAutodetect == 0)
+            if (coils.ProtocolAutodetect == Coils_t.ProtocolAutodetect_t.None)
             {
                 ModBusPortConfig lconfig = ModBusPortConfig.OJDefault;
                 if (coils[CoilBits.USE_ALTERNATE_COMMUNICATION_SETTINGS])
@@ -2100,7 +2100,7 @@ namespace LANNERIO.MCV
                     {
                         log.Warn("This is probably not a DV");
                     }
-                    if (hardwareID[1] != 0x36)
+                    if (hardwareID[1] != (ushort)BootloaderProductId.DV)
                     {
                         log.Warn("Product id of boot loader does not match DV");
                     }
@@ -2110,10 +2110,7 @@ namespace LANNERIO.MCV
         }
         public bool ReadConfigLock_OpenClose(out bool locked)
         {
-            bool ret, locked1;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadCoilBits(CoilBits.WRITING_PROTECT_CONFIG) : false, out locked1, ConnectMode.OpenPortPreableGetVersion);
-            locked = locked1;
-            return ret;
+            return SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadCoilBits(CoilBits.WRITING_PROTECT_CONFIG) : false, out locked, ConnectMode.OpenPortPreableGetVersion);
         }
 
         public bool SetConfigLock_OpenClose(bool locked)
@@ -2125,10 +2122,7 @@ namespace LANNERIO.MCV
         }
         public bool GetUnsafedUDFStatus_OpenClose(out bool UdfHasunsafedData)
         {
-            bool ret, isSaving;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadStateBits(StateBits.Unsaved_User_Data) : false, out isSaving, ConnectMode.OpenPortPreableGetVersion);
-            UdfHasunsafedData = isSaving;
-            return ret;
+            return SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 206) ? ReadStateBits(StateBits.Unsaved_User_Data) : false, out UdfHasunsafedData, ConnectMode.OpenPortPreableGetVersion);
         }
         public bool WaitForUnsafedUDFGetCleared_OpenClose()
         {
@@ -2174,18 +2168,18 @@ namespace LANNERIO.MCV
         }
         public bool CheckIfMOCInBootloader_OpenClose(out bool mocInBoot)
         {
-            bool ret, locked;
-            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 250) ? ReadStateBits(StateBits.MOC_In_Bootloader) : false, out locked, ConnectMode.OpenPortPreableGetVersion);
-            mocInBoot = locked & ret;
+            bool ret, inBootloader;
+            ret = SerialPortOpenRunClose(() => ((int)CompatibleVersion >= 250) ? ReadStateBits(StateBits.MOC_In_Bootloader) : false, out inBootloader, ConnectMode.OpenPortPreableGetVersion);
+            mocInBoot = inBootloader & ret;
             return ret;
         }
 
         public bool CheckIfAOCInBootloader_OpenClose(out bool aocInBoot)
         {
             OnStatusUpdate("Validating firmware compatibility");
-            bool ret, locked;
-            ret = SerialPortOpenRunClose(IsInBootloader, MCU.AOC, out locked, ConnectMode.OpenPort);
-            aocInBoot = locked & ret;
+            bool ret, inBootloader;
+            ret = SerialPortOpenRunClose(IsInBootloader, MCU.AOC, out inBootloader, ConnectMode.OpenPort);
+            aocInBoot = inBootloader & ret;
             return ret;
         }
 
@@ -2988,7 +2982,7 @@ namespace LANNERIO.MCV
         }
         internal static bool IsDVI(ushort swVar)
         {
-            return (swVar == 0xC8);
+            return (swVar == (ushort)Product_ID.DVI);
         }
         public bool HasBACnet()
         {
