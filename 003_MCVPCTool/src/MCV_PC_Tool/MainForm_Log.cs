@@ -186,13 +186,13 @@ namespace MCV_PC_Tool
 		private void tabPageLogUpdate()
 		{
 			this.dataGridViewLogAlarm.Rows.Clear();
-			foreach (LogDataType2 current in this.logData.AlarmLog)
+			foreach (LogDataType2 alarmEntry in this.logData.AlarmLog)
 			{
 				this.dataGridViewLogAlarm.Rows.Add(new object[]
 				{
-					current.Time,
-					current.Duration.ToString("s"),
-					current.Type
+					alarmEntry.Time,
+					alarmEntry.Duration.ToString("s"),
+					alarmEntry.Type
 				});
 			}
 			this.dataGridViewLogMaxData.Rows.Clear();
@@ -243,7 +243,7 @@ namespace MCV_PC_Tool
 			this.textBoxLogDeviceStress9.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[9]);
 			this.textBoxLogRippleCount.Text = this.logData.RippleCount.ToString();
 			this.textBoxLogFireModeCount.Text = this.logData.FiremodeCount.ToString();
-			if ((ushort)this.logData.Version >= 207)
+			if (this.logData.Version >= Version_t.ver207)
 			{
 				this.textBoxLogTotalPowerConsumption.Enabled = true;
 				this.buttonLogClearTotalPowerConsumption.Enabled = true;
@@ -331,96 +331,96 @@ namespace MCV_PC_Tool
 		private void tabPageExtAlarmPlotPhaseL123(int index, SFrac16 scaleFactor)
 		{
 			this.plotSurfacePhaseL123.Clear();
-			NPlot.Grid drawable = new NPlot.Grid();
-			this.plotSurfacePhaseL123.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
+			NPlot.Grid grid = new NPlot.Grid();
+			this.plotSurfacePhaseL123.Add(grid, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
 			if (scaleFactor == (SFrac16)(short)1)
 			{
 				this.plotSurfacePhaseL123.Title += " Not scaled";
 			}
-			NPlot.LinePlot lp = new NPlot.LinePlot();
-			NPlot.LinePlot lp2 = new NPlot.LinePlot();
-			NPlot.LinePlot lp3 = new NPlot.LinePlot();
+			NPlot.LinePlot plotL1 = new NPlot.LinePlot();
+			NPlot.LinePlot plotL2 = new NPlot.LinePlot();
+			NPlot.LinePlot plotL3 = new NPlot.LinePlot();
 			LANNERIO.MCV.ExtAlarmLogDataBlock[] extendedAlarmLogs = this.logDataExtAlarm.ExtendedAlarmLogs;
-			double[] array = new double[(int)extendedAlarmLogs[index].phaseL1.Length];
-			double[] array2 = new double[(int)extendedAlarmLogs[index].phaseL2.Length];
-			double[] array3 = new double[(int)extendedAlarmLogs[index].phaseL3.Length];
-			for (int i = 0; i < (int)extendedAlarmLogs[index].phaseL1.Length; i++)
+			double[] valuesL1 = new double[extendedAlarmLogs[index].phaseL1.Length];
+			double[] valuesL2 = new double[extendedAlarmLogs[index].phaseL2.Length];
+			double[] valuesL3 = new double[extendedAlarmLogs[index].phaseL3.Length];
+			for (int i = 0; i < extendedAlarmLogs[index].phaseL1.Length; i++)
 			{
-				array[i] = (double)((float)extendedAlarmLogs[index].phaseL1[i] * ((float)scaleFactor / 32767f));
-				array2[i] = (double)((float)extendedAlarmLogs[index].phaseL2[i] * ((float)scaleFactor / 32767f));
-				array3[i] = (double)((float)extendedAlarmLogs[index].phaseL3[i] * ((float)scaleFactor / 32767f));
+				valuesL1[i] = extendedAlarmLogs[index].phaseL1[i] * ((float)scaleFactor / 32767f);
+				valuesL2[i] = extendedAlarmLogs[index].phaseL2[i] * ((float)scaleFactor / 32767f);
+				valuesL3[i] = extendedAlarmLogs[index].phaseL3[i] * ((float)scaleFactor / 32767f);
 			}
-			lp.OrdinateData = array;
-			lp2.OrdinateData = array2;
-			lp3.OrdinateData = array3;
-			NPlot.VerticalLine drawable2 = new NPlot.VerticalLine(20.0);
-			drawable2.Pen = new Pen(Color.Black, 2f);
-			this.plotSurfacePhaseL123.Add(drawable2);
-			this.plotSurfacePhaseL123.Add(lp);
-			this.plotSurfacePhaseL123.Add(lp2);
-			this.plotSurfacePhaseL123.Add(lp3);
-			lp.Pen = new Pen(Color.Red, 1f);
-			lp2.Pen = new Pen(Color.Blue, 1f);
-			lp3.Pen = new Pen(Color.Green, 1f);
+			plotL1.OrdinateData = valuesL1;
+			plotL2.OrdinateData = valuesL2;
+			plotL3.OrdinateData = valuesL3;
+			NPlot.VerticalLine verticalLine = new NPlot.VerticalLine(20.0);
+			verticalLine.Pen = new Pen(Color.Black, 2f);
+			this.plotSurfacePhaseL123.Add(verticalLine);
+			this.plotSurfacePhaseL123.Add(plotL1);
+			this.plotSurfacePhaseL123.Add(plotL2);
+			this.plotSurfacePhaseL123.Add(plotL3);
+			plotL1.Pen = new Pen(Color.Red, 1f);
+			plotL2.Pen = new Pen(Color.Blue, 1f);
+			plotL3.Pen = new Pen(Color.Green, 1f);
 			double max;
 			double min;
 			this.finMaxMinFromMultipleArrays(out max, out min, new double[][]
 			{
-				array,
-				array2,
-				array3
+				valuesL1,
+				valuesL2,
+				valuesL3
 			});
-			double num = 0.1 * (max - min);
-			this.plotSurfacePhaseL123.YAxis1.WorldMin = min - num;
-			this.plotSurfacePhaseL123.YAxis1.WorldMax = max + num;
+			double margin = 0.1 * (max - min);
+			this.plotSurfacePhaseL123.YAxis1.WorldMin = min - margin;
+			this.plotSurfacePhaseL123.YAxis1.WorldMax = max + margin;
 			this.plotSurfacePhaseL123.Refresh();
 		}
 
 		private void tabPageExtAlarmPlotPhaseABC(int index, SFrac16 scaleFactor)
 		{
 			this.plotSurfacePhaseABC.Clear();
-			NPlot.Grid drawable = new NPlot.Grid();
-			this.plotSurfacePhaseABC.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
+			NPlot.Grid grid = new NPlot.Grid();
+			this.plotSurfacePhaseABC.Add(grid, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
 			if (scaleFactor == (SFrac16)(short)1)
 			{
 				this.plotSurfacePhaseABC.Title += " Not scaled";
 			}
-			NPlot.LinePlot lp = new NPlot.LinePlot();
-			NPlot.LinePlot lp2 = new NPlot.LinePlot();
-			NPlot.LinePlot lp3 = new NPlot.LinePlot();
+			NPlot.LinePlot plotA = new NPlot.LinePlot();
+			NPlot.LinePlot plotB = new NPlot.LinePlot();
+			NPlot.LinePlot plotC = new NPlot.LinePlot();
 			LANNERIO.MCV.ExtAlarmLogDataBlock[] extendedAlarmLogs = this.logDataExtAlarm.ExtendedAlarmLogs;
-			double[] array = new double[(int)extendedAlarmLogs[index].phaseA.Length];
-			double[] array2 = new double[(int)extendedAlarmLogs[index].phaseB.Length];
-			double[] array3 = new double[(int)extendedAlarmLogs[index].phaseC.Length];
-			for (int i = 0; i < (int)extendedAlarmLogs[index].phaseA.Length; i++)
+			double[] valuesA = new double[extendedAlarmLogs[index].phaseA.Length];
+			double[] valuesB = new double[extendedAlarmLogs[index].phaseB.Length];
+			double[] valuesC = new double[extendedAlarmLogs[index].phaseC.Length];
+			for (int i = 0; i < extendedAlarmLogs[index].phaseA.Length; i++)
 			{
-				array[i] = (double)((float)extendedAlarmLogs[index].phaseA[i] * ((float)scaleFactor / 32767f));
-				array2[i] = (double)((float)extendedAlarmLogs[index].phaseB[i] * ((float)scaleFactor / 32767f));
-				array3[i] = (double)((float)extendedAlarmLogs[index].phaseC[i] * ((float)scaleFactor / 32767f));
+				valuesA[i] = extendedAlarmLogs[index].phaseA[i] * ((float)scaleFactor / 32767f);
+				valuesB[i] = extendedAlarmLogs[index].phaseB[i] * ((float)scaleFactor / 32767f);
+				valuesC[i] = extendedAlarmLogs[index].phaseC[i] * ((float)scaleFactor / 32767f);
 			}
-			lp.OrdinateData = array;
-			lp2.OrdinateData = array2;
-			lp3.OrdinateData = array3;
-			lp.Pen = new Pen(Color.Red, 1f);
-			lp2.Pen = new Pen(Color.Blue, 1f);
-			lp3.Pen = new Pen(Color.Green, 1f);
-			this.plotSurfacePhaseABC.Add(lp);
-			this.plotSurfacePhaseABC.Add(lp2);
-			this.plotSurfacePhaseABC.Add(lp3);
-			NPlot.VerticalLine drawable2 = new NPlot.VerticalLine(20.0);
-			drawable2.Pen = new Pen(Color.Black, 2f);
-			this.plotSurfacePhaseABC.Add(drawable2);
+			plotA.OrdinateData = valuesA;
+			plotB.OrdinateData = valuesB;
+			plotC.OrdinateData = valuesC;
+			plotA.Pen = new Pen(Color.Red, 1f);
+			plotB.Pen = new Pen(Color.Blue, 1f);
+			plotC.Pen = new Pen(Color.Green, 1f);
+			this.plotSurfacePhaseABC.Add(plotA);
+			this.plotSurfacePhaseABC.Add(plotB);
+			this.plotSurfacePhaseABC.Add(plotC);
+			NPlot.VerticalLine verticalLine = new NPlot.VerticalLine(20.0);
+			verticalLine.Pen = new Pen(Color.Black, 2f);
+			this.plotSurfacePhaseABC.Add(verticalLine);
 			double max;
 			double min;
 			this.finMaxMinFromMultipleArrays(out max, out min, new double[][]
 			{
-				array,
-				array2,
-				array3
+				valuesA,
+				valuesB,
+				valuesC
 			});
-			double num = 0.1 * (max - min);
-			this.plotSurfacePhaseABC.YAxis1.WorldMin = min - num;
-			this.plotSurfacePhaseABC.YAxis1.WorldMax = max + num;
+			double margin = 0.1 * (max - min);
+			this.plotSurfacePhaseABC.YAxis1.WorldMin = min - margin;
+			this.plotSurfacePhaseABC.YAxis1.WorldMax = max + margin;
 			this.plotSurfacePhaseABC.Refresh();
 		}
 
@@ -428,9 +428,9 @@ namespace MCV_PC_Tool
 		{
 			this.plotSurfaceDCLinkI.Clear();
 			this.plotSurfaceDCLinkU.Clear();
-			NPlot.Grid drawable = new NPlot.Grid();
-			this.plotSurfaceDCLinkI.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
-			this.plotSurfaceDCLinkU.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
+			NPlot.Grid grid = new NPlot.Grid();
+			this.plotSurfaceDCLinkI.Add(grid, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
+			this.plotSurfaceDCLinkU.Add(grid, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
 			if (IScaleFactor == (SFrac16)(short)1)
 			{
 				this.plotSurfaceDCLinkI.Title += " Not scaled";
@@ -439,42 +439,42 @@ namespace MCV_PC_Tool
 			{
 				this.plotSurfaceDCLinkU.Title += " Not scaled";
 			}
-			NPlot.LinePlot lp = new NPlot.LinePlot();
-			NPlot.LinePlot lp2 = new NPlot.LinePlot();
+			NPlot.LinePlot plotI = new NPlot.LinePlot();
+			NPlot.LinePlot plotU = new NPlot.LinePlot();
 			LANNERIO.MCV.ExtAlarmLogDataBlock[] extendedAlarmLogs = this.logDataExtAlarm.ExtendedAlarmLogs;
-			double[] array = new double[(int)extendedAlarmLogs[index].dCLinkI.Length];
-			double[] array2 = new double[(int)extendedAlarmLogs[index].dCLinkU.Length];
-			for (int i = 0; i < (int)extendedAlarmLogs[index].dCLinkI.Length; i++)
+			double[] valuesI = new double[extendedAlarmLogs[index].dCLinkI.Length];
+			double[] valuesU = new double[extendedAlarmLogs[index].dCLinkU.Length];
+			for (int i = 0; i < extendedAlarmLogs[index].dCLinkI.Length; i++)
 			{
-				array[i] = (double)((float)extendedAlarmLogs[index].dCLinkI[i] * ((float)IScaleFactor / 32767f));
-				array2[i] = (double)((float)extendedAlarmLogs[index].dCLinkU[i] * ((float)UScaleFactor / 32767f));
+				valuesI[i] = extendedAlarmLogs[index].dCLinkI[i] * ((float)IScaleFactor / 32767f);
+				valuesU[i] = extendedAlarmLogs[index].dCLinkU[i] * ((float)UScaleFactor / 32767f);
 			}
-			lp.OrdinateData = array;
-			lp2.OrdinateData = array2;
-			this.plotSurfaceDCLinkI.Add(lp);
-			this.plotSurfaceDCLinkU.Add(lp2);
-			lp.Pen = new Pen(Color.Red, 1f);
-			lp2.Pen = new Pen(Color.Blue, 1f);
-			NPlot.VerticalLine drawable2 = new NPlot.VerticalLine(20.0);
-			drawable2.Pen = new Pen(Color.Black, 2f);
-			this.plotSurfaceDCLinkU.Add(drawable2);
-			this.plotSurfaceDCLinkI.Add(drawable2);
+			plotI.OrdinateData = valuesI;
+			plotU.OrdinateData = valuesU;
+			this.plotSurfaceDCLinkI.Add(plotI);
+			this.plotSurfaceDCLinkU.Add(plotU);
+			plotI.Pen = new Pen(Color.Red, 1f);
+			plotU.Pen = new Pen(Color.Blue, 1f);
+			NPlot.VerticalLine verticalLine = new NPlot.VerticalLine(20.0);
+			verticalLine.Pen = new Pen(Color.Black, 2f);
+			this.plotSurfaceDCLinkU.Add(verticalLine);
+			this.plotSurfaceDCLinkI.Add(verticalLine);
 			double max;
 			double min;
 			this.finMaxMinFromMultipleArrays(out max, out min, new double[][]
 			{
-				array
+				valuesI
 			});
-			double num = 0.1 * (max - min);
-			this.plotSurfaceDCLinkI.YAxis1.WorldMin = min - num;
-			this.plotSurfaceDCLinkI.YAxis1.WorldMax = max + num;
+			double margin = 0.1 * (max - min);
+			this.plotSurfaceDCLinkI.YAxis1.WorldMin = min - margin;
+			this.plotSurfaceDCLinkI.YAxis1.WorldMax = max + margin;
 			this.finMaxMinFromMultipleArrays(out max, out min, new double[][]
 			{
-				array2
+				valuesU
 			});
-			num = 0.1 * (max - min);
-			this.plotSurfaceDCLinkU.YAxis1.WorldMin = min - num;
-			this.plotSurfaceDCLinkU.YAxis1.WorldMax = max + num;
+			margin = 0.1 * (max - min);
+			this.plotSurfaceDCLinkU.YAxis1.WorldMin = min - margin;
+			this.plotSurfaceDCLinkU.YAxis1.WorldMax = max + margin;
 			this.plotSurfaceDCLinkI.Refresh();
 			this.plotSurfaceDCLinkU.Refresh();
 		}
