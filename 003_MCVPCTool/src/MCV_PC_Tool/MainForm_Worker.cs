@@ -126,10 +126,10 @@ namespace MCV_PC_Tool
                     result.successful = mcv.SetDriveType_OpenClose(this.holdingRegister[HoldingRegister.Drive_Type]);
                     if (result.successful)
                     {
-                        DateTime Stopwatch = DateTime.UtcNow.AddSeconds(5);
-                        while (Stopwatch.CompareTo(DateTime.UtcNow) > 0)
+                        DateTime readBackAt = DateTime.UtcNow.AddSeconds(5);
+                        while (readBackAt.CompareTo(DateTime.UtcNow) > 0)
                         {
-                            TimeSpan timeSpan = Stopwatch - DateTime.UtcNow;
+                            TimeSpan timeSpan = readBackAt - DateTime.UtcNow;
                             worker.ReportProgress(50, "Read back in : " + timeSpan.TotalSeconds.ToString("0.0") + " sec");
                             Thread.Sleep(250);
                         }
@@ -456,16 +456,16 @@ namespace MCV_PC_Tool
                             logDataExtAlarm.u_input_max = (SFrac16)this.ControllerMotorFanUserConfig.GetData("u_input_max", 1);
                         }
                     }
-                    catch (Exception ee)
+                    catch (Exception ex)
                     {
-                        if (ee is ArgumentException ||
-                            ee is ArgumentNullException ||
-                            ee is FileNotFoundException ||
-                            ee is DirectoryNotFoundException ||
-                            ee is IOException ||
-                            ee is InvalidOperationException)
+                        if (ex is ArgumentException ||
+                            ex is ArgumentNullException ||
+                            ex is FileNotFoundException ||
+                            ex is DirectoryNotFoundException ||
+                            ex is IOException ||
+                            ex is InvalidOperationException)
                         {
-                            MessageBox.Show(ee.Message);
+                            MessageBox.Show(ex.Message);
                         }
                         else
                         {
@@ -617,9 +617,9 @@ namespace MCV_PC_Tool
                             string path = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
                             string file = ConfigurationManager.AppSettings["ControllerConfigDescriptorFile"];
 
-                            Config_t udf = Config_t.LoadConfigDescription(path + file);
-                            udf.Data = Config_t.LoadConfig(this.textBoxFirmwareControllerFile.Text);
-                            ControllerConfigVariant fileControllerConfigVariant = udf.GetData<ControllerConfigVariant>("CT Config Var", 1);
+                            Config_t controllerConfig = Config_t.LoadConfigDescription(path + file);
+                            controllerConfig.Data = Config_t.LoadConfig(this.textBoxFirmwareControllerFile.Text);
+                            ControllerConfigVariant fileControllerConfigVariant = controllerConfig.GetData<ControllerConfigVariant>("CT Config Var", 1);
 
                             bool askIfContinue = false;
                             if (mcv.GetControllerConfigVariant_OpenClose(out controllerConfigVariant))
@@ -647,10 +647,10 @@ namespace MCV_PC_Tool
                         else if (this.buttonFirmwareMotorDownload.Equals(e.Argument))
                         {
                             byte[] data = Config_t.LoadConfig(this.textBoxFirmwareMotorFile.Text);
-                            Config_t electricity = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.MotorConfig));
-                            electricity.Data = data;
+                            Config_t motorConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.MotorConfig));
+                            motorConfig.Data = data;
                             result.successful = mcv.SendConfigMotor_OpenClose(new string[] { this.textBoxFirmwareMotorFile.Text });
-                            ushort value = electricity.GetData<ushort>("Motor Config Var", 1);
+                            ushort value = motorConfig.GetData<ushort>("Motor Config Var", 1);
                             if (result.successful)
                             {
                                 mcv.SetMotorVariant_OpenClose(value);
@@ -659,10 +659,10 @@ namespace MCV_PC_Tool
                         else if (this.buttonFirmwareFanDownload.Equals(e.Argument))
                         {
                             byte[] data = Config_t.LoadConfig(this.textBoxFirmwareFanFile.Text);
-                            Config_t dynamics = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.FanConfig));
-                            dynamics.Data = data;
+                            Config_t fanConfig = Config_t.LoadConfigDescription(this.GetConfigPath(data.Length, ConfigType_t.FanConfig));
+                            fanConfig.Data = data;
                             result.successful = mcv.SendConfigFan_OpenClose(new string[] { this.textBoxFirmwareFanFile.Text });
-                            ushort value = dynamics.GetData<ushort>("Fan Config Var", 1);
+                            ushort value = fanConfig.GetData<ushort>("Fan Config Var", 1);
                             if (result.successful)
                             {
                                 mcv.SetFanVariant_OpenClose(value);
@@ -673,8 +673,8 @@ namespace MCV_PC_Tool
                             string path = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
                             string file = ConfigurationManager.AppSettings["GridConfigDescriptorFile"];
 
-                            Config_t gridDynamix = Config_t.LoadConfigDescription(path + file);
-                            gridDynamix.Data = Config_t.LoadConfig(this.textBoxFirmwareGridFile.Text);
+                            Config_t gridConfig = Config_t.LoadConfigDescription(path + file);
+                            gridConfig.Data = Config_t.LoadConfig(this.textBoxFirmwareGridFile.Text);
 
                             result.successful = mcv.SendConfigGrid_OpenClose(this.textBoxFirmwareGridFile.Text);
                         }
@@ -683,27 +683,27 @@ namespace MCV_PC_Tool
                             result.successful = mcv.SendConfigUser_OpenClose(this.textBoxFirmwareUserFile.Text, true, true);
                         }
                     }
-                    catch (Exception ee)
+                    catch (Exception ex)
                     {
-                        if (ee is ArgumentException ||
-                            ee is ArgumentNullException ||
-                            ee is PathTooLongException ||
-                            ee is DirectoryNotFoundException ||
-                            ee is IOException ||
-                            ee is UnauthorizedAccessException ||
-                            ee is FileNotFoundException ||
-                            ee is NotSupportedException ||
-                            ee is System.Security.SecurityException ||
-                            ee is InvalidDataException)
+                        if (ex is ArgumentException ||
+                            ex is ArgumentNullException ||
+                            ex is PathTooLongException ||
+                            ex is DirectoryNotFoundException ||
+                            ex is IOException ||
+                            ex is UnauthorizedAccessException ||
+                            ex is FileNotFoundException ||
+                            ex is NotSupportedException ||
+                            ex is System.Security.SecurityException ||
+                            ex is InvalidDataException)
                         {
-                            MessageBox.Show(ee.Message);
+                            MessageBox.Show(ex.Message);
                         }
                         else
                         {
                             throw;
                         }
 
-                        log.Debug(ee);
+                        log.Debug(ex);
                     }
                 }
                 else if (this.tabPageFirmware_Config.Equals(e.Argument) || this.buttonFirmwareUpdate.Equals(e.Argument))
@@ -728,10 +728,10 @@ namespace MCV_PC_Tool
                 e.Result = result;
                 mcv = null;
             }
-            catch (Exception ee2)
+            catch (Exception ex)
             {
-                log.Error(ee2);
-                MessageBox.Show(ee2.Message);
+                log.Error(ex);
+                MessageBox.Show(ex.Message);
                 e.Result = new BackgroundWorkerResult() { sender = e.Argument };
             }
         }
