@@ -21,22 +21,22 @@ namespace MCV_PC_Tool
             textBoxMotorFanConfigFileName.Text = "";
             try
             {
-                string ConfigUpdateString = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
+                string descriptorPath = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
 
                 if (buttonMotorFanConfigGetControllerConfig.Equals(sender))
                 {//Fan/Motor controller
-                    ConfigUpdateString += ConfigurationManager.AppSettings["ControllerConfigDescriptorFile"];
-                    ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(ConfigUpdateString);
+                    descriptorPath += ConfigurationManager.AppSettings["ControllerConfigDescriptorFile"];
+                    ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(descriptorPath);
                 }
                 else if (buttonMotorFanConfigGetGridConfig.Equals(sender))
                 {//Grid configuration
-                    ConfigUpdateString += ConfigurationManager.AppSettings["GridConfigDescriptorFile"];
-                    ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(ConfigUpdateString);
+                    descriptorPath += ConfigurationManager.AppSettings["GridConfigDescriptorFile"];
+                    ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(descriptorPath);
                 }
                 else if (buttonMotorFanConfigGetUserConfig.Equals(sender))
                 {//User configuration
-                    ConfigUpdateString += ConfigurationManager.AppSettings["UserConfigDescriptorFileVersion1"];
-                    ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(ConfigUpdateString);
+                    descriptorPath += ConfigurationManager.AppSettings["UserConfigDescriptorFileVersion1"];
+                    ControllerMotorFanUserConfig = Config_t.LoadConfigDescription(descriptorPath);
                 }
 
                 //Do the update of the config
@@ -214,8 +214,8 @@ namespace MCV_PC_Tool
                 }
                 else if (dataGridViewMotorFanConfig.Columns[e.ColumnIndex].Name == "ColumnResolution")
                 {
-                    float temp;
-                    if (!float.TryParse(e.FormattedValue.ToString(), out temp) || temp <= 0f)
+                    float resolution;
+                    if (!float.TryParse(e.FormattedValue.ToString(), out resolution) || resolution <= 0f)
                     {
                         e.Cancel = true;
                     }
@@ -225,13 +225,13 @@ namespace MCV_PC_Tool
                     dataGridViewMotorFanConfig.Columns[e.ColumnIndex].Name == "ColumnMax" ||
                     dataGridViewMotorFanConfig.Columns[e.ColumnIndex].Name == "ColumnDefault_Value")
                 {
-                    Config_t.DataType temp;
+                    Config_t.DataType dataType;
                     if (dataGridViewMotorFanConfig.Rows[e.RowIndex].Cells["ColumnDataType"].Value != null &&
-                        Enum.TryParse<Config_t.DataType>(dataGridViewMotorFanConfig.Rows[e.RowIndex].Cells["ColumnDataType"].Value.ToString(), out temp))
+                        Enum.TryParse<Config_t.DataType>(dataGridViewMotorFanConfig.Rows[e.RowIndex].Cells["ColumnDataType"].Value.ToString(), out dataType))
                     {
                         try
                         {
-                            switch (temp)
+                            switch (dataType)
                             {
                                 case Config_t.DataType.Bit:
                                     bool.Parse(e.FormattedValue.ToString());
@@ -303,11 +303,11 @@ namespace MCV_PC_Tool
 
         void DataGridViewMotorFanConfig_CopyToConfigDescription(int index, string column = "", bool InvertSelection = false)
         {
-            Config_t.DataType temp;
+            Config_t.DataType dataType;
             if (dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDataType"].Value == null ||
-                    !Enum.TryParse<Config_t.DataType>(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDataType"].Value.ToString(), out temp))
+                    !Enum.TryParse<Config_t.DataType>(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDataType"].Value.ToString(), out dataType))
             {
-                temp = Config_t.DataType.U16;
+                dataType = Config_t.DataType.U16;
             }
 
             if ((column == "ColumnName") != InvertSelection || column == "")
@@ -337,7 +337,7 @@ namespace MCV_PC_Tool
             }
             if ((column == "ColumnDataType") != InvertSelection || column == "")
             {
-                ControllerMotorFanUserConfig.ContentDescriptions[index].DataType = temp;
+                ControllerMotorFanUserConfig.ContentDescriptions[index].DataType = dataType;
             }
             if ((column == "ColumnResolution") != InvertSelection || column == "")
             {
@@ -355,8 +355,8 @@ namespace MCV_PC_Tool
                 if (dataGridViewMotorFanConfig.Rows[index].Cells["ColumnValue"].Value != null &&
                     dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDataType"].Value != null)
                 {
-                    object obj = DataGridViewMotorFanConfig_ConvertDataType(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnValue"].Value, temp);
-                    ControllerMotorFanUserConfig.SetData(obj, index);
+                    object value = DataGridViewMotorFanConfig_ConvertDataType(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnValue"].Value, dataType);
+                    ControllerMotorFanUserConfig.SetData(value, index);
                 }
                 else
                 {
@@ -367,7 +367,7 @@ namespace MCV_PC_Tool
             {
                 if (dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMin"].Value != null)
                 {
-                    ControllerMotorFanUserConfig.ContentDescriptions[index].Min = DataGridViewMotorFanConfig_ConvertDataType(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMin"].Value, temp);
+                    ControllerMotorFanUserConfig.ContentDescriptions[index].Min = DataGridViewMotorFanConfig_ConvertDataType(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMin"].Value, dataType);
                 }
                 else
                 {
@@ -378,7 +378,7 @@ namespace MCV_PC_Tool
             {
                 if (dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Value != null)
                 {
-                    ControllerMotorFanUserConfig.ContentDescriptions[index].Max = DataGridViewMotorFanConfig_ConvertDataType(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Value, temp);
+                    ControllerMotorFanUserConfig.ContentDescriptions[index].Max = DataGridViewMotorFanConfig_ConvertDataType(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Value, dataType);
                 }
                 else
                 {
@@ -389,7 +389,7 @@ namespace MCV_PC_Tool
             {
                 if (dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value != null)
                 {
-                    ControllerMotorFanUserConfig.ContentDescriptions[index].DefaultValue = DataGridViewMotorFanConfig_ConvertDataType(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value, temp);
+                    ControllerMotorFanUserConfig.ContentDescriptions[index].DefaultValue = DataGridViewMotorFanConfig_ConvertDataType(dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value, dataType);
                 }
                 else
                 {
@@ -482,7 +482,7 @@ namespace MCV_PC_Tool
             ConfigEdit_LoadingConfigDiscriptor = true;
             if (ControllerMotorFanUserConfig.ContentDescriptions != null && ControllerMotorFanUserConfig.ContentDescriptions.Length > index)
             {
-                var temp = ControllerMotorFanUserConfig.ContentDescriptions[index];
+                var contentDescription = ControllerMotorFanUserConfig.ContentDescriptions[index];
                 while (dataGridViewMotorFanConfig.Rows.Count < index)
                 {
                     dataGridViewMotorFanConfig.Rows.Add();
@@ -490,23 +490,23 @@ namespace MCV_PC_Tool
 
                 if (column == "ColumnName" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnName"].Value = temp.Name;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnName"].Value = contentDescription.Name;
                 }
                 if (column == "ColumnOffset" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnOffset"].Value = temp.Offset;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnOffset"].Value = contentDescription.Offset;
                 }
                 if (column == "ColumnBit" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].Value = temp.bit;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnBit"].Value = contentDescription.bit;
                 }
                 if (column == "ColumnDataType" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDataType"].Value = temp.DataType.ToString();
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDataType"].Value = contentDescription.DataType.ToString();
                 }
                 if (column == "ColumnResolution" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnResolution"].Value = temp.Resolution;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnResolution"].Value = contentDescription.Resolution;
                 }
                 if (column == "ColumnValue" || column == "")
                 {
@@ -514,26 +514,26 @@ namespace MCV_PC_Tool
                 }
                 if (column == "ColumnMin" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMin"].Value = temp.Min;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMin"].Value = contentDescription.Min;
                 }
                 if (column == "ColumnMax" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Value = temp.Max;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnMax"].Value = contentDescription.Max;
                 }
                 if (column == "ColumnDefault_Value" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value = temp.DefaultValue;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDefault_Value"].Value = contentDescription.DefaultValue;
                 }
                 if (column == "ColumnUnit" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnUnit"].Value = temp.Unit;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnUnit"].Value = contentDescription.Unit;
                 }
                 if (column == "ColumnDescription" || column == "")
                 {
-                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDescription"].Value = temp.Description;
+                    dataGridViewMotorFanConfig.Rows[index].Cells["ColumnDescription"].Value = contentDescription.Description;
                 }
-                object tempvalue = ControllerMotorFanUserConfig.GetData(index);
-                if (ControllerMotorFanUserConfig.ContentDescriptions[index].CheckIfInRange(tempvalue))
+                object value = ControllerMotorFanUserConfig.GetData(index);
+                if (ControllerMotorFanUserConfig.ContentDescriptions[index].CheckIfInRange(value))
                 {
                     dataGridViewMotorFanConfig.Rows[index].Cells["ColumnValue"].Style.BackColor = ApplicationLookAndFeel.TextBoxBackGround;
                 }
