@@ -40,7 +40,7 @@ namespace MCV_PC_Tool_Test
     static void NewConfig(FormDriver ui, int size)
     {
       ui.Tab("tabPageConfigGenerator");
-      ui.Field<ConfigGeneratorPowersizeChooser>("psc").Controls.OfType<ListBox>().Single().SelectedIndex = size;
+      ui.Field<ConfigGeneratorPowersizeChooser>("powerSizeChooser").Controls.OfType<ListBox>().Single().SelectedIndex = size;
       ui.Click("buttonConfigGeneratorNewConfig_PM");
     }
 
@@ -111,7 +111,7 @@ namespace MCV_PC_Tool_Test
         Assert.IsFalse(ui.Get<GroupBox>("groupBoxConfigGeneratorMotor").Enabled);
         NewConfig(ui, 1);
 
-        Assert.AreEqual(new[] { "750 W", "1500 W" }, ui.Field<ConfigGeneratorPowersizeChooser>("psc").Controls.OfType<ListBox>().Single().Items
+        Assert.AreEqual(new[] { "750 W", "1500 W" }, ui.Field<ConfigGeneratorPowersizeChooser>("powerSizeChooser").Controls.OfType<ListBox>().Single().Items
           .Cast<ConfigGeneratorPowersizeChooser.PowerSizeStruct>().Select(p => p.Name));
         Assert1500WShown(ui);
       }

@@ -430,7 +430,7 @@ namespace MCV_PC_Tool
 					}
 				}
 
-				psc = new ConfigGeneratorPowersizeChooser(liste);
+				powerSizeChooser = new ConfigGeneratorPowersizeChooser(liste);
 			}
 		}
 
@@ -500,7 +500,7 @@ namespace MCV_PC_Tool
 					}
 				}
 
-				psc = new ConfigGeneratorPowersizeChooser(liste);
+				powerSizeChooser = new ConfigGeneratorPowersizeChooser(liste);
 			}
 		}
 		#endregion

@@ -227,7 +227,7 @@ namespace MCV_PC_Tool
 
                 if (sender == null || sender.Equals(comboBoxConfigGeneratorMotorType))
                 {
-                    ushort tmp = configGenerator_mfccs_AC.MotorType;
+                    ushort motorType = configGenerator_mfccs_AC.MotorType;
                     // Clean operating
                     if (ConfigGeneratorMotorTypeList.Any(v => ((v < 1) || (v > 3)) && (v != configGenerator_mfccs_AC.MotorType)))
                     {
@@ -240,7 +240,7 @@ namespace MCV_PC_Tool
                     {
                         ConfigGeneratorMotorTypeList.Add(configGenerator_mfccs_AC.MotorType);
                     }
-                    configGenerator_mfccs_AC.MotorType = tmp;
+                    configGenerator_mfccs_AC.MotorType = motorType;
                     comboBoxConfigGeneratorMotorType.SelectedItem = configGenerator_mfccs_AC.MotorType;
                 }
 
@@ -352,7 +352,7 @@ namespace MCV_PC_Tool
 
             if (sender == null || sender.Equals(comboBoxConfigGeneratorMotorType))
             {
-                ushort tmp = configGenerator_mfccs_PM.MotorType;
+                ushort motorType = configGenerator_mfccs_PM.MotorType;
                 // Clean operating
                 if (ConfigGeneratorMotorTypeList.Any(v => ((v < 1) || (v > 3)) && (v != configGenerator_mfccs_PM.MotorType)))
                 {
@@ -365,7 +365,7 @@ namespace MCV_PC_Tool
                 {
                     ConfigGeneratorMotorTypeList.Add(configGenerator_mfccs_PM.MotorType);
                 }
-                configGenerator_mfccs_PM.MotorType = tmp;
+                configGenerator_mfccs_PM.MotorType = motorType;
                 comboBoxConfigGeneratorMotorType.SelectedItem = configGenerator_mfccs_PM.MotorType;
             }
 
@@ -385,11 +385,11 @@ namespace MCV_PC_Tool
 
         private void ButtonConfigGeneratorNewConfigClick(object sender, EventArgs e)
         {
-            if (psc.ShowDialog(this) == DialogResult.OK)
+            if (powerSizeChooser.ShowDialog(this) == DialogResult.OK)
             {
-                ConfigGeneratorPowersizeChooser.PowerSizeStruct pcsResult = psc.ChosenPowerSize;
-                ConfigGenerator_OpenConfig(pcsResult.MotorConfigFilename);
-                ConfigGenerator_OpenConfig(pcsResult.FanConfigFilename);
+                ConfigGeneratorPowersizeChooser.PowerSizeStruct chosenPowerSize = powerSizeChooser.ChosenPowerSize;
+                ConfigGenerator_OpenConfig(chosenPowerSize.MotorConfigFilename);
+                ConfigGenerator_OpenConfig(chosenPowerSize.FanConfigFilename);
                 ConfigGeneratorSetActive(true);
             }
         }

@@ -87,7 +87,7 @@ namespace MCV_PC_Tool
 
         private const int OperateGraphCount = 8;
 
-        private ConfigGeneratorPowersizeChooser psc;
+        private ConfigGeneratorPowersizeChooser powerSizeChooser;
 
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.NumericUpDown numericUpDown1;
