@@ -12,7 +12,7 @@ namespace MCV_PC_Tool
         private LANNERIO.ModBus.ProductID productID;
         private ushort productIDPassword;
 
-        private LANNERIO.MCV.MCV.ScanSettings ss;
+        private LANNERIO.MCV.MCV.ScanSettings scanSettings;
 
         private bool SetupEventDisable;
 

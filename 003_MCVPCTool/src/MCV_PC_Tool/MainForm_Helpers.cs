@@ -18,18 +18,18 @@ namespace MCV_PC_Tool
     {
         private void buttonStart_Click(object sender, EventArgs e)
         {        
-            this.ss.PortName = this.config.Port.ComPort.ToString();
-            this.ss.Baudrates = checkedListBoxBaudRate.CheckedItems.Cast<int>().ToArray();
-            this.ss.Parities = checkedListBoxParity.CheckedItems.Cast<Parity>().ToArray();
-            this.ss.StopBits = checkedListBoxStopBit.CheckedItems.Cast<StopBits>().ToArray();
-            this.ss.checkmethod = (MCV.CheckMethod)comboBoxCheckMethod.SelectedItem;
-            this.ss.IDs = RangeIds(1, 248);
-            this.ss.ReadTimeout = (int)numericUpDownReadTimeout.Value;
-            this.ss.Retries = (int)numericUpDownRetries.Value;
+            this.scanSettings.PortName = this.config.Port.ComPort.ToString();
+            this.scanSettings.Baudrates = checkedListBoxBaudRate.CheckedItems.Cast<int>().ToArray();
+            this.scanSettings.Parities = checkedListBoxParity.CheckedItems.Cast<Parity>().ToArray();
+            this.scanSettings.StopBits = checkedListBoxStopBit.CheckedItems.Cast<StopBits>().ToArray();
+            this.scanSettings.checkmethod = (MCV.CheckMethod)comboBoxCheckMethod.SelectedItem;
+            this.scanSettings.IDs = RangeIds(1, 248);
+            this.scanSettings.ReadTimeout = (int)numericUpDownReadTimeout.Value;
+            this.scanSettings.Retries = (int)numericUpDownRetries.Value;
 
             if (!backgroundWorkerGetVersion.IsBusy)
             {
-                backgroundWorkerGetVersion.RunWorkerAsync(this.ss);
+                backgroundWorkerGetVersion.RunWorkerAsync(this.scanSettings);
                 toolStripProgressBarStatus.Enabled = true;
                 toolStripStatusLabelStatus.Enabled = true;
             }
@@ -37,22 +37,22 @@ namespace MCV_PC_Tool
 
         private byte[] RangeIds(byte start, byte end)
         {
-            List<byte> myList = new List<byte>();
+            List<byte> ids = new List<byte>();
             for (byte n = start; n < end; n++)
-                myList.Add(n);
-            return myList.ToArray();
+                ids.Add(n);
+            return ids.ToArray();
         }
 
         private void ButtonAdvanceSearchStart_Click(object sender, EventArgs e)
         {
-            this.ss.PortName = comboBoxSetupSerialComPort.Text;
-            this.ss.Baudrates = checkedListBoxBaudRate.CheckedItems.Cast<int>().ToArray();
-            this.ss.Parities = checkedListBoxParity.CheckedItems.Cast<Parity>().ToArray();
-            this.ss.StopBits = checkedListBoxStopBit.CheckedItems.Cast<StopBits>().ToArray();
-            this.ss.checkmethod = (MCV.CheckMethod)comboBoxCheckMethod.SelectedItem;
-            this.ss.IDs = RangeIds(1, 248);
-            this.ss.ReadTimeout = (int)numericUpDownReadTimeout.Value;
-            this.ss.Retries = (int)numericUpDownRetries.Value;
+            this.scanSettings.PortName = comboBoxSetupSerialComPort.Text;
+            this.scanSettings.Baudrates = checkedListBoxBaudRate.CheckedItems.Cast<int>().ToArray();
+            this.scanSettings.Parities = checkedListBoxParity.CheckedItems.Cast<Parity>().ToArray();
+            this.scanSettings.StopBits = checkedListBoxStopBit.CheckedItems.Cast<StopBits>().ToArray();
+            this.scanSettings.checkmethod = (MCV.CheckMethod)comboBoxCheckMethod.SelectedItem;
+            this.scanSettings.IDs = RangeIds(1, 248);
+            this.scanSettings.ReadTimeout = (int)numericUpDownReadTimeout.Value;
+            this.scanSettings.Retries = (int)numericUpDownRetries.Value;
 
             if (!backgroundWorkerGetVersion.IsBusy)
             {
@@ -132,10 +132,10 @@ namespace MCV_PC_Tool
         private static void ReportUnknownSenderError(object sender)
         {
             var type = sender.GetType();
-            string tmpStr = sender.ToString();
+            string senderText = sender.ToString();
             if (typeof(Control).IsAssignableFrom(type))
-                tmpStr += ", Name: " + (sender as Control).Name;
-            ReportError("Unknown sender: " + tmpStr, 2);
+                senderText += ", Name: " + (sender as Control).Name;
+            ReportError("Unknown sender: " + senderText, 2);
         }
 
         /// <summary>
@@ -182,8 +182,7 @@ namespace MCV_PC_Tool
                         : ConfigurationManager.AppSettings["NewFanConfigDescriptorFile"];
             }
 
-            string descriptorFilePath = Path.Combine(configPath, configFile);
-            return descriptorFilePath;
+            return Path.Combine(configPath, configFile);
         }
 
         /// <summary>

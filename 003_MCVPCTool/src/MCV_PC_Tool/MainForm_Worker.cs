@@ -364,7 +364,7 @@ namespace MCV_PC_Tool
                 else if (this.buttonAdvancedSearchStart.Equals(e.Argument))
                 {
                     e.Result = false;
-                    mcv.ModbusFindDevice(this.ss);
+                    mcv.ModbusFindDevice(this.scanSettings);
                 }
                 else if (this.buttonSetupDeviceComGet.Equals(e.Argument) || this.buttonSetupDeviceComSet.Equals(e.Argument))
                 {
