@@ -329,12 +329,12 @@ public partial class MainForm : Form {
     }
     void ConfigGenerator_GetConfigsFromDevice_AC(object sender, EventArgs e) {
         try {
-            string configfolder = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
-            string configfolderpm = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
-            configfolder += ConfigurationManager.AppSettings["MotorConfigDescriptorFileAC"];
-            configfolderpm += ConfigurationManager.AppSettings["OldFanConfigDescriptorFile"];
-            this.configConfigGeneratorMotor_AC = Config_t.LoadConfigDescription(configfolder);
-            this.configConfigGeneratorFan_AC = Config_t.LoadConfigDescription(configfolderpm);
+            string motorDescriptorPath = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
+            string fanDescriptorPath = ConfigurationManager.AppSettings["ConfigPath"] + "\\";
+            motorDescriptorPath += ConfigurationManager.AppSettings["MotorConfigDescriptorFileAC"];
+            fanDescriptorPath += ConfigurationManager.AppSettings["OldFanConfigDescriptorFile"];
+            this.configConfigGeneratorMotor_AC = Config_t.LoadConfigDescription(motorDescriptorPath);
+            this.configConfigGeneratorFan_AC = Config_t.LoadConfigDescription(fanDescriptorPath);
             this.ButtonStartBackgroundWorkerClick(sender, e);
         } catch (Exception exc) when (
             exc is ArgumentException
@@ -348,17 +348,17 @@ public partial class MainForm : Form {
     }
 
     void ConfigGenerator_GetConfigsFromDevice_Complete_PM(object resultData) {
-        var config = (byte[][])resultData;
-        this.configConfigGeneratorMotor_PM.Data = config[0];
-        this.configConfigGeneratorFan_PM.Data = config[1];
+        var configBytes = (byte[][])resultData;
+        this.configConfigGeneratorMotor_PM.Data = configBytes[0];
+        this.configConfigGeneratorFan_PM.Data = configBytes[1];
         ConfigGeneratorSetMotorConfig_PM(this.configConfigGeneratorMotor_PM);
         ConfigGeneratorSetFanConfig_PM(this.configConfigGeneratorFan_PM);
         ConfigGeneratorSetActive(true);
     }
     void ConfigGenerator_GetConfigsFromDevice_Complete_AC(object resultData) {
-        byte[][] config = (byte[][])resultData;
-        this.configConfigGeneratorMotor_AC.Data = config[0];
-        this.configConfigGeneratorFan_AC.Data = config[1];
+        byte[][] configBytes = (byte[][])resultData;
+        this.configConfigGeneratorMotor_AC.Data = configBytes[0];
+        this.configConfigGeneratorFan_AC.Data = configBytes[1];
         ConfigGeneratorSetMotorConfig_AC(this.configConfigGeneratorMotor_AC);
         ConfigGeneratorSetFanConfig_AC(this.configConfigGeneratorFan_AC);
         ConfigGeneratorSetActive(true);
