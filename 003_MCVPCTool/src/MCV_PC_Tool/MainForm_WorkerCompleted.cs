@@ -42,7 +42,7 @@ namespace MCV_PC_Tool
                     if (buttonSetupSearchModbusId.Equals(r.sender))
                     {
                         byte id = (byte)r.data;
-                        if (id == 248)
+                        if (id == (byte)LANNERIO.ModBus.ModBusAddress.BOOTLOADER)
                         {
                             MessageBox.Show("Found a device in bootloader. Please try to reprogram it");
                         }
@@ -156,7 +156,7 @@ namespace MCV_PC_Tool
                         }
                         //Handle AC motor config description
                         else if (ControllerMotorFanUserConfig.ConfigType == LANNERIO.DV.Common.ConfigType_t.MotorConfig &&
-                            ControllerMotorFanUserConfig.GetData<byte>("MotorType", 1) == 2)
+                            ControllerMotorFanUserConfig.GetData<byte>("MotorType", 1) == (byte)MotorType.AC)
                         {
                             //Load AC motor config description
                             LANNERIO.MCV.Config_t ConfigLoaded = LANNERIO.MCV.Config_t.LoadConfigDescription(ConfigurationManager.AppSettings["ConfigPath"] + @"\" + ConfigurationManager.AppSettings["MotorConfigDescriptorFileAC"]);
@@ -232,7 +232,7 @@ namespace MCV_PC_Tool
                         //First we really need the motortype to decide the right motor type later on
                         LANNERIO.MCV.Config_t ConfigLoaded = LANNERIO.MCV.Config_t.LoadConfigDescription(ConfigurationManager.AppSettings["ConfigPath"] + @"\" + ConfigurationManager.AppSettings["MotorConfigDescriptorFileAC"]);
                         ConfigLoaded.Data = ((byte[][])r.data)[0];
-                        if (ConfigLoaded.GetData<byte>("MotorType", 1) == 2)
+                        if (ConfigLoaded.GetData<byte>("MotorType", 1) == (byte)MotorType.AC)
                         {
                             ConfigGenerator_GetConfigsFromDevice_Complete_AC(r.data);
                         }
@@ -363,10 +363,10 @@ namespace MCV_PC_Tool
             if (LANNERIO.DV.Common.SoftwareStruct.TryParse(textBoxFirmwareAOCFile.Text, out swAOC) &&
                 swAOC.MCU == LANNERIO.DV.Common.MCU.AOC)
             {
-                if ((int)swAOC.ProductNumber == 1014 ||
-                    (int)swAOC.ProductNumber == 1040 ||
-                    (int)swAOC.ProductNumber == 1048 ||
-                    (int)swAOC.ProductNumber == 1042)
+                if (swAOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.EVO ||
+                    swAOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.DVI ||
+                    swAOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.GRID_GHREEN ||
+                    swAOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.GRID_FUJI)
                 {
                     textBoxFirmwareAOCFileVersion.Text = swAOC.Version.ToString();
                 }
@@ -386,10 +386,10 @@ namespace MCV_PC_Tool
             if (LANNERIO.DV.Common.SoftwareStruct.TryParse(textBoxFirmwareMOCFile.Text, out swMOC) &&
                 swMOC.MCU == LANNERIO.DV.Common.MCU.MOC)
             {
-                if ((int)swMOC.ProductNumber == 1014 ||
-                    (int)swMOC.ProductNumber == 1040 ||
-                    (int)swMOC.ProductNumber == 1048 ||
-                    (int)swMOC.ProductNumber == 1042)
+                if (swMOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.EVO ||
+                    swMOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.DVI ||
+                    swMOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.GRID_GHREEN ||
+                    swMOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.GRID_FUJI)
                 {
                     textBoxFirmwareMOCFileVersion.Text = swMOC.Version.ToString();
                 }
@@ -407,7 +407,7 @@ namespace MCV_PC_Tool
             //GOC
             LANNERIO.DV.Common.SoftwareStruct swGOC;
             if (LANNERIO.DV.Common.SoftwareStruct.TryParse(textBoxFirmwareGOCFile.Text, out swGOC) &&
-                swGOC.MCU == LANNERIO.DV.Common.MCU.GOC && (int)swGOC.ProductNumber == 1042)
+                swGOC.MCU == LANNERIO.DV.Common.MCU.GOC && swGOC.ProductNumber == LANNERIO.DV.Common.ProductNumbers.GRID_FUJI)
             {
                 textBoxFirmwareGOCFileVersion.Text = swGOC.Version.ToString();
             }
@@ -427,7 +427,7 @@ namespace MCV_PC_Tool
             //HMI
             LANNERIO.DV.Common.SoftwareStruct swHMI;
             if (LANNERIO.DV.Common.SoftwareStruct.TryParse(textBoxFirmwareHMIFile.Text, out swHMI) &&
-                swHMI.MCU == LANNERIO.DV.Common.MCU.HMI && (int)swHMI.ProductNumber == 1024)
+                swHMI.MCU == LANNERIO.DV.Common.MCU.HMI && swHMI.ProductNumber == LANNERIO.DV.Common.ProductNumbers.EVO_HMI)
             {
                 textBoxFirmwareHMIFileVersion.Text = swHMI.Version.ToString();
             }
@@ -590,7 +590,7 @@ namespace MCV_PC_Tool
         /// <param name="e">The passed arguments</param>
         private void ButtonLogOpenClick(object sender, EventArgs e)
         {
-            byte[] temp = new byte[512];
+            byte[] fileData = new byte[512];
             FileStream input;
             OpenFileDialog openFileDialog = new OpenFileDialog();
 
@@ -609,8 +609,8 @@ namespace MCV_PC_Tool
                         }
                         else
                         {
-                            input.Read(temp, 0, (int)input.Length);
-                            logData = new LANNERIO.MCV.LogData(temp, 0f, (ushort)0, (LANNERIO.DV.Common.Version_t)(ushort)0);
+                            input.Read(fileData, 0, (int)input.Length);
+                            logData = new LANNERIO.MCV.LogData(fileData, 0f, (ushort)0, (LANNERIO.DV.Common.Version_t)(ushort)0);
                             tabPageLogUpdate();
                         }
                     }
@@ -632,7 +632,7 @@ namespace MCV_PC_Tool
 
         private void ButtonEventAndVibrLogOpenClick(object sender, EventArgs e)
         {
-            byte[] temp = new byte[277];
+            byte[] fileData = new byte[277];
             FileStream input;
             OpenFileDialog openFileDialog = new OpenFileDialog();
 
@@ -655,26 +655,26 @@ namespace MCV_PC_Tool
                         }
                         else if (openFileDialog.FilterIndex == 1)
                         {
-                            temp = new byte[92];
-                            input.Read(temp, 0, (int)input.Length);
-                            logDataEvent = new LANNERIO.MCV.LogDataEvent(temp.Skip(0).Take(60).ToArray());
-                            logDataVibration = new LANNERIO.MCV.LogDataVibration(temp.Skip(60).Take(32).ToArray());
+                            fileData = new byte[92];
+                            input.Read(fileData, 0, (int)input.Length);
+                            logDataEvent = new LANNERIO.MCV.LogDataEvent(fileData.Skip(0).Take(60).ToArray());
+                            logDataVibration = new LANNERIO.MCV.LogDataVibration(fileData.Skip(60).Take(32).ToArray());
                             DisableExtendedLogs(false);
                             tabPageEventLogUpdate();
                             tabPageVibrationLogUpdate();
                         }
                         else if (openFileDialog.FilterIndex == 2)
                         {
-                            input.Read(temp, 0, (int)input.Length);
-                            byte[] temp2 = temp.Skip(3).Take(179).ToArray();
-                            temp2 = temp2.Where(x => x != 0x20).ToArray();
-                            byte[] temp3 = temp2.Where((x, i) => i % 2 == 0).Select((x, i) => Convert.ToByte(new string(new char[] { (char)x, (char)temp2[(i * 2) + 1] }), 16)).ToArray();
-                            logDataEvent = new LANNERIO.MCV.LogDataEvent(temp3);
+                            input.Read(fileData, 0, (int)input.Length);
+                            byte[] hexText = fileData.Skip(3).Take(179).ToArray();
+                            hexText = hexText.Where(x => x != 0x20).ToArray();
+                            byte[] logBytes = hexText.Where((x, i) => i % 2 == 0).Select((x, i) => Convert.ToByte(new string(new char[] { (char)x, (char)hexText[(i * 2) + 1] }), 16)).ToArray();
+                            logDataEvent = new LANNERIO.MCV.LogDataEvent(logBytes);
 
-                            temp2 = temp.Skip(182).Take(95).ToArray();
-                            temp2 = temp2.Where(x => x != 0x20).ToArray();
-                            temp3 = temp2.Where((x, i) => i % 2 == 0).Select((x, i) => Convert.ToByte(new string(new char[] { (char)x, (char)temp2[(i * 2) + 1] }), 16)).ToArray();
-                            logDataVibration = new LANNERIO.MCV.LogDataVibration(temp3);
+                            hexText = fileData.Skip(182).Take(95).ToArray();
+                            hexText = hexText.Where(x => x != 0x20).ToArray();
+                            logBytes = hexText.Where((x, i) => i % 2 == 0).Select((x, i) => Convert.ToByte(new string(new char[] { (char)x, (char)hexText[(i * 2) + 1] }), 16)).ToArray();
+                            logDataVibration = new LANNERIO.MCV.LogDataVibration(logBytes);
                             DisableExtendedLogs(false);
                             tabPageEventLogUpdate();
                             tabPageVibrationLogUpdate();
@@ -698,7 +698,7 @@ namespace MCV_PC_Tool
 
         private void ButtonExtAlarmLogOpenClick(object sender, EventArgs e)
         {
-            byte[] temp = new byte[21314];
+            byte[] fileData = new byte[21314];
             FileStream input;
             OpenFileDialog openFileDialog = new OpenFileDialog();
 
@@ -721,18 +721,18 @@ namespace MCV_PC_Tool
                         }
                         else if (openFileDialog.FilterIndex == 1)
                         {
-                            temp = new byte[7116];
-                            input.Read(temp, 0, (int)input.Length);
-                            logDataExtAlarm = new LANNERIO.MCV.LogDataExtAlarm(temp);
+                            fileData = new byte[7116];
+                            input.Read(fileData, 0, (int)input.Length);
+                            logDataExtAlarm = new LANNERIO.MCV.LogDataExtAlarm(fileData);
                             DisableExtendedLogs(false);
                             tabPageExtAlarmUpdate();
                         }
                         else if (openFileDialog.FilterIndex == 2)
                         {
-                            input.Read(temp, 0, (int)input.Length);
-                            byte[] temp2 = temp.Take((int)input.Length).Skip(3).Where(x => x != 0x20).ToArray();
-                            byte[] temp3 = temp2.Where((x, i) => i % 2 == 0).Select((x, i) => Convert.ToByte(new string(new char[] { (char)x, (char)temp2[(i * 2) + 1] }), 16)).ToArray();
-                            logDataExtAlarm = new LANNERIO.MCV.LogDataExtAlarm(temp3);
+                            input.Read(fileData, 0, (int)input.Length);
+                            byte[] hexText = fileData.Take((int)input.Length).Skip(3).Where(x => x != 0x20).ToArray();
+                            byte[] logBytes = hexText.Where((x, i) => i % 2 == 0).Select((x, i) => Convert.ToByte(new string(new char[] { (char)x, (char)hexText[(i * 2) + 1] }), 16)).ToArray();
+                            logDataExtAlarm = new LANNERIO.MCV.LogDataExtAlarm(logBytes);
                             DisableExtendedLogs(false);
                             tabPageExtAlarmUpdate();
                         }
