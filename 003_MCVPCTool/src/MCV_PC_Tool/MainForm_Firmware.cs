@@ -29,12 +29,12 @@ namespace MCV_PC_Tool
         /// <param name="filter">E.g.:"All files (*.*)|*.*|S-Record File *.s;*.srec|*.s;*.srec"</param>
         /// <param name="preSelectedFile">E.g.:"C:\\config.bin"</param>
         /// <param name="filenames">Array with path to the file</param>
-        private bool OpenOpenDialog(string filter, string preSelectedFile, out string[] filenames, int preSelectedFilterIndex = (int)0)
+        private bool OpenOpenDialog(string filter, string preSelectedFile, out string[] filenames, int preSelectedFilterIndex = 0)
         {
             return OpenOpenDialog(filter, preSelectedFile, true, out filenames, preSelectedFilterIndex);
         }
 
-        private bool ShowOpenDialog(string filter, string preSelectedFile, out string filename, int preSelectedFilterIndex = (int)0)
+        private bool ShowOpenDialog(string filter, string preSelectedFile, out string filename, int preSelectedFilterIndex = 0)
         {
             filename = "";
             string[] filenames;
@@ -51,7 +51,7 @@ namespace MCV_PC_Tool
             return ShowOpenDialog(filter, preSelectedFile, out filename) && (!settings.HasFlag(FileDialogSettings.FileMustExist) || File.Exists(filename));
         }
 
-        private bool OpenOpenDialog(string filter, string preSelectedFile, bool multiSelect, out string[] filename, int preSelectedFilterIndex = (int)0)
+        private bool OpenOpenDialog(string filter, string preSelectedFile, bool multiSelect, out string[] filename, int preSelectedFilterIndex = 0)
         {
             bool returnValue = false;
 

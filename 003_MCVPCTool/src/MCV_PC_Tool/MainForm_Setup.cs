@@ -51,12 +51,12 @@ namespace MCV_PC_Tool
             {
                 SetupEventDisable = true;
                 tabPageSetupPopultate(coilsBits.Version);
-                List<Coils_t.ProtocolAutodetect_t> l = (List<Coils_t.ProtocolAutodetect_t>)comboBoxSetupActiveProtocols.DataSource;
+                List<Coils_t.ProtocolAutodetect_t> protocols = (List<Coils_t.ProtocolAutodetect_t>)comboBoxSetupActiveProtocols.DataSource;
                 Coils_t.ProtocolAutodetect_t autodetect = coilsBits.GetActiveProtocolAndAutodetection();
-                if (!l.Contains(autodetect))
+                if (!protocols.Contains(autodetect))
                 {
-                    l.Add(autodetect);
-                    comboBoxSetupActiveProtocols.DataSource = l.ToList();
+                    protocols.Add(autodetect);
+                    comboBoxSetupActiveProtocols.DataSource = protocols.ToList();
                 }
                 comboBoxSetupActiveProtocols.SelectedItem = autodetect;
                 comboBoxSetupDeviceSerialBaudrate.SelectedItem = holdingRegister.Baudrate;
