@@ -416,11 +416,11 @@ namespace MCV_PC_Tool
 
 			// Workaround, Should be removed after tool config file is updated
 			if (config.Port.ModBusID < 1 || config.Port.ModBusID > 247)
-				config.Port.ModBusID = 0x36;
+				config.Port.ModBusID = (byte)LANNERIO.ModBus.ModBusAddress.DEFAULD_MCV;
 
 			try {
-				FileInfo V = new FileInfo(tcPathFile);
-				V.Directory.Create();
+				FileInfo toolConfigFile = new FileInfo(tcPathFile);
+				toolConfigFile.Directory.Create();
 				MCV_Tool_Config_t.SaveConfig(tcPathFile, config);
 			} catch (Exception ex) {
 				if (ex is ArgumentException || ex is ArgumentNullException) {

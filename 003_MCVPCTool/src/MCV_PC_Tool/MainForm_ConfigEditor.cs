@@ -144,7 +144,7 @@ namespace MCV_PC_Tool
                     {
                         //Need to determine if it is DC or AC motor and load the appropiate descriptor
                         byte motorType = ControllerMotorFanUserConfig.GetData<byte>("MotorType", 1);
-                        if (motorType == 2)
+                        if (motorType == (byte)MotorType.AC)
                         {
                             path = ConfigurationManager.AppSettings["ConfigPath"] + "\\" + ConfigurationManager.AppSettings["MotorConfigDescriptorFileAC"];
                             Config_t ACDescriptor = Config_t.LoadConfigDescription(path);
@@ -323,10 +323,10 @@ namespace MCV_PC_Tool
             {
                 try
                 {
-                    Config_t config_t = Config_t.LoadConfigDescription(filename);
-                    ControllerMotorFanUserConfig.ContentDescriptions = config_t.ContentDescriptions;                    
-                    ControllerMotorFanUserConfig.ConfigType = config_t.ConfigType;
-                    ControllerMotorFanUserConfig.ConfigVersion = config_t.ConfigVersion;
+                    Config_t loadedDescriptor = Config_t.LoadConfigDescription(filename);
+                    ControllerMotorFanUserConfig.ContentDescriptions = loadedDescriptor.ContentDescriptions;                    
+                    ControllerMotorFanUserConfig.ConfigType = loadedDescriptor.ConfigType;
+                    ControllerMotorFanUserConfig.ConfigVersion = loadedDescriptor.ConfigVersion;
                     MotorFanConfig_CopyConfigDescriptionToGridView();
                     textBoxMotorFanConfigFileName.Text = filename;
                 }

@@ -29,7 +29,7 @@ namespace MCV_PC_Tool
 			labelOperateHMIManualOverrideActive.Visible = false;
 			flashLedOperateHMIManualOverrideActive.Visible = false;
 
-			operateLinePlot = new OperateLinePlotStruct[8];
+			operateLinePlot = new OperateLinePlotStruct[OperateGraphCount];
 			for (int i = 0; i < operateLinePlot.Length; i++)
 			{
 				operateLinePlot[i] = new OperateLinePlotStruct();
