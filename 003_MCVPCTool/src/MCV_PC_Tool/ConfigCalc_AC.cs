@@ -107,8 +107,8 @@ namespace MCV_PC_Tool
             if(s == 0) {
                 s = 0.00000001;
             }
-            double first = Math.Pow(2.71828182845904523536, ((s - Kp - R) / (2 * L))*t);
-            double second = Math.Pow(2.71828182845904523536, ((-s - Kp - R) / (2 * L))*t);
+            double first = Math.Pow(Math.E, ((s - Kp - R) / (2 * L))*t);
+            double second = Math.Pow(Math.E, ((-s - Kp - R) / (2 * L))*t);
             return 1 - ((Kp * second - Kp * first - R * second + R * first + s * second + s * first) / (2 * s));
         }
         private static double FindGain_IReg(double R, double L) {
@@ -231,14 +231,14 @@ namespace MCV_PC_Tool
             s = wurzel / (2 * J_tot);
             first = (Kp * K_T * pp) / (2 * J_tot);
             second = T_Fan / (2 * J_tot);
-            double tmp1 = (-s - first - second)*t;
-            double tmp2 = (s - first - second)*t;
-            double dw = Kp * K_T * pp * Math.Exp(tmp1);
-            dw = dw - Kp * K_T * pp * Math.Exp(tmp2);
-            dw = dw - T_Fan * Math.Exp(tmp1);
-            dw = dw + wurzel * Math.Exp(tmp1);
-            dw = dw + T_Fan * Math.Exp(tmp2);
-            dw = dw + wurzel * Math.Exp(tmp2);
+            double expNeg = (-s - first - second)*t;
+            double expPos = (s - first - second)*t;
+            double dw = Kp * K_T * pp * Math.Exp(expNeg);
+            dw = dw - Kp * K_T * pp * Math.Exp(expPos);
+            dw = dw - T_Fan * Math.Exp(expNeg);
+            dw = dw + wurzel * Math.Exp(expNeg);
+            dw = dw + T_Fan * Math.Exp(expPos);
+            dw = dw + wurzel * Math.Exp(expPos);
             W = 1 - (dw / (2 * wurzel));
             return W;
         }

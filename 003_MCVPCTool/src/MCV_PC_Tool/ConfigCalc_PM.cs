@@ -441,8 +441,8 @@ namespace MCV_PC_Tool
             if (s2 == 0)
                 s2 = 0.00000001d;
 
-            double exipart1 = Math.Pow(2.718281828459045, (((s2 - Kp - R) / ((2 * L))) * t));
-            double exipart2 = Math.Pow(2.718281828459045, (((-s2 - Kp - R) / ((2 * L))) * t));
+            double exipart1 = Math.Pow(Math.E, (((s2 - Kp - R) / ((2 * L))) * t));
+            double exipart2 = Math.Pow(Math.E, (((-s2 - Kp - R) / ((2 * L))) * t));
             double lilidiv = (Kp * exipart2 - Kp * exipart1 - R * exipart2 + R * exipart1 + s2 * exipart2 + s2 * exipart1);
             return 1 - (lilidiv) / (2 * s2);
         }
@@ -493,8 +493,7 @@ namespace MCV_PC_Tool
 
         private static double IReg_s_align(double L, double R)
         {
-            double Ts = 3d * R / L;
-            return Ts;
+            return 3d * R / L;
         }
         private static double IReg_Kp_align(double L, double R, double s)
         {
