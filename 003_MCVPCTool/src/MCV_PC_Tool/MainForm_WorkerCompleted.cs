@@ -610,7 +610,7 @@ namespace MCV_PC_Tool
                         else
                         {
                             input.Read(fileData, 0, (int)input.Length);
-                            logData = new LANNERIO.MCV.LogData(fileData, 0f, (ushort)0, (LANNERIO.DV.Common.Version_t)(ushort)0);
+                            logData = new LANNERIO.MCV.LogData(fileData, 0f, 0, LANNERIO.DV.Common.Version_t.Default);
                             tabPageLogUpdate();
                         }
                     }
