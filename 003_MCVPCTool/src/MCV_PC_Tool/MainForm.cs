@@ -1,494 +1,817 @@
-using LANNERIO.DV.Common;
-using LANNERIO.DataTypes;
-using LANNERIO.MCV;
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using System.IO.Ports;
 using System.IO;
 using System.Drawing;
-using System.Collections.Generic;
-using System.Windows.Forms;
-using System.Text;
+using System.ComponentModel;
+using System.Threading;
+using System.Diagnostics;
+using LANNERIO.MCV;
+using LANNERIO.DV.Common;
+using LANNERIO.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
+using System.Configuration;
+using Microsoft.Win32;
 
 namespace MCV_PC_Tool
-{
-	public partial class MainForm : Form
 	{
-		private void ButtonLogSaveClick(object sender, EventArgs e)
+	public partial class MainForm : Form
 		{
-			System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
-			saveFileDialog.OverwritePrompt = true;
-			saveFileDialog.RestoreDirectory = true;
-			if (this.buttonLogSave.Equals(sender))
+		#region "Variables"
+
+		private Coils_t coilsBits = new Coils_t();
+		private StateBits_t stateBits = new StateBits_t();
+		private HoldingRegister_t holdingRegister = new HoldingRegister_t();
+		private InputRegister_t inputRegister = new InputRegister_t();
+
+
+		BindingList<string> ComportList = new BindingList<string>();
+		BindingSource ComportListSource = new BindingSource();
+
+		private VariantConfigInfo_t[] motorVarianter = new VariantConfigInfo_t[0];
+		private VariantConfigInfo_t[] fanVarianter = new VariantConfigInfo_t[0];
+
+		private readonly AutoResetEvent operateData_Start = new AutoResetEvent(false);
+		private readonly AutoResetEvent operateData_Finish = new AutoResetEvent(false);
+		private OperateData_t operateData = new OperateData_t(default(Version_t));
+
+		private TimeSpan Operate_LoggingTimeSpanInRam = TimeSpan.FromMinutes(1);
+		private TimeSpan Operate_LoggingTimeSpanOnGraph = TimeSpan.FromMinutes(1);
+		private TimeSpan Operate_LoggingTimeSpanLogToFileInterval = TimeSpan.FromSeconds(1);
+
+		private LogData logData = new LogData();				// Logged data
+		private LogDataEvent logDataEvent = new LogDataEvent();
+		private LogDataVibration logDataVibration = new LogDataVibration();
+		private LogDataExtAlarm logDataExtAlarm = new LogDataExtAlarm();
+
+		BindingList<ushort> ConfigGeneratorMotorTypeList = new BindingList<ushort>();
+
+		#endregion
+
+		#region "Main program"
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		public MainForm()
 			{
-				saveFileDialog.Filter = "Controller Log File *.clf|*.clf";
+			Product.CheckIntegretyOfProductMatrix();
+			
+			// Disable automatic scaling at this time, to keep all widgets on the same place when transferring from a system with 100% to a system with 125% scaling (both on the same screen).  (the scaling of the actual screen region is recalculated every time, effectively zooming out to 100%)
+			AutoScale = false;
+			this.AutoScaleMode = AutoScaleMode.None;
+			
+			this.DoubleBuffered = true;
+			InitializeComponent();
+			this.AccessLevel = GetAccessLevel();
+
+			ApplicationLookAndFeel.UseTheme(this);
+
+			tabPageSetupInit();
+			tabPageOperateInit();
+			tabPageConfigureInit();
+			tabPageLogInit();
+			tabPageMotor_FanConfigInit();
+			tabPageAboutInit();
+			tabPageInfoInit();
+			tabPageComputeConfigGeneratorInit();
+			ProductionInit();
+
+			LoadConfig();
+
+			ApplyAccessLevel();
 			}
-			else
+
+		private string GetToolConfigPathFile()
 			{
-				if (!this.buttonLogExport.Equals(sender))
-				{
-					throw new ArgumentException();
-				}
-				saveFileDialog.Filter = "Comma separated values *.csv|*.csv|Text file *.txt|*.txt";
+			string path = ConfigurationManager.AppSettings["ConfigPath"];
+			string file = ConfigurationManager.AppSettings["ToolConfigFile"];
+			string storeInAppData = ConfigurationManager.AppSettings["ToolConfigFileUseUserAppData"];
+			if (file == null || file == "")
+				file = Default_ToolConfigFileName;
+			
+			if (storeInAppData != null && storeInAppData.ToLower() == "yes")
+				path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + AppsettingsPath;
+			else if (path == null)
+				path = "";
+			
+			return path + file;
 			}
-			if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+
+
+
+		/// <summary>
+		/// Get AccessLevel
+		/// </summary>
+		/// <returns>AccessLevel</returns>
+		AccessLevel_t GetAccessLevel()
 			{
-				try
-				{
-					if (this.buttonLogSave.Equals(sender))
-					{
-						using (System.IO.FileStream fileStream = new System.IO.FileStream(saveFileDialog.FileName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
-						{
-							if (this.logData != null)
-							{
-								fileStream.Write(this.logData.data, 0, this.logData.data.Length);
-							}
-							fileStream.Close();
-						}
-					}
-					else if (this.buttonLogExport.Equals(sender))
-					{
-						using (System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(saveFileDialog.FileName, false, System.Text.Encoding.UTF8))
-						{
-							if (this.logData != null)
-							{
-								if (saveFileDialog.FilterIndex == 1)
-								{
-									streamWriter.Write(this.logData.GetCSV());
-								}
-								else if (saveFileDialog.FilterIndex == 2)
-								{
-									streamWriter.Write(this.logData.GetText());
-								}
-							}
-						}
-					}
-					else
-					{
-						throw new ArgumentException("Unknown 'sender'");
-					}
-				}
-				catch (Exception ex)
-				{
-					if (!(ex is ArgumentException) && !(ex is ArgumentNullException) && !(ex is ArgumentOutOfRangeException) && !(ex is System.Security.SecurityException) && !(ex is System.UnauthorizedAccessException) && !(ex is System.IO.FileNotFoundException) && !(ex is System.IO.DirectoryNotFoundException) && !(ex is System.IO.IOException) && !(ex is System.NotSupportedException) && !(ex is System.IO.PathTooLongException))
-					{
+			string strAccessLevel = ConfigurationManager.AppSettings["AccessLevel"];
+			string useRegistry = ConfigurationManager.AppSettings["AccessLevelUseRegistry"];
+			string registryAccessLevel = "";
+			byte[] loginHash;
+			
+			if (useRegistry != null && useRegistry.ToLower() == "yes") {
+				// Read from windows registry
+				try {
+					registryAccessLevel = (string)Registry.GetValue(registryPath, "AccessLevel", "");
+				} catch (Exception ex) {
+					if (
+						ex is System.Security.SecurityException ||
+						ex is System.IO.IOException ||
+						ex is ArgumentException
+					) {
+						// Failed to read registry
+					} else {
 						throw;
 					}
-					System.Windows.Forms.MessageBox.Show(ex.Message);
 				}
-			}
-		}
 
-		private void ButtonEventLogSaveClick(object sender, EventArgs e)
-		{
-			System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
-			saveFileDialog.OverwritePrompt = true;
-			saveFileDialog.RestoreDirectory = true;
-			if (this.buttonEventLogSave.Equals(sender))
-			{
-				saveFileDialog.Filter = "Event & Vibration Log File *.vlf|*.vlf";
-			}
-			else
-			{
-				if (!this.buttonEventLogSave.Equals(sender))
-				{
-					throw new ArgumentException();
-				}
-			}
-			if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-			{
-				try
-				{
-					if (this.buttonEventLogSave.Equals(sender))
-					{
-						using (System.IO.FileStream fileStream = new System.IO.FileStream(saveFileDialog.FileName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
-						{
-							if (this.logDataEvent != null && this.logDataVibration != null)
-							{
-								fileStream.Write(this.logDataEvent.data, 0, this.logDataEvent.data.Length);
-								fileStream.Write(this.logDataVibration.data, 0, this.logDataVibration.data.Length);
-							}
-							fileStream.Close();
+				if (registryAccessLevel != null) {
+					strAccessLevel = registryAccessLevel;
+				} else {
+					// Create registry key
+					try {
+						Registry.SetValue(registryPath, "AccessLevel", "", RegistryValueKind.String);
+					} catch (Exception ex) {
+						if (
+							ex is ArgumentNullException ||
+							ex is ArgumentException ||
+							ex is System.UnauthorizedAccessException ||
+							ex is System.Security.SecurityException
+						) {
+							// Failed to set registry key
+						} else {
+							throw;
 						}
 					}
-					else
-					{
-						throw new ArgumentException("Unknown 'sender'");
-					}
-				}
-				catch (Exception ex)
-				{
-					if (!(ex is ArgumentException) && !(ex is ArgumentNullException) && !(ex is ArgumentOutOfRangeException) && !(ex is System.Security.SecurityException) && !(ex is System.UnauthorizedAccessException) && !(ex is System.IO.FileNotFoundException) && !(ex is System.IO.DirectoryNotFoundException) && !(ex is System.IO.IOException) && !(ex is System.NotSupportedException) && !(ex is System.IO.PathTooLongException))
-					{
-						throw;
-					}
-					System.Windows.Forms.MessageBox.Show(ex.Message);
 				}
 			}
-		}
+			
 
-		private void buttonExtendedAlarmLogExport_Click(object sender, EventArgs e)
-		{
-			System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
-			saveFileDialog.OverwritePrompt = true;
-			saveFileDialog.RestoreDirectory = true;
-			if (this.buttonExtAlarmSave.Equals(sender))
-			{
-				saveFileDialog.Filter = "Extended alarm Log File *.xlf|*.xlf";
+			if (strAccessLevel == null || strAccessLevel == "") {
+				// Empty value in Appsettings config, use default password
+				loginHash = AccessLevel_User;
+			} else {
+				// Get md5 hash of access level
+				System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
+				loginHash = md5.ComputeHash(Encoding.UTF8.GetBytes(strAccessLevel));
 			}
-			else
+
+			// Test if password match
+			if (loginHash.SequenceEqual(AccessLevel_OJINTERN)) {
+				return AccessLevel_t.OJINTERN;
+			} else if (loginHash.SequenceEqual(AccessLevel_Engineer_Plus)) {
+				return AccessLevel_t.Engineer_Plus;
+			} else if (loginHash.SequenceEqual(AccessLevel_Engineer)) {
+				return AccessLevel_t.Engineer;
+			} else if (loginHash.SequenceEqual(AccessLevel_Service)) {
+				return AccessLevel_t.Service;
+			} else if (loginHash.SequenceEqual(AccessLevel_Installer)) {
+				return AccessLevel_t.Installer;
+			} else if (loginHash.SequenceEqual(AccessLevel_Production)) {
+				return AccessLevel_t.Production;
+			}
+
+			return AccessLevel_t.User;
+			}
+
+		/// <summary>
+		/// Apply Access Level for User interface widgets
+		/// </summary>
+		private void ApplyAccessLevel()
 			{
-				if (!this.buttonExtAlarmSave.Equals(sender))
-				{
-					throw new ArgumentException();
+			ProductionApplyAccessLevel();
+			InfoApplyAccessLevel();
+			SetupApplyAccessLevel();
+			ConfigureApplyAccessLevel();
+			LogApplyAccessLevel();
+			FirmwareConfigApplyAccessLevel();
+			OperateApplyAccessLevel();
+			Motor_FanConfigApplyAccessLevel();
+			ConfigGeneratorApplyAccessLevel();
+			}
+
+		private string GetAccessLevelName(AccessLevel_t accessLevel)
+			{
+			switch (accessLevel) {
+				case AccessLevel_t.Production:
+					return "Production";
+				case AccessLevel_t.User:
+					return "User";
+				case AccessLevel_t.Installer:
+					return "Installer";
+				case AccessLevel_t.Service:
+					return "Service";
+				case AccessLevel_t.Engineer:
+					return "Engineer";
+				case AccessLevel_t.Engineer_Plus:
+					return "Engineer plus";
+				case AccessLevel_t.OJINTERN:
+					return "LANNERIO internal";
+				default:
+					throw new Exception("Invalid value for AccessLevel_t");
+			}
+			}
+
+		#region Event handlers
+
+		/// <summary>
+		/// FormClosing event handler
+		/// </summary>
+		/// <param name="sender"></param>
+		/// <param name="e"></param>
+		void MainFormFormClosing(object sender, FormClosingEventArgs e)
+			{
+			if (timerOperate != null) {
+				timerOperate.Stop();
+			}
+
+			if (backgroundWorkerGetVersion != null) {
+				backgroundWorkerGetVersion.CancelAsync();
+			}
+			if (backgroundWorkerProgram != null) {
+				backgroundWorkerProgram.CancelAsync();
+			}
+			if (backgroundWorkerOperate != null) {
+				backgroundWorkerOperate.CancelAsync();
+			}
+
+			while ((
+				(backgroundWorkerGetVersion != null && backgroundWorkerGetVersion.IsBusy) ||
+				(backgroundWorkerProgram != null && backgroundWorkerProgram.IsBusy) ||
+				(backgroundWorkerOperate != null && backgroundWorkerOperate.IsBusy)
+			)) {
+				toolStripStatusLabelStatus.Text = "Waiting on a exit of background worker";
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(100);
+			}
+
+			SaveConfig();
+			SaveWindowsState();
+			}
+
+		void MainFormLoad(object sender, EventArgs e)
+			{
+			RestoreWindowsState();
+			}
+
+		void SaveWindowsState()
+			{
+			try {
+				Registry.SetValue(registryPath, "WindowState", WindowState);
+				Registry.SetValue(registryPath, "WindowLocation", Location);
+				Registry.SetValue(registryPath, "WindowSize", Size);
+			} catch (Exception ex) {
+				if (
+					ex is System.Security.SecurityException ||
+					ex is System.IO.IOException ||
+					ex is ArgumentException
+				) {
+					// Ignore errors
+				} else {
+					throw;
 				}
 			}
-			if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+			}
+
+		void RestoreWindowsState()
 			{
-				try
-				{
-					List<byte> scalingFacs = new List<byte>();
-					if (this.logDataExtAlarm != null)
-					{
-						scalingFacs.AddRange(this.logDataExtAlarm.scalingFactors);
+			string strRestoreWindowPosition = ConfigurationManager.AppSettings["RestoreWindowPosition"];
+			bool RestoreWindowPosition = false;
+
+			if (!string.IsNullOrEmpty(strRestoreWindowPosition))
+				bool.TryParse(strRestoreWindowPosition, out RestoreWindowPosition);
+
+			if (RestoreWindowPosition) {
+				// READ ONLY MainUI configuration:
+				FormWindowState windowState;
+				Point location = new System.Drawing.Point(0, 0);
+				Size size = Size;
+				Rectangle workingArea = Screen.GetWorkingArea(this);
+				try {
+					string strWindowState = (string)Registry.GetValue(registryPath, "WindowState", FormWindowState.Normal.ToString());
+					if (Enum.TryParse<FormWindowState>(strWindowState, out windowState)) {
+						WindowState = windowState;
 					}
-					byte[] scalingfactors = scalingFacs.ToArray();
-					if (this.buttonExtAlarmSave.Equals(sender))
-					{
-						using (System.IO.FileStream fileStream = new System.IO.FileStream(saveFileDialog.FileName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
-						{
-							if (this.logDataExtAlarm != null)
-							{
-								fileStream.Write(this.logDataExtAlarm.data, 0, this.logDataExtAlarm.data.Length);
-								if (this.logDataExtAlarm.data.Length < 7116)
-								{
-									fileStream.Write(scalingfactors, 0, scalingfactors.Length);
-								}
-							}
-							fileStream.Close();
+					string strLocation = (string)Registry.GetValue(registryPath, "WindowLocation", location.ToString());
+					if (TryParsePoint(strLocation, out location)) {
+						if (workingArea != Rectangle.Empty && workingArea.Width > location.X && workingArea.Height > location.Y) {
+							this.StartPosition = FormStartPosition.Manual;
+							this.Location = location;
+						} else {
+							// New location Out of bounds, use default windows locatioin instrad
+							this.StartPosition = FormStartPosition.WindowsDefaultLocation;
 						}
 					}
-					else
-					{
-						throw new ArgumentException("Unknown 'sender'");
+					string strSize = (string)Registry.GetValue(registryPath, "WindowSize", size.ToString());
+					if (TryParseSize(strSize, out size)) {
+						Size = size;
 					}
-				}
-				catch (Exception ex)
-				{
-					if (!(ex is ArgumentException) && !(ex is ArgumentNullException) && !(ex is ArgumentOutOfRangeException) && !(ex is System.Security.SecurityException) && !(ex is System.UnauthorizedAccessException) && !(ex is System.IO.FileNotFoundException) && !(ex is System.IO.DirectoryNotFoundException) && !(ex is System.IO.IOException) && !(ex is System.NotSupportedException) && !(ex is System.IO.PathTooLongException))
-					{
+				} catch (Exception ex) {
+					if (
+						ex is System.Security.SecurityException ||
+						ex is System.IO.IOException ||
+						ex is ArgumentException
+					) {
+						// Failed to read registry
+					} else {
 						throw;
 					}
-					System.Windows.Forms.MessageBox.Show(ex.Message);
 				}
 			}
-		}
+			}
 
-		private void tabPageLogUpdate()
-		{
-			this.dataGridViewLogAlarm.Rows.Clear();
-			foreach (LogDataType2 current in this.logData.AlarmLog)
+		public static bool TryParsePoint(string s, out Point p)
 			{
-				this.dataGridViewLogAlarm.Rows.Add(new object[]
-				{
-					current.Time,
-					current.Duration.ToString("s"),
-					current.Type
-				});
-			}
-			this.dataGridViewLogMaxData.Rows.Clear();
-			this.dataGridViewLogMaxData.Rows.Add(new object[]
-			{
-				"Temp Max",
-				this.logData.TempMax.Time,
-				this.logData.TempMax.Value,
-				this.logData.TempMax.Unit
-			});
-			this.dataGridViewLogMaxData.Rows.Add(new object[]
-			{
-				"Max Input Voltage",
-				this.logData.Max_Input_Voltage.Time,
-				this.logData.Max_Input_Voltage.Value,
-				this.logData.Max_Input_Voltage.Unit
-			});
-			this.dataGridViewLogMaxData.Rows.Add(new object[]
-			{
-				"Idc Max",
-				this.logData.IdcMax.Time,
-				this.logData.IdcMax.Value,
-				this.logData.IdcMax.Unit
-			});
-			this.dataGridViewLogMaxData.Rows.Add(new object[]
-			{
-				"U Ripple Max",
-				this.logData.U_RippleMax.Time,
-				this.logData.U_RippleMax.Value,
-				this.logData.U_RippleMax.Unit
-			});
-			this.dataGridViewLogMaxData.Rows.Add(new object[]
-			{
-				"I DC Bus Max",
-				this.logData.I_DC_BUSMax.Time,
-				this.logData.I_DC_BUSMax.Value,
-				this.logData.I_DC_BUSMax.Unit
-			});
-			this.textBoxLogOperationTime.Text = this.logData.TotalOperationTime.ToString();
-			this.textBoxLogDeviceStress1.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[1]);
-			this.textBoxLogDeviceStress2.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[2]);
-			this.textBoxLogDeviceStress3.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[3]);
-			this.textBoxLogDeviceStress4.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[4]);
-			this.textBoxLogDeviceStress5.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[5]);
-			this.textBoxLogDeviceStress6.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[6]);
-			this.textBoxLogDeviceStress7.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[7]);
-			this.textBoxLogDeviceStress8.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[8]);
-			this.textBoxLogDeviceStress9.Text = string.Format("{0:0.00}%", this.logData.DeviceStressPrc[9]);
-			this.textBoxLogRippleCount.Text = this.logData.RippleCount.ToString();
-			this.textBoxLogFireModeCount.Text = this.logData.FiremodeCount.ToString();
-			if ((ushort)this.logData.Version >= 207)
-			{
-				this.textBoxLogTotalPowerConsumption.Enabled = true;
-				this.buttonLogClearTotalPowerConsumption.Enabled = true;
-				this.textBoxLogTotalPowerConsumption.Text = this.logData.TotalPowerConsumption.ToString("0.000kWh");
-			}
-			else
-			{
-				this.textBoxLogTotalPowerConsumption.Enabled = false;
-				this.buttonLogClearTotalPowerConsumption.Enabled = false;
-				this.textBoxLogTotalPowerConsumption.Text = "Not supp. in " + this.logData.Version.ToString();
-			}
-			if ((ushort)this.inputRegister.AOC_BootVersion >= 400 && (ushort)this.inputRegister.MOC_BootVersion >= 400)
-			{
-				this.DisableExtendedLogs(false);
-			}
-		}
+			p = new Point();
+			if (s == null)
+				return false;
+			string xPrefix = "{X=";
+			string yPrefix = ",Y=";
+			string postfix = "}";
 
-		private void tabPageEventLogUpdate()
-		{
-			this.dataGridEventLog.Rows.Clear();
-			foreach (EventLog eL in this.logDataEvent.events)
-			{
-				this.dataGridEventLog.Rows.Add(new object[]
-				{
-					eL.Time.humanTime.ToString(),
-					eL.AOCSW,
-					eL.MOCSW
-				});
-			}
-			this.textBoxCurrentUpdateIndex.Text = this.logDataEvent.CurrentUpdateIndex.ToString();
-			this.textBoxNextUpdateIndex.Text = this.logDataEvent.NextUpdateIndex.ToString();
-		}
+			int xPrefixPos = s.IndexOf(xPrefix, StringComparison.OrdinalIgnoreCase);
+			int yPrefixPos = s.IndexOf(yPrefix, StringComparison.OrdinalIgnoreCase);
+			int postfixPos = s.IndexOf(postfix, StringComparison.OrdinalIgnoreCase);
+			if (xPrefixPos < 0 || xPrefixPos >= yPrefixPos || yPrefixPos >= postfixPos)
+				return false;
 
-		private void tabPageVibrationLogUpdate()
-		{
-			this.dataGridVibrationLog.Rows.Clear();
-			foreach (VibrationLog vibrationLog in this.logDataVibration.levels)
-			{
-				this.dataGridVibrationLog.Rows.Add(new object[]
-				{
-					vibrationLog.Level,
-					vibrationLog.Duration
-				});
-			}
-		}
+			xPrefix = s.Substring(xPrefixPos + xPrefix.Length, yPrefixPos - xPrefixPos - xPrefix.Length);
+			yPrefix = s.Substring(yPrefixPos + yPrefix.Length, postfixPos - yPrefixPos - yPrefix.Length);
 
-		private void tabPageExtAlarmUpdate()
-		{
-			this.textBoxTimeStampExtAlarmHeader.Text = this.logDataExtAlarm.header.timeStamp.humanTime.ToString();
-			this.textBoxCcfVarExtAlarmHeader.Text = this.logDataExtAlarm.header.ccfVariant;
-			this.textBoxCcfVerExtAlarmHeader.Text = this.logDataExtAlarm.header.ccfVersion.ToString();
-			this.textBoxMcfVarExtAlarmHeader.Text = this.logDataExtAlarm.header.mcfVariant.ToString();
-			this.textBoxMcfVerExtAlarmHeader.Text = this.logDataExtAlarm.header.mcfVersion.ToString();
-			this.textBoxFcfVarExtAlarmHeader.Text = this.logDataExtAlarm.header.fcfVariant.ToString();
-			this.textBoxFcfVerExtAlarmHeader.Text = this.logDataExtAlarm.header.fcfVersion.ToString();
-			this.textBoxSwVerExtAlarmHeader.Text = this.logDataExtAlarm.header.swVersion.ToString();
-			this.textBoxLastIndexExtAlarmHeader.Text = this.logDataExtAlarm.SavedLogs.ToString();
-			this.labelAlarmSelect.Font = new Font(this.labelAlarmSelect.Font, FontStyle.Bold);
-			this.comboBoxAlarmNumber.Items.Clear();
-			for (int i = 0; i < this.logDataExtAlarm.SavedLogs; i++)
-			{
-				this.comboBoxAlarmNumber.Items.Add(i);
-			}
-			this.dataGridViewLogAlarm.Rows.Clear();
-		}
+			int tmpNum = 0;
+			if (!int.TryParse(xPrefix, out tmpNum))
+				return false;
+			p.X = tmpNum;
 
-		private void comboBoxAlarmNumber_SelectedIndexChanged(object sender, EventArgs e)
-		{
-			LANNERIO.MCV.ExtAlarmLogDataBlock extAlarmLogDataBlock = this.logDataExtAlarm.ExtendedAlarmLogs[this.comboBoxAlarmNumber.SelectedIndex];
-			this.textBoxAlarmTime.Text = extAlarmLogDataBlock.timeStamp.humanTime.ToString();
-			this.textBoxAlarmTime.ResetBackColor();
-			if (extAlarmLogDataBlock.timeStamp.isRelativeTime)
-			{
-				this.textBoxAlarmTime.BackColor = Color.LightGoldenrodYellow;
-			}
-			this.textBoxAlarmId.Text = extAlarmLogDataBlock.alarmID.ToString();
-			this.textBoxAlarmMocState.Text = extAlarmLogDataBlock.mocState.ToString();
-			this.textBoxAlarmIgbtTemp.Text = ((float)extAlarmLogDataBlock.igbtTemp / 100f).ToString();
-			this.textBoxAlarmRpm.Text = extAlarmLogDataBlock.rpm.ToString();
-			this.tabPageExtAlarmPlotPhaseABC(this.comboBoxAlarmNumber.SelectedIndex, this.logDataExtAlarm.i_max);
-			this.tabPageExtAlarmPlotPhaseL123(this.comboBoxAlarmNumber.SelectedIndex, this.logDataExtAlarm.u_input_max);
-			this.tabPageExtAlarmPlotDCLinkIU(this.comboBoxAlarmNumber.SelectedIndex, this.logDataExtAlarm.idc_sat, this.logDataExtAlarm.u_dcb_max);
-		}
+			if (!int.TryParse(yPrefix, out tmpNum))
+				return false;
+			p.Y = tmpNum;
 
-		private void tabPageExtAlarmPlotPhaseL123(int index, SFrac16 scaleFactor)
-		{
-			this.plotSurfacePhaseL123.Clear();
-			NPlot.Grid drawable = new NPlot.Grid();
-			this.plotSurfacePhaseL123.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
-			if (scaleFactor == (SFrac16)(short)1)
-			{
-				this.plotSurfacePhaseL123.Title += " Not scaled";
+			return true;
 			}
-			NPlot.LinePlot lp = new NPlot.LinePlot();
-			NPlot.LinePlot lp2 = new NPlot.LinePlot();
-			NPlot.LinePlot lp3 = new NPlot.LinePlot();
-			LANNERIO.MCV.ExtAlarmLogDataBlock[] extendedAlarmLogs = this.logDataExtAlarm.ExtendedAlarmLogs;
-			double[] array = new double[(int)extendedAlarmLogs[index].phaseL1.Length];
-			double[] array2 = new double[(int)extendedAlarmLogs[index].phaseL2.Length];
-			double[] array3 = new double[(int)extendedAlarmLogs[index].phaseL3.Length];
-			for (int i = 0; i < (int)extendedAlarmLogs[index].phaseL1.Length; i++)
-			{
-				array[i] = (double)((float)extendedAlarmLogs[index].phaseL1[i] * ((float)scaleFactor / 32767f));
-				array2[i] = (double)((float)extendedAlarmLogs[index].phaseL2[i] * ((float)scaleFactor / 32767f));
-				array3[i] = (double)((float)extendedAlarmLogs[index].phaseL3[i] * ((float)scaleFactor / 32767f));
-			}
-			lp.OrdinateData = array;
-			lp2.OrdinateData = array2;
-			lp3.OrdinateData = array3;
-			NPlot.VerticalLine drawable2 = new NPlot.VerticalLine(20.0);
-			drawable2.Pen = new Pen(Color.Black, 2f);
-			this.plotSurfacePhaseL123.Add(drawable2);
-			this.plotSurfacePhaseL123.Add(lp);
-			this.plotSurfacePhaseL123.Add(lp2);
-			this.plotSurfacePhaseL123.Add(lp3);
-			lp.Pen = new Pen(Color.Red, 1f);
-			lp2.Pen = new Pen(Color.Blue, 1f);
-			lp3.Pen = new Pen(Color.Green, 1f);
-			double max;
-			double min;
-			this.finMaxMinFromMultipleArrays(out max, out min, new double[][]
-			{
-				array,
-				array2,
-				array3
-			});
-			double num = 0.1 * (max - min);
-			this.plotSurfacePhaseL123.YAxis1.WorldMin = min - num;
-			this.plotSurfacePhaseL123.YAxis1.WorldMax = max + num;
-			this.plotSurfacePhaseL123.Refresh();
-		}
 
-		private void tabPageExtAlarmPlotPhaseABC(int index, SFrac16 scaleFactor)
-		{
-			this.plotSurfacePhaseABC.Clear();
-			NPlot.Grid drawable = new NPlot.Grid();
-			this.plotSurfacePhaseABC.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
-			if (scaleFactor == (SFrac16)(short)1)
+		public static bool TryParseSize(string s, out Size size)
 			{
-				this.plotSurfacePhaseABC.Title += " Not scaled";
-			}
-			NPlot.LinePlot lp = new NPlot.LinePlot();
-			NPlot.LinePlot lp2 = new NPlot.LinePlot();
-			NPlot.LinePlot lp3 = new NPlot.LinePlot();
-			LANNERIO.MCV.ExtAlarmLogDataBlock[] extendedAlarmLogs = this.logDataExtAlarm.ExtendedAlarmLogs;
-			double[] array = new double[(int)extendedAlarmLogs[index].phaseA.Length];
-			double[] array2 = new double[(int)extendedAlarmLogs[index].phaseB.Length];
-			double[] array3 = new double[(int)extendedAlarmLogs[index].phaseC.Length];
-			for (int i = 0; i < (int)extendedAlarmLogs[index].phaseA.Length; i++)
-			{
-				array[i] = (double)((float)extendedAlarmLogs[index].phaseA[i] * ((float)scaleFactor / 32767f));
-				array2[i] = (double)((float)extendedAlarmLogs[index].phaseB[i] * ((float)scaleFactor / 32767f));
-				array3[i] = (double)((float)extendedAlarmLogs[index].phaseC[i] * ((float)scaleFactor / 32767f));
-			}
-			lp.OrdinateData = array;
-			lp2.OrdinateData = array2;
-			lp3.OrdinateData = array3;
-			lp.Pen = new Pen(Color.Red, 1f);
-			lp2.Pen = new Pen(Color.Blue, 1f);
-			lp3.Pen = new Pen(Color.Green, 1f);
-			this.plotSurfacePhaseABC.Add(lp);
-			this.plotSurfacePhaseABC.Add(lp2);
-			this.plotSurfacePhaseABC.Add(lp3);
-			NPlot.VerticalLine drawable2 = new NPlot.VerticalLine(20.0);
-			drawable2.Pen = new Pen(Color.Black, 2f);
-			this.plotSurfacePhaseABC.Add(drawable2);
-			double max;
-			double min;
-			this.finMaxMinFromMultipleArrays(out max, out min, new double[][]
-			{
-				array,
-				array2,
-				array3
-			});
-			double num = 0.1 * (max - min);
-			this.plotSurfacePhaseABC.YAxis1.WorldMin = min - num;
-			this.plotSurfacePhaseABC.YAxis1.WorldMax = max + num;
-			this.plotSurfacePhaseABC.Refresh();
-		}
+			size = new Size();
+			if (s == null)
+				return false;
+			string xPrefix = "{Width=";
+			string yPrefix = ", Height=";
+			string postfix = "}";
 
-		private void tabPageExtAlarmPlotDCLinkIU(int index, SFrac16 IScaleFactor, SFrac16 UScaleFactor)
-		{
-			this.plotSurfaceDCLinkI.Clear();
-			this.plotSurfaceDCLinkU.Clear();
-			NPlot.Grid drawable = new NPlot.Grid();
-			this.plotSurfaceDCLinkI.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
-			this.plotSurfaceDCLinkU.Add(drawable, NPlot.PlotSurface2D.XAxisPosition.Bottom, NPlot.PlotSurface2D.YAxisPosition.Left);
-			if (IScaleFactor == (SFrac16)(short)1)
-			{
-				this.plotSurfaceDCLinkI.Title += " Not scaled";
-			}
-			if (UScaleFactor == (SFrac16)(short)1)
-			{
-				this.plotSurfaceDCLinkU.Title += " Not scaled";
-			}
-			NPlot.LinePlot lp = new NPlot.LinePlot();
-			NPlot.LinePlot lp2 = new NPlot.LinePlot();
-			LANNERIO.MCV.ExtAlarmLogDataBlock[] extendedAlarmLogs = this.logDataExtAlarm.ExtendedAlarmLogs;
-			double[] array = new double[(int)extendedAlarmLogs[index].dCLinkI.Length];
-			double[] array2 = new double[(int)extendedAlarmLogs[index].dCLinkU.Length];
-			for (int i = 0; i < (int)extendedAlarmLogs[index].dCLinkI.Length; i++)
-			{
-				array[i] = (double)((float)extendedAlarmLogs[index].dCLinkI[i] * ((float)IScaleFactor / 32767f));
-				array2[i] = (double)((float)extendedAlarmLogs[index].dCLinkU[i] * ((float)UScaleFactor / 32767f));
-			}
-			lp.OrdinateData = array;
-			lp2.OrdinateData = array2;
-			this.plotSurfaceDCLinkI.Add(lp);
-			this.plotSurfaceDCLinkU.Add(lp2);
-			lp.Pen = new Pen(Color.Red, 1f);
-			lp2.Pen = new Pen(Color.Blue, 1f);
-			NPlot.VerticalLine drawable2 = new NPlot.VerticalLine(20.0);
-			drawable2.Pen = new Pen(Color.Black, 2f);
-			this.plotSurfaceDCLinkU.Add(drawable2);
-			this.plotSurfaceDCLinkI.Add(drawable2);
-			double max;
-			double min;
-			this.finMaxMinFromMultipleArrays(out max, out min, new double[][]
-			{
-				array
-			});
-			double num = 0.1 * (max - min);
-			this.plotSurfaceDCLinkI.YAxis1.WorldMin = min - num;
-			this.plotSurfaceDCLinkI.YAxis1.WorldMax = max + num;
-			this.finMaxMinFromMultipleArrays(out max, out min, new double[][]
-			{
-				array2
-			});
-			num = 0.1 * (max - min);
-			this.plotSurfaceDCLinkU.YAxis1.WorldMin = min - num;
-			this.plotSurfaceDCLinkU.YAxis1.WorldMax = max + num;
-			this.plotSurfaceDCLinkI.Refresh();
-			this.plotSurfaceDCLinkU.Refresh();
-		}
+			int xPrefixPos = s.IndexOf(xPrefix, StringComparison.OrdinalIgnoreCase);
+			int yPrefixPos = s.IndexOf(yPrefix, StringComparison.OrdinalIgnoreCase);
+			int postfixPos = s.IndexOf(postfix, StringComparison.OrdinalIgnoreCase);
+			if (xPrefixPos < 0 || xPrefixPos >= yPrefixPos || yPrefixPos >= postfixPos)
+				return false;
 
-		private void finMaxMinFromMultipleArrays(out double max, out double min, params double[][] arrays)
-		{
-			max = arrays.Max((double[] a) => a.Max<double>());
-			min = arrays.Min((double[] a) => a.Min<double>());
-		}
+			xPrefix = s.Substring(xPrefixPos + xPrefix.Length, yPrefixPos - xPrefixPos - xPrefix.Length);
+			yPrefix = s.Substring(yPrefixPos + yPrefix.Length, postfixPos - yPrefixPos - yPrefix.Length);
 
-		private void tabPageConfigureInit()
-		{
-			this.tabPageConfigurePopultate((Version_t)(ushort)200);
-			this.NumericUpDownConfigureDriveTypeValueChanged(null, null);
+			int tmpNum = 0;
+			if (!int.TryParse(xPrefix, out tmpNum))
+				return false;
+			size.Width = tmpNum;
+
+			if (!int.TryParse(yPrefix, out tmpNum))
+				return false;
+			size.Height = tmpNum;
+
+			return true;
+			}
+		
+		
+		void LoadConfig()
+			{
+			try {
+				config = MCV_Tool_Config_t.LoadConfig(GetToolConfigPathFile());
+			} catch (Exception ex) {
+				if (ex is IOException || ex is InvalidOperationException || ex is UnauthorizedAccessException || ex is ArgumentException) {
+					config = MCV_Tool_Config_t.GetDefault();
+				} else {
+					throw;
+				}
+			}
+
+			comboBoxSetupSerialComPort.Text = config.Port.ComPort;
+			comboBoxSetupSerialBaudRate.SelectedItem = config.Port.BaudRate;
+			comboBoxSetupSerialParity.SelectedItem = config.Port.parity;
+			comboBoxSetupSerialStopBits.SelectedItem = config.Port.stopBits;
+			SetNumericUpDownWithAutoLimit(numericUpDownSetupSerialPortModBusId, config.Port.ModBusID);
+			}
+
+		void SaveConfig()
+			{
+			string tcPathFile = GetToolConfigPathFile();
+			config.Port.ComPort = comboBoxSetupSerialComPort.Text;
+			SetupEventHandler(comboBoxSetupSerialParity, null);
+			SetupEventHandler(comboBoxSetupSerialStopBits, null);
+			SetupEventHandler(comboBoxSetupSerialBaudRate, null);
+			config.Port.ModBusID = (byte)numericUpDownSetupSerialPortModBusId.Value;
+
+			// Workaround, Should be removed after tool config file is updated
+			if (config.Port.ModBusID < 1 || config.Port.ModBusID > 247)
+				config.Port.ModBusID = (byte)LANNERIO.ModBus.ModBusAddress.DEFAULD_MCV;
+
+			try {
+				FileInfo toolConfigFile = new FileInfo(tcPathFile);
+				toolConfigFile.Directory.Create();
+				MCV_Tool_Config_t.SaveConfig(tcPathFile, config);
+			} catch (Exception ex) {
+				if (ex is ArgumentException || ex is ArgumentNullException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: ArgumentException: " + tcPathFile;
+					MessageBox.Show(ex.Message);
+
+				} else if (ex is PathTooLongException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Volume/Path/Filename too long: " + tcPathFile;
+					MessageBox.Show(ex.Message);
+
+				} else if (ex is UnauthorizedAccessException || ex is System.Security.SecurityException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Permission denied: " + tcPathFile;
+					MessageBox.Show(ex.Message);
+
+				} else if (ex is DirectoryNotFoundException || ex is IOException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Wrong Volume/Path/Filename: " + tcPathFile;
+					MessageBox.Show(ex.Message);
+
+				} else if (ex is InvalidOperationException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Serialization error: " + tcPathFile;
+					MessageBox.Show(ex.Message);
+
+				} else {
+					throw;
+				}
+			}
+			}
+		#endregion
+		#endregion
+
+		#region "Tbl_Production"
+		private void ProductionApplyAccessLevel()
+			{
+			if (this.AccessLevel != AccessLevel_t.OJINTERN && this.AccessLevel != AccessLevel_t.Production) {
+				tabControlMain.TabPages.Remove(tabPageProduction);
+			}
+			}
+
+		private void ProductionInit()
+			{
+			// Run event to sync event
+			CheckBoxProductionCheckedChanged(null, null);
+			}
+
+		private void ButtonProductionProgramClick(object sender, EventArgs e)
+			{
+			if (!(
+				backgroundWorkerGetVersion.IsBusy ||
+				backgroundWorkerOperate.IsBusy ||
+				backgroundWorkerProgram.IsBusy
+			)) {
+				buttonProductionProgramStart.Enabled = false;
+				buttonProductionProgramCancel.Enabled = true;
+				// Make sure textboxes and checkboxes are synced to class,
+				// before class is used in BackgroundWorker
+				SyncProductionConfig();
+				backgroundWorkerProgram.RunWorkerAsync();
+			}
+			}
+
+		private void ButtonProductionProgramCancelClick(object sender, EventArgs e)
+			{
+			backgroundWorkerProgram.CancelAsync();
+			}
+
+		private void BackgroundWorkerProductionDoWork(object sender, DoWorkEventArgs e)
+			{
+			BackgroundWorkerResult result = new BackgroundWorkerResult();
+			BackgroundWorker worker = sender as BackgroundWorker;
+			MCV mcv = new MCV(config, worker);
+			mcv.StatusUpdate += (s, ei) => {
+				worker.ReportProgress(ei.Prc, ei);
+			};
+
+			try {
+				result.successful = mcv.RunProductionConfigFile(productionConfig, 5000);
+			} catch (Exception ex) {
+				if (
+					ex is ArgumentException ||
+					ex is ArgumentNullException ||
+					ex is PathTooLongException ||
+					ex is DirectoryNotFoundException ||
+					ex is FileNotFoundException ||
+					ex is UnauthorizedAccessException ||
+					ex is NotSupportedException ||
+					ex is System.Security.SecurityException ||
+					ex is System.IO.IOException ||
+					ex is System.IO.InvalidDataException
+				) {
+					MessageBox.Show(ex.Message);
+					worker.ReportProgress(0, new BackgroundWorkerProgress("Can not find/open/access File", true));
+				} else {
+					MessageBox.Show(ex.ToString());
+					log.Debug(ex);
+					throw;
+				}
+			} finally {
+				/* Close COM-port */
+				mcv.Dispose();
+			}
+			e.Result = result;
+			}
+
+		private void BackgroundWorkerProductionRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+			{
+			buttonProductionProgramStart.Enabled = true;
+			buttonProductionProgramCancel.Enabled = false;
+			BackgroundWorkerResult result = e.Result as BackgroundWorkerResult;
+			if (result != null) {
+				toolStripStatusLabelStatus.Text = "Production successful : " + result.successful;
+				toolStripStatusLabelStatus.ForeColor = result.successful ? ApplicationLookAndFeel.FontWhite : ApplicationLookAndFeel.FontRed;
+			}
+			}
+
+		private void CheckBoxProductionCheckedChanged(object sender, EventArgs e)
+			{
+			bool senderFound = false;
+			if (sender == null || checkBoxProductionWriteAOC_SW.Equals(sender)) {
+				buttonProductionWriteAOC_SW_Select.Enabled = checkBoxProductionWriteAOC_SW.Checked;
+				textBoxProductionAOC_SW_File.Enabled = checkBoxProductionWriteAOC_SW.Checked;
+				productionConfig.AOC_ProgrammWrite = checkBoxProductionWriteAOC_SW.Checked;
+				senderFound = true;
+			}
+			if (sender == null || checkBoxProductionWriteMOC_SW.Equals(sender)) {
+				buttonProductionWriteMOC_SW_Select.Enabled = checkBoxProductionWriteMOC_SW.Checked;
+				textBoxProductionMOC_SW_File.Enabled = checkBoxProductionWriteMOC_SW.Checked;
+				productionConfig.MOC_ProgrammWrite = checkBoxProductionWriteMOC_SW.Checked;
+				senderFound = true;
+			}
+			if (sender == null || checkBoxProductionWriteGOC_SW.Equals(sender)) {
+				buttonProductionWriteGOC_SW_Select.Enabled = checkBoxProductionWriteGOC_SW.Checked;
+				textBoxProductionGOC_SW_File.Enabled = checkBoxProductionWriteGOC_SW.Checked;
+				productionConfig.GOC_ProgrammWrite = checkBoxProductionWriteGOC_SW.Checked;
+				senderFound = true;
+			}
+
+			if (sender == null || checkBoxProductionWriteControllerConfig.Equals(sender)) {
+				buttonProductionWriteControllerConfigSelect.Enabled = checkBoxProductionWriteControllerConfig.Checked;
+				textBoxProductionControllerConfigFile.Enabled = checkBoxProductionWriteControllerConfig.Checked;
+				productionConfig.ControllerConfigWrite = checkBoxProductionWriteControllerConfig.Checked;
+				senderFound = true;
+			}
+
+			if (sender == null || checkBoxProductionWriteMotorConfig.Equals(sender)) {
+				buttonProductionWriteMotorConfigSelect.Enabled = checkBoxProductionWriteMotorConfig.Checked;
+				textBoxProductionMotorConfigFiles.Enabled = checkBoxProductionWriteMotorConfig.Checked;
+				productionConfig.MotorConfigWrite = checkBoxProductionWriteMotorConfig.Checked;
+				senderFound = true;
+			}
+			
+			if (sender == null || checkBoxProductionWriteFanConfig.Equals(sender)) {
+				buttonProductionWriteFanConfigSelect.Enabled = checkBoxProductionWriteFanConfig.Checked;
+				textBoxProductionFanConfigFiles.Enabled = checkBoxProductionWriteFanConfig.Checked;
+				productionConfig.FanConfigWrite = checkBoxProductionWriteFanConfig.Checked;
+				senderFound = true;
+			}
+			
+			if (sender == null || checkBoxProductionWriteGridConfig.Equals(sender)) {
+				buttonProductionWriteGridConfigSelect.Enabled = checkBoxProductionWriteGridConfig.Checked;
+				textBoxProductionGridConfigFiles.Enabled = checkBoxProductionWriteGridConfig.Checked;
+				productionConfig.GridConfigWrite = checkBoxProductionWriteGridConfig.Checked;
+				senderFound = true;
+			}
+
+			if (sender == null || checkBoxProductionWriteUserConfig.Equals(sender)) {
+				buttonProductionWriteUserConfigSelect.Enabled = checkBoxProductionWriteUserConfig.Checked;
+				textBoxProductionUserConfigFile.Enabled = checkBoxProductionWriteUserConfig.Checked;
+				productionConfig.UserConfigWrite = checkBoxProductionWriteUserConfig.Checked;
+				senderFound = true;
+			}
+
+			if (sender == null || checkBoxProductionSetDefaultMotorVariant.Equals(sender)) {
+				productionConfig.SetDefaultMotorVariant = checkBoxProductionSetDefaultMotorVariant.Checked;
+				numericUpDownProductionMotorVariant.Enabled = checkBoxProductionSetDefaultMotorVariant.Checked;
+				senderFound = true;
+			}
+
+			if (sender == null || checkBoxProductionSetDefaultFanVariant.Equals(sender)) {
+				productionConfig.SetDefaultFanVariant = checkBoxProductionSetDefaultFanVariant.Checked;
+				numericUpDownProductionFanVariant.Enabled = checkBoxProductionSetDefaultFanVariant.Checked;
+				senderFound = true;
+			}
+			
+			if (sender == null || checkBoxProductionModbusAfterProgramming.Equals(sender)) {
+				productionConfig.ChangeModbusIdAfterProgramming = checkBoxProductionModbusAfterProgramming.Checked;
+				numericUpDownProductionModbusAfterProgramming.Enabled = checkBoxProductionModbusAfterProgramming.Checked;
+				senderFound = true;
+			}
+			
+			if (sender != null && senderFound == false)
+				ReportUnknownSenderError(sender);
+			}
+		
+		private void NumericUpDownProductionValueChanged(object sender, EventArgs e)
+			{
+			bool senderFound = false;
+			if (sender == null || sender.Equals(numericUpDownProductionMotorVariant)) {
+				productionConfig.MotorVariant = (ushort)numericUpDownProductionMotorVariant.Value;
+				senderFound = true;
+			}
+			if (sender == null || sender.Equals(numericUpDownProductionFanVariant)) {
+				productionConfig.FanVariant = (ushort)numericUpDownProductionFanVariant.Value;
+				senderFound = true;
+			}
+			if (sender == null || sender.Equals(numericUpDownProductionModbusAfterProgramming)) {
+				productionConfig.ModbusIdAfterProgramming = (byte)numericUpDownProductionModbusAfterProgramming.Value;
+				senderFound = true;
+			}
+			if (sender != null && senderFound == false)
+				ReportUnknownSenderError(sender);
+			}
+		
+		private void ButtonProductionOpenClick(object sender, EventArgs e)
+			{
+			string filename = "";
+			if (ShowOpenDialog(fileDialogFilterXML, "", out filename, FileDialogSettings.FileMustExist)) {
+				LoadProductionConfig(filename);
+			}
+			}
+		
+		private void ButtonProductionSaveClick(object sender, EventArgs e)
+			{
+			string filename = "";
+			if (ShowSaveDialog(fileDialogFilterXML, "", out filename)) {
+				SaveProductionConfig(filename);
+			}
+			}
+
+		private void LoadProductionConfig(string filename)
+			{
+			try {
+				productionConfig = MCV_Production_Config_t.LoadConfig(filename);
+			} catch (Exception ex) {
+				if (ex is ArgumentException || ex is ArgumentNullException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: ArgumentException";
+					MessageBox.Show(ex.Message);
+
+				} else if (
+					ex is FileNotFoundException ||
+					ex is DirectoryNotFoundException ||
+					ex is IOException
+				) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Wrong Volume/Path/Filename";
+					MessageBox.Show(ex.Message);
+
+				} else if (ex is InvalidOperationException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: under Deserialize off config file";
+					MessageBox.Show(ex.Message);
+
+				} else {
+					throw;
+				}
+
+				productionConfig = MCV_Production_Config_t.GetDefault();
+			}
+			
+			checkBoxProductionWriteAOC_SW.Checked = productionConfig.AOC_ProgrammWrite;
+			textBoxProductionAOC_SW_File.Text = productionConfig.AOC_ProgrammFile;
+			checkBoxProductionWriteMOC_SW.Checked = productionConfig.MOC_ProgrammWrite;
+			textBoxProductionMOC_SW_File.Text = productionConfig.MOC_ProgrammFile;
+			checkBoxProductionWriteGOC_SW.Checked = productionConfig.GOC_ProgrammWrite;
+			textBoxProductionGOC_SW_File.Text = productionConfig.GOC_ProgrammFile;
+			checkBoxProductionWriteControllerConfig.Checked = productionConfig.ControllerConfigWrite;
+			textBoxProductionControllerConfigFile.Text = productionConfig.ControllerConfigFile;
+			checkBoxProductionWriteMotorConfig.Checked = productionConfig.MotorConfigWrite;
+			textBoxProductionMotorConfigFiles.Text = StringArrayToString(productionConfig.MotorConfigFiles);
+			checkBoxProductionWriteFanConfig.Checked = productionConfig.FanConfigWrite;
+			textBoxProductionFanConfigFiles.Text = StringArrayToString(productionConfig.FanConfigFiles);
+			checkBoxProductionWriteGridConfig.Checked = productionConfig.GridConfigWrite;
+			textBoxProductionGridConfigFiles.Text = productionConfig.GridConfigFile;
+			textBoxProductionUserConfigFile.Text = productionConfig.UserConfigFile;
+			checkBoxProductionWriteUserConfig.Checked = productionConfig.UserConfigWrite;
+
+			checkBoxProductionSetDefaultMotorVariant.Checked = productionConfig.SetDefaultMotorVariant;
+			checkBoxProductionSetDefaultFanVariant.Checked = productionConfig.SetDefaultFanVariant;
+			SetNumericUpDownWithAutoLimit(numericUpDownProductionMotorVariant, productionConfig.MotorVariant);
+			SetNumericUpDownWithAutoLimit(numericUpDownProductionFanVariant, productionConfig.FanVariant);
+			
+			checkBoxProductionModbusAfterProgramming.Checked = productionConfig.ChangeModbusIdAfterProgramming;
+			if (productionConfig.ModbusIdAfterProgramming < 1 || productionConfig.ModbusIdAfterProgramming > 247)
+				productionConfig.ModbusIdAfterProgramming = 0x4F;
+			SetNumericUpDownWithAutoLimit(numericUpDownProductionModbusAfterProgramming, productionConfig.ModbusIdAfterProgramming);
+			}
+
+		private void SyncProductionConfig()
+			{
+			productionConfig.AOC_ProgrammWrite = checkBoxProductionWriteAOC_SW.Checked;
+			productionConfig.AOC_ProgrammFile = textBoxProductionAOC_SW_File.Text;
+			productionConfig.MOC_ProgrammWrite = checkBoxProductionWriteMOC_SW.Checked;
+			productionConfig.MOC_ProgrammFile = textBoxProductionMOC_SW_File.Text;
+			productionConfig.GOC_ProgrammWrite = checkBoxProductionWriteGOC_SW.Checked;
+			productionConfig.GOC_ProgrammFile = textBoxProductionGOC_SW_File.Text;
+			productionConfig.ControllerConfigWrite = checkBoxProductionWriteControllerConfig.Checked;
+			productionConfig.ControllerConfigFile = textBoxProductionControllerConfigFile.Text;
+			productionConfig.MotorConfigWrite = checkBoxProductionWriteMotorConfig.Checked;
+			productionConfig.MotorConfigFiles = StringToStringArray(textBoxProductionMotorConfigFiles.Text);
+			productionConfig.FanConfigWrite = checkBoxProductionWriteFanConfig.Checked;
+			productionConfig.FanConfigFiles = StringToStringArray(textBoxProductionFanConfigFiles.Text);
+			productionConfig.GridConfigWrite = checkBoxProductionWriteGridConfig.Checked;
+			productionConfig.GridConfigFile = textBoxProductionGridConfigFiles.Text;
+			productionConfig.UserConfigWrite = checkBoxProductionWriteUserConfig.Checked;
+			productionConfig.UserConfigFile = textBoxProductionUserConfigFile.Text;
+			
+			NumericUpDownProductionValueChanged(null, null);
+			CheckBoxProductionCheckedChanged(null, null);
+			}
+
+		private void SaveProductionConfig(string filename)
+			{
+			SyncProductionConfig();
+			
+			try {
+				MCV_Production_Config_t.SaveConfig(filename, productionConfig);
+			} catch (Exception ex) {
+				if (ex is ArgumentException || ex is ArgumentNullException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: ArgumentException";
+					MessageBox.Show(ex.Message);
+				} else if (ex is PathTooLongException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Volume/Path/Filename to long";
+					MessageBox.Show(ex.Message);
+				} else if (ex is UnauthorizedAccessException || ex is System.Security.SecurityException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Permission denied";
+					MessageBox.Show(ex.Message);
+				} else if (ex is DirectoryNotFoundException || ex is IOException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Wrong Volume/Path/Filename";
+					MessageBox.Show(ex.Message);
+				} else if (ex is InvalidOperationException) {
+					toolStripStatusLabelStatus.ForeColor = Color.Red;
+					toolStripStatusLabelStatus.Text = "Error: Serialization error";
+					MessageBox.Show(ex.Message);
+				} else {
+					throw;
+				}
+			}
+			}
+		#endregion
+		#region "Other functions"
+		/// <summary>
+		/// Show "save as" dialog, to request a new filename.
+		/// </summary>
+		/// <param name="filter"></param>
+		/// <param name="preSelectedFile"></param>
+		/// <param name="filename"></param>
+		/// <returns></returns>
+		private bool ShowSaveDialog(string filter, string preSelectedFile, out string filename)
+			{
+			SaveFileDialog saveDialog = new SaveFileDialog();
+			bool result = false;
+			filename = "";
+
+			saveDialog.OverwritePrompt = true;
+			saveDialog.RestoreDirectory = true;
+			saveDialog.FileName = preSelectedFile;
+			saveDialog.Filter = filter;
+			try {
+				saveDialog.InitialDirectory = Path.GetFullPath(preSelectedFile);
+			} catch (Exception ex) {
+				if (
+					ex is ArgumentException ||
+					ex is System.Security.SecurityException ||
+					ex is ArgumentNullException ||
+					ex is NotSupportedException ||
+					ex is PathTooLongException
+				) {
+						saveDialog.InitialDirectory = "";
+					} else {
+						throw;
+					}
+			}
+
+			if (saveDialog.ShowDialog() == DialogResult.OK) {
+				result  = true;
+				filename = saveDialog.FileName;
+				}
+			saveDialog.Dispose();
+
+			return result;
+			}
+
+		#endregion
 		}
 	}
-}

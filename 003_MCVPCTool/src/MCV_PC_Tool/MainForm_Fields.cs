@@ -12,7 +12,7 @@ namespace MCV_PC_Tool
         private LANNERIO.ModBus.ProductID productID;
         private ushort productIDPassword;
 
-        private LANNERIO.MCV.MCV.ScanSettings ss;
+        private LANNERIO.MCV.MCV.ScanSettings scanSettings;
 
         private bool SetupEventDisable;
 
@@ -87,7 +87,7 @@ namespace MCV_PC_Tool
 
         private const int OperateGraphCount = 8;
 
-        private ConfigGeneratorPowersizeChooser psc;
+        private ConfigGeneratorPowersizeChooser powerSizeChooser;
 
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.NumericUpDown numericUpDown1;
